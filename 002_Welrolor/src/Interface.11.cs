@@ -1,0 +1,5 @@
+namespace Welrolor;
+
+public partial class Interface
+{
+}

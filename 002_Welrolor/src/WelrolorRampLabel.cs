@@ -1,0 +1,13 @@
+namespace Welrolor
+{
+    /// <summary>
+    /// None is zero, so an unset WelrolorRampLabel defaults to None.
+    /// </summary>
+    public enum WelrolorRampLabel
+    {
+        None,
+        Slope,
+        StartElevation,
+        EndElevation,
+    }
+}

@@ -2454,7 +2454,7 @@ namespace Welrolor
         {
             name = initial ?? "";
 
-            var box = new TextBox { Text = name, Width = 240 };
+            var box = new Eto.Forms.TextBox { Text = name, Width = 240 };
             box.SelectAll();
             var ok     = new Button { Text = "OK" };
             var cancel = new Button { Text = "Cancel" };

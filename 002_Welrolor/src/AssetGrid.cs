@@ -332,7 +332,7 @@ namespace Welrolor
 
         void DrawAddCard(Graphics g, RectangleF rect)
         {
-            g.FillRectangle(Colors.White, rect.X, rect.Y, rect.Width, rect.Height);
+            g.FillRectangle(Eto.Drawing.Colors.White, rect.X, rect.Y, rect.Width, rect.Height);
 
             var color = _addHover ? AddPlusHoverColor : AddPlusColor;
             float arm = rect.Width * 0.13f;
@@ -358,7 +358,7 @@ namespace Welrolor
                 g.DrawRectangle(SelectionBorder, outer.X, outer.Y, outer.Width, outer.Height);
             }
 
-            g.FillRectangle(Colors.White, r.X, r.Y, r.Width, r.Height);
+            g.FillRectangle(Eto.Drawing.Colors.White, r.X, r.Y, r.Width, r.Height);
 
             var thumb = asset.ThumbnailPath();
             var bmp = GetThumbnail(thumb);
@@ -433,7 +433,7 @@ namespace Welrolor
             x = Math.Max(2, Math.Min(x, Width - w - 2));
 
             g.FillRectangle(Color.FromArgb(20, 20, 20, 255), x, y, w, h);
-            g.DrawText(nameFont, Colors.White, x + padX, y + padY, line1);
+            g.DrawText(nameFont, Eto.Drawing.Colors.White, x + padX, y + padY, line1);
         }
 
         static RectangleF FitRect(SizeF img, RectangleF cell)

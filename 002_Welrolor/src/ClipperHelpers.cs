@@ -294,7 +294,7 @@ namespace Welrolor
                     // copy keeps that point's side, original index and parent path, so results are
                     // always closed with count+1 points.
                     BoundaryPoint[] bpClosed = new BoundaryPoint[counts[i] + 1];
-                    Array.Copy(boundaryPoints, bpClosed, counts[i]);
+                    System.Array.Copy(boundaryPoints, bpClosed, counts[i]);
                     bpClosed[counts[i]] = new BoundaryPoint(boundaryPoints[0].Point, boundaryPoints[0].Side, boundaryPoints[0].OriginalIndex)
                     {
                         ParentPath = boundaryPoints[0].ParentPath

@@ -8,15 +8,13 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
-using Rhino.Triangulation;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using Welrolor.ExtensionMethods;
 using Point2d = Rhino.Geometry.Point2d;
-using Unit = Welrolor.UI.Unit;
-using Units = Welrolor.UI.Units;
+using Unit = UI.Unit;
+using Units = UI.Units;
 
 namespace Welrolor
 {
@@ -35,7 +33,7 @@ namespace Welrolor
         {
             get
             {
-                Welrolor.UI.Units.ConvertUnit(0.01, Unit.Meters, Runtime.DocumentUnit.Unit, out double oneCM);
+                UI.Units.ConvertUnit(0.01, Unit.Meters, Runtime.DocumentUnit.Unit, out double oneCM);
                 return Transform.Translation(0, 0, oneCM);
             }
         }
@@ -226,7 +224,7 @@ namespace Welrolor
                         // A point without a parent path (for example one produced by the clip
                         // against the terrain edge) gets a fixed 0.5 m offset, converted to
                         // document units so the width is the same in any unit system.
-                        Welrolor.UI.Units.ConvertUnit(0.5, Unit.Meters, Runtime.DocumentUnit.Unit, out double fallback);
+                        UI.Units.ConvertUnit(0.5, Unit.Meters, Runtime.DocumentUnit.Unit, out double fallback);
                         offsets[index].Add(fallback);
                         continue;
                     }
@@ -465,7 +463,7 @@ namespace Welrolor
             if (!terrainBox.IsValid)
                 return;
 
-            Welrolor.UI.Units.ConvertUnit(1, Unit.Meters, Runtime.DocumentUnit.Unit, out double metre);
+            UI.Units.ConvertUnit(1, Unit.Meters, Runtime.DocumentUnit.Unit, out double metre);
             // The ray starts above the highest terrain point by at least one metre or 1% of the
             // box diagonal, whichever is larger; a 500 m diagonal starts the ray 5 m above the
             // top.

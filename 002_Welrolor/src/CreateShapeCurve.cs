@@ -8,7 +8,7 @@ using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Welrolor.UI;
+using UI;
 using Color = System.Drawing.Color;
 using Line = Rhino.Geometry.Line;
 
@@ -273,7 +273,7 @@ public class CreateShapeCurve:GetPoint
 
         if (d < 0)
         {
-            return Array.Empty<double>();
+            return System.Array.Empty<double>();
         }
 
         if (d == 0)
@@ -494,7 +494,7 @@ public class CreateShapeCurve:GetPoint
                     break;
                 }
                 // Slope labels are one fewer than points, one per span.
-                Array.Resize(ref slopeLabels, _points.Count-1);
+                System.Array.Resize(ref slopeLabels, _points.Count-1);
             }
             else if (result == GetResult.Nothing)
             {

@@ -980,7 +980,7 @@ namespace Welrolor
 
             // Only segments after the edited one are moved by zDelta, so the chain stays connected
             // at the edited segment's end.
-            var idx = Array.IndexOf(SlopeSegments, target);
+            var idx = System.Array.IndexOf(SlopeSegments, target);
             var intervals = SlopeSegments.Select(i => i.DomainAtParentCurve).ToArray();
             var slopes = SlopeSegments.Select(i => i.Slope).ToArray();
             var createdSuccess = Sketching.CreateCurveBasedOnSlopeSegments(ParentFeatureBase.ModifiedCurve ?? ParentFeatureBase.CustomCurve.CurveGeometry, ParentFeatureBase, intervals, slopes, target.DomainAtParentCurve, out Curve[] segments, out double zDelta);

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Welrolor.UI;
+using UI;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Display;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Welrolor.UI;
+using UI;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Display;

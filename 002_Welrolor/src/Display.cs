@@ -4,12 +4,10 @@ using System.Drawing;
 using UI;
 using Rhino.UI;
 using ER = Welrolor.Runtime;
-using ST = Welrolor.ShapeTools;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino;
 using Rhino.Display;
-using ShapeUI_OGL_Viewport;
 
 namespace Welrolor
 {

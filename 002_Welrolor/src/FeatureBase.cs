@@ -1,4 +1,3 @@
-using static Welrolor.Ex;
 using static Welrolor.Sketching;
 using System;
 using System.Collections.Generic;
@@ -11,7 +10,7 @@ using Rhino.Geometry;
 using Rhino.Display;
 using Rhino.UI;
 using Newtonsoft.Json;
-using Welrolor.UI;
+using UI;
 using RhinoCurve = Rhino.Geometry.Curve;
 using Rhino;
 

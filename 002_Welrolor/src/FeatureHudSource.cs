@@ -1,7 +1,6 @@
 using Eto.Drawing;
 using Grasshopper;
 using Rhino.Geometry;
-using ShapeUI.Sizable.Hud;
 
 namespace Welrolor;
 
@@ -15,12 +14,12 @@ internal sealed class FeatureHudSource : ISizableHudSource
         // Handles are withheld while an edit command runs; a null edit mode counts as not in a
         // command.
         if (Runtime.WelrolorEditMode?.CheckIfInCommand() ?? false) return false;
-        var feature = Features.FeatureBase.ActiveFeature;
+        var feature = FeatureBase.ActiveFeature;
         preset = feature?.SizablePreset;
         curve = feature?.CustomCurve?.CurveGeometry;
         // Succeeds only when both preset and curve exist; otherwise the outputs may be partly set.
         return preset != null && curve != null;
     }
 
-    public void Rebuild() => Features.FeatureBase.ActiveFeature?.BuildSizableGeometry();
+    public void Rebuild() => FeatureBase.ActiveFeature?.BuildSizableGeometry();
 }

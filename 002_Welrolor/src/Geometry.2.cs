@@ -1,8 +1,6 @@
 using Eto.Drawing;
 using ShapeUI;
 using System.Linq;
-using Welrolor.Heightmap;
-using Welrolor.Imagery;
 using Welrolor.Properties;
 
 namespace Welrolor {

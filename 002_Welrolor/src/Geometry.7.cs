@@ -1,17 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using DocumentObjectManager;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Command = Rhino.Commands.Command;
-using static Rhino.Display.RhinoViews;
 using static Rhino.Input.Custom.GetOption;
 using static Welrolor.Runtime;
-using static Welrolor.UI;
 
 namespace Welrolor
 {

@@ -7,8 +7,8 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Welrolor.Runtime;
-using Welrolor.UI;
-using static Welrolor.UI.Units;
+using UI;
+using static UI.Units;
 
 namespace Welrolor {
     public partial class Geometry

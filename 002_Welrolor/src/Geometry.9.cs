@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System;
 using Rhino;
 using Rhino.Geometry;
-using Welrolor.Algorithms;
 using System.Runtime.CompilerServices;
 
 namespace Welrolor

@@ -8,7 +8,6 @@ using Rhino.Input.Custom;
 using Rhino.Display;
 using Point3d = Rhino.Geometry.Point3d;
 using Rhino.Commands;
-using Welrolor.Preset;
 
 namespace Welrolor
 {

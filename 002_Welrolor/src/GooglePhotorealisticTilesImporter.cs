@@ -13,7 +13,7 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.FileIO;
 using Rhino.Geometry;
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor
 {
@@ -357,7 +357,7 @@ namespace Welrolor
             {
                 int bl = BitConverter.ToInt32(glb, binOff);
                 int bo = binOff + 8;
-                if (bo + bl <= glb.Length) { bin = new byte[bl]; Array.Copy(glb, bo, bin, 0, bl); }
+                if (bo + bl <= glb.Length) { bin = new byte[bl]; System.Array.Copy(glb, bo, bin, 0, bl); }
             }
             // Every primitive reads from bin, so a GLB without one is rejected whole.
             if (bin == null) throw new InvalidOperationException("GLB had no binary chunk");
@@ -599,7 +599,7 @@ namespace Welrolor
             var d = new byte[len];
             // Out-of-range offsets or lengths throw here; callers catch this through their decode
             // try blocks.
-            Array.Copy(bin, off, d, 0, len);
+            System.Array.Copy(bin, off, d, 0, len);
             return d;
         }
 

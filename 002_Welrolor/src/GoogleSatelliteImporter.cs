@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using Welrolor;
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor
 {

@@ -77,7 +77,7 @@ namespace Welrolor
             {
                 var colorButton = new CustomButtonBuilder(new SolidColor(VisualStyle.Accent, Sculpting.ContourColor))
                     .SetStyle(VisualStyle.Accent)
-                    .SetBackgroundColor(Colors.Transparent)
+                    .SetBackgroundColor(Eto.Drawing.Colors.Transparent)
                     .AttachBinding(Sculpting.ContourColor)
                     .SetClickAction(Popup.ShowColorDropDown)
                     .SetHeight(_sliderHeight)
@@ -375,7 +375,7 @@ namespace Welrolor
         private static void UpdateTabHighlight()
         {
             var highlight = Settings.Instance.Colors.ButtonColorDarker;
-            var transparent = Colors.Transparent;
+            var transparent = Eto.Drawing.Colors.Transparent;
 
             _prepareButton.BackgroundColor = _currentDisplayMode == DisplayMode.Prepare ? highlight : transparent;
             _editButton.BackgroundColor = _currentDisplayMode == DisplayMode.Edit ? highlight : transparent;

@@ -4,7 +4,7 @@ using Rhino;
 using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
-using Welrolor.LocalIcons;
+using IconServer = Welrolor.LocalIcons.IconServer;
 using UI;
 using IO = System.IO;
 using Color = Eto.Drawing.Color;
@@ -82,7 +82,7 @@ namespace Welrolor
 
             // Offsetting by TopBar.Height places the panel below the top bar instead of under it.
             DisplayPanel = new PopupBuilder(mainLayout)
-                .SetBackgroundColor(Settings.Instance.Colors.ButtonColorDark).SetBorderColor(Colors.Transparent)
+                .SetBackgroundColor(Settings.Instance.Colors.ButtonColorDark).SetBorderColor(Eto.Drawing.Colors.Transparent)
                 .AddRoundCorners().DockToViewport().SetPosition(PopupPosition.Center).SetStatic().SetOffset(new Point(0, TopBar.Height))
                 .Build();
 
@@ -225,7 +225,7 @@ namespace Welrolor
             }
 
             DisplayPanel = new PopupBuilder(mainLayout)
-                .SetBackgroundColor(Settings.Instance.Colors.ButtonColorDark).SetBorderColor(Colors.Transparent)
+                .SetBackgroundColor(Settings.Instance.Colors.ButtonColorDark).SetBorderColor(Eto.Drawing.Colors.Transparent)
                 .AddRoundCorners().DockToViewport().SetPosition(PopupPosition.Center).SetStatic().SetOffset(new Point(0, TopBar.Height))
                 .Build();
 
@@ -282,7 +282,7 @@ namespace Welrolor
 
             // The widget starts with sector 2 highlighted, which matches the PointEdit entry, but
             // MouseMode is not changed here and stays whatever it was before.
-            SketchWidget = new PopupBuilder(new DonutWidget(names, icons, actions, tooltips) { SectorActive = 2 }).SetBackgroundColor(Colors.Transparent).SetBorderColor(Colors.Transparent).DockToViewport().SetFocus().SetPosition().Build();
+            SketchWidget = new PopupBuilder(new DonutWidget(names, icons, actions, tooltips) { SectorActive = 2 }).SetBackgroundColor(Eto.Drawing.Colors.Transparent).SetBorderColor(Eto.Drawing.Colors.Transparent).DockToViewport().SetFocus().SetPosition().Build();
             // Removing before adding keeps a single EnterHUDControls handler attached.
             SketchWidget.MouseEnter -= EnterHUDControls;
             SketchWidget.MouseEnter += EnterHUDControls;

@@ -29,7 +29,7 @@ namespace Welrolor
 
             UI.Popup BuildLegendPopup() => new UI.PopupBuilder(layout)
                 .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorDark)
-                .SetBorderColor(Colors.Transparent)
+                .SetBorderColor(Eto.Drawing.Colors.Transparent)
                 .AddRoundCorners(6f)
                 .DockToViewport()
                 .SetPosition(UI.PopupPosition.BottomLeft)
@@ -307,7 +307,7 @@ namespace Welrolor
                 {
                     Legend = new UI.PopupBuilder(legendPopupLayout)
                         .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorDark)
-                        .SetBorderColor(Colors.Transparent)
+                        .SetBorderColor(Eto.Drawing.Colors.Transparent)
                         .AddRoundCorners(6f)
                         .DockToViewport()
                         .SetPosition(UI.PopupPosition.BottomLeft)
@@ -327,7 +327,7 @@ namespace Welrolor
                     {
                         Legend = new UI.PopupBuilder(legendPopupLayout)
                             .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorDark)
-                            .SetBorderColor(Colors.Transparent)
+                            .SetBorderColor(Eto.Drawing.Colors.Transparent)
                             .AddRoundCorners(6f)
                             .DockToViewport()
                             .SetPosition(UI.PopupPosition.BottomLeft)
@@ -363,7 +363,7 @@ namespace Welrolor
             {
                 MainPanel = new UI.PopupBuilder(welrolorPanel)
                     .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorDark)
-                    .SetBorderColor(Colors.Transparent)
+                    .SetBorderColor(Eto.Drawing.Colors.Transparent)
                     .AddRoundCorners(8f)
                     .DockToViewport()
                     .SetStatic()

@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using Rhino;
 using Eto.Forms;
-using UI = Welrolor.GUI;
 using Eto.Drawing;
-using Welrolor.Tools;
-using Welrolor.GUI;
+using UI;
 using Rhino.Display;
 using Rhino.UI;
 
-using static Welrolor.Coons.ShapeUIHelpers;
-using static Welrolor.Coons.ShapeConstants;
+using static Welrolor.ShapeUIHelpers;
 
 
 namespace Welrolor

@@ -180,7 +180,7 @@ namespace Welrolor
             var joinTypeLayout = ShapeUIHelpers.CreateCustomToggleIconLayoutFromEnum(nameof(stair.JoinType), stair, joinTypeButtons);
 
             var colorPanel = new CustomButtonBuilder(new SolidColor(VisualStyle.TextButton, stair.TreadColor), null)
-                .SetStyle(VisualStyle.TextButton).SetBackgroundColor(Colors.Transparent).AttachBinding(stair.TreadColor)
+                .SetStyle(VisualStyle.TextButton).SetBackgroundColor(Eto.Drawing.Colors.Transparent).AttachBinding(stair.TreadColor)
                 .SetClickAction(Popup.ShowColorDropDown).SetHeight(_sliderHeight).Build();
 
             var autoSwitch = new ToggleSwitch(stair.AutoLandings, 150);

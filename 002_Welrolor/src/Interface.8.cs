@@ -8,7 +8,6 @@ using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.UI;
 using Welrolor.Analysis;
-using UI = ShapeUI.UI;
 
 namespace Welrolor;
 

@@ -226,7 +226,7 @@ namespace Welrolor
             // Main Panel
             PopupBuilder builder = new PopupBuilder(mainLayout)
                 .SetBackgroundColor(Settings.Instance.Colors.ButtonColorDark)
-                .SetBorderColor(Colors.Transparent)
+                .SetBorderColor(Eto.Drawing.Colors.Transparent)
                 .AddRoundCorners(8f)
                 .DockToViewport().SetStatic().SetPosition(PopupPosition.BottomLeft);
 

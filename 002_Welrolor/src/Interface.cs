@@ -1,6 +1,6 @@
 using Eto.Drawing;
 using Eto.Forms;
-using LocalIcons;
+using IconServer = Welrolor.LocalIcons.IconServer;
 using ProjNet.CoordinateSystems;
 using Rhino;
 using Rhino.Commands;
@@ -8,7 +8,6 @@ using Rhino.DocObjects;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
-using Welrolor.ObjectBases;
 using Welrolor.Properties;
 using UI;
 using Color = System.Drawing.Color;
@@ -139,8 +138,8 @@ public partial class Interface
         RhinoDoc.DeselectAllObjects += RhinoDoc_DeselectAllObjects;
 
         // Same remove-then-add pattern, so repeated initialisation does not stack handlers.
-        Events.AltKeyDown -= Events_AltKeyDown;
-        Events.AltKeyDown += Events_AltKeyDown;
+        UI.Events.AltKeyDown -= Events_AltKeyDown;
+        UI.Events.AltKeyDown += Events_AltKeyDown;
 
         FontSizeSliderStepper = new UI.SliderStepperBuilder(Runtime.ShapeData.FontSize)
             .SetDecimalPlaces(2)
@@ -315,7 +314,7 @@ public partial class Interface
 
     public static void UnhookAllEvents()
     {
-        Events.AltKeyDown -= Events_AltKeyDown;
+        UI.Events.AltKeyDown -= Events_AltKeyDown;
         RhinoDoc.DeselectAllObjects -= RhinoDoc_DeselectAllObjects;
     }
 
@@ -429,7 +428,7 @@ public partial class Interface
                     return;
             }
 
-            Events.IsAltKeyUp = true;
+            UI.Events.IsAltKeyUp = true;
 
             // The mode is stored before the tab highlight is updated so the highlight reflects the
             // new mode.

@@ -33,7 +33,7 @@ namespace Welrolor
         {
             var builder = new CustomButtonBuilder(iconGetter, booleanBinding)
                 .SetStyle(VisualStyle.Flat)
-                .SetBackgroundColor(Colors.Transparent)
+                .SetBackgroundColor(Eto.Drawing.Colors.Transparent)
                 .SetHoverColor(Settings.Instance.Colors.ButtonColorMedium)
                 .SetHighlightColor(Settings.Instance.Colors.HighlightColorStrongest)
                 .SetClickAction(clickAction);
@@ -64,7 +64,7 @@ namespace Welrolor
             {
                 Padding = new Padding(6, 2),
                 CornerRadius = 3,
-                Background = Colors.Transparent,
+                Background = Eto.Drawing.Colors.Transparent,
                 Border = Settings.Instance.Colors.WhiteColorOpaque,
             };
         }

@@ -3,7 +3,7 @@ using Rhino.FileIO;
 using Rhino;
 using Rhino.DocObjects;
 using System.Runtime;
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor
 {

@@ -6,7 +6,6 @@ using Rhino.Geometry.Intersect;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using System;
-using Welrolor.Features;
 
 namespace Welrolor
 {

@@ -15,7 +15,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.NetworkInformation;
-using Welrolor.UI;
+using UI;
 using static Welrolor.Constants;
 using static Welrolor.RhinoCommonHelpers;
 

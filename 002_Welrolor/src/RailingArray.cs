@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Welrolor.Runtime;
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor
 {

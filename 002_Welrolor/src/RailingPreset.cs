@@ -9,7 +9,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using Welrolor.Runtime;
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor
 {

@@ -4,7 +4,7 @@ using Rhino;
 using Rhino.Geometry;
 using System.Collections.Generic;
 using System.Linq;
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor;
 

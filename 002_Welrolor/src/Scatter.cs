@@ -36,29 +36,29 @@ namespace Welrolor
       switch (key)
       {
         case 16:  // Shift
-          Settings.Instance.Events.HandleShiftKey();
+          UI.Settings.Instance.Events.HandleShiftKey();
           break;
         case 17:  // Ctrl
-          Settings.Instance.Events.HandleCtrlKey();
+          UI.Settings.Instance.Events.HandleCtrlKey();
           break;
         case 18:  // Alt
           // Alt is ignored unless the events object allows it; focus is given to the top bar
           // before and, if needed, after handling, so it ends up there once the key is released.
-          if (!Settings.Instance.Events.HandleAlt) break;
+          if (!UI.Settings.Instance.Events.HandleAlt) break;
           if (Interface.TopBar != null)
           {
             Interface.TopBar.Focus();
-            Settings.Instance.Events.HandleAltKey();
-            if (!Interface.TopBar.HasFocus || !Events.IsAltKeyUp)
+            UI.Settings.Instance.Events.HandleAltKey();
+            if (!Interface.TopBar.HasFocus || !UI.Events.IsAltKeyUp)
               Interface.TopBar.Focus();
           }
           else
           {
-            Settings.Instance.Events.HandleAltKey();
+            UI.Settings.Instance.Events.HandleAltKey();
           }
           break;
         case 9:  // Tab
-          Settings.Instance.Events.HandleTabKey();
+          UI.Settings.Instance.Events.HandleTabKey();
           break;
       }
     }
@@ -72,12 +72,12 @@ namespace Welrolor
       // need to be set before InitUI() can position the scatter palette.
       if (!Interface.UIInitiated)
       {
-        Settings.Instance.General.MainWindowHandle = RhinoApp.MainWindowHandle();
-        Settings.Instance.General.MainWindow = new System.Windows.Win32Window(Settings.Instance.General.MainWindowHandle);
+        UI.Settings.Instance.General.MainWindowHandle = RhinoApp.MainWindowHandle();
+        UI.Settings.Instance.General.MainWindow = new System.Windows.Win32Window(UI.Settings.Instance.General.MainWindowHandle);
         IntPtr viewportPtr = Win32Helpers.FindChildWindow(RhinoApp.MainWindowHandle(), "MDIClient");
-        Settings.Instance.General.ViewportWindow = new System.Windows.Win32Window(viewportPtr);
-        Settings.Instance.General.ViewportWindowHandle = viewportPtr;
-        Settings.Instance.Events.FocusToMainWindow = () => RhinoApp.SetFocusToMainWindow();
+        UI.Settings.Instance.General.ViewportWindow = new System.Windows.Win32Window(viewportPtr);
+        UI.Settings.Instance.General.ViewportWindowHandle = viewportPtr;
+        UI.Settings.Instance.Events.FocusToMainWindow = () => RhinoApp.SetFocusToMainWindow();
         Interface.UIInitiated = true;
       }
 

@@ -8,7 +8,7 @@ using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Rhino.UI;
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor
 {
@@ -109,10 +109,10 @@ namespace Welrolor
             var doc = RhinoDoc.ActiveDoc;
             if (doc != null) UpdateCamera(doc.Views.ActiveView);
 
-            Events.AltKeyDown += OnAltKeyDown;
-            Events.AltKeyUp += OnAltKeyUp;
-            Events.CtrlKeyDown += OnCtrlKeyDown;
-            Events.CtrlKeyUp += OnCtrlKeyUp;
+            UI.Events.AltKeyDown += OnAltKeyDown;
+            UI.Events.AltKeyUp += OnAltKeyUp;
+            UI.Events.CtrlKeyDown += OnCtrlKeyDown;
+            UI.Events.CtrlKeyUp += OnCtrlKeyUp;
         }
 
         /// <summary>
@@ -1288,10 +1288,10 @@ namespace Welrolor
             // detached, so no further events drive the brush.
             Enabled = false;
 
-            Events.AltKeyDown -= OnAltKeyDown;
-            Events.AltKeyUp -= OnAltKeyUp;
-            Events.CtrlKeyDown -= OnCtrlKeyDown;
-            Events.CtrlKeyUp -= OnCtrlKeyUp;
+            UI.Events.AltKeyDown -= OnAltKeyDown;
+            UI.Events.AltKeyUp -= OnAltKeyUp;
+            UI.Events.CtrlKeyDown -= OnCtrlKeyDown;
+            UI.Events.CtrlKeyUp -= OnCtrlKeyUp;
 
             // When the tool ends, every scattered object is put into one new group.
             if (Scattering.ObjRefByBrushPoints.Count > 0)

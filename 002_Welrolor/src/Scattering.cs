@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UI;
-using Runtime;
+using static Welrolor.Runtime;
 
 namespace Welrolor
 {
@@ -95,7 +95,7 @@ namespace Welrolor
         {
             if (GroupMembersByBrushPoints.TryGetValue(pt, out var ids)) return ids;
             if (ObjRefByBrushPoints.TryGetValue(pt, out var o) && o is not null) return new[] { o.ObjectId };
-            return Array.Empty<Guid>();
+            return System.Array.Empty<Guid>();
         }
 
         /// <summary>

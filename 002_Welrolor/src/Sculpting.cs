@@ -13,10 +13,9 @@ using Rhino.Geometry.Intersect;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
-using Rhino.Utilities;
-using Welrolor.UI;
-using Welrolor.OpenGL;
-using BrushWidget = Welrolor.UI.BrushWidget;
+using UI;
+using OpenGL;
+using BrushWidget = UI.BrushWidget;
 using Color = Eto.Drawing.Color;
 using Control = Eto.Forms.Control;
 using Point = Eto.Drawing.Point;
@@ -239,13 +238,13 @@ public class Sculpting
             // again.
             RhinoDoc.ActiveDoc.Objects.Hide(_meshId, true);
 
-            Events.AltKeyDown += OnAltKeyDown;
-            Events.AltKeyUp += OnAltKeyUp;
+            UI.Events.AltKeyDown += OnAltKeyDown;
+            UI.Events.AltKeyUp += OnAltKeyUp;
 
-            Events.ShiftKeyDown += OnShiftKeyDown;
-            Events.ShiftKeyUp += OnShiftKeyUp;
-            Events.CtrlKeyDown += OnCtrlKeyDown;
-            Events.CtrlKeyUp += OnCtrlKeyUp;
+            UI.Events.ShiftKeyDown += OnShiftKeyDown;
+            UI.Events.ShiftKeyUp += OnShiftKeyUp;
+            UI.Events.CtrlKeyDown += OnCtrlKeyDown;
+            UI.Events.CtrlKeyUp += OnCtrlKeyUp;
             CacheBoundaryVertices();
         }
         /// <summary>
@@ -329,7 +328,7 @@ public class Sculpting
                     Size = new Size(width, height)
                 })
                 .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorDark)
-                .SetBorderColor(Colors.Transparent)
+                .SetBorderColor(Eto.Drawing.Colors.Transparent)
                 .DockToViewport()
                 .SetPosition(PopupPosition.Bottom)
                 .SetStatic()
@@ -970,12 +969,12 @@ public class Sculpting
             _conduit.Enabled = false;
             Enabled = false;
 
-            Events.AltKeyDown -= OnAltKeyDown;
-            Events.AltKeyUp -= OnAltKeyUp;
-            Events.ShiftKeyDown -= OnShiftKeyDown;
-            Events.ShiftKeyUp -= OnShiftKeyUp;
-            Events.CtrlKeyDown -= OnCtrlKeyDown;
-            Events.CtrlKeyUp -= OnCtrlKeyUp;
+            UI.Events.AltKeyDown -= OnAltKeyDown;
+            UI.Events.AltKeyUp -= OnAltKeyUp;
+            UI.Events.ShiftKeyDown -= OnShiftKeyDown;
+            UI.Events.ShiftKeyUp -= OnShiftKeyUp;
+            UI.Events.CtrlKeyDown -= OnCtrlKeyDown;
+            UI.Events.CtrlKeyUp -= OnCtrlKeyUp;
             GLShaderBase.IsSculpting = false;
 
             // The shared pre-draw hook is removed only when no terrain is left that still needs

@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using Eto.Drawing;
 using Eto.Forms;
 using Grasshopper.Kernel.Geometry;
-using Netherlands;
 using OsmSharp.API;
 using Rhino;
 using Rhino.Display;
@@ -18,22 +17,7 @@ using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.PlugIns;
 using Rhino.UI;
-using Welrolor.BIM;
-using Welrolor.BIM.Abstract;
-using Welrolor.Carbon;
-using Welrolor.Costing;
-using Welrolor.Editor;
-using Welrolor.Graph;
-using Welrolor.GUI;
-using Welrolor.GUI.Panels;
-using Welrolor.GUI.Panels.FeatureSettingGroupSettings;
-using Welrolor.GUI.Panels.GroupSettings;
-using Welrolor.GUI.Panels.Items;
-using Welrolor.Integration;
-using Welrolor.Landscape;
-using Welrolor.Tree;
-using Welrolor.UI;
-using Polygon = Welrolor.Landscape.Polygon;
+using UI;
 namespace Welrolor
 {
     public class ShapePlugin : PlugIn

@@ -131,7 +131,7 @@ namespace Welrolor
             mainLayout.Add(label, true);
             return new CustomButtonBuilder(mainLayout, null)
                 .SetStyle(VisualStyle.Highlight)
-                .SetBackgroundColor(Colors.Transparent)
+                .SetBackgroundColor(Eto.Drawing.Colors.Transparent)
                 .DisableHover()
                 .Build();
         }
@@ -152,7 +152,7 @@ namespace Welrolor
                     Action<CustomButton> action = kvp.Value;
 
                     items.Add(new CustomButtonBuilder(new LabelBuilder(text).Build())
-                        .SetBackgroundColor(Colors.Transparent)
+                        .SetBackgroundColor(Eto.Drawing.Colors.Transparent)
                         .SetPadding(new Padding(26, 0, 2, 0))
                         .SetClickAction((button) =>
                         {

@@ -6,8 +6,8 @@ using Newtonsoft.Json;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
-using Welrolor.UI;
-using BindableBase = Welrolor.UI.BindableBase;
+using UI;
+using BindableBase = UI.BindableBase;
 
 namespace Welrolor
 {

@@ -11,7 +11,7 @@ using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
-using Welrolor.UI;
+using UI;
 using Application = Eto.Forms.Application;
 using Colors = Eto.Drawing.Colors;
 using Form = Eto.Forms.Form;

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using Welrolor.UI;
+using UI;
 using Rhino.Runtime;
 
 namespace Welrolor
@@ -235,8 +235,8 @@ namespace Welrolor
 			// whose offset becomes 0.
 			if (!TryArcLength(guide, arrays[0].BasePoint, out double anchorModel))
 				return;
-			Welrolor.UI.Units.ConvertUnit(anchorModel, Runtime.DocumentUnit.Unit,
-				Welrolor.UI.Unit.m, out double anchorM);
+			UI.Units.ConvertUnit(anchorModel, Runtime.DocumentUnit.Unit,
+				UI.Unit.m, out double anchorM);
 			AnchorLength = anchorM;
 			foreach (var a in arrays)
 			{
@@ -251,8 +251,8 @@ namespace Welrolor
 				}
 				// The difference is taken in model units and then converted; e.g. 12000 − 2000 mm
 				// gives 10 m.
-				Welrolor.UI.Units.ConvertUnit(refLen - anchorModel, Runtime.DocumentUnit.Unit,
-					Welrolor.UI.Unit.m, out double offM);
+				UI.Units.ConvertUnit(refLen - anchorModel, Runtime.DocumentUnit.Unit,
+					UI.Unit.m, out double offM);
 				a.PhaseOffset = offM;
 			}
 		}

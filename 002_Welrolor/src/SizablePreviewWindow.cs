@@ -8,7 +8,7 @@ using Rhino.UI.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor
 {

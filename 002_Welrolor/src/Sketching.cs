@@ -1,4 +1,7 @@
 using Grasshopper.Kernel;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Display;

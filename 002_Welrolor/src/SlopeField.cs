@@ -2,7 +2,6 @@ using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Welrolor.Data;
 
 namespace Welrolor
 {

@@ -216,7 +216,7 @@ public sealed class SlopeMesher
         // Each block is twice the size of the one before and is sorted on its own; this keeps some
         // randomness across blocks and spatial locality within them.
         for (int i = 0, bs = 64; i < order.Length; i += bs, bs *= 2)
-            Array.Sort(order, i, Math.Min(bs, order.Length - i), Comparer<int>.Create((p, q) => Morton(_px[p], _py[p]).CompareTo(Morton(_px[q], _py[q]))));
+            System.Array.Sort(order, i, Math.Min(bs, order.Length - i), Comparer<int>.Create((p, q) => Morton(_px[p], _py[p]).CompareTo(Morton(_px[q], _py[q]))));
 
         var vert = new int[_px.Count]; // input -> triangulation index
         foreach (int i in order)

@@ -4,7 +4,6 @@ using Rhino.Geometry.Intersect;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Welrolor.Data;
 
 namespace Welrolor
 {

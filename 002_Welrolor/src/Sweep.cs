@@ -7,7 +7,7 @@ using Rhino.Geometry;
 
 using Newtonsoft.Json;
 
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor
 {

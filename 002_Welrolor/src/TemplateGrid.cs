@@ -327,7 +327,7 @@ public class TemplateGrid : Drawable
     private void DrawAddCard(Graphics g, RectangleF rect)
     {
         // White tile background matches the template tiles.
-        g.FillRectangle(Colors.White, rect.X, rect.Y, rect.Width, rect.Height);
+        g.FillRectangle(Eto.Drawing.Colors.White, rect.X, rect.Y, rect.Width, rect.Height);
 
         Color plusColor = _addHover ? AddPlusHoverColor : AddPlusColor;
 
@@ -361,7 +361,7 @@ public class TemplateGrid : Drawable
         }
 
         // Whole cell is the white sheet — paper, with the thumbnail centered on it.
-        g.FillRectangle(Colors.White, rect.X, rect.Y, rect.Width, rect.Height);
+        g.FillRectangle(Eto.Drawing.Colors.White, rect.X, rect.Y, rect.Width, rect.Height);
 
         var thumb = GetThumbnail(t.ThumbnailPath());
         if (thumb != null)
@@ -440,7 +440,7 @@ public class TemplateGrid : Drawable
         // Dark pill + white name. Drawn on top of the tiles so it never gets
         // hidden by the thumbnail under it.
         g.FillRectangle(Color.FromArgb(20, 20, 20, 255), x, y, w, h);
-        g.DrawText(font, Colors.White, x + pad, y + textH, name);
+        g.DrawText(font, Eto.Drawing.Colors.White, x + pad, y + textH, name);
     }
 
     private static RectangleF FitRect(SizeF img, RectangleF cell)

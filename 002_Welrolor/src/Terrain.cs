@@ -18,7 +18,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
-using UI = Welrolor.UI;
 
 namespace Welrolor
 {
@@ -1039,7 +1038,7 @@ namespace Welrolor
         /// trimmed by the cutting boundaries of the layers before it, and optionally
         /// the original topography outside all cutting boundaries.
         /// </summary>
-        public void BakeSurface(Welrolor.UI.BakeProgressDialog progress)
+        public void BakeSurface(UI.BakeProgressDialog progress)
         {
             Runtime._timer = new Stopwatch();
             Runtime._timer.Start();
@@ -1865,7 +1864,7 @@ namespace Welrolor
                 if (z > 1) z = 1;
                 slopes[i] = Math.Acos(z) * (180.0 / Math.PI);
             }
-            Array.Sort(slopes);
+            System.Array.Sort(slopes);
             // 98th percentile rather than the maximum - one vertical wall or overhang
             // face in the mesh otherwise claims the whole band for itself.
             int idx = (int)Math.Floor(slopes.Length * 0.98);

@@ -1,5 +1,4 @@
 using Eto.Forms;
-using ProjNET.CoordinateSystems.Transformations;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Display;
@@ -12,7 +11,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Drawing;
 using System.Linq;
-using Welrolor.UI;
+using UI;
 using DrawingRectangle = System.Drawing.Rectangle;
 using WinFormsControl = System.Windows.Forms.Control;
 
@@ -349,7 +348,7 @@ namespace Welrolor
 
             slot.Plane = plane;
             slot.Points = new Point3d[count];
-            Array.Copy(_scratch, slot.Points, count);
+            System.Array.Copy(_scratch, slot.Points, count);
             slot.Text = Text;
             slot.Height = TextHeight;
             slot.Reference = ReferencedPoint;
@@ -992,23 +991,23 @@ namespace Welrolor
                 currentTextBoxes = ParentFeatureBase.LowResSlopeTextBoxes;
                 // A box is searched first in the low-res list, then the high-res one, because it
                 // lives in only one of them.
-                currentIndex = currentTextBoxes == null ? -1 : Array.IndexOf(currentTextBoxes, this);
+                currentIndex = currentTextBoxes == null ? -1 : System.Array.IndexOf(currentTextBoxes, this);
 
                 if (currentIndex < 0)
                 {
                     currentTextBoxes = ParentFeatureBase.HighResSlopeTextBoxes;
-                    currentIndex = currentTextBoxes == null ? -1 : Array.IndexOf(currentTextBoxes, this);
+                    currentIndex = currentTextBoxes == null ? -1 : System.Array.IndexOf(currentTextBoxes, this);
                 }
             }
             else
             {
                 currentTextBoxes = ParentFeatureBase.LowResElevationTextBoxes;
-                currentIndex = currentTextBoxes == null ? -1 : Array.IndexOf(currentTextBoxes, this);
+                currentIndex = currentTextBoxes == null ? -1 : System.Array.IndexOf(currentTextBoxes, this);
 
                 if (currentIndex < 0)
                 {
                     currentTextBoxes = ParentFeatureBase.HighResElevationTextBoxes;
-                    currentIndex = currentTextBoxes == null ? -1 : Array.IndexOf(currentTextBoxes, this);
+                    currentIndex = currentTextBoxes == null ? -1 : System.Array.IndexOf(currentTextBoxes, this);
                 }
             }
 
@@ -1146,7 +1145,7 @@ namespace Welrolor
         {
             // Index in the low-res list is the index of its slope segment; the lists must stay the
             // same length.
-            int currentIndex = Array.IndexOf(ParentFeatureBase.LowResSlopeTextBoxes, this);
+            int currentIndex = System.Array.IndexOf(ParentFeatureBase.LowResSlopeTextBoxes, this);
             ParentFeatureBase.CurveMatrices.UpdateSlopes(ParentFeatureBase.CurveMatrices.SlopeSegments[currentIndex], slope);
             // The curve is replaced only when the segments join into exactly one curve; otherwise
             // ModifiedCurve is left as it was.
@@ -1159,7 +1158,7 @@ namespace Welrolor
 
         private void CommitHighResSlope(double slope)
         {
-            int currentIndex = Array.IndexOf(ParentFeatureBase.HighResSlopeTextBoxes, this);
+            int currentIndex = System.Array.IndexOf(ParentFeatureBase.HighResSlopeTextBoxes, this);
             var segment = ParentFeatureBase.CurveMatrices.SlopeSegmentsHighRes[currentIndex];
             var displayPoints = new List<Point3d> { segment.PointAtStart, segment.PointAtEnd };
 
@@ -1220,12 +1219,12 @@ namespace Welrolor
 
             if (ParentFeatureBase.LowResElevationTextBoxes != null)
             {
-                currentIndex = Array.IndexOf(ParentFeatureBase.LowResElevationTextBoxes, this);
+                currentIndex = System.Array.IndexOf(ParentFeatureBase.LowResElevationTextBoxes, this);
             }
 
             if (ParentFeatureBase.HighResElevationTextBoxes != null)
             {
-                currentHighResIndex = Array.IndexOf(ParentFeatureBase.HighResElevationTextBoxes, this);
+                currentHighResIndex = System.Array.IndexOf(ParentFeatureBase.HighResElevationTextBoxes, this);
             }
 
             // Low-res boxes sit at segment ends; high-res ones split a segment at their own point.

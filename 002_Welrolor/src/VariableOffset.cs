@@ -12,8 +12,8 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
-using Welrolor.UI;
-using static Welrolor.UI.Units;
+using UI;
+using static UI.Units;
 namespace Welrolor
 {
     public class VariableOffset : INotifyPropertyChanged
@@ -1226,7 +1226,7 @@ namespace Welrolor
             // BinarySearch needs _lengthArray to be ascending, which cumulative lengths are. A
             // miss yields the complement of the insertion point, and one less than that is the
             // segment starting at or before s.
-            int segment = Array.BinarySearch(lengths, s);
+            int segment = System.Array.BinarySearch(lengths, s);
             if (segment < 0)
                 segment = ~segment - 1;
             if (segment < 0)
@@ -1273,7 +1273,7 @@ namespace Welrolor
             if (normalizedLengths == null || normalizedLengths.Length == 0)
                 return 0;
 
-            int found = Array.BinarySearch(normalizedLengths, position);
+            int found = System.Array.BinarySearch(normalizedLengths, position);
             if (found >= 0)
                 return found;
 

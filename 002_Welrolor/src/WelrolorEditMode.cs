@@ -12,15 +12,9 @@ using Rhino.Geometry.Intersect;
 using Rhino.Input.Custom;
 using Rhino.UI;
 using ShapeUI;
-using Welrolor.Bindings;
-using Welrolor.Data;
-using Welrolor.Grasshopper;
-using Welrolor.Grasshopper.ManualSegment;
-using Welrolor.OSM;
-using Welrolor.UI;
-using Welrolor.UI.Units;
-using static Welrolor.Bindings.NetTopologyCurves;
-using static Welrolor.UI.Events;
+using UI;
+using static UI.Units;
+using static UI.Events;
 
 namespace Welrolor
 {
@@ -994,7 +988,7 @@ namespace Welrolor
 
                 // The buffer is refilled from the template on each side, because the transforms
                 // below change it in place.
-                Array.Copy(_arrows, _transformedArrowPoints, _arrows.Length);
+                System.Array.Copy(_arrows, _transformedArrowPoints, _arrows.Length);
 
                 // Perform all transformations on each point
                 for (int j = 0; j < _arrows.Length; j++)
@@ -1011,7 +1005,7 @@ namespace Welrolor
 
                 // Copy the transformed points into a new array for the curve
                 var tpoints = new Rhino.Geometry.Point3d[_arrows.Length];
-                Array.Copy(_transformedArrowPoints, tpoints, _arrows.Length);
+                System.Array.Copy(_transformedArrowPoints, tpoints, _arrows.Length);
                 optimized_cursor[i] = new PolylineCurve(tpoints);
             }
 

@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Net.WebSockets;
 using System.Resources;
 using Welrolor;
-using DataUtilities;
 using Rhino.Geometry;
 using Rhino.UI;
 using Rhino.Display;

@@ -1,4 +1,3 @@
-using Welrolor.Features;
 using Rhino;
 using Rhino.Display;
 using Rhino.UI;

@@ -943,7 +943,7 @@ namespace Welrolor
 				negativeReach[i] = -Gap(probe[i], probe[i + 1], true);
 			}
 			// Sorting the negated lengths in ascending order puts the longest edges first.
-			Array.Sort(negativeReach, order);
+			System.Array.Sort(negativeReach, order);
 
 			// The inward normal depends on the ring's winding, so it is flipped for clockwise
 			// rings.
@@ -1505,7 +1505,7 @@ namespace Welrolor
 				indices[i] = i;
 			// Sorting by where each chain starts along the line orders results from the line's
 			// start to its end.
-			Array.Sort(heads.ToArray(), indices);
+			System.Array.Sort(heads.ToArray(), indices);
 			List<Polyline> sorted = new List<Polyline>(kept2.Count);
 			foreach (int index in indices)
 				sorted.Add(kept2[index]);

@@ -5,7 +5,6 @@ using Rhino.Geometry;
 using Rhino.UI;
 using System;
 using static System.Math;
-using Welrolor.Util;
 
 namespace Welrolor
 {

@@ -2,7 +2,6 @@ using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.UI;
-using Welrolor.Util;
 
 namespace Welrolor
 {

@@ -5,7 +5,6 @@ using Rhino.Display;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Welrolor.Helpers;
 using Welrolor.Runtime;
 using UI;
 using Expander = UI.Expander;
@@ -40,14 +39,14 @@ namespace Welrolor
             RhinoApp.KeyboardEvent -= HandleModifierKeys;
             RhinoApp.KeyboardEvent += HandleModifierKeys;
 
-            RhinoApp.EscapeKeyPressed -= Interface.OnEscapeKeyPressed;
-            RhinoApp.EscapeKeyPressed += Interface.OnEscapeKeyPressed;
+            RhinoApp.EscapeKeyPressed -= Settings.Instance.Events.OnEscapeKeyPressed;
+            RhinoApp.EscapeKeyPressed += Settings.Instance.Events.OnEscapeKeyPressed;
 
-            RhinoApp.Idle -= Interface.OnIdle;
-            RhinoApp.Idle += Interface.OnIdle;
+            RhinoApp.Idle -= Settings.Instance.Events.OnIdle;
+            RhinoApp.Idle += Settings.Instance.Events.OnIdle;
 
-            RhinoView.Modified -= Interface.OnViewportModified;
-            RhinoView.Modified += Interface.OnViewportModified;
+            RhinoView.Modified -= Settings.Instance.Events.OnViewportModified;
+            RhinoView.Modified += Settings.Instance.Events.OnViewportModified;
 
             Settings.Instance.Events.FocusToMainWindow = () =>
             {
@@ -59,7 +58,7 @@ namespace Welrolor
             // Registers a global style that makes every Label background transparent.
             Styles.Add<Label>(null, new Action<Label>(c =>
             {
-                c.BackgroundColor = Colors.Transparent;
+                c.BackgroundColor = Eto.Drawing.Colors.Transparent;
             }));
 
             Settings.Instance.Delegates.GetRecentlyUsedColorSwatches = () =>
@@ -125,9 +124,9 @@ namespace Welrolor
             // handlers stop referring to this panel after it unloads.
             Rhino.UI.Panels.Show -= Panels_Show;
             RhinoApp.KeyboardEvent -= HandleModifierKeys;
-            RhinoApp.Idle -= Interface.OnIdle;
-            RhinoApp.EscapeKeyPressed -= Interface.OnEscapeKeyPressed;
-            RhinoView.Modified -= Interface.OnViewportModified;
+            RhinoApp.Idle -= Settings.Instance.Events.OnIdle;
+            RhinoApp.EscapeKeyPressed -= Settings.Instance.Events.OnEscapeKeyPressed;
+            RhinoView.Modified -= Settings.Instance.Events.OnViewportModified;
 
             LayerDraggable.Dispose();
 
@@ -403,7 +402,7 @@ namespace Welrolor
         {
             // The scrollable panel background is made transparent before the panel is created, so
             // the new panel picks up this colour.
-            Settings.Instance.Colors.ScrollablePanelBackgroundColor = Colors.Transparent;
+            Settings.Instance.Colors.ScrollablePanelBackgroundColor = Eto.Drawing.Colors.Transparent;
 
             // Fills TerrainItemContent before it is added to the layout below; the same Panel
             // instance is kept and only its Content is swapped later.

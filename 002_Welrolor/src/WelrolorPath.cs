@@ -1,4 +1,4 @@
-using ClipperHelpers;
+using static Welrolor.ClipperHelpers;
 
 using Rhino;
 using Rhino.Commands;

@@ -274,7 +274,7 @@ namespace Welrolor
             // Close any previous library window before building a new one.
             Popup?.Close();
             var tabStrip = BuildTabStrip();
-            _leftHost = new Panel { Width = LeftWidth, BackgroundColor = Colors.White };
+            _leftHost = new Panel { Width = LeftWidth, BackgroundColor = Eto.Drawing.Colors.White };
             var rightPanel = BuildRightPanel();
 
             var outer = new DynamicLayout { Spacing = new Size(0, 0), Size = new Size(WindowWidth, WindowHeight) };
@@ -310,8 +310,8 @@ namespace Welrolor
             var filter = new LabelBuilder("Filter").AddStyle(LabelFont.Smallest).Build();
             layout.Add(new CustomButtonBuilder(filter)
                     .SetStyle(VisualStyle.None)
-                    .SetBackgroundColor(Colors.Transparent)
-                    .SetBorderColor(Settings.Instance.Colors.StrokeColor)
+                    .SetBackgroundColor(Eto.Drawing.Colors.Transparent)
+                    .SetBorderColor(UI.Settings.Instance.Colors.StrokeColor)
                     .SetClickAction(ShowFilterDropdown)
                     .Build()
                 );
@@ -349,7 +349,7 @@ namespace Welrolor
             _tabLabels[tab] = label;
             return new CustomButtonBuilder(label)
                 .SetStyle(VisualStyle.None)
-                .SetBackgroundColor(Colors.Transparent)
+                .SetBackgroundColor(Eto.Drawing.Colors.Transparent)
                 .SetClickAction(_ => { _activeTab = tab; ApplyActiveTab(); })
                 .Build();
         }
@@ -359,8 +359,8 @@ namespace Welrolor
             _actionLabel = new LabelBuilder("Create a new asset!").AddStyle(LabelFont.Smallest).SetTextAlignment(TextAlignment.Center).Build();
             var btn = new CustomButtonBuilder(_actionLabel)
                 .SetStyle(VisualStyle.None)
-                .SetBackgroundColor(Settings.Instance.Colors.ButtonColorLight)
-                .SetBorderColor(Settings.Instance.Colors.StrokeColor)
+                .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorLight)
+                .SetBorderColor(UI.Settings.Instance.Colors.StrokeColor)
                 .SetClickAction(_ => OnActionClicked())
                 .Build();
             var layout = new DynamicLayout { Padding = new Padding(8, 8, 12, 4) };
@@ -527,37 +527,37 @@ namespace Welrolor
                 var scatter = CustomButton.CreateButtonWithIconAndLabel(
                     Runtime.Presets.LocalIcons.HUDScatter, "Scatter",
                     HorizontalAlignment.Center, _ => OnScatterSelected(), 100,
-                    Settings.Instance.Colors.IconColor, Settings.Instance.Colors.LightButtonColor);
+                    UI.Settings.Instance.Colors.IconColor, UI.Settings.Instance.Colors.LightButtonColor);
                 var keep = CustomButton.CreateButtonWithIconAndLabel(
-                    Settings.Instance.Icons.Import, "Insert",
+                    UI.Settings.Instance.Icons.Import, "Insert",
                     HorizontalAlignment.Center,
                     _ => PerformPrimaryAction(_grid.SelectedAssets.ToList()), 100,
-                    Settings.Instance.Colors.IconColor, Settings.Instance.Colors.LightButtonColor);
+                    UI.Settings.Instance.Colors.IconColor, UI.Settings.Instance.Colors.LightButtonColor);
                 row.Add(scatter);
                 row.Add(keep);
             }
             else if (kind == AssetKind.Material)
             {
                 row.Add(CustomButton.CreateButtonWithIconAndLabel(
-                    Settings.Instance.Icons.Import, "Add",
+                    UI.Settings.Instance.Icons.Import, "Add",
                     HorizontalAlignment.Center,
                     _ => ApplyMaterials(_grid.SelectedAssets.ToList(), null, true), 100,
-                    Settings.Instance.Colors.IconColor, Settings.Instance.Colors.LightButtonColor));
+                    UI.Settings.Instance.Colors.IconColor, UI.Settings.Instance.Colors.LightButtonColor));
                 if (sel.Count == 1)
                     row.Add(CustomButton.CreateButtonWithIconAndLabel(
-                        Settings.Instance.Icons.Import, "Apply",
+                        UI.Settings.Instance.Icons.Import, "Apply",
                         HorizontalAlignment.Center,
                         _ => ApplyMaterials(_grid.SelectedAssets.ToList(), null, false), 100,
-                        Settings.Instance.Colors.IconColor, Settings.Instance.Colors.LightButtonColor));
+                        UI.Settings.Instance.Colors.IconColor, UI.Settings.Instance.Colors.LightButtonColor));
             }
             else
             {
                 var label = kind == AssetKind.Sizable ? "Build" : "Run";
                 row.Add(CustomButton.CreateButtonWithIconAndLabel(
-                    Settings.Instance.Icons.Import, label,
+                    UI.Settings.Instance.Icons.Import, label,
                     HorizontalAlignment.Center,
                     _ => PerformPrimaryAction(_grid.SelectedAssets.ToList()), 100,
-                    Settings.Instance.Colors.IconColor, Settings.Instance.Colors.LightButtonColor));
+                    UI.Settings.Instance.Colors.IconColor, UI.Settings.Instance.Colors.LightButtonColor));
             }
             row.EndHorizontal();
             _footerHost.Content = row;
@@ -1025,7 +1025,7 @@ namespace Welrolor
                 else
                 {
                     kv.Value.MakeNormal();
-                    kv.Value.TextColor = Colors.Gray;
+                    kv.Value.TextColor = Eto.Drawing.Colors.Gray;
                 }
                 kv.Value.Invalidate();
             }
@@ -1134,7 +1134,7 @@ namespace Welrolor
 
             return new CustomButtonBuilder(inner, binding)
                 .SetStyle(VisualStyle.None)
-                .SetBackgroundColor(Colors.Transparent)
+                .SetBackgroundColor(Eto.Drawing.Colors.Transparent)
                 .EnableToggleMode(true)
                 .Build();
         }
@@ -1147,9 +1147,9 @@ namespace Welrolor
             header.Add(null, xscale: true);
             var clear = new CustomButtonBuilder(
                     new LabelBuilder("Clear").AddStyle(LabelFont.Smallest)
-                                             .SetTextColor(Colors.Gray).Build())
+                                             .SetTextColor(Eto.Drawing.Colors.Gray).Build())
                 .SetStyle(VisualStyle.None)
-                .SetBackgroundColor(Colors.Transparent)
+                .SetBackgroundColor(Eto.Drawing.Colors.Transparent)
                 .SetClickAction(_ =>
                 {
                     _bulkTagUpdate = true;
@@ -1207,8 +1207,8 @@ namespace Welrolor
             var scriptBinding   = new BooleanBinding { Active = _kindFilter.Contains(AssetKind.Code) };
             var materialBinding = new BooleanBinding { Active = _kindFilter.Contains(AssetKind.Material) };
 
-            var dropBg = Settings.Instance.Colors.CursorColor;      // popup surround
-            var boxFg  = Settings.Instance.Colors.TextOnPopupMenuColor; // CheckBox widget itself needs a foreground
+            var dropBg = UI.Settings.Instance.Colors.CursorColor;      // popup surround
+            var boxFg  = UI.Settings.Instance.Colors.TextOnPopupMenuColor; // CheckBox widget itself needs a foreground
 
             var all        = new CheckBox("All",       allBinding,      boxFg) { BackgroundColor = dropBg };
             var block      = new CheckBox("Blocks",    blockBinding,    boxFg) { BackgroundColor = dropBg };
@@ -1269,7 +1269,7 @@ namespace Welrolor
                 PopupPosition.Below);
             dropdown.Width = 150;
             dropdown.Height = 135;
-            dropdown.BackgroundColor = Settings.Instance.Colors.CursorColor;
+            dropdown.BackgroundColor = UI.Settings.Instance.Colors.CursorColor;
             dropdown.Topmost = true;
             dropdown.Show(true);
         }
@@ -1451,7 +1451,7 @@ namespace Welrolor
             name = "";
             code = "";
 
-            var nameBox = new TextBox { Width = 520, PlaceholderText = "Asset name (required)" };
+            var nameBox = new Eto.Forms.TextBox { Width = 520, PlaceholderText = "Asset name (required)" };
             var codeArea = new TextArea
             {
                 Width = 520,
@@ -1531,7 +1531,7 @@ namespace Welrolor
             // Two square previews sharing the window height; resized on Shown and on every SizeChanged.
             var beforeView = new ImageView { Size = new Size(340, 340), Image = beforeBmp };
             var afterView  = new ImageView { Size = new Size(340, 340), Image = afterBmp  };
-            var nameBox = new TextBox { Text = asset.Name ?? "" };
+            var nameBox = new Eto.Forms.TextBox { Text = asset.Name ?? "" };
             var codeArea = new TextArea
             {
                 Text = content,
@@ -2418,7 +2418,7 @@ namespace Welrolor
         bool PromptText(string title, string label, string initial, out string result)
         {
             string captured = initial ?? "";
-            var box = new TextBox { Text = captured, Width = LeftWidth };
+            var box = new Eto.Forms.TextBox { Text = captured, Width = LeftWidth };
             box.SelectAll();
             var ok     = new Button { Text = "OK" };
             var cancel = new Button { Text = "Cancel" };
@@ -2486,7 +2486,7 @@ namespace Welrolor
             var tagsValue = tagsVary ? "(varies)" : distinctTagSets.Count == 1 ? distinctTagSets[0] : "";
 
             var nameLabel = new Label { Text = nameValue, TextColor = Color.FromGrayscale(0.2f) };
-            var tagBox = new TextBox { Text = tagsValue };
+            var tagBox = new Eto.Forms.TextBox { Text = tagsValue };
 
             var distinctCats = targets.Select(a => a.Category ?? "Uncategorised").Distinct().ToList();
             bool catsVary = distinctCats.Count > 1;

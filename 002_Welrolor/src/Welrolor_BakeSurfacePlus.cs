@@ -8,7 +8,6 @@ using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
-using Welrolor.InteropClipper;
 using static Rhino.RhinoDoc;
 
 namespace Welrolor
@@ -17,7 +16,7 @@ namespace Welrolor
     public class Welrolor_BakeSurfacePlus : Command
     {
         public override string EnglishName => "Welrolor_BakeSurfacePlus";
-        public static Welrolor_Test Instance { get; private set; }
+        public static Welrolor_BakeSurfacePlus Instance { get; private set; }
         System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
         [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "LoadLibrary", SetLastError = true)]
         static extern System.IntPtr LoadLibrary(System.String lpFileName);

@@ -12,7 +12,7 @@ namespace Welrolor
     public class Welrolor_CommitActiveLayer : Command
     {
         public override string EnglishName => "Welrolor_CommitActiveLayer";
-        public static Welrolor_Test Instance { get; private set; }
+        public static Welrolor_CommitActiveLayer Instance { get; private set; }
         System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
         [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "LoadLibrary", SetLastError = true)]
         static extern System.IntPtr LoadLibrary(System.String lpFileName);

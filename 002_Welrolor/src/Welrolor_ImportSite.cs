@@ -21,7 +21,7 @@ using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Rhino.Input;
 using Rhino.UI;
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor
 {

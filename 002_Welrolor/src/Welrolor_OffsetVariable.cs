@@ -12,7 +12,7 @@ namespace Welrolor
     [CommandStyle(Style.Hidden | Style.Transparent | Style.DoNotRepeat)]
     public class Welrolor_OffsetVariable : Rhino.Commands.Command
     {
-        public static Welrolor_Test Instance { get; private set; }
+        public static Welrolor_OffsetVariable Instance { get; private set; }
         public override string EnglishName => "Welrolor_OffsetVariable";
 
         protected override Rhino.Commands.Result RunCommand(RhinoDoc doc, RunMode mode)

@@ -407,7 +407,7 @@ namespace Welrolor
 
             var label = new LabelBuilder(stringBinding)
                 .AddStyle(LabelFont.Small)
-                .SetTextColor(Colors.Gray)
+                .SetTextColor(Eto.Drawing.Colors.Gray)
                 .Build();
 
             // The count label follows later edits to the set. Its handler is queued in
@@ -430,7 +430,7 @@ namespace Welrolor
         {
             _headerLabel = new LabelBuilder("Select a Blocks set")
                 .AddStyle(LabelFont.Title)
-                .SetTextColor(Colors.DimGray)
+                .SetTextColor(Eto.Drawing.Colors.DimGray)
                 .SetTextAlignment(TextAlignment.Center)
                 .Build();
 
@@ -503,7 +503,7 @@ namespace Welrolor
                 {
                     var emptyLabel = new LabelBuilder("No blocks in this set yet.")
                         .AddStyle(LabelFont.Small)
-                        .SetTextColor(Colors.Gray)
+                        .SetTextColor(Eto.Drawing.Colors.Gray)
                         .SetTextAlignment(TextAlignment.Center)
                         .Build();
                     _rightContentPanel.Content = emptyLabel;

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Policy;
 using Welrolor;
-using Welrolor.OpenGL;
+using OpenGL;
 using Welrolor.Sculpting;
 
 namespace Welrolor

@@ -701,7 +701,7 @@ namespace Welrolor
             body.EndHorizontal();
             return new CustomButtonBuilder(body, binding)
                 .SetStyle(VisualStyle.ListItem)
-                .SetBackgroundColor(Colors.Transparent)
+                .SetBackgroundColor(Eto.Drawing.Colors.Transparent)
                 .EnableToggleMode(true)
                 .Build();
         }
@@ -713,9 +713,9 @@ namespace Welrolor
             header.Add(SectionHeader("Tags"));
             header.Add(null, true);
             var clear = new LabelBuilder("Clear").AddStyle(LabelFont.Small)
-                        .SetTextColor(Colors.Gray).Build();
+                        .SetTextColor(Eto.Drawing.Colors.Gray).Build();
             header.Add(new CustomButtonBuilder(clear)
-                .SetStyle(VisualStyle.ListItem).SetBackgroundColor(Colors.Transparent)
+                .SetStyle(VisualStyle.ListItem).SetBackgroundColor(Eto.Drawing.Colors.Transparent)
                 .SetClickAction(_ =>
                 {
                     // While this flag is set, each checkbox update skips its own refresh. A single
@@ -738,7 +738,7 @@ namespace Welrolor
                 var tName = tag;
                 // Checkboxes start from the current selection, so a rebuild keeps the ticked tags.
                 var binding = new BooleanBinding { Active = _tplTags.Contains(tag) };
-                var cb = new UI.CheckBox($"{tag} ({count})", binding, Colors.White);
+                var cb = new UI.CheckBox($"{tag} ({count})", binding, Eto.Drawing.Colors.White);
                 cb.CheckedChanged += (s, e) =>
                 {
                     if (binding.Active) _tplTags.Add(tName);
@@ -1329,7 +1329,7 @@ namespace Welrolor
                     ActiveSizablePreset.AddSweep(CreateDefaultSweep(ActiveSizablePreset));
                     UpdateDisplay();
                 }).AddTooltip("Add Sweep").SetStyle(VisualStyle.TitleButton)
-                  .SetBackgroundColor(Colors.Transparent).Build(), false);
+                  .SetBackgroundColor(Eto.Drawing.Colors.Transparent).Build(), false);
             layoutWrapper.Add(new CustomButtonBuilder(LocalIcons.IconServer.GetArrayIcon.Invoke())
                 .SetClickAction(_ =>
                 {
@@ -1337,7 +1337,7 @@ namespace Welrolor
                     ActiveSizablePreset.AddArray(CreateDefaultArray(ActiveSizablePreset));
                     UpdateDisplay();
                 }).AddTooltip("Add Array").SetStyle(VisualStyle.TitleButton)
-                  .SetBackgroundColor(Colors.Transparent).Build(), false);
+                  .SetBackgroundColor(Eto.Drawing.Colors.Transparent).Build(), false);
             layoutWrapper.AddSpace(true, false);
             layoutWrapper.EndHorizontal();
             layoutWrapper.EndBeginVertical();

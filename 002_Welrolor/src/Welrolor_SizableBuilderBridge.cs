@@ -8,8 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Layout = ShapeUI.Layout;
-using CommandLineEditing;
 
 namespace Welrolor;
 

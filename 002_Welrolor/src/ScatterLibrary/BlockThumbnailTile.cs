@@ -114,7 +114,7 @@ namespace Welrolor.ScatterLibrary
             gfx.FillEllipse(deleteFill, _deleteHotRect);
 
             var inset = 5f;
-            using (var pen = new Pen(Colors.White, DeletePenThickness))
+            using (var pen = new Pen(Eto.Drawing.Colors.White, DeletePenThickness))
             {
                 gfx.DrawLine(pen,
                     _deleteHotRect.X + inset, _deleteHotRect.Y + inset,

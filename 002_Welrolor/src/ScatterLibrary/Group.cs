@@ -1,5 +1,5 @@
 using System.Collections.ObjectModel;
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor.ScatterLibrary
 {

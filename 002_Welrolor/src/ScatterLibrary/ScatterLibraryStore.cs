@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using Welrolor.UI;
+using UI;
 
 namespace Welrolor.ScatterLibrary
 {

@@ -2,7 +2,6 @@ using Rhino.Display;
 using Rhino;
 using Welrolor.Analysis;
 using Rhino.Geometry;
-using Welrolor.GeoData;
 
 namespace OpenGL.Analysis
 {

@@ -342,34 +342,34 @@ namespace Rhino.Display
             return x1 >= 0 && x0 <= _width && y1 >= 0 && y0 <= _height;
         }
 
-        /// <summary>Takes the camera of the given viewport information.</summary>
+        /// <summary>
+        /// Puts back the camera saved in the viewport information: its world-to-screen transform
+        /// gives the screen axes, the scale, the target and the camera distance.
+        /// </summary>
         public bool SetViewProjection(ViewportInfo projection, bool propagate)
         {
             if (projection == null) return false;
-            var source = projection.SourceViewport;
-            if (source == null) return false;
-            CopyFrom(source);
+            var t = projection.WorldToScreen;
+            double s = Math.Sqrt(t[0, 0] * t[0, 0] + t[0, 1] * t[0, 1] + t[0, 2] * t[0, 2]);
+            double zl = Math.Sqrt(t[2, 0] * t[2, 0] + t[2, 1] * t[2, 1] + t[2, 2] * t[2, 2]);
+            if (!(s > 0) || !(zl > 0)) return false;
+            double f = 1.0 / zl;
+            double[] x = { t[0, 0] / s, t[0, 1] / s, t[0, 2] / s };
+            double[] y = { -t[1, 0] / s, -t[1, 1] / s, -t[1, 2] / s };
+            double[] z = { -t[2, 0] * f, -t[2, 1] * f, -t[2, 2] * f };
+            double distance = 0.5 * f;
+            double xt = (0.5 * _width - t[0, 3]) / s;
+            double yt = (t[1, 3] - 0.5 * _height) / s;
+            double zt = t[2, 3] * f - distance;
+            _scale = s;
+            _distance = distance;
+            _dx = -z[0]; _dy = -z[1]; _dz = -z[2];
+            _ux = y[0]; _uy = y[1]; _uz = y[2];
+            _tx = x[0] * xt + y[0] * yt + z[0] * zt;
+            _ty = x[1] * xt + y[1] * yt + z[1] * zt;
+            _tz = x[2] * xt + y[2] * yt + z[2] * zt;
             Changed();
             return true;
-        }
-
-        /// <summary>A detached copy of this viewport's camera.</summary>
-        internal RhinoViewport CopyCamera()
-        {
-            var copy = new RhinoViewport(null, Name);
-            copy.CopyFrom(this);
-            return copy;
-        }
-
-        internal void CopyFrom(RhinoViewport other)
-        {
-            _width = other._width; _height = other._height;
-            _tx = other._tx; _ty = other._ty; _tz = other._tz;
-            _dx = other._dx; _dy = other._dy; _dz = other._dz;
-            _ux = other._ux; _uy = other._uy; _uz = other._uz;
-            _distance = other._distance; _scale = other._scale;
-            IsParallelProjection = other.IsParallelProjection;
-            DisplayMode = other.DisplayMode;
         }
 
         // ---- frame helpers ----

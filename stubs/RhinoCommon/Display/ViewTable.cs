@@ -91,7 +91,7 @@ namespace Rhino.DocObjects.Tables
                 {
                     foreach (RhinoObject obj in _doc.Objects)
                     {
-                        if (obj == null) continue;
+                        if (obj == null || !obj.Visible) continue;
                         var oe = new DrawObjectEventArgs(display, _doc, obj);
                         Call(() => DisplayPipeline.RaisePreDrawObject(oe));
                         if (oe.DrawObject)

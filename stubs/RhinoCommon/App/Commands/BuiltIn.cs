@@ -1,0 +1,132 @@
+// Stand-in for Rhino itself: Rhino's own commands that the plug-in and the scripts run -
+// Import, Save, Open, SetDisplayMode and RunPythonScript.
+using System;
+
+namespace Rhino.Commands
+{
+  internal static class BuiltIn
+  {
+    public static Command Find(string name)
+    {
+      switch (name.ToLowerInvariant())
+      {
+        case "import": return new ImportCommand();
+        case "save": case "saveas": return new SaveCommand();
+        case "open": return new OpenCommand();
+        case "setdisplaymode": return new SetDisplayModeCommand();
+        case "runpythonscript": return new RunPythonScriptCommand();
+        default: return null;
+      }
+    }
+
+    /// <summary>The file name word of a command; null when the script gives none.</summary>
+    internal static string FileWord(string what)
+    {
+      var word = HostScript.NextWord();
+      if (word == null || HostScript.IsWord(word, "Esc") || HostScript.IsWord(word, "Enter"))
+      {
+        RhinoApp.WriteLine(what + ": no file name given.");
+        return null;
+      }
+      return word;
+    }
+
+    [CommandStyle(Style.Hidden)]
+    sealed class ImportCommand : Command
+    {
+      public override string EnglishName => "Import";
+
+      protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+      {
+        var path = FileWord("Import");
+        if (path == null) return Result.Cancel;
+        if (!doc.Import(path))
+        {
+          RhinoApp.WriteLine("Import: could not read " + path);
+          return Result.Failure;
+        }
+        return Result.Success;
+      }
+    }
+
+    [CommandStyle(Style.Hidden | Style.NotUndoable)]
+    sealed class SaveCommand : Command
+    {
+      public override string EnglishName => "Save";
+
+      protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+      {
+        var path = FileWord("Save");
+        if (path == null) return Result.Cancel;
+        if (!doc.WriteFile(path, new FileIO.FileWriteOptions()))
+        {
+          RhinoApp.WriteLine("Save: could not write " + path);
+          return Result.Failure;
+        }
+        doc.Path = path;
+        RhinoApp.WriteLine("Saved " + path);
+        return Result.Success;
+      }
+    }
+
+    [CommandStyle(Style.Hidden | Style.NotUndoable)]
+    sealed class OpenCommand : Command
+    {
+      public override string EnglishName => "Open";
+
+      protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+      {
+        var path = FileWord("Open");
+        if (path == null) return Result.Cancel;
+        if (!System.IO.File.Exists(path))
+        {
+          RhinoApp.WriteLine("Open: no file " + path);
+          return Result.Failure;
+        }
+        if (!FileIO.HostFile.Open(path))
+        {
+          RhinoApp.WriteLine("Open: could not read " + path);
+          return Result.Failure;
+        }
+        RhinoApp.WriteLine("Opened " + path);
+        return Result.Success;
+      }
+    }
+
+    /// <summary>The host draws nothing: every display mode is taken and nothing changes.</summary>
+    [CommandStyle(Style.Hidden | Style.NotUndoable)]
+    sealed class SetDisplayModeCommand : Command
+    {
+      public override string EnglishName => "SetDisplayMode";
+
+      protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+      {
+        string displayMode = null;
+        while (true)
+        {
+          var word = HostScript.NextWord();
+          if (word == null || HostScript.IsWord(word, "Enter")) break;
+          if (HostScript.IsWord(word, "Esc")) return Result.Cancel;
+          if (!HostScript.IsWord(word, "Mode")) displayMode = word.TrimStart('_');
+        }
+        if (displayMode != null) RhinoApp.WriteLine("Display mode: " + displayMode);
+        return Result.Success;
+      }
+    }
+
+    /// <summary>The host runs no Python: the script is named and skipped.</summary>
+    [CommandStyle(Style.Hidden | Style.NotUndoable)]
+    sealed class RunPythonScriptCommand : Command
+    {
+      public override string EnglishName => "RunPythonScript";
+
+      protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+      {
+        var path = FileWord("RunPythonScript");
+        if (path == null) return Result.Cancel;
+        RhinoApp.WriteLine("RunPythonScript: this host runs no Python; skipped " + path);
+        return Result.Nothing;
+      }
+    }
+  }
+}

@@ -12,6 +12,12 @@ namespace Rhino.Display
             RhinoDoc = doc;
         }
 
+        /// <summary>Arguments for drawing outside a redraw (a running GetPoint's dynamic draw).</summary>
+        internal DrawEventArgs(RhinoViewport viewport)
+            : this(new DisplayPipeline(viewport), RhinoDoc.ActiveDoc)
+        {
+        }
+
         public DisplayPipeline Display { get; }
         public RhinoViewport Viewport { get { return Display.Viewport; } }
         public RhinoDoc RhinoDoc { get; }

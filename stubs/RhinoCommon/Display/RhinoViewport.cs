@@ -61,11 +61,6 @@ namespace Rhino.Display
 
         // ---- camera ----
 
-        public Point3d CameraTarget
-        {
-            get { return new Point3d(_tx, _ty, _tz); }
-        }
-
         public Point3d CameraLocation
         {
             get { return new Point3d(_tx - _dx * _distance, _ty - _dy * _distance, _tz - _dz * _distance); }
@@ -176,22 +171,6 @@ namespace Rhino.Display
             return true;
         }
 
-        internal void Pan(double dxPixels, double dyPixels)
-        {
-            Frame(out var x, out var y, out _);
-            double wx = -dxPixels / _scale, wy = dyPixels / _scale;
-            _tx += x[0] * wx + y[0] * wy;
-            _ty += x[1] * wx + y[1] * wy;
-            _tz += x[2] * wx + y[2] * wy;
-            Changed();
-        }
-
-        internal void Zoom(double factor)
-        {
-            if (factor > 0) _scale *= factor;
-            Changed();
-        }
-
         // ---- construction plane ----
 
         public Plane ConstructionPlane()
@@ -253,10 +232,8 @@ namespace Rhino.Display
             Frame(out var x, out var y, out var z);
             var cam = CameraLocation;
             double f = Far;
-            // p = target + x * (sx - w/2)/s + y * (h/2 - sy)/s + (projection of camera on the
-            // target plane's normal line) - z * f * sz, written out per column.
+            // p = camera + x * (sx - w/2) / s + y * (h/2 - sy) / s - z * far * sz
             double ox = 0.5 * _width, oy = 0.5 * _height;
-            // Point on the camera plane through the screen centre: camera location.
             var t = Transform.Identity;
             for (int r = 0; r < 3; r++)
             {

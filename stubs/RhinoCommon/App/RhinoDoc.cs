@@ -62,8 +62,8 @@ namespace Rhino
     public LightTable Lights => lights;
     public StringTable Strings => strings;
     public ViewTable Views => views ?? (views = new ViewTable(this));
-    public Render.RenderMaterialTable RenderMaterials => renderMaterials ?? (renderMaterials = HostNew.Make<Render.RenderMaterialTable>(this));
-    public Render.GroundPlane GroundPlane => groundPlane ?? (groundPlane = HostNew.Make<Render.GroundPlane>(this));
+    public Render.RenderMaterialTable RenderMaterials => renderMaterials ?? (renderMaterials = new Render.RenderMaterialTable(this));
+    public Render.GroundPlane GroundPlane => groundPlane ?? (groundPlane = new Render.GroundPlane());
 
     public EarthAnchorPoint EarthAnchorPoint
     {

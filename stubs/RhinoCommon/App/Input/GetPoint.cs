@@ -34,7 +34,7 @@ namespace Rhino.Input.Custom
   public class GetPointDrawEventArgs : Display.DrawEventArgs
   {
     internal GetPointDrawEventArgs(GetPoint source, Display.RhinoViewport viewport, Point3d currentPoint)
-      : base(viewport)
+      : base(new Display.DisplayPipeline(viewport), RhinoDoc.ActiveDoc)
     {
       Source = source;
       CurrentPoint = currentPoint;

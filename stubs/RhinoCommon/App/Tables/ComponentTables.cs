@@ -289,7 +289,7 @@ namespace Rhino.DocObjects.Tables
 
     internal LightTable(RhinoDoc doc) { this.doc = doc; }
 
-    public Render.Sun Sun => sun ?? (sun = HostNew.Make<Render.Sun>(doc));
+    public Render.Sun Sun => sun ?? (sun = new Render.Sun());
   }
 
   /// <summary>The document's strings: values by section and entry.</summary>
@@ -316,17 +316,5 @@ namespace Rhino.DocObjects.Tables
     public string SetString(string section, string entry, string value) => SetString(Key(section, entry), value);
 
     public void Delete(string section, string entry) => values.Remove(Key(section, entry));
-  }
-
-  /// <summary>Makes another part's object through whichever constructor it has: (RhinoDoc) or ().</summary>
-  internal static class HostNew
-  {
-    public static T Make<T>(RhinoDoc doc) where T : class
-    {
-      const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
-      var withDoc = typeof(T).GetConstructor(flags, null, new[] { typeof(RhinoDoc) }, null);
-      if (withDoc != null) return (T)withDoc.Invoke(new object[] { doc });
-      return (T)Activator.CreateInstance(typeof(T), true);
-    }
   }
 }

@@ -1,6 +1,7 @@
+using System;
+
 namespace UI
 {
-    using C=Geometry.Constants; using U=Geometry.Units;
     public class Animation
     {
         /// <summary>

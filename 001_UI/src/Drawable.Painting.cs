@@ -3,8 +3,6 @@ using Eto.Forms;
 
 namespace UI
 {
-
-    using C = Geometry.Constants;using U = Geometry.Units;
     /// <summary>
     /// Class containing helper functions for painting
     /// </summary>

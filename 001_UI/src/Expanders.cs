@@ -1,7 +1,6 @@
 using Eto;
 using Eto.Drawing;
 using Eto.Forms;
-using ModelessForm;
 using System;
 using System.ComponentModel;
 using System.Linq;

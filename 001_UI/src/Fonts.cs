@@ -46,6 +46,11 @@ namespace UI
         }
 
         /// <summary>
+        /// The platform's sans-serif family at the given size, style and decoration.
+        /// </summary>
+        public static Font Sans(float size, FontStyle style, FontDecoration decoration) => new(FontFamilies.Sans, size, style, decoration);
+
+        /// <summary>
         /// Loads the first embedded resource whose name contains the given text, so that text must
         /// be unique enough to pick the right file. If nothing matches, the name is null and
         /// loading fails.

@@ -6,7 +6,7 @@ using Settings = UI.Settings;
 using System.ComponentModel;
 using Rhino.Commands;
 using Rhino;
-using System.Threading.Channels;
+using Strings = UI;
 using System.Collections.ObjectModel;
 
 namespace UI

@@ -4,6 +4,7 @@ using Eto.Drawing;
 using Newtonsoft.Json;
 using System.Windows.Interop;
 using Image = Eto.Drawing.Image;
+using ShapeUI.Properties;
 
 namespace UI {
   /// <summary>

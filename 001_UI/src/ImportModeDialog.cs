@@ -3,6 +3,7 @@ using Eto.Forms;
 using System;
 using System.IO;
 using System.Reflection;
+using ShapeUI.Properties;
 
 namespace UI
 {
@@ -39,9 +40,9 @@ namespace UI
             };
             // The last argument is the card's fallback colour, used only when the thumbnail bitmap
             // cannot be converted.
-            row.Items.Add(BuildCard(SiteImportMode.OSM, Resources.ImportModeThumbnails.ImportPNG_2DOSM, "2D Site (Google Maps)", Eto.Drawing.Color.FromArgb(96, 110, 130, 255)));
-            row.Items.Add(BuildCard(SiteImportMode.OSM3D, Resources.ImportModeThumbnails.ImportPNG_3DOSM, "3D Context (OSM)", Eto.Drawing.Color.FromArgb(70, 130, 90, 255)));
-            row.Items.Add(BuildCard(SiteImportMode.Google3D, Resources.ImportModeThumbnails.ImportPNG_Satelite, "3D Photorealistic (Geolocation)", Eto.Drawing.Color.FromArgb(60, 95, 150, 255)));
+            row.Items.Add(BuildCard(SiteImportMode.OSM, Resources.ImportPNG_2DOSM, "2D Site (Google Maps)", Eto.Drawing.Color.FromArgb(96, 110, 130, 255)));
+            row.Items.Add(BuildCard(SiteImportMode.OSM3D, Resources.ImportPNG_3DOSM, "3D Context (OSM)", Eto.Drawing.Color.FromArgb(70, 130, 90, 255)));
+            row.Items.Add(BuildCard(SiteImportMode.Google3D, Resources.ImportPNG_Satelite, "3D Photorealistic (Geolocation)", Eto.Drawing.Color.FromArgb(60, 95, 150, 255)));
 
             var layout = new StackLayout
             {

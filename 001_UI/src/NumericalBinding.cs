@@ -1,4 +1,5 @@
-using C = Geometry.Constants;using U=Geometry.Units;
+using System;
+using System.Collections.Generic;
 namespace UI
 {
     /// <summary>

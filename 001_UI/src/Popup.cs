@@ -69,6 +69,8 @@ namespace UI
         public float FooterHeight { get; set; }
         public bool HasShadow { get; set; }
 
+        public bool ShowArrow { get; set; }
+
         public bool NoActivate { get; set; }
 
         private const int GWL_EXSTYLE = -20;

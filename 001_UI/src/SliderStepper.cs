@@ -4,10 +4,7 @@ using Eto.Forms;
 using System.Reflection;
 using System.ComponentModel;
 using System.Collections.Generic;
-using Plugin4Rhino.Layout.DataBinding;
-using Plugin4Rhino.Layout.Units;
-using Plugin4Rhino.Layout.Utilities;
-using Objectifier;
+using ShapeUI.Properties;
 
 namespace UI
 {

@@ -1,5 +1,3 @@
-using Plugin4Rhino.Layout.DataBinding;
-
 namespace UI
 {
     /// <summary>

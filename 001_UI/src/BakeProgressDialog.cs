@@ -7,7 +7,7 @@ namespace UI
     public class BakeProgressDialog : Form
     {
         readonly ProgressBar _bar;
-        Label _status;
+        Eto.Forms.Label _status;
         readonly Button _cancel;
         readonly CancellationTokenSource _cts = new CancellationTokenSource();
         bool _closed;
@@ -29,7 +29,7 @@ namespace UI
             // its lifetime.
             Owner = Rhino.UI.RhinoEtoApp.MainWindow;
             
-            _status = new Label { Text = "Preparing...", Wrap = WrapMode.Word };
+            _status = new Eto.Forms.Label { Text = "Preparing...", Wrap = WrapMode.Word };
             _bar = new ProgressBar { MinValue = 0, MaxValue = 100, Value = 0 };
 
             _cancel = new Button { Text = "Cancel" };

@@ -5,7 +5,7 @@ namespace UI
 {
 	public class BorderedPanel : Drawable
 	{
-		public Color FillColor { get; set; } = Colors.White;
+		public Color FillColor { get; set; } = Eto.Drawing.Colors.White;
 		public Color BorderColor { get; set; } = Color.FromGrayscale((float)0.82, 1f);
 		public int CornerRadius { get; set; } = 6;
 

@@ -12,7 +12,7 @@ namespace UI;
 public class CheckBox : Drawable
 {
     private readonly BooleanBinding _booleanBinding;
-    private readonly Label _measureLabel;
+    private readonly Eto.Forms.Label _measureLabel;
     private bool _isHovered;
     private bool _isPressed;
     private Font _font;
@@ -85,7 +85,7 @@ public class CheckBox : Drawable
         FillColor = Eto.Drawing.Colors.Transparent;
         Height = ControlHeight;
 
-        _measureLabel = new Label() { Style = "TransparentBackground" };
+        _measureLabel = new Eto.Forms.Label() { Style = "TransparentBackground" };
         Font = Settings.Instance.Fonts.Content;
         Text = text;
         TextColor = textColor;

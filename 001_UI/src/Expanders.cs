@@ -187,7 +187,7 @@ namespace UI
                     var collapseImage = CustomButton.TintImage(GetExpandCollapseIcon().WithSize(_expanderIconSize, _headerHeight), headerLabelColor);
 
                     _expandButton = new CustomButtonBuilder(collapseImage, DataBinding)
-                        .SetBackgroundColor(Colors.Transparent)
+                        .SetBackgroundColor(Eto.Drawing.Colors.Transparent)
                         .DisableHover()
                         .Build();
                     topLayout.Add(_expandButton);
@@ -225,7 +225,7 @@ namespace UI
 
             // Setting up the button that contains the top layout
             var headerButton = new CustomButtonBuilder(topLayout, IsHeaderSelectable ? null: DataBinding)
-                .SetBackgroundColor(Colors.Transparent)
+                .SetBackgroundColor(Eto.Drawing.Colors.Transparent)
                 .EnableToggleMode(IsHeaderSelectable ? true : false);
 
             if (Header is Label label)

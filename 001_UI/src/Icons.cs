@@ -188,7 +188,7 @@ namespace UI {
     /// full alpha.
     /// </summary>
     public static Func<Icon> GetOnIconDark => () => {
-      return new Icon(1f, CustomButton.TintImage(Settings.Instance.Icons.On, Color.FromGrayscale(0.1f, 1f)));
+      return new Icon(1f, (Bitmap)CustomButton.TintImage(Settings.Instance.Icons.On, Color.FromGrayscale(0.1f, 1f)));
     };
 
     public static Func<Icon> GetOffIcon => () => {
@@ -204,7 +204,7 @@ namespace UI {
     /// tinted copy per call.
     /// </summary>
     public static Func<Icon> GetOffLightenedIconDark => () => {
-      return new Icon(1f, CustomButton.TintImage(GetOffLightenedIcon(), Color.FromGrayscale(0.1f, 1f)));
+      return new Icon(1f, (Bitmap)CustomButton.TintImage(GetOffLightenedIcon(), Color.FromGrayscale(0.1f, 1f)));
     };
 
     public static Func<Icon> GetShareIcon => () => {

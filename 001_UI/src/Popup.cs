@@ -119,7 +119,7 @@ namespace UI
             // Content must be set before the size is computed. UpdateContent also sizes the form
             // from the content's preferred size.
             UpdateContent(content);
-            BackgroundColor = Colors.Transparent;
+            BackgroundColor = Eto.Drawing.Colors.Transparent;
 
             _timer = new UITimer();
 
@@ -514,7 +514,7 @@ namespace UI
                 .SetPosition(PopupPosition.TopCenter)
                 .AddRoundCorners(5f)
                 .SetBackgroundColor(Settings.Instance.Colors.ButtonColor)
-                .SetBorderColor(Colors.Transparent)
+                .SetBorderColor(Eto.Drawing.Colors.Transparent)
                 .SetOffset(new Point(0, -2));
 
             if (docked)

@@ -19,7 +19,7 @@ namespace UI
             var label = new LabelBuilder(new StringBinding { Text = TooltipText }).SetTextAlignment(TextAlignment.Center).AddStyle(LabelFont.ContentOnHUD).SetTextColor(textColor).Build();
             layout.Add(label);
             Popup popup;
-            var makePopup = new PopupBuilder(layout).SetPosition(popupPosition).AddRoundCorners(5f).SetBackgroundColor(backgroundColor).SetBorderColor(Colors.Transparent).SetOffset(offset);
+            var makePopup = new PopupBuilder(layout).SetPosition(popupPosition).AddRoundCorners(5f).SetBackgroundColor(backgroundColor).SetBorderColor(Eto.Drawing.Colors.Transparent).SetOffset(offset);
             if (isDock)
                 popup = makePopup.DockToApplicationWindow().Build();
             else
@@ -107,7 +107,7 @@ namespace UI
                 }
                 CustomButton control = new CustomButtonBuilder(item, null)
                                         .SetStyle(VisualStyle.LargeCircle)
-                                        .SetBackgroundColor(Colors.Transparent)
+                                        .SetBackgroundColor(Eto.Drawing.Colors.Transparent)
                                         .SetClickAction(button =>
                                         {
                                             var foundControl = button.Children.OfType<SolidColor>().FirstOrDefault();

@@ -537,12 +537,11 @@ namespace UI
         private void OnRightClicked(MouseEventArgs e)
         {
             EventHandler<EventArgs> onPopupClosed = (s, ev) => Settings.Instance.General.IsPopupVisible = false;
-            var rightClickMenu = new Popup()
-            {
-                Content = new RoundedPanel(CreateRightClickMenuContent(out var commitButton, out var cancelButton))
+            var rightClickMenu = new Popup(new RoundedPanel(CreateRightClickMenuContent(out var commitButton, out var cancelButton))
                 {
                     Width = 200
-                },
+                })
+            {
                 ShowArrow = false,
             };
             rightClickMenu.Closed += onPopupClosed;

@@ -349,7 +349,7 @@ namespace UI
             }
 
             // mouse-up outside of the control
-            if (_sliding || !_controlRectangle.Contains(e.Location))
+            if (_sliding || !_controlRectangle.Contains(new Point(e.Location)))
             {
                 _inEdit = _leftMouseDown = _sliding = false;
                 

@@ -15,7 +15,7 @@ namespace UI
         /// <summary>
         /// Cached radius for the button corners.
         /// </summary>
-        private float _borderRadius = ShapeUI.Settings.Instance.General.ButtonCornerRadius;
+        private float _borderRadius = Settings.Instance.General.ButtonCornerRadius;
 
         /// <summary> 
         /// Opacitiy slider from 0 - 1.
@@ -107,7 +107,7 @@ namespace UI
                         // than blurring across its edge.
                         var strokeRect = Painting.CreateRectangleFromCenter(center, Width - Padding.Horizontal - 1.0f, Height - Padding.Vertical - 1.0f);
                         strokeRect.Offset(-0.5f,-0.5f);
-                        e.Graphics.DrawEllipse(ShapeUI.Settings.Instance.Colors.StrokeColor.SetOpacity(Opacity), strokeRect);
+                        e.Graphics.DrawEllipse(Settings.Instance.Colors.StrokeColor.SetOpacity(Opacity), strokeRect);
                     }
                     break;
                 case VisualStyle.Rectangle:
@@ -117,7 +117,7 @@ namespace UI
                     {
                         var strokeRect = Painting.CreateRectangleFromCenter(center, Width - Padding.Horizontal - 1.0f, Height - Padding.Vertical - 1.0f);
                         strokeRect.Offset(-0.5f, -0.5f);
-                        e.Graphics.DrawRectangle(ShapeUI.Settings.Instance.Colors.StrokeColor.SetOpacity(Opacity), strokeRect);
+                        e.Graphics.DrawRectangle(Settings.Instance.Colors.StrokeColor.SetOpacity(Opacity), strokeRect);
                     }
                     break;
                 case VisualStyle.RoundedRectangle:
@@ -131,7 +131,7 @@ namespace UI
                         var strokeRect = Painting.CreateRectangleFromCenter(center, Width - Padding.Horizontal - 1.0f, Height - Padding.Vertical - 1.0f);
                         strokeRect.Offset(-0.5f, -0.5f);
                         var strokePath = GraphicsPath.GetRoundRect(strokeRect, _borderRadius);
-                        e.Graphics.DrawPath(ShapeUI.Settings.Instance.Colors.StrokeColor.SetOpacity(Opacity), strokePath);
+                        e.Graphics.DrawPath(Settings.Instance.Colors.StrokeColor.SetOpacity(Opacity), strokePath);
                     }
                     break;
             }

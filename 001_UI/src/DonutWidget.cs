@@ -86,10 +86,10 @@ namespace UI
         private int _totalSectors;
 
         // Label to display the name of a section that's hovered upon
-        private Label _label;
+        private Eto.Forms.Label _label;
 
         // Label to display the description of a section that's hovered upon
-        private Label _descriptionLabel;
+        private Eto.Forms.Label _descriptionLabel;
 
         // Layout to position the labels
         private PixelLayout _pixelLayout;
@@ -230,7 +230,7 @@ namespace UI
             _pixelLayout = new PixelLayout();
 
             // Label for the section's name
-            _label = new Label
+            _label = new Eto.Forms.Label
             {
                 Text = _menuTexts[_sectorHovered],
                 Font = Settings.Instance.Fonts.UIFont_12f_Medium,
@@ -241,7 +241,7 @@ namespace UI
             };
 
             // Label for the section's description
-            _descriptionLabel = new Label
+            _descriptionLabel = new Eto.Forms.Label
             {
                 Text = _descriptionTexts[_sectorHovered],
                 Font = Settings.Instance.Fonts.UIFont_10f_Light,
@@ -743,7 +743,7 @@ namespace UI
 
             // _scaleInAnimatedProgress increases until it reachs _scaleInAnimatedIntervals and the stop method is invoked
             InitializeAnimation(
-                propertyKey: _scale,
+                key: _scale,
                 startValue: 0,
                 endValue: 1
                 );

@@ -966,7 +966,7 @@ namespace UI
       {
         // After the range is widened, the edge stop is pinned back to 0 or 1, because its old
         // fraction now refers to the new range.
-        GradientBinding.SetRange(newMin, newMax, raisePropertyChanged: true);
+        GradientBinding.SetRange(newMin, newMax, preserveStopValues: true);
         if (GradientBinding.Stops.Count > 0)
         {
           if (isFirstEdge)
@@ -1299,7 +1299,7 @@ namespace UI
           var labelText = DisplayUnit.Unit == Unit.Ratio
             ? Units.GetStringWithUnitSymbol(labelValue, Unit.Ratio, (int)GradientBinding.Decimal.CurrentValue)
             : labelValue.ToString("0.##");
-          e.Graphics.DrawText(Settings.Instance.Fonts.Slider, new Eto.Drawing.SolidBrush(Settings.Instance.Colors.TextOnPanelColor), new Eto.Drawing.RectangleF(point - new Eto.Drawing.PointF(40, -1), point + new Eto.Drawing.PointF(40, 20)), labelText, Eto.Drawing.FormattedTextWrapMode.NoWrap, Eto.Drawing.FormattedTextAlignment.Center, Eto.Drawing.FormattedTextTrimming.EllipsisCharacter);
+          e.Graphics.DrawText(Settings.Instance.Fonts.Slider, new Eto.Drawing.SolidBrush(Settings.Instance.Colors.TextOnPanelColor), new Eto.Drawing.RectangleF(point - new Eto.Drawing.PointF(40, -1), point + new Eto.Drawing.PointF(40, 20)), labelText, Eto.Drawing.FormattedTextWrapMode.None, Eto.Drawing.FormattedTextAlignment.Center, Eto.Drawing.FormattedTextTrimming.CharacterEllipsis);
         }
 
         var unitText = DisplayUnit.Unit == Unit.Ratio ? string.Empty : Units.GetUnitAbbreviation(DisplayUnit.Unit).Trim();

@@ -4,10 +4,7 @@ using Eto.Forms;
 using System.Reflection;
 using System.ComponentModel;
 using System.Collections.Generic;
-using Plugin4Rhino.Layout.DataBinding;
-using Plugin4Rhino.Layout.Units;
-using Plugin4Rhino.Layout.Utilities;
-using Objectifier;
+using ShapeUI.Properties;
 
 namespace UI
 {
@@ -352,7 +349,7 @@ namespace UI
             }
 
             // mouse-up outside of the control
-            if (_sliding || !_controlRectangle.Contains(e.Location))
+            if (_sliding || !_controlRectangle.Contains(new Point(e.Location)))
             {
                 _inEdit = _leftMouseDown = _sliding = false;
                 

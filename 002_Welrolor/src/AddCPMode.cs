@@ -7,7 +7,7 @@ using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Welrolor.Runtime;
+using static Welrolor.Runtime;
 using Keys = Eto.Forms.Keys;
 using Line = Rhino.Geometry.Line;
 

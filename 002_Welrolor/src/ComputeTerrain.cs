@@ -1,7 +1,4 @@
-using Clipper2Lib;
-using GH_IO.Serialization;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Data;
 using Rhino;
 using Rhino.Collections;
 using Rhino.Display;

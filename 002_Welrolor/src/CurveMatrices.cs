@@ -8,8 +8,6 @@ using Rhino.Geometry.Intersect;
 using Rhino.DocObjects;
 using Rhino.Collections;
 using Rhino.Display;
-using Grasshopper.Kernel.Parameters;
-using GH = Grasshopper.Kernel.Types;
 using Rhino.UI;
 using System.Windows.Forms;
 using System.Data;

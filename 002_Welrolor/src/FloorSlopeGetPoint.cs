@@ -4,6 +4,7 @@ using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
+using Point = System.Drawing.Point;
 
 namespace Welrolor
 {

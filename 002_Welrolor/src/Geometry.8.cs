@@ -6,7 +6,7 @@ using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Welrolor.Runtime;
+using static Welrolor.Runtime;
 using UI;
 using static UI.Units;
 

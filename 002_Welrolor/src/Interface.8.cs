@@ -1,13 +1,10 @@
 using Eto.Drawing;
 using Eto.Forms;
-using Grasshopper.GUI;
-using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Rhino;
 using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.UI;
-using Welrolor.Analysis;
 
 namespace Welrolor;
 

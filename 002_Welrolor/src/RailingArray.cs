@@ -10,7 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using Welrolor.Runtime;
+using static Welrolor.Runtime;
 using UI;
 
 namespace Welrolor

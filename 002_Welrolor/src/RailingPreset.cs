@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using Welrolor.Runtime;
+using static Welrolor.Runtime;
 using UI;
 
 namespace Welrolor

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Linq;
 using UI;
 
-using Grasshopper.Documentation;
 
 using Rhino;
 using Rhino.Commands;

@@ -10,8 +10,6 @@ using Rhino.Geometry.Intersect;
 using Grasshopper.Kernel.Geometry;
 using Grasshopper.Kernel.Geometry.Delaunay;
 using Rhino.Geometry.Collections;
-using Grasshopper.GUI.Canvas;
-using Grasshopper.GUI;
 
 namespace Welrolor
 {

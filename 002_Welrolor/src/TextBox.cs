@@ -14,6 +14,7 @@ using System.Linq;
 using UI;
 using DrawingRectangle = System.Drawing.Rectangle;
 using WinFormsControl = System.Windows.Forms.Control;
+using Point = System.Drawing.Point;
 
 namespace Welrolor
 {

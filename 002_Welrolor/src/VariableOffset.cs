@@ -1,5 +1,4 @@
 using Eto.Forms;
-using Grasshopper.Kernel.Parameters;
 using Newtonsoft.Json;
 using Rhino;
 using Rhino.Collections;

@@ -8,7 +8,6 @@ using Rhino.Display;
 using Rhino.Input.Custom;
 using Rhino.Commands;
 using Rhino.Geometry;
-using DialogResult = Rhino.UI.DialogResult;
 using Rhino.Geometry.Intersect;
 
 namespace Welrolor

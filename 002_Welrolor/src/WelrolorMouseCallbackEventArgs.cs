@@ -5,6 +5,7 @@ using Rhino.Runtime;
 using Rhino.UI;
 
 using Point3d = Rhino.Geometry.Point3d;
+using Point = System.Drawing.Point;
 using Rhino.Display;
 using Rhino.Input.Custom;
 

@@ -5,7 +5,7 @@ using Rhino.Display;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Welrolor.Runtime;
+using static Welrolor.Runtime;
 using UI;
 using Expander = UI.Expander;
 

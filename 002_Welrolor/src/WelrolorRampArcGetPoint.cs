@@ -6,7 +6,7 @@ using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.Input.Custom;
 
-using Runtime;
+using static Welrolor.Runtime;
 
 /// <summary>
 /// Picks a span along a boundary curve, from an anchor point in the direction travelled.

@@ -5,7 +5,7 @@ using System.Drawing;
 using Rhino.Display;
 using Rhino.Geometry;
 
-using Runtime;
+using static Welrolor.Runtime;
 
 /// <summary>
 /// Draws the WelrolorRamp handles and providing the grip hittests.

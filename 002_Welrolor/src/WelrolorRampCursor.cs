@@ -6,7 +6,7 @@ using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
 
-using Runtime;
+using static Welrolor.Runtime;
 
 /// <summary>
 /// Vector arrowhead marking a vertical landing drag.

@@ -10,7 +10,7 @@ using Rhino.Geometry.Intersect;
 using Rhino.Input;
 using Rhino.Input.Custom;
 
-using Runtime;
+using static Welrolor.Runtime;
 
 using UI;
 

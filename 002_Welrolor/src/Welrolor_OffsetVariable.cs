@@ -1,4 +1,3 @@
-using Grasshopper.Kernel.Data;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;

@@ -5,7 +5,7 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Welrolor.Runtime;
+using static Welrolor.Runtime;
 
 namespace Welrolor;
 

@@ -17,6 +17,8 @@ using UI;
 using Panel = Eto.Forms.Panel;
 using PanelSize = System.Drawing.Size;
 using SWMath = System.Math;
+using Command = Rhino.Commands.Command;
+using Group = Welrolor.ScatterLibrary.Group;
 
 namespace Welrolor
 {

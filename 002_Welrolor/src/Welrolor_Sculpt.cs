@@ -12,7 +12,7 @@ using System.Linq;
 using System.Security.Policy;
 using Welrolor;
 using OpenGL;
-using Welrolor.Sculpting;
+using static Welrolor.Sculpting;
 
 namespace Welrolor
 {

@@ -13,6 +13,8 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
 using Welrolor.AssetLibrary;
+using Command = Rhino.Commands.Command;
+using Style = Rhino.Commands.Style;
 
 namespace Welrolor
 {

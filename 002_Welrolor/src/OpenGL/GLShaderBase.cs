@@ -18,7 +18,7 @@ using static OpenGL.GLSLViewModel;
 using static OpenGL.GLShaderBase;
 using static Welrolor.RhinoCommonHelpers;
 using static Welrolor.ShapeUIHelpers;
-using Welrolor.Runtime;
+using static Welrolor.Runtime;
 using Eto.Drawing;
 namespace OpenGL
 {

@@ -1,6 +1,5 @@
 using Rhino.Display;
 using Rhino;
-using Welrolor.Analysis;
 using Rhino.Geometry;
 
 namespace OpenGL.Analysis {

@@ -161,7 +161,7 @@ namespace Rhino
     /// <summary>Adds a handler called back when the open undo record is undone.</summary>
     public bool AddCustomUndoEvent(string description, EventHandler<CustomUndoEventArgs> undoEvent)
     {
-      if (openRecord == null || undoEvent == null) return false;
+      if (undoing || openRecord == null || undoEvent == null) return false;
       var args = new CustomUndoEventArgs(this, description);
       openRecord.Undo.Add(() => undoEvent(this, args));
       return true;

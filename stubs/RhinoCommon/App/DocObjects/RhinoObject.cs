@@ -130,10 +130,11 @@ namespace Rhino.DocObjects
     /// </summary>
     internal RhinoObject HostCopy()
     {
+      var geometry = Geometry?.Duplicate();
       RhinoObject copy;
       try { copy = (RhinoObject)Activator.CreateInstance(GetType(), true); }
-      catch (MissingMethodException) { copy = ObjectTypes.Create(null); }
-      copy.Geometry = Geometry?.Duplicate();
+      catch (MissingMethodException) { copy = this is InstanceObject ? new InstanceObject() : ObjectTypes.Create(geometry); }
+      copy.Geometry = geometry;
       copy.attributes = attributes.Duplicate();
       if (copy is InstanceObject ci && this is InstanceObject si)
       {

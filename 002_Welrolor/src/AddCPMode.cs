@@ -39,7 +39,7 @@ namespace Welrolor
         {
             // The snapped cursor is written first because CalculateNewPointPosition reads it for
             // the delta.
-            WelrolorEditMode.CursorPoint = SnapAndAvoidGhost(_plane, e);
+            Runtime.WelrolorEditMode.CursorPoint = SnapAndAvoidGhost(_plane, e);
 
             var hoveredAddress = GetHoveredAddress();
             var newPointPosition = CalculateNewPointPosition(hoveredAddress.row, hoveredAddress.column);
@@ -52,7 +52,7 @@ namespace Welrolor
             _boundingBox = _featureBase.ModifiedCurve.GetBoundingBox(false);
             // The cursor is then moved onto the dragged point's display position so the next frame
             // starts from it.
-            WelrolorEditMode.CursorPoint = _featureBase.CurveMatrices.GrevilleMatrixOriginalDisplay[hoveredAddress.row][hoveredAddress.column];
+            Runtime.WelrolorEditMode.CursorPoint = _featureBase.CurveMatrices.GrevilleMatrixOriginalDisplay[hoveredAddress.row][hoveredAddress.column];
         }
 
         private (int row, int column) GetHoveredAddress()
@@ -63,7 +63,7 @@ namespace Welrolor
 
         private Point3d CalculateNewPointPosition(int row, int column)
         {
-            var cursorDelta = WelrolorEditMode.CursorPoint - WelrolorCurveMouseInteractions.MouseDownPoint;
+            var cursorDelta = Runtime.WelrolorEditMode.CursorPoint - WelrolorCurveMouseInteractions.MouseDownPoint;
             // The point follows the cursor by an offset from the mouse-down point, applied to the
             // post-add snapshot so moves don't accumulate across frames.
             return _curveMatricesAfterAdd.GrevilleMatrixOriginalDisplay[row][column] + cursorDelta;
@@ -76,7 +76,7 @@ namespace Welrolor
             // at their parameters as the point moves.
             _featureBase.CurveMatrices.UpdateSlopeSegmentsDomains(_slopeSegmentT0Values);
 
-            if (!Presets.IsSlopeLocked.Active)
+            if (!Runtime.Presets.IsSlopeLocked.Active)
                 _featureBase.CurveMatrices.UpdateSlopeSegmentsSlope(_slopeSegmentRiseValues);
         }
 
@@ -122,11 +122,11 @@ namespace Welrolor
             _featureBase = WelrolorCurveMouseInteractions.CurveHovered?.Binding as FeatureBase;
             if (_featureBase == null) return false;
 
-            _plane = WelrolorEditMode.CursorPlane;
+            _plane = Runtime.WelrolorEditMode.CursorPlane;
             // A copy, so Cancel can restore the curve as it was before the add.
             _originalCurveMatrices = new CurveMatrices(_featureBase.CurveMatrices);
 
-            _isControlPointHovered = WelrolorEditMode.HoverLocation == HoverLocations.CurveControlPoint;
+            _isControlPointHovered = Runtime.WelrolorEditMode.HoverLocation == HoverLocations.CurveControlPoint;
 
             bool kink = WelrolorCurveMouseInteractions.CheckIfKinkIsHovered(_featureBase.CurveMatrices);
             // A kink is replaced only when the hover is on a control point; hovering a control
@@ -142,7 +142,7 @@ namespace Welrolor
         {
             Sketching.FindDisplayPointOnCurve(
                 _featureBase.CurveMatrices.MasterCurve,
-                new[] { WelrolorEditMode.CursorPoint },
+                new[] { Runtime.WelrolorEditMode.CursorPoint },
                 out var closestPointsOnDomain,
                 out _
             );
@@ -275,8 +275,8 @@ namespace Welrolor
 
             _featureBase.Reset();
 
-            WelrolorCurveMouseInteractions.CurveHovered?.Binding.OnMouseLeave(WelrolorEditMode.WelrolorMouseCallbackEventArgs);
-            WelrolorEditMode.Disable();
+            WelrolorCurveMouseInteractions.CurveHovered?.Binding.OnMouseLeave(Runtime.WelrolorEditMode.WelrolorMouseCallbackEventArgs);
+            Runtime.WelrolorEditMode.Disable();
             RhinoDoc.ActiveDoc.Views.ActiveView.Redraw();
         }
 

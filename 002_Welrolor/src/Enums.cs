@@ -11,6 +11,7 @@ namespace Welrolor
         Aspect,
         Sunlight,
         CutAndFill,
+        Off,
     }
 
     public enum BakeType
@@ -18,6 +19,7 @@ namespace Welrolor
         Surface,
         SurfacePlus,
         Mesh,
+        Brep,
     }
 
     public enum CursorArrows
@@ -36,6 +38,8 @@ namespace Welrolor
         Extend,
         SetSlopeGrab,
         AddSlopeSegment,
+        SetSlopeVertical_Move_Control_Point,
+        SetSlopeVertical_Move_End_Point,
     }
 
     public enum DisplayMode
@@ -65,6 +69,7 @@ namespace Welrolor
         Arrow,
         Ridge,
         Delete,
+        None,
     }
 
     public enum HoverLocations
@@ -123,6 +128,8 @@ namespace Welrolor
         PointEdit,
         SetSlope,
         Glue,
+        Move,
+        Paint,
     }
 
     public enum PolygonRelationship
@@ -137,6 +144,8 @@ namespace Welrolor
         End,
         Right,
         Left,
+        None,
+        Mid,
     }
 
     public enum ProfileType
@@ -151,6 +160,8 @@ namespace Welrolor
     {
         Left,
         Right,
+        Fill,
+        Cut,
     }
 
     public enum SculptBrushMode
@@ -171,6 +182,7 @@ namespace Welrolor
     {
         Sweep,
         Array,
+        Sweep1,
     }
 
     internal enum SlopeLabelKind

@@ -258,10 +258,10 @@ namespace Welrolor
             var topMesh = new Mesh();
 
             BoundingBox bounds = BoundingBox.Empty;
-            foreach (var pl in ShapeData.GetAllFeatureBases().Select(x => x.Boundary?.BoundaryPolyline).Where(p => p != null))
+            foreach (var pl in Runtime.ShapeData.GetAllFeatureBases().Select(x => x.Boundary?.BoundaryPolyline).Where(p => p != null))
                 bounds.Union(pl.BoundingBox);
             // Only the first terrain entry contributes to the box.
-            if (ShapeData.Terrain[0] is Terrain terrain)
+            if (Runtime.ShapeData.Terrain[0] is Terrain terrain)
             {
                 if (terrain.NakedEdgesBoundary != null && terrain.NakedEdgesBoundary.Count > 0
                     && terrain.NakedEdgesBoundary[0] != null)
@@ -609,7 +609,7 @@ namespace Welrolor
             {
                 var simplePl = closedPolyline.Duplicate();
                 UI.Units.ConvertUnit(0.0525, UI.Unit.Meters, Runtime.DocumentUnit.Unit, out double mapArtifactTolerance);
-                simplePl.ReduceSegments(Math.Max(mapArtifactTolerance, Presets._polylineMinEdge / 4));
+                simplePl.ReduceSegments(Math.Max(mapArtifactTolerance, Runtime.Presets._polylineMinEdge / 4));
                 simplePl = PrepareBoundaryForPatch(simplePl, "patch");
                 if (simplePl == null)
                     return null;
@@ -624,8 +624,8 @@ namespace Welrolor
                 var dims = bbox.Max - bbox.Min;
                 double maxDim = Math.Max(dims.X, dims.Y);
 
-                int fidelity = Math.Max(1, (int)ShapeData.Fidelity.CurrentValue);
-                double spacingMeters = ShapeUIHelpers.ConvertMeterToDocumentUnit(Presets._patchBaseCellSize) / fidelity;
+                int fidelity = Math.Max(1, (int)Runtime.ShapeData.Fidelity.CurrentValue);
+                double spacingMeters = ShapeUIHelpers.ConvertMeterToDocumentUnit(Runtime.Presets._patchBaseCellSize) / fidelity;
                 int resolution = (int)Math.Ceiling(maxDim / spacingMeters);
 
                 // The cap grows with fidelity between 24 and 150. Fidelity 5 gives 60.

@@ -332,7 +332,7 @@ namespace Welrolor {
             try {
                 // The sample budget grows with the fidelity setting, never below 4000 points; the
                 // mesh vertices are decimated by a fixed step to fit it.
-                int fidelity = System.Math.Max(1, (int)ShapeData.Fidelity.CurrentValue);
+                int fidelity = System.Math.Max(1, (int)Runtime.ShapeData.Fidelity.CurrentValue);
                 // Points per axis are 12 times the fidelity, kept between 24 and 150; fidelity 5
                 // gives 60, so the budget is max(4000, 60*60*2) = 7200 points.
                 int perAxis = System.Math.Max(24, System.Math.Min(150, 12 * fidelity));
@@ -520,7 +520,7 @@ namespace Welrolor {
             ConvertUnit(0.5, Unit.Meter, DocumentUnit.Unit, out double trimReduceMax);
             // The segment-reduce tolerance is the preset minimum edge, clamped to 0.05 to 0.5
             // metres in document units.
-            double trimReduceTolerance = System.Math.Max(trimReduceMin, System.Math.Min(Presets._polylineMinEdge, trimReduceMax));
+            double trimReduceTolerance = System.Math.Max(trimReduceMin, System.Math.Min(Runtime.Presets._polylineMinEdge, trimReduceMax));
 
             List<Curve> trimCurves = new List<Curve>();
             int rejectedCurves = 0;

@@ -139,8 +139,8 @@ namespace Welrolor
                     .SetWidth(_labelWidth)
                     .Build(), null)
                     .SetStyle(VisualStyle.Primary)
-                    .SetBackgroundColor(GUI.Settings.Instance.Colors.ButtonColorMedium)
-                    .SetHighlightColor(GUI.Settings.Instance.Colors.ButtonColorDarker)
+                    .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
+                    .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
                     .SetClickAction((b) =>
                 {
                     // The pattern match skips the call when the current selection is no longer a
@@ -358,8 +358,8 @@ namespace Welrolor
                 // spacer.
                 content.Add(new CustomButtonBuilder(resetOffsetsButton, null)
                     .SetStyle(VisualStyle.Primary)
-                    .SetBackgroundColor(GUI.Settings.Instance.Colors.ButtonColorMedium)
-                    .SetHighlightColor(GUI.Settings.Instance.Colors.ButtonColorDarker)
+                    .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
+                    .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
                     .SetClickAction((b) => ResetOffsets(_welrolorPath))
                     .Build()
                     , true);
@@ -436,8 +436,8 @@ namespace Welrolor
                 content.Add(spaceRight);
                 content.Add(new CustomButtonBuilder(resetSlopeButton, null)
                     .SetStyle(VisualStyle.Primary)
-                    .SetBackgroundColor(GUI.Settings.Instance.Colors.ButtonColorMedium)
-                    .SetHighlightColor(GUI.Settings.Instance.Colors.ButtonColorDarker)
+                    .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
+                    .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
                     .SetClickAction((b) => ResetSlopes(_welrolorPath))
                     .Build(), true);
                 content.EndHorizontal(); 
@@ -453,8 +453,8 @@ namespace Welrolor
                 content.Add(spaceLeft);
                 content.Add(new CustomButtonBuilder(bakeCurvesButton, null)
                     .SetStyle(VisualStyle.Primary)
-                    .SetBackgroundColor(GUI.Settings.Instance.Colors.ButtonColorMedium)
-                    .SetHighlightColor(GUI.Settings.Instance.Colors.ButtonColorDarker)
+                    .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
+                    .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
                     .SetClickAction((b) => BakeTerrainPathCommand())
                     .Build());
                 content.EndHorizontal();
@@ -487,8 +487,8 @@ namespace Welrolor
                 .SetTextAlignment(TextAlignment.Center)
                 .Build(), null)
                 .SetStyle(VisualStyle.Primary)
-                .SetBackgroundColor(GUI.Settings.Instance.Colors.ButtonColorMedium)
-                .SetHighlightColor(GUI.Settings.Instance.Colors.ButtonColorDarker)
+                .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
+                .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
                 .SetClickAction((b) => action()).Build();
 
         } // End: BuildWelrolorPathPropertyPanel

@@ -21,10 +21,10 @@ namespace Welrolor
 	{
 		public static RailingPreset ActiveRailingPreset
 		{
-			get => ShapeData.RailingPresetsCollection.Cast<RailingPreset>().Where(x => x.Selected.Active).FirstOrDefault();
+			get => Runtime.ShapeData.RailingPresetsCollection.Cast<RailingPreset>().Where(x => x.Selected.Active).FirstOrDefault();
 			// Setting selects only the given preset and deselects all others; setting null
 			// deselects all.
-			set => ShapeData.RailingPresetsCollection.Cast<RailingPreset>().ToList().ForEach(x => x.Selected.Active = x == value);
+			set => Runtime.ShapeData.RailingPresetsCollection.Cast<RailingPreset>().ToList().ForEach(x => x.Selected.Active = x == value);
 		}
 
 		#region Public Properties
@@ -176,7 +176,7 @@ namespace Welrolor
 		private void RailingPreset_PropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
 			RenderChanged?.Invoke(new List<Brep>(), e);
-			foreach (var feature in ShapeData.GetAllFeatureBases())
+			foreach (var feature in Runtime.ShapeData.GetAllFeatureBases())
 			{
 				var railingFeature = feature as Railing;
 				if (railingFeature != null)
@@ -191,7 +191,7 @@ namespace Welrolor
 		{
 			if (Selected.Active)
 			{
-				DeactivateBindings(ShapeData.RailingPresetsCollection);
+				DeactivateBindings(Runtime.ShapeData.RailingPresetsCollection);
 				var railing = FeatureBase.ActiveFeature as Railing;
 				if (railing != null)
 				{
@@ -205,7 +205,7 @@ namespace Welrolor
 			if (sweepTag_obj is RailingSweep sweepTag)
 			{
 				var breps = sweepTag.RenderedBrepsInViewportControl;
-				foreach (var feature in ShapeData.GetAllFeatureBases())
+				foreach (var feature in Runtime.ShapeData.GetAllFeatureBases())
 				{
 					var railingFeature = feature as Railing;
 					if (railingFeature != null)
@@ -227,7 +227,7 @@ namespace Welrolor
 					SetProfileCurveLength();
 				}
 				var breps = arrayTag.RenderedBrepsInViewportControl;
-				foreach (var feature in ShapeData.GetAllFeatureBases())
+				foreach (var feature in Runtime.ShapeData.GetAllFeatureBases())
 				{
 					var railingFeature = feature as Railing;
 					if (railingFeature != null)

@@ -99,8 +99,8 @@ namespace Welrolor
         _featureBase.Boundary.UpdateBoundary();
         _featureBase.Reset();
         _featureBase.CurveMatrices.SlopeSegmentsModified = null;
-        WelrolorCurveMouseInteractions.CurveHovered?.Binding.OnMouseLeave(WelrolorEditMode.WelrolorMouseCallbackEventArgs);
-        WelrolorEditMode.Disable();
+        WelrolorCurveMouseInteractions.CurveHovered?.Binding.OnMouseLeave(Runtime.WelrolorEditMode.WelrolorMouseCallbackEventArgs);
+        Runtime.WelrolorEditMode.Disable();
         RhinoDoc.ActiveDoc.Views.ActiveView.Redraw();
         Cancel();
         return false;

@@ -108,12 +108,12 @@ namespace Welrolor
       {
         foreach (Polyline item in _polygons)
         {
-          e.Display.DrawPolyline(item, Presets.Colors.CurveColor, 12);
+          e.Display.DrawPolyline(item, Runtime.Presets.Colors.CurveColor, 12);
         }
       }
       if (_hoveredRibline != null)
       {
-        e.Display.DrawPolyline(_hoveredRibline.RibPolyline, Presets.Colors.HighlightColor, 8);
+        e.Display.DrawPolyline(_hoveredRibline.RibPolyline, Runtime.Presets.Colors.HighlightColor, 8);
       }
     }
 
@@ -162,7 +162,7 @@ namespace Welrolor
 
     private void CalculateInterval()
     {
-      TerrainLayer layer = ShapeData.GetActiveLayer(out int _);
+      TerrainLayer layer = Runtime.ShapeData.GetActiveLayer(out int _);
       List<Polyline> cuttingPolylines = layer.CuttingPolylines;
       List<Polyline> unionPolylines = layer.UnionPolylines;
 
@@ -347,7 +347,7 @@ namespace Welrolor
       Runtime.HighlightDrapingMesh = false;
       List<Brep> drapingBreps = [];
       List<Brep> innerBreps = [];
-      IEnumerable<Point3d> controlPoints = ShapeData.GetActiveLayer(out int _).DrapingControlPoints.SelectMany(x => x);
+      IEnumerable<Point3d> controlPoints = Runtime.ShapeData.GetActiveLayer(out int _).DrapingControlPoints.SelectMany(x => x);
 
       foreach (var poly in _polygons)
       {
@@ -363,7 +363,7 @@ namespace Welrolor
         }
 
         drapingBreps.Add(Geometry.CreateSimplePatch(poly, containedPoints));
-        if (Presets.BakeWithCurves.Active)
+        if (Runtime.Presets.BakeWithCurves.Active)
         {
           var guid = RhinoDoc.ActiveDoc.Objects.AddPolyline(poly);
           drapingCurvesGuids.Add(guid);
@@ -382,7 +382,7 @@ namespace Welrolor
         foreach (Polyline innerCurve in group.InnerCuttingBoundaries)
         {
           innerBreps.Add(Geometry.CreateSimplePatch(innerCurve, null));
-          if (Presets.BakeWithCurves.Active)
+          if (Runtime.Presets.BakeWithCurves.Active)
           {
             var guid = RhinoDoc.ActiveDoc.Objects.AddPolyline(innerCurve);
             innerBrepCurvesGuids.Add(guid);
@@ -412,7 +412,7 @@ namespace Welrolor
           if (exclusiveBrep != null && exclusiveBrep.IsValid)
           {
             innerBreps.Add(exclusiveBrep);
-            if (Presets.BakeWithCurves.Active)
+            if (Runtime.Presets.BakeWithCurves.Active)
             {
               var guid = RhinoDoc.ActiveDoc.Objects.AddPolyline(exclusiveCurve);
               innerBrepCurvesGuids.Add(guid);

@@ -1202,6 +1202,12 @@ namespace Welrolor {
             }
         }
         
+        public static string Railing {
+            get {
+                return ResourceManager.GetString("Railing", resourceCulture);
+            }
+        }
+        
         public static string Ramp {
             get {
                 return ResourceManager.GetString("Ramp", resourceCulture);
@@ -1391,6 +1397,12 @@ namespace Welrolor {
         public static string Select_Points_and_Curves {
             get {
                 return ResourceManager.GetString("Select Points and Curves", resourceCulture);
+            }
+        }
+        
+        public static string Select_Railing_Preset {
+            get {
+                return ResourceManager.GetString("Select Railing Preset", resourceCulture);
             }
         }
         

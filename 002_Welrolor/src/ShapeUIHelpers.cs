@@ -266,7 +266,7 @@ namespace Welrolor
                 return buttonLayout;
 
             // Get the different values of the enum and assign one button per value, but BE MINDFUL OF EXCEPTIONS
-            Array enumValues = Enum.GetValues(enumProperty.PropertyType);
+            System.Array enumValues = Enum.GetValues(enumProperty.PropertyType);
             var buttonValues = new List<object>();
             foreach (object enumValue in enumValues)
                 if (exceptions == null || !exceptions.Contains(enumValue.ToString())) buttonValues.Add(enumValue);

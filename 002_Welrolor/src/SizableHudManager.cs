@@ -65,7 +65,7 @@ internal sealed class SizableHudManager {
  private bool _editing;
  private SizableHandle _editHandle;
  private NumericalBinding _editBinding;
- private TextBox _editBox;
+ private Eto.Forms.TextBox _editBox;
  private Form _editForm;
  // #### END STEP 5 ####
 
@@ -404,12 +404,12 @@ internal sealed class SizableHudManager {
   // EditFontSize to the right and 10 pixels up.
   var x = rect.Left + viewportPt.X + EditFontSize;
   var y = rect.Top + viewportPt.Y - 10;
-  _editBox = new TextBox {
+  _editBox = new Eto.Forms.TextBox {
    Text = binding.CurrentValue.ToString("0.###", CultureInfo.InvariantCulture),
    Width = EditBoxWidth,
    Height = EditBoxHeight,
    BackgroundColor = Eto.Drawing.Color.FromArgb(250, 250, 250, 255),
-   TextColor = Colors.Black,
+   TextColor = Eto.Drawing.Colors.Black,
    Font = new Eto.Drawing.Font(SystemFont.Default, EditFontSize),
    Size = new Size(EditBoxWidth, EditBoxHeight),
   };

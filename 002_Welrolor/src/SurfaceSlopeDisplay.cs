@@ -4,7 +4,6 @@ using Rhino.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UI = Rhino.UI;
 
 namespace Welrolor
 {

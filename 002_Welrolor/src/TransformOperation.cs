@@ -12,6 +12,7 @@ namespace Welrolor
         ModifyingCustomCurveBinding,
         Transforming,
         Copying,
-        Undoing
+        Undoing,
+        ReplacingCustomCurveWithCustomCurveWhileTransform
     }
 }

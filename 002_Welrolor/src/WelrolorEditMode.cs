@@ -20,6 +20,11 @@ namespace Welrolor
 {
     public class WelrolorEditMode
     {
+        /// <summary>
+        /// No edit mode: a cursor that follows none holds this (null).
+        /// </summary>
+        public static readonly WelrolorEditMode None = null;
+
         public double AnimatedOffset = 0;
 
         public bool StopDetectingHover = false;

@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using static Welrolor.Runtime;
 using UI;
 using Expander = UI.Expander;
+using Label = UI.Label;
 
 namespace Welrolor
 {
@@ -92,7 +93,7 @@ namespace Welrolor
             Rhino.UI.Panels.Show += Panels_Show;
 
 
-            WelrolorEditMode.MouseMode = MouseMode.Grab;
+            Runtime.WelrolorEditMode.MouseMode = MouseMode.Grab;
             // The panel registers itself with Interface before SetContent builds the content.
             Interface.ShapePanel = this;
             SetContent();
@@ -201,7 +202,7 @@ namespace Welrolor
                   .SetClickAction(button => {
                       // Opens the property panel for the first terrain; this panel only ever uses
                       // index 0 of ShapeData.Terrain.
-                      Interface.CreateOrUpdatePropertyPanel(ShapeData.Terrain[0] as Terrain);
+                      Interface.CreateOrUpdatePropertyPanel(Runtime.ShapeData.Terrain[0] as Terrain);
                   })
                  .Build();
 
@@ -221,9 +222,9 @@ namespace Welrolor
                 .SetClickAction(button =>
                 {
                     // Baking does nothing when no terrain is set.
-                    if (ShapeData.Terrain.Count > 0)
+                    if (Runtime.ShapeData.Terrain.Count > 0)
                     {
-                        (ShapeData.Terrain[0] as Terrain).Bake();
+                        (Runtime.ShapeData.Terrain[0] as Terrain).Bake();
                     }
                 })
                 .Build();
@@ -280,12 +281,12 @@ namespace Welrolor
                 {
                     TerrainLayer layer = new TerrainLayer()
                     {
-                        Name = new StringBinding() { Text = "Layer " + ShapeUIHelpers.GetNextUniqueIndex(ShapeData.LayersCollection) },
+                        Name = new StringBinding() { Text = "Layer " + ShapeUIHelpers.GetNextUniqueIndex(Runtime.ShapeData.LayersCollection) },
                         Active = new BooleanBinding { Active = true }
                     };
 
                     // New layers are inserted at index 0, so the newest layer is listed first.
-                    ShapeData.LayersCollection.Insert(0, layer);
+                    Runtime.ShapeData.LayersCollection.Insert(0, layer);
                     ScrollablePanel?.RefreshContent();
 
                 })
@@ -306,7 +307,7 @@ namespace Welrolor
                     // the header fall back to the "Click To Set A Terrain!" button on refresh.
                     if(terrain.CustomTerrain == null)
                     {
-                        ShapeData.Terrain.Clear();
+                        Runtime.ShapeData.Terrain.Clear();
                         ScrollablePanel?.RefreshContent();
                     }
                     else
@@ -345,7 +346,7 @@ namespace Welrolor
         {
             // With no terrain, the header is replaced by a single button that runs the
             // Welrolor_AddTerrain command, and the method returns before any terrain is read.
-            if (ShapeData.Terrain.Count == 0)
+            if (Runtime.ShapeData.Terrain.Count == 0)
             {
                 var label = new LabelBuilder("Click To Set A Terrain!").AddStyle(LabelFont.SubHeader).SetTextColor(Settings.Instance.Colors.TextOnPopupMenuColor).Build();
                 var btn = new CustomButtonBuilder(label)
@@ -364,7 +365,7 @@ namespace Welrolor
 
 
 
-            Terrain terrain = ShapeData.Terrain[0] as Terrain;
+            Terrain terrain = Runtime.ShapeData.Terrain[0] as Terrain;
 
             TerrainItemContent.Content = CreateTerrainHeader(terrain);
 
@@ -374,7 +375,7 @@ namespace Welrolor
         {
             // Clicking empty space in the outliner deselects every feature, skipping null entries,
             // and then asks the property panel to match the new selection.
-            foreach (var fb in ShapeData.GetAllFeatureBases())
+            foreach (var fb in Runtime.ShapeData.GetAllFeatureBases())
             {
                 if (fb != null)
                 {
@@ -408,7 +409,7 @@ namespace Welrolor
             // instance is kept and only its Content is swapped later.
             UpdateTerrainButton();
             // Create and configure the DraggableLayout
-            LayerDraggable = new DraggableLayoutBuilder(ShapeData.LayersCollection)
+            LayerDraggable = new DraggableLayoutBuilder(Runtime.ShapeData.LayersCollection)
                 .AddText("Name", LabelFont.Bold)
                 .SetHoverColor(Settings.Instance.Colors.ButtonColorMedium)
                 .AddVisibilityButton("Visible")

@@ -144,21 +144,21 @@ public class WelrolorRampArcGetPoint : GetPoint
     {
         base.OnDynamicDraw(e);
 
-        e.Display.DrawCurve(_boundary, Presets.Colors.CurveColor, 2);
+        e.Display.DrawCurve(_boundary, Runtime.Presets.Colors.CurveColor, 2);
 
         if (FixedArc is not null)
-            e.Display.DrawCurve(FixedArc, Presets.Colors.CurveSegmentHighlightLighter, 5);
+            e.Display.DrawCurve(FixedArc, Runtime.Presets.Colors.CurveSegmentHighlightLighter, 5);
 
         if (AnchorParameter < 0.0)
         {
-            e.Display.DrawPoint(e.CurrentPoint, PointStyle.RoundSimple, 5, Presets.Colors.HighlightColor);
+            e.Display.DrawPoint(e.CurrentPoint, PointStyle.RoundSimple, 5, Runtime.Presets.Colors.HighlightColor);
             return;
         }
 
         var anchor = _boundary.PointAt(_boundary.Domain.ParameterAt(AnchorParameter));
 
-        e.Display.DrawPoint(anchor, PointStyle.RoundSimple, 5, Presets.Colors.HighlightColor);
-        e.Display.DrawPoint(e.CurrentPoint, PointStyle.RoundSimple, 5, Presets.Colors.HighlightColor);
+        e.Display.DrawPoint(anchor, PointStyle.RoundSimple, 5, Runtime.Presets.Colors.HighlightColor);
+        e.Display.DrawPoint(e.CurrentPoint, PointStyle.RoundSimple, 5, Runtime.Presets.Colors.HighlightColor);
 
         var picked = ParameterAt(e.CurrentPoint);
 
@@ -170,6 +170,6 @@ public class WelrolorRampArcGetPoint : GetPoint
         var preview = WelrolorRamp.ForwardArc(_boundary, first, second, _tolerance);
 
         if (preview is not null)
-            e.Display.DrawCurve(preview, Presets.Colors.CurveSegmentHighlight, 5);
+            e.Display.DrawCurve(preview, Runtime.Presets.Colors.CurveSegmentHighlight, 5);
     }
 }

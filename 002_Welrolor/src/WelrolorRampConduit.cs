@@ -134,16 +134,16 @@ public class WelrolorRampConduit : DisplayConduit
         if (Ramp is null) return;
 
         // Built once and kept; Teardown clears it.
-        _material ??= new DisplayMaterial(Presets.Colors.CurveColor, 0.35) { IsTwoSided = true, BackDiffuse = Presets.Colors.CurveColor };
+        _material ??= new DisplayMaterial(Runtime.Presets.Colors.CurveColor, 0.35) { IsTwoSided = true, BackDiffuse = Runtime.Presets.Colors.CurveColor };
 
         if (Ramp.PreviewMesh is not null && Ramp.PreviewMesh.Faces.Count > 0)
         {
             e.Display.DrawMeshShaded(Ramp.PreviewMesh, _material);
-            e.Display.DrawMeshWires(Ramp.PreviewMesh, Presets.Colors.ControlPointColorInactive, 1);
+            e.Display.DrawMeshWires(Ramp.PreviewMesh, Runtime.Presets.Colors.ControlPointColorInactive, 1);
         }
 
         if (Ramp.CenterRibline is not null)
-            e.Display.DrawCurve(Ramp.CenterRibline, Ramp.IsCurveMode ? Presets.Colors.CurveColor : Presets.Colors.CurveSegmentHighlightLighter, Ramp.IsCurveMode ? 3 : 2);
+            e.Display.DrawCurve(Ramp.CenterRibline, Ramp.IsCurveMode ? Runtime.Presets.Colors.CurveColor : Runtime.Presets.Colors.CurveSegmentHighlightLighter, Ramp.IsCurveMode ? 3 : 2);
 
         DrawEdge(e, Ramp.Edge1Curve, false);
         DrawEdge(e, Ramp.Edge2Curve, false);
@@ -165,15 +165,15 @@ public class WelrolorRampConduit : DisplayConduit
 
         WelrolorRampCursor.Draw(e, VerticalCursorPoint);
 
-        e.Display.DrawPoint(VerticalCursorPoint, PointStyle.RoundSimple, 7, Presets.Colors.PointBorderColor);
-        e.Display.DrawPoint(VerticalCursorPoint, PointStyle.RoundSimple, 5, Presets.Colors.HighlightColor);
+        e.Display.DrawPoint(VerticalCursorPoint, PointStyle.RoundSimple, 7, Runtime.Presets.Colors.PointBorderColor);
+        e.Display.DrawPoint(VerticalCursorPoint, PointStyle.RoundSimple, 5, Runtime.Presets.Colors.HighlightColor);
     }
 
     private void DrawEdge(DrawEventArgs e, Curve curve, bool highlighted)
     {
         if (curve is null) return;
 
-        var color = highlighted ? Presets.Colors.CurveSegmentHighlight : Presets.Colors.CurveColor;
+        var color = highlighted ? Runtime.Presets.Colors.CurveSegmentHighlight : Runtime.Presets.Colors.CurveColor;
 
         e.Display.DrawCurve(curve, color, highlighted ? 5 : 3);
     }
@@ -182,8 +182,8 @@ public class WelrolorRampConduit : DisplayConduit
     {
         if (point == Point3d.Unset) return;
 
-        e.Display.DrawPoint(point, PointStyle.RoundSimple, 7, Presets.Colors.PointBorderColor);
-        e.Display.DrawPoint(point, PointStyle.RoundSimple, 5, highlighted ? Presets.Colors.CurveSegmentHighlight : Presets.Colors.HighlightColor);
+        e.Display.DrawPoint(point, PointStyle.RoundSimple, 7, Runtime.Presets.Colors.PointBorderColor);
+        e.Display.DrawPoint(point, PointStyle.RoundSimple, 5, highlighted ? Runtime.Presets.Colors.CurveSegmentHighlight : Runtime.Presets.Colors.HighlightColor);
     }
 
     private void DrawLabels(DrawEventArgs e)
@@ -205,12 +205,12 @@ public class WelrolorRampConduit : DisplayConduit
         // label.
         if (SlopeLabel is not null && StartElevationLabel is not null && _labelVersion == Ramp.Version) return;
 
-        UI.Units.ConvertUnit(ShapeData.FontSize.CurrentValue, ShapeData.FontSize.Unit, DocumentUnit.Unit, out var size);
+        UI.Units.ConvertUnit(Runtime.ShapeData.FontSize.CurrentValue, Runtime.ShapeData.FontSize.Unit, DocumentUnit.Unit, out var size);
 
         // A zero or failed font size falls back to 0.5 metres.
         if (!(size > 0.0)) UI.Units.ConvertUnit(0.5, UI.Unit.Meter, DocumentUnit.Unit, out size);
 
-        var color = Presets.Colors.CurveColor;
+        var color = Runtime.Presets.Colors.CurveColor;
 
         var slope = TextBox.CreateSlopeTextBox(size, Ramp.CenterRibline, color, e);
         slope.Text = Ramp.SlopeText;
@@ -244,7 +244,7 @@ public class WelrolorRampConduit : DisplayConduit
         // The hover frame is 25% larger than the text bounds so it clears the text.
         highlight.Transform(Transform.Scale(center, 1.25));
 
-        e.Display.DrawPolyline(highlight, Presets.Colors.CurveSegmentHighlight, 2);
+        e.Display.DrawPolyline(highlight, Runtime.Presets.Colors.CurveSegmentHighlight, 2);
     }
 
     public void Teardown()

@@ -57,7 +57,7 @@ internal static class WelrolorRampCursor
         var shift = Transform.Translation(new Vector3d(0.0, Runtime.WelrolorEditMode.AnimatedOffset, 0.0));
         var scale = Transform.Scale(Point3d.Origin, size);
 
-        var color = Presets.Colors.CursorColor;
+        var color = Runtime.Presets.Colors.CursorColor;
 
         for (var i = 0; i < Sides; i++)
         {

@@ -343,7 +343,7 @@ public class WelrolorRampGetPoint : GetPoint
         if (e.Source.OsnapEventType != Rhino.ApplicationSettings.OsnapModes.None)
         {
             e.Display.DrawDottedLine(new Line(target, e.CurrentPoint), Color.Black);
-            e.Display.DrawPoint(e.CurrentPoint, PointStyle.RoundSimple, 3, Presets.Colors.CurveSegmentHighlight);
+            e.Display.DrawPoint(e.CurrentPoint, PointStyle.RoundSimple, 3, Runtime.Presets.Colors.CurveSegmentHighlight);
         }
     }
 }

@@ -1456,7 +1456,7 @@ namespace Welrolor
             {
                 Width = 520,
                 Height = 320,
-                Font = Fonts.Monospace(10),
+                Font = Eto.Drawing.Fonts.Monospace(10),
                 Wrap = false,
             };
             var confirmButton = new Button { Text = "Create" };
@@ -1535,7 +1535,7 @@ namespace Welrolor
             var codeArea = new TextArea
             {
                 Text = content,
-                Font = Fonts.Monospace(10),
+                Font = Eto.Drawing.Fonts.Monospace(10),
                 Wrap = false,
                 Width = 460,
                 Height = -1, // fills available height; scroll handles overflow

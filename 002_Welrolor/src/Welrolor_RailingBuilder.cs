@@ -293,7 +293,7 @@ namespace Welrolor
 			// blank on open.
 			name = string.IsNullOrEmpty(initial) ? "Railing" : initial;
 
-			var box = new TextBox { Text = name, Width = 240 };
+			var box = new Eto.Forms.TextBox { Text = name, Width = 240 };
 			box.SelectAll();
 
 			var okButton = new Button { Text = "Save" };

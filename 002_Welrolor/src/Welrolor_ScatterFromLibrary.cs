@@ -54,8 +54,8 @@ public class Welrolor_ScatterFromLibrary : Command
     {
         // The previous Alt widget state is saved so the finally block can restore it, even when
         // the command exits early.
-        bool altWasEnabled = Presets.IsAltWidgetEnabled.Active;
-        Presets.IsAltWidgetEnabled.Active = true;
+        bool altWasEnabled = Runtime.Presets.IsAltWidgetEnabled.Active;
+        Runtime.Presets.IsAltWidgetEnabled.Active = true;
 
         try
         {
@@ -67,9 +67,9 @@ public class Welrolor_ScatterFromLibrary : Command
             Mesh terrainMesh;
             // An existing terrain takes precedence, and a copy of its working mesh is used so
             // scattering never edits the terrain itself.
-            if (ShapeData.Terrain.Any())
+            if (Runtime.ShapeData.Terrain.Any())
             {
-                terrainMesh = (ShapeData.Terrain[0] as Terrain).WorkingMesh.DuplicateMesh();
+                terrainMesh = (Runtime.ShapeData.Terrain[0] as Terrain).WorkingMesh.DuplicateMesh();
             }
             else
             {
@@ -180,7 +180,7 @@ public class Welrolor_ScatterFromLibrary : Command
             callback?.Cleanup();
             Runtime.CursorShown = true;
 
-            Presets.IsAltWidgetEnabled.Active = altWasEnabled;
+            Runtime.Presets.IsAltWidgetEnabled.Active = altWasEnabled;
         }
 
         // Selection runs after cleanup so that temporary instances are already gone and only

@@ -14,7 +14,6 @@ using Rhino.Commands;
 using Rhino.Geometry;
 using Welrolor.AssetLibrary;
 using Command = Rhino.Commands.Command;
-using Style = Rhino.Commands.Style;
 
 namespace Welrolor
 {

@@ -1,27 +1,107 @@
 // Stand-in for the user's hand on Eto controls (`@click TEXT` of the host script):
-// finds a shown control by its Text or ToolTip and raises its mouse and click events.
+// finds a shown control by its Text or ToolTip and raises its mouse and click events
+// through Eto's public callbacks.
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using Eto.Drawing;
+using Eto.Forms;
 
 namespace Rhino.UI
 {
   public static class HeadlessClick
   {
-    static readonly List<Eto.Forms.Control> roots = new List<Eto.Forms.Control>();
+    static readonly List<Control> roots = new List<Control>();
 
-    public static void AddRoot(Eto.Forms.Control control)
+    public static void AddRoot(Control control)
     {
       if (control != null && !roots.Contains(control))
         roots.Add(control);
     }
 
-    public static void RemoveRoot(Eto.Forms.Control control)
+    public static void RemoveRoot(Control control)
     {
       roots.Remove(control);
     }
 
     public static bool Click(string text)
     {
+      var seen = new HashSet<Control>();
+      foreach (var root in HeadlessWindows.Shown.Cast<Control>().Concat(roots).ToList())
+      {
+        var control = Find(root, text, seen);
+        if (control != null)
+        {
+          Press(control);
+          return true;
+        }
+      }
       return false;
+    }
+
+    static Control Find(Control control, string text, HashSet<Control> seen)
+    {
+      if (control == null || !seen.Add(control) || !control.Visible)
+        return null;
+      if (TextOf(control) == text || control.ToolTip == text)
+        return control;
+      foreach (var child in Children(control))
+      {
+        var found = Find(child, text, seen);
+        if (found != null)
+          return found;
+      }
+      return null;
+    }
+
+    // The control's own Text property (Eto's or a custom control's), if it has one.
+    static string TextOf(Control control)
+    {
+      for (var type = control.GetType(); type != null; type = type.BaseType)
+      {
+        var property = type.GetProperty("Text", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly);
+        if (property != null && property.PropertyType == typeof(string) && property.GetIndexParameters().Length == 0 && property.CanRead)
+          return (string)property.GetValue(control);
+      }
+      return null;
+    }
+
+    // Eto's logical children and the controls it shows for them.
+    static IEnumerable<Control> Children(Control control)
+    {
+      if (control is Panel panel && panel.Content != null)
+        yield return panel.Content;
+      if (control is TableLayout table)
+        foreach (var row in table.Rows)
+          foreach (var cell in row.Cells)
+            if (cell.Control != null)
+              yield return cell.Control;
+      if (control is StackLayout stack)
+        foreach (var item in stack.Items)
+          if (item.Control != null)
+            yield return item.Control;
+      if (control is Container container)
+      {
+        foreach (var child in container.Controls)
+          yield return child;
+        foreach (var child in container.VisualControls)
+          yield return child;
+      }
+    }
+
+    static void Press(Control control)
+    {
+      var callback = (Control.ICallback)((Eto.ICallbackSource)control).Callback;
+      var center = new PointF(control.Width / 2f, control.Height / 2f);
+      callback.OnMouseDown(control, new MouseEventArgs(MouseButtons.Primary, Keys.None, center));
+      callback.OnMouseUp(control, new MouseEventArgs(MouseButtons.Primary, Keys.None, center));
+      if (control is Button button)
+        ((Button.ICallback)((Eto.ICallbackSource)button).Callback).OnClick(button, EventArgs.Empty);
+      else if (control is CheckBox checkBox)
+      {
+        checkBox.Checked = !(checkBox.Checked ?? false);
+        ((CheckBox.ICallback)((Eto.ICallbackSource)checkBox).Callback).OnCheckedChanged(checkBox, EventArgs.Empty);
+      }
     }
   }
 }

@@ -89,18 +89,29 @@ namespace Rhino.UI
       }
     }
 
+    // Mouse down and up go to the control and, while no one handles them, on to its parents
+    // (as a click on a child reaches the control holding it); then the control's own click.
     static void Press(Control control)
     {
-      var callback = (Control.ICallback)((Eto.ICallbackSource)control).Callback;
-      var center = new PointF(control.Width / 2f, control.Height / 2f);
-      callback.OnMouseDown(control, new MouseEventArgs(MouseButtons.Primary, Keys.None, center));
-      callback.OnMouseUp(control, new MouseEventArgs(MouseButtons.Primary, Keys.None, center));
+      Raise(control, (callback, c, e) => callback.OnMouseDown(c, e));
+      Raise(control, (callback, c, e) => callback.OnMouseUp(c, e));
       if (control is Button button)
         ((Button.ICallback)((Eto.ICallbackSource)button).Callback).OnClick(button, EventArgs.Empty);
       else if (control is CheckBox checkBox)
       {
         checkBox.Checked = !(checkBox.Checked ?? false);
         ((CheckBox.ICallback)((Eto.ICallbackSource)checkBox).Callback).OnCheckedChanged(checkBox, EventArgs.Empty);
+      }
+    }
+
+    static void Raise(Control control, Action<Control.ICallback, Control, MouseEventArgs> raise)
+    {
+      for (var c = control; c != null; c = c.Parent)
+      {
+        var e = new MouseEventArgs(MouseButtons.Primary, Keys.None, new PointF(c.Width / 2f, c.Height / 2f));
+        raise((Control.ICallback)((Eto.ICallbackSource)c).Callback, c, e);
+        if (e.Handled)
+          return;
       }
     }
   }

@@ -17,7 +17,10 @@ namespace Example
   {
     static int Main(string[] args)
     {
-      Eto.Platform.Initialize(new Rhino.UI.HeadlessPlatform());
+      // Rhino hands Eto its platform and attaches an application to its own loop.
+      var platform = new Rhino.UI.HeadlessPlatform();
+      Eto.Platform.Initialize(platform);
+      new Eto.Forms.Application(platform).Attach();
 
       var dir = Path.GetDirectoryName(typeof(Program).Assembly.Location);
       var code = HostPlugIns.Load(Path.Combine(dir, "Welrolor.dll"), out var message);

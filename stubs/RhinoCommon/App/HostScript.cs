@@ -9,6 +9,9 @@ using Rhino.Geometry;
 
 namespace Rhino
 {
+  /// <summary>What a hand word did for the running getter.</summary>
+  internal enum HandResult { None, Picked, Escape, Enter }
+
   internal static class HostScript
   {
     // One source per RunScript call; a nested RunScript reads its own words first.
@@ -125,13 +128,14 @@ namespace Rhino
 
     /// <summary>
     /// The user's hands: @down/@move/@up x,y,z, @key NAME, @click TEXT. The argument is the next
-    /// word. The running GetPoint, if any, gets the mouse too; the answer says when it picked.
+    /// word. The running GetPoint, if any, gets the mouse too; the answer says when it picked,
+    /// or that Escape or Enter was pressed (which end a running getter).
     /// </summary>
-    internal static Input.Custom.GetPoint.MouseResult Hand(string word, Input.Custom.GetPoint getPoint)
+    internal static HandResult Hand(string word, Input.Custom.GetPoint getPoint)
     {
       string what = word.Substring(1).ToLowerInvariant();
       string arg = NextWord();
-      if (arg == null) return Input.Custom.GetPoint.MouseResult.None;
+      if (arg == null) return HandResult.None;
       switch (what)
       {
         case "down":
@@ -140,23 +144,23 @@ namespace Rhino
           if (!TryParsePoint(arg, out var point))
           {
             RhinoApp.WriteLine("@" + what + ": not a point: " + arg);
-            return Input.Custom.GetPoint.MouseResult.None;
+            return HandResult.None;
           }
           return Mouse(what, point, getPoint);
         case "key":
-          RhinoApp.PressKey(arg);
-          return Input.Custom.GetPoint.MouseResult.None;
+          int key = RhinoApp.PressKey(arg);
+          return key == 27 ? HandResult.Escape : key == 13 ? HandResult.Enter : HandResult.None;
         case "click":
           if (!UI.HeadlessClick.Click(arg))
             RhinoApp.WriteLine("@click: nothing shown is called " + arg);
-          return Input.Custom.GetPoint.MouseResult.None;
+          return HandResult.None;
         default:
           RhinoApp.WriteLine("Unknown hand word: " + word);
-          return Input.Custom.GetPoint.MouseResult.None;
+          return HandResult.None;
       }
     }
 
-    static Input.Custom.GetPoint.MouseResult Mouse(string what, Point3d world, Input.Custom.GetPoint getPoint)
+    static HandResult Mouse(string what, Point3d world, Input.Custom.GetPoint getPoint)
     {
       var doc = RhinoDoc.ActiveDoc;
       var view = doc.Views.ActiveView;
@@ -173,7 +177,7 @@ namespace Rhino
       if (what == "down" || what == "up") button = UI.MouseButton.Left;
       var args = new UI.MouseCallbackEventArgs(view, screen, button);
       UI.MouseCallback.Raise(what, args);
-      var result = Input.Custom.GetPoint.MouseResult.None;
+      var result = HandResult.None;
       if (getPoint != null && !args.Cancel)
         result = getPoint.HostMouse(what, world, viewport, screen, mouseDown || what == "up");
       if (what == "up") mouseDown = false;

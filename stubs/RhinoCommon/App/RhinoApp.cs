@@ -46,7 +46,7 @@ namespace Rhino
         words.Add("Enter");
       }
       words.RemoveAt(words.Count - 1);
-      if (appendReturn) words.Add("Enter");
+      if (appendReturn && (words.Count == 0 || words[words.Count - 1] != "Enter")) words.Add("Enter");
       HostScript.PushFront(words);
     }
 
@@ -70,8 +70,8 @@ namespace Rhino
       Idle?.Invoke(null, EventArgs.Empty);
     }
 
-    /// <summary>`@key NAME`: a key by its name (Escape, Enter, Shift, Ctrl, Alt, Tab, letters ...).</summary>
-    internal static void PressKey(string name)
+    /// <summary>`@key NAME`: a key by its name (Escape, Enter, Shift, Ctrl, Alt, Tab, letters ...); gives its key code.</summary>
+    internal static int PressKey(string name)
     {
       int code;
       switch (name.ToLowerInvariant())
@@ -83,11 +83,12 @@ namespace Rhino
         case "enter": case "return": code = 13; break;
         default:
           if (Enum.TryParse(name, true, out System.Windows.Forms.Keys key)) code = (int)key;
-          else { WriteLine("@key: unknown key " + name); return; }
+          else { WriteLine("@key: unknown key " + name); return 0; }
           break;
       }
       KeyboardEvent?.Invoke(code);
       if (code == 27) EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
+      return code;
     }
   }
 

@@ -260,11 +260,18 @@ namespace Rhino.Input.Custom
     }
 
     /// <summary>A mouse word for this getter: true when it answers.</summary>
-    internal virtual bool TakeHand(string word, out GetResult answer)
+    internal virtual bool TakeHand(string word, out GetResult answer) => HandAnswer(HostScript.Hand(word, null), out answer);
+
+    /// <summary>Escape cancels, Enter accepts; a picked point is the point.</summary>
+    internal bool HandAnswer(HandResult hand, out GetResult answer)
     {
-      HostScript.Hand(word, null);
-      answer = GetResult.NoResult;
-      return false;
+      switch (hand)
+      {
+        case HandResult.Picked: answer = GetResult.Point; return true;
+        case HandResult.Escape: answer = GetResult.Cancel; return true;
+        case HandResult.Enter: answer = OnEnter(); return true;
+        default: answer = GetResult.NoResult; return false;
+      }
     }
 
     /// <summary>What Enter answers.</summary>

@@ -47,8 +47,6 @@ namespace Rhino.Input.Custom
 
   public class GetPoint : GetBaseClass
   {
-    internal enum MouseResult { None, Picked }
-
     readonly List<Point3d> snapPoints = new List<Point3d>();
     Plane? planeConstraint;
     Curve curveConstraint;
@@ -171,16 +169,10 @@ namespace Rhino.Input.Custom
       return true;
     }
 
-    internal override bool TakeHand(string word, out GetResult answer)
-    {
-      answer = GetResult.NoResult;
-      if (HostScript.Hand(word, this) != MouseResult.Picked) return false;
-      answer = GetResult.Point;
-      return true;
-    }
+    internal override bool TakeHand(string word, out GetResult answer) => HandAnswer(HostScript.Hand(word, this), out answer);
 
     /// <summary>The host's mouse at a world point: the overrides run; a click picks the point.</summary>
-    internal MouseResult HostMouse(string what, Point3d world, Display.RhinoViewport viewport, System.Drawing.Point screen, bool leftDown)
+    internal HandResult HostMouse(string what, Point3d world, Display.RhinoViewport viewport, System.Drawing.Point screen, bool leftDown)
     {
       var p = Constrained(world);
       var args = new GetPointMouseEventArgs(this, viewport, screen, p, leftDown);
@@ -189,18 +181,18 @@ namespace Rhino.Input.Custom
         case "move":
           OnMouseMove(args);
           OnDynamicDraw(new GetPointDrawEventArgs(this, viewport, p));
-          return MouseResult.None;
+          return HandResult.None;
         case "down":
           OnMouseDown(args);
-          if (pickOnMouseUp) return MouseResult.None;
+          if (pickOnMouseUp) return HandResult.None;
           point = p;
-          return MouseResult.Picked;
+          return HandResult.Picked;
         case "up":
-          if (!pickOnMouseUp) return MouseResult.None;
+          if (!pickOnMouseUp) return HandResult.None;
           point = p;
-          return MouseResult.Picked;
+          return HandResult.Picked;
         default:
-          return MouseResult.None;
+          return HandResult.None;
       }
     }
   }

@@ -54,7 +54,7 @@ namespace Rhino.UI
           {
             closed = false;
             HeadlessWindows.Add(shown);
-            (ControlCallback(shown))?.OnShown(shown, EventArgs.Empty);
+            ControlCallback(shown)?.OnShown(shown, EventArgs.Empty);
             return null;
           }
           break;

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace Rhino.Geometry
 {
-    public class RTree
+    public class RTree : IDisposable
     {
         readonly List<(BoundingBox box, int id)> _items = new List<(BoundingBox, int)>();
 
@@ -23,6 +23,11 @@ namespace Rhino.Geometry
                 t.Insert(Geo.Box(new[] { mesh.V[f[0]], mesh.V[f[1]], mesh.V[f[2]], mesh.V[f[3]] }), i);
             }
             return t;
+        }
+
+        public void Dispose()
+        {
+            _items.Clear();
         }
 
         public bool Insert(BoundingBox box, int elementId)

@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using UI;
+using Rhino.Commands;
 
 namespace Welrolor
 {

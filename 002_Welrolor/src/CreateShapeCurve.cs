@@ -11,6 +11,7 @@ using Rhino.Input.Custom;
 using UI;
 using Color = System.Drawing.Color;
 using Line = Rhino.Geometry.Line;
+using Point = System.Drawing.Point;
 
 namespace Welrolor;
 

@@ -10,6 +10,7 @@ using Rhino.Render;
 using System;
 using UI;
 using System.Diagnostics;
+using ApplicationSettings = Rhino.ApplicationSettings;
 
 namespace Welrolor
 {

@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using Command = Rhino.Commands.Command;
 using static Rhino.Input.Custom.GetOption;
 using static Welrolor.Runtime;
+using Point = Rhino.Geometry.Point;
 
 namespace Welrolor
 {

@@ -7,6 +7,7 @@ using Rhino.Input.Custom;
 using System.Collections.Generic;
 using System.Linq;
 using static Welrolor.Runtime;
+using Rhino.Input;
 
 namespace Welrolor
 {

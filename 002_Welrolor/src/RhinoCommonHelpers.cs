@@ -10,6 +10,7 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input.Custom;
 using Rhino.Runtime;
+using Rhino.Input;
 
 namespace Welrolor
 {

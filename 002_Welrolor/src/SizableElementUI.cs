@@ -12,6 +12,7 @@ using Font = Eto.Drawing.Font;
 using Color = Eto.Drawing.Color;
 using Window = Eto.Forms.Window;
 using Padding = Eto.Drawing.Padding;
+using Point = Eto.Drawing.Point;
 
 namespace Welrolor
 {

@@ -898,7 +898,7 @@ namespace Welrolor
             // A null or empty initial value shows "Sizable". When the user cancels, name still
             // holds that initial text but the method returns false.
             name = string.IsNullOrEmpty(initial) ? "Sizable" : initial;
-            var box = new TextBox { Text = name, Width = 240 };
+            var box = new Eto.Forms.TextBox { Text = name, Width = 240 };
             box.SelectAll();
             var saveBtn = new Button { Text = "Save" };
             var cancelBtn = new Button { Text = "Cancel" };

@@ -13,13 +13,13 @@ using System.Collections;
 
 namespace Welrolor
 {
-    public class ShapeUIHelpers
+    public static class ShapeUIHelpers
     {
         public static int LabelFirstColumnWidth = 110;
         public static Eto.Drawing.Padding SidePanelLayoutPadding = new Eto.Drawing.Padding(UI.Settings.Instance.General.DraggableLayoutOffset + 5, 2, 12, 2);
         public static Eto.Drawing.Size SidePanelLayoutSpacing = new Eto.Drawing.Size(5, 2);
 
-        public static Vec4[] ConvertToVec4(System.Drawing.Color[] colors)
+        public static Vec4[] ConvertToVec4(this System.Drawing.Color[] colors)
         {
             Vec4[] vecColors = new Vec4[colors.Length];
 
@@ -37,7 +37,7 @@ namespace Welrolor
             return vecColors;
         }
 
-        public static Vec4 ConvertToVec4(Eto.Drawing.Color colors)
+        public static Vec4 ConvertToVec4(this Eto.Drawing.Color colors)
         {
             // Eto colour channels are already floats in 0..1, so unlike the System.Drawing
             // overload there is no division by 255.

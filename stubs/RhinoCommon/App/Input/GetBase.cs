@@ -186,7 +186,7 @@ namespace Rhino.Input.Custom
 
     public void AcceptUndo(bool enable) => acceptUndo = enable;
 
-    public void EnableTransparentCommands(bool enable) { }
+    public void EnableTransparentCommands(bool enabled) { }
 
     public void SetDefaultNumber(double defaultNumber) => this.defaultNumber = defaultNumber;
 

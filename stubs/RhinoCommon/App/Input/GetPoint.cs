@@ -102,7 +102,7 @@ namespace Rhino.Input.Custom
 
     public void EnableCurveSnapPerpBar(bool drawPerpBarAtSnapPoint, bool drawEndPoints) { }
 
-    public void EnableObjectSnapCursors(bool enable) { }
+    public void EnableObjectSnapCursors(bool on) { }
 
     public void PermitConstraintOptions(bool permit) { }
 

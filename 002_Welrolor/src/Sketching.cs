@@ -9,7 +9,6 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Rhino.UI;
-using Rhino.UI.Gumball;
 using Rhino.Input.Custom;
 
 namespace Welrolor

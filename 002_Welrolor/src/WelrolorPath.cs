@@ -6,7 +6,6 @@ using Rhino.DocObjects;
 using Rhino.DocObjects.Custom;
 using Rhino.FileIO;
 using Rhino.Geometry;
-using Rhino.UI.Gumball;
 
 using System;
 using System.Collections.Generic;

@@ -127,7 +127,8 @@ namespace Rhino
     }
 
     /// <summary>
-    /// The user's hands: @down/@move/@up x,y,z, @key NAME, @click TEXT. The argument is the next
+    /// The user's hands: @down/@move/@up x,y,z (a click with no command running selects the
+    /// object under the point, or deselects all), @key NAME, @click TEXT. The argument is the next
     /// word. The running GetPoint, if any, gets the mouse too; the answer says when it picked,
     /// or that Escape or Enter was pressed (which end a running getter).
     /// </summary>
@@ -180,6 +181,8 @@ namespace Rhino
       var result = HandResult.None;
       if (getPoint != null && !args.Cancel)
         result = getPoint.HostMouse(what, world, viewport, screen, mouseDown || what == "up");
+      else if (getPoint == null && what == "down" && !args.Cancel && !Commands.Command.InCommand() && viewport != null)
+        doc.Objects.ClickSelect(view, viewport, screen, world);
       if (what == "up") mouseDown = false;
       return result;
     }

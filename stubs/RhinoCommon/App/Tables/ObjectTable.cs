@@ -411,6 +411,36 @@ namespace Rhino.DocObjects.Tables
 
     // ---- the host's own ----
 
+    /// <summary>A click in a view with no command running: the nearest object under it is selected, else none.</summary>
+    internal void ClickSelect(Display.RhinoView view, Display.RhinoViewport viewport, System.Drawing.Point screen, Point3d world)
+    {
+      var direction = viewport.CameraDirection;
+      direction.Unitize();
+      var camera = viewport.CameraLocation;
+      using (var pc = new Input.Custom.PickContext())
+      {
+        pc.View = view;
+        pc.PickStyle = Input.Custom.PickStyle.PointPick;
+        pc.PickMode = Input.Custom.PickMode.Shaded;
+        pc.SetPickTransform(viewport.GetPickTransform(screen));
+        pc.PickLine = new Line(world - direction * 1e6, world + direction * 1e6);
+        ObjRef best = null;
+        double bestDepth = double.PositiveInfinity;
+        foreach (var r in PickObjects(pc))
+        {
+          var o = r.Object();
+          if (o == null || o.IsLocked) continue;
+          var p = r.SelectionPoint();
+          double depth = p.IsValid ? (p - camera) * direction : double.MaxValue;
+          if (best == null || depth < bestDepth) { best = r; bestDepth = depth; }
+        }
+        var hit = best?.Object();
+        if (hit == null) { UnselectAll(); return; }
+        foreach (var o in Live.Where(o => o.selected && !ReferenceEquals(o, hit))) o.Select(false);
+        hit.Select(true);
+      }
+    }
+
     /// <summary>The live object at a position ("#3" on the command line).</summary>
     internal RhinoObject AtPosition(int position)
     {

@@ -4,6 +4,51 @@ using System.Collections.Generic;
 
 namespace Rhino.Geometry
 {
+    /// <summary>An exact point used as a dictionary key (with a well-spread hash).</summary>
+    internal struct PointKey : IEquatable<PointKey>
+    {
+        readonly double _x, _y, _z;
+
+        public PointKey(Point3d p)
+        {
+            _x = p.X; _y = p.Y; _z = p.Z;
+        }
+
+        public bool Equals(PointKey o) => _x == o._x && _y == o._y && _z == o._z;
+
+        public override bool Equals(object obj) => obj is PointKey k && Equals(k);
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                long h = BitConverter.DoubleToInt64Bits(_x) * 1000003L;
+                h = (h ^ BitConverter.DoubleToInt64Bits(_y)) * 1000003L;
+                h = (h ^ BitConverter.DoubleToInt64Bits(_z)) * 1000003L;
+                return (int)(h ^ (h >> 32));
+            }
+        }
+    }
+
+    /// <summary>Spreads pair keys (two ints in a long) over the hash range.</summary>
+    internal sealed class PairKeyComparer : IEqualityComparer<long>
+    {
+        public static readonly PairKeyComparer Instance = new PairKeyComparer();
+
+        public bool Equals(long a, long b) => a == b;
+
+        public int GetHashCode(long x)
+        {
+            unchecked
+            {
+                ulong z = (ulong)x + 0x9E3779B97F4A7C15UL;
+                z = (z ^ (z >> 30)) * 0xBF58476D1CE4E5B9UL;
+                z = (z ^ (z >> 27)) * 0x94D049BB133111EBUL;
+                return (int)(z ^ (z >> 31));
+            }
+        }
+    }
+
     /// <summary>Plain maths on points used by the stand-in's curves, meshes and breps.</summary>
     internal static class Geo
     {

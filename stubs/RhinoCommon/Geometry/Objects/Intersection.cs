@@ -264,7 +264,7 @@ namespace Rhino.Geometry.Intersect
             }
             if (segs.Count == 0) return null;
             // Chain the segments through their shared crossing keys.
-            var byKey = new Dictionary<long, List<int>>();
+            var byKey = new Dictionary<long, List<int>>(PairKeyComparer.Instance);
             for (int i = 0; i < segs.Count; i++)
             {
                 foreach (var k in new[] { segs[i].a, segs[i].b })

@@ -224,7 +224,7 @@ namespace Rhino.Geometry
             public List<int[]> TopoVertices = new List<int[]>();
             public List<IndexPair> Edges = new List<IndexPair>();
             public List<List<int>> EdgeFaces = new List<List<int>>();
-            public Dictionary<long, int> EdgeIndex = new Dictionary<long, int>();
+            public Dictionary<long, int> EdgeIndex = new Dictionary<long, int>(PairKeyComparer.Instance);
             public List<HashSet<int>> Neighbours = new List<HashSet<int>>();
         }
 
@@ -232,12 +232,12 @@ namespace Rhino.Geometry
         {
             if (_topology != null) return _topology;
             var t = new Topology { VertexToTopo = new int[V.Count] };
-            var groups = new Dictionary<(double, double, double), int>();
+            var groups = new Dictionary<PointKey, int>();
             var members = new List<List<int>>();
             for (int i = 0; i < V.Count; i++)
             {
                 var p = V[i];
-                var k = (p.X, p.Y, p.Z);
+                var k = new PointKey(p);
                 if (!groups.TryGetValue(k, out int g))
                 {
                     g = members.Count;
@@ -389,7 +389,7 @@ namespace Rhino.Geometry
         /// <summary>Merges vertices at the same place (and, when asked, the same normal).</summary>
         internal bool CombineIdentical(bool ignoreNormals)
         {
-            var first = new Dictionary<(double, double, double, float, float, float), int>();
+            var first = new Dictionary<(PointKey, PointKey), int>();
             var map = new int[V.Count];
             var keep = new bool[V.Count];
             bool normals = !ignoreNormals && N.Count == V.Count;
@@ -397,7 +397,7 @@ namespace Rhino.Geometry
             {
                 var p = V[i];
                 var n = normals ? N[i] : default(Vector3f);
-                var k = (p.X, p.Y, p.Z, normals ? n.X : 0f, normals ? n.Y : 0f, normals ? n.Z : 0f);
+                var k = (new PointKey(p), normals ? new PointKey(new Point3d(n.X, n.Y, n.Z)) : default(PointKey));
                 if (first.TryGetValue(k, out int j)) map[i] = j;
                 else { first[k] = i; map[i] = i; keep[i] = true; }
             }
@@ -457,7 +457,7 @@ namespace Rhino.Geometry
         public bool Subdivide()
         {
             ConvertQuadsToTriangles();
-            var mid = new Dictionary<long, int>();
+            var mid = new Dictionary<long, int>(PairKeyComparer.Instance);
             int Mid(int a, int b)
             {
                 long k = Key(a, b);

@@ -92,27 +92,44 @@ namespace Rhino.Geometry
             return Clip(points, ring);
         }
 
+        /// <summary>A bridge a-b that touches no edge (away from its own ends) and runs inside the
+        /// ring and outside the hole.</summary>
         static bool Visible(List<Point3d> pts, List<int> ring, Point3d a, Point3d b, int bIndex, List<Point3d> hole)
         {
+            bool Blocks(Point3d p, Point3d q)
+            {
+                bool pa = Geo.Dist2(p, a) < 1e-24 || Geo.Dist2(p, b) < 1e-24;
+                bool qa = Geo.Dist2(q, a) < 1e-24 || Geo.Dist2(q, b) < 1e-24;
+                if (pa && qa) return false;
+                if (SegmentsCross(a, b, p, q)) return true;
+                // A vertex lying on the bridge blocks it too.
+                if (!pa && OnSegment(a, b, p)) return true;
+                if (!qa && OnSegment(a, b, q)) return true;
+                return false;
+            }
             for (int i = 0; i < ring.Count; i++)
-            {
-                int i0 = ring[i], i1 = ring[(i + 1) % ring.Count];
-                if (i0 == bIndex || i1 == bIndex) continue;
-                if (SegmentsCross(a, b, pts[i0], pts[i1])) return false;
-            }
+                if (Blocks(pts[ring[i]], pts[ring[(i + 1) % ring.Count]])) return false;
             for (int i = 0; i < hole.Count; i++)
-            {
-                var p = hole[i]; var q = hole[(i + 1) % hole.Count];
-                if (Geo.Dist2(p, a) < 1e-24 || Geo.Dist2(q, a) < 1e-24) continue;
-                if (SegmentsCross(a, b, p, q)) return false;
-            }
-            return true;
+                if (Blocks(hole[i], hole[(i + 1) % hole.Count])) return false;
+            double mx = (a.X + b.X) / 2, my = (a.Y + b.Y) / 2;
+            if (Inside(hole, mx, my)) return false;
+            return Inside(ring.Select(i => pts[i]).ToList(), mx, my);
         }
 
         static bool SegmentsCross(Point3d a, Point3d b, Point3d c, Point3d d)
         {
             double d1 = Cross(a, b, c), d2 = Cross(a, b, d), d3 = Cross(c, d, a), d4 = Cross(c, d, b);
             return ((d1 > 0 && d2 < 0) || (d1 < 0 && d2 > 0)) && ((d3 > 0 && d4 < 0) || (d3 < 0 && d4 > 0));
+        }
+
+        static bool OnSegment(Point3d a, Point3d b, Point3d p)
+        {
+            double len2 = Geo.Dist2(a, b);
+            if (len2 <= 0) return false;
+            double cr = Cross(a, b, p);
+            if (cr * cr > 1e-18 * len2) return false;
+            double s = ((p.X - a.X) * (b.X - a.X) + (p.Y - a.Y) * (b.Y - a.Y)) / len2;
+            return s > 1e-12 && s < 1 - 1e-12;
         }
 
         static List<Point3d> Clean(List<Point3d> pts)
@@ -124,51 +141,56 @@ namespace Rhino.Geometry
             return r;
         }
 
-        /// <summary>Ear clipping of a counter-clockwise ring of point indices.</summary>
+        /// <summary>Ear clipping of a counter-clockwise ring of point indices, walking round the
+        /// ring so each ear costs one pass over the remaining points.</summary>
         static List<int[]> Clip(List<Point3d> pts, List<int> ring)
         {
             var tris = new List<int[]>();
             var r = new List<int>(ring);
-            int guard = 0;
-            while (r.Count > 3 && guard < 10 * ring.Count + 100)
+            int i = 0, misses = 0;
+            while (r.Count > 3)
             {
-                guard++;
-                bool clipped = false;
-                for (int i = 0; i < r.Count; i++)
-                {
-                    int ia = r[(i + r.Count - 1) % r.Count], ib = r[i], ic = r[(i + 1) % r.Count];
-                    var a = pts[ia]; var b = pts[ib]; var c = pts[ic];
-                    double cr = Cross(a, b, c);
-                    if (cr <= 1e-18)
-                    {
-                        // A spike or a collinear point of zero area: drop it.
-                        if (Math.Abs(cr) <= 1e-18 && Geo.SegParam(a, c, b) > 0 && Geo.SegParam(a, c, b) < 1)
-                        { r.RemoveAt(i); clipped = true; break; }
-                        continue;
-                    }
-                    bool ear = true;
-                    for (int k = 0; k < r.Count && ear; k++)
-                    {
-                        int ik = r[k];
-                        if (ik == ia || ik == ib || ik == ic) continue;
-                        var p = pts[ik];
-                        if (Geo.Dist2(p, a) < 1e-24 || Geo.Dist2(p, b) < 1e-24 || Geo.Dist2(p, c) < 1e-24) continue;
-                        if (Cross(a, b, p) >= 0 && Cross(b, c, p) >= 0 && Cross(c, a, p) >= 0) ear = false;
-                    }
-                    if (!ear) continue;
-                    tris.Add(new[] { ia, ib, ic });
-                    r.RemoveAt(i);
-                    clipped = true;
-                    break;
-                }
-                if (!clipped)
+                if (misses > r.Count)
                 {
                     // No ear found (self-touching input): fan out the rest.
-                    for (int i = 1; i + 1 < r.Count; i++) tris.Add(new[] { r[0], r[i], r[i + 1] });
+                    for (int k = 1; k + 1 < r.Count; k++) tris.Add(new[] { r[0], r[k], r[k + 1] });
                     return tris;
                 }
+                i %= r.Count;
+                int ia = r[(i + r.Count - 1) % r.Count], ib = r[i], ic = r[(i + 1) % r.Count];
+                var a = pts[ia]; var b = pts[ib]; var c = pts[ic];
+                double cr = Cross(a, b, c);
+                double scale = Math.Max(Geo.Dist2(a, b), Geo.Dist2(b, c));
+                if (Math.Abs(cr) <= 1e-14 * scale)
+                {
+                    // A collinear or repeated point adds nothing: drop it.
+                    if (Geo.Dist2(a, b) < 1e-24 || Geo.Dist2(b, c) < 1e-24 || Geo.SegParam(a, c, b) > 0 && Geo.SegParam(a, c, b) < 1)
+                    {
+                        r.RemoveAt(i);
+                        misses = 0;
+                        continue;
+                    }
+                }
+                bool ear = cr > 1e-14 * scale;
+                for (int k = 0; k < r.Count && ear; k++)
+                {
+                    int ik = r[k];
+                    if (ik == ia || ik == ib || ik == ic) continue;
+                    var p = pts[ik];
+                    if (Geo.Dist2(p, a) < 1e-24 || Geo.Dist2(p, b) < 1e-24 || Geo.Dist2(p, c) < 1e-24) continue;
+                    if (Cross(a, b, p) >= 0 && Cross(b, c, p) >= 0 && Cross(c, a, p) >= 0) ear = false;
+                }
+                if (!ear)
+                {
+                    i++;
+                    misses++;
+                    continue;
+                }
+                tris.Add(new[] { ia, ib, ic });
+                r.RemoveAt(i);
+                misses = 0;
             }
-            if (r.Count == 3 && Math.Abs(Cross(pts[r[0]], pts[r[1]], pts[r[2]])) > 1e-18) tris.Add(r.ToArray());
+            if (r.Count == 3 && Math.Abs(Cross(pts[r[0]], pts[r[1]], pts[r[2]])) > 0) tris.Add(r.ToArray());
             return tris;
         }
     }

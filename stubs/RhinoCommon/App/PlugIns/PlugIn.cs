@@ -86,7 +86,13 @@ namespace Rhino.PlugIns
           return LoadReturnCode.ErrorShowDialog;
         }
         string error = "";
-        var code = plugIn.OnLoad(ref error);
+        LoadReturnCode code;
+        try { code = plugIn.OnLoad(ref error); }
+        catch (Exception e)
+        {
+          message = plugInType.Name + ".OnLoad failed: " + e;
+          return LoadReturnCode.ErrorShowDialog;
+        }
         if (code != LoadReturnCode.Success)
         {
           message = error;

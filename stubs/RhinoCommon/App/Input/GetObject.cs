@@ -12,7 +12,6 @@ namespace Rhino.Input.Custom
   {
     readonly List<ObjRef> picked = new List<ObjRef>();
     bool preSelect = true;
-    bool unselectOnExit = true;
     int minCount = 1, maxCount = 1;
 
     public GetObject() { }
@@ -33,7 +32,8 @@ namespace Rhino.Input.Custom
 
     public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) => preSelect = enable;
 
-    public void EnableUnselectObjectsOnExit(bool enable) => unselectOnExit = enable;
+    /// <summary>Chosen objects stay selected: the host keeps no per-getter selection.</summary>
+    public void EnableUnselectObjectsOnExit(bool enable) { }
 
     public int ObjectCount => picked.Count;
 

@@ -47,7 +47,6 @@ namespace Rhino.Input.Custom
 
   public class GetPoint : GetBaseClass
   {
-    readonly List<Point3d> snapPoints = new List<Point3d>();
     Plane? planeConstraint;
     Curve curveConstraint;
     Mesh meshConstraint;
@@ -60,7 +59,8 @@ namespace Rhino.Input.Custom
     /// <summary>The host has no object snaps.</summary>
     public ApplicationSettings.OsnapModes OsnapEventType => ApplicationSettings.OsnapModes.None;
 
-    public void AddSnapPoint(Point3d point) => snapPoints.Add(point);
+    /// <summary>The host has no object snaps, so snap points are not used.</summary>
+    public void AddSnapPoint(Point3d point) { }
 
     public void ClearConstraints()
     {

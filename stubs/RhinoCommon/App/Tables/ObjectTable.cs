@@ -236,7 +236,6 @@ namespace Rhino.DocObjects.Tables
       newObject.deleted = false;
       bool wasSelected = old.selected;
       old.selected = false;
-      int at = all.IndexOf(old);
       all.Remove(newObject);
       all.Insert(all.IndexOf(old) + 1, newObject);
       old.deleted = true;

@@ -371,8 +371,25 @@ namespace Rhino.Geometry
                     }
                     ns.P[i, j, 0] = x; ns.P[i, j, 1] = y; ns.P[i, j, 2] = zsum / wsum; ns.P[i, j, 3] = 1;
                 }
+            ns.PlanGrid = true;
+            ns.PlanX0 = box.Min.X; ns.PlanY0 = box.Min.Y; ns.PlanDX = dx; ns.PlanDY = dy;
+            // With trim set, the largest closed curve bounds the patch and closed curves inside it
+            // are holes.
+            List<List<Point3d>> loops = null;
+            if (trim)
+            {
+                var closed = (geometry ?? Enumerable.Empty<GeometryBase>()).OfType<Curve>().Where(c => c.IsClosed)
+                    .Select(c => c.PolygonPoints()).Where(l => l.Count >= 3)
+                    .OrderByDescending(l => Math.Abs(Polygon2.SignedArea(l))).ToList();
+                if (closed.Count > 0)
+                {
+                    loops = new List<List<Point3d>> { closed[0] };
+                    foreach (var h in closed.Skip(1))
+                        if (Polygon2.Inside(closed[0], h[0].X, h[0].Y)) loops.Add(h);
+                }
+            }
             var b = new Brep();
-            var f = b.AddSurfaceFace(ns, null);
+            var f = b.AddSurfaceFace(ns, loops);
             f._gridU = nu; f._gridV = nv;
             return b;
         }
@@ -537,6 +554,11 @@ namespace Rhino.Geometry
         /// <summary>Parameters of the grid sample nearest to a point (approximation).</summary>
         internal Point3d ClosestUV(Point3d p)
         {
+            if (Surface is NurbsSurface ns && ns.PlanGrid)
+            {
+                var du0 = Domain(0); var dv0 = Domain(1);
+                return new Point3d(du0.ParameterAt((p.X - ns.PlanX0) / ns.PlanDX), dv0.ParameterAt((p.Y - ns.PlanY0) / ns.PlanDY), 0);
+            }
             int nu = Math.Max(8, GridCount(0) * 2), nv = Math.Max(8, GridCount(1) * 2);
             var du = Domain(0); var dv = Domain(1);
             double best = double.MaxValue, bu = du.T0, bv = dv.T0;
@@ -575,6 +597,28 @@ namespace Rhino.Geometry
             return DuplicateFace(false);
         }
 
+        /// <summary>Grid faces whose centre lies inside the loops (a trimmed face's mesh follows its
+        /// trims to within one grid cell).</summary>
+        Mesh KeepInside(Mesh grid)
+        {
+            var polys = _loops.Select(l => Loop2d(l).PolygonPoints()).ToList();
+            var outside = new List<int>();
+            for (int fi = 0; fi < grid.F.Count; fi++)
+            {
+                var c = Mesh.Corners(grid.F[fi]);
+                double u = 0, v = 0;
+                foreach (var i in c) { var uv = grid.TC[i]; u += uv[0]; v += uv[1]; }
+                u /= c.Length; v /= c.Length;
+                double pu = Domain(0).ParameterAt(u), pv = Domain(1).ParameterAt(v);
+                bool inside = Polygon2.Inside(polys[0], pu, pv);
+                for (int h = 1; h < polys.Count && inside; h++)
+                    if (Polygon2.Inside(polys[h], pu, pv)) inside = false;
+                if (!inside) outside.Add(fi);
+            }
+            grid.Faces.DeleteFaces(outside);
+            return grid.F.Count > 0 ? grid : null;
+        }
+
         /// <summary>The face's mesh: ear clipping for planar faces, a grid for others.</summary>
         internal Mesh ToMesh(MeshingParameters mp)
         {
@@ -582,7 +626,10 @@ namespace Rhino.Geometry
             if (Surface is PlaneSurface)
                 m = Mesh.FromPlanarLoops(_loops[0], _loops.Skip(1).ToList());
             else
+            {
                 m = GridMesh(mp);
+                if (_trimmed && m != null) m = KeepInside(m);
+            }
             if (m == null) return null;
             // Keep the face's orientation: a planar face's loop decides, a flipped face turns over.
             if (Surface is PlaneSurface)

@@ -128,6 +128,11 @@ namespace Rhino.Geometry
         internal int CountU, CountV;
         internal double[,,] P;       // CountU x CountV x 4
 
+        // A grid laid out evenly over a box in plan (the stand-in's patches): parameters map
+        // straight to x and y, so closest parameters need no search.
+        internal bool PlanGrid;
+        internal double PlanX0, PlanY0, PlanDX, PlanDY;
+
         internal NurbsSurface(int degU, int degV, int countU, int countV)
         {
             DegU = degU; DegV = degV; CountU = countU; CountV = countV;
@@ -213,6 +218,7 @@ namespace Rhino.Geometry
         {
             var s = new NurbsSurface(DegU, DegV, CountU, CountV)
             {
+                PlanGrid = PlanGrid, PlanX0 = PlanX0, PlanY0 = PlanY0, PlanDX = PlanDX, PlanDY = PlanDY,
                 P = (double[,,])P.Clone(),
                 KnotsU = new List<double>(KnotsU),
                 KnotsV = new List<double>(KnotsV)
@@ -224,6 +230,11 @@ namespace Rhino.Geometry
 
         internal override void ApplyTransform(Transform xform)
         {
+            bool translation = xform[0, 0] == 1 && xform[1, 1] == 1 && xform[2, 2] == 1 && xform[3, 3] == 1
+                && xform[0, 1] == 0 && xform[0, 2] == 0 && xform[1, 0] == 0 && xform[1, 2] == 0 && xform[2, 0] == 0 && xform[2, 1] == 0
+                && xform[3, 0] == 0 && xform[3, 1] == 0 && xform[3, 2] == 0;
+            if (translation) { PlanX0 += xform[0, 3]; PlanY0 += xform[1, 3]; }
+            else PlanGrid = false;
             for (int i = 0; i < CountU; i++)
                 for (int j = 0; j < CountV; j++)
                 {

@@ -299,11 +299,20 @@ namespace Rhino.Geometry
         {
             var naked = DuplicateNakedEdgeCurves(true, true);
             var b = DuplicateBrep();
+            // Directed edges of the faces: a cap runs each shared edge the other way, so the
+            // solid's faces agree.
+            var directed = new HashSet<((long, long, long), (long, long, long))>();
+            foreach (var f in _faces)
+                foreach (var loop in f._loops)
+                    for (int i = 0; i + 1 < loop.Count; i++) directed.Add((Round(loop[i]), Round(loop[i + 1])));
             int added = 0;
             foreach (var c in naked)
             {
                 if (!c.IsClosed || !c.IsPlanar(Math.Max(tolerance, 1e-6))) continue;
-                if (b.AddPolygonFace(c.PolygonPoints(), null) != null) added++;
+                var pts = c.PolygonPoints();
+                if (pts.Count < 3) continue;
+                if (directed.Contains((Round(pts[0]), Round(pts[1])))) pts.Reverse();
+                if (b.AddPolygonFace(pts, null) != null) added++;
             }
             return added > 0 ? b : null;
         }
@@ -394,67 +403,80 @@ namespace Rhino.Geometry
             return b;
         }
 
-        /// <summary>Approximation of a segmented sweep: each shape is moved along the rail by
-        /// translation (no rotation to the rail's frame) and consecutive shapes are joined with
-        /// ruled faces; closed shapes get no caps (CapPlanarHoles adds them).</summary>
+        /// <summary>Approximation of a segmented sweep: consecutive shapes are joined by ruled
+        /// faces through in-between sections, each a blend of the two shapes turned in plan with
+        /// the rail's direction and moved along it (a lone shape is carried to the rail's end).
+        /// Caps are not made (CapPlanarHoles adds them).</summary>
         public static Brep[] CreateFromSweepSegmented(Curve rail, IEnumerable<Curve> shapes, Point3d startPoint, Point3d endPoint,
             SweepFrame frameType, Vector3d roadlikeNormal, bool closed, SweepBlend blendType, SweepMiter miterType,
             double tolerance, SweepRebuild rebuildType, int rebuildPointCount, double refitTolerance)
         {
             var sh = shapes?.Where(s => s != null).ToList();
             if (rail == null || sh == null || sh.Count == 0) return null;
-            // Each shape sits at its closest rail parameter; one shape is carried to the rail's end.
-            var placed = new List<(double t, Curve c)>();
+            var placed = new List<(double t, List<Point3d> pts)>();
             foreach (var s in sh)
             {
-                rail.ClosestPoint(s.PointAtStart, out double t);
-                placed.Add((t, s));
+                var pts = s.PolygonPoints();
+                if (s.IsClosed) pts.Add(pts[0]);
+                var c = new Point3d(pts.Average(p => p.X), pts.Average(p => p.Y), pts.Average(p => p.Z));
+                rail.ClosestPoint(c, out double t);
+                placed.Add((t, pts));
             }
             placed = placed.OrderBy(p => p.t).ToList();
+            var dom = rail.Domain;
             if (placed.Count == 1)
             {
-                var end = placed[0].c.DuplicateCurve();
-                end.Translate(Geo.Sub(rail.PointAtEnd, rail.PointAt(placed[0].t)));
-                placed.Add((rail.Domain.T1, end));
+                double t1 = Math.Abs(placed[0].t - dom.T0) < Math.Abs(placed[0].t - dom.T1) ? dom.T1 : dom.T0;
+                placed.Add((t1, Carry(rail, placed[0].pts, placed[0].t, t1)));
+                placed = placed.OrderBy(p => p.t).ToList();
             }
             var b = new Brep();
+            var railT = rail.Samples().T;
             for (int k = 0; k + 1 < placed.Count; k++)
             {
-                // Rail samples between the two shapes give the in-between sections.
-                var railS = rail.Samples();
-                var ts = new List<double> { placed[k].t };
-                ts.AddRange(railS.T.Where(t => t > placed[k].t && t < placed[k + 1].t));
-                ts.Add(placed[k + 1].t);
-                var a = placed[k].c.PolygonPoints(); var c = placed[k + 1].c.PolygonPoints();
-                if (placed[k].c.IsClosed) a.Add(a[0]);
-                if (placed[k + 1].c.IsClosed) c.Add(c[0]);
-                var basePt = rail.PointAt(placed[k].t);
-                var n = Math.Min(a.Count, c.Count);
+                double ta = placed[k].t, tb = placed[k + 1].t;
+                var ts = new List<double> { ta };
+                ts.AddRange(railT.Where(t => t > ta && t < tb));
+                ts.Add(tb);
+                int n = Math.Min(placed[k].pts.Count, placed[k + 1].pts.Count);
                 var sections = new List<List<Point3d>>();
                 for (int s = 0; s < ts.Count; s++)
                 {
-                    double f = ts.Count > 1 ? (double)s / (ts.Count - 1) : 0;
-                    var move = Geo.Sub(rail.PointAt(ts[s]), basePt);
-                    var sec = new List<Point3d>();
-                    for (int i = 0; i < n; i++)
-                    {
-                        var ci = Geo.Add(c[i], Geo.Sub(rail.PointAt(placed[k + 1].t), basePt), -1);
-                        sec.Add(Geo.Add(Geo.Lerp(a[i], ci, f), move));
-                    }
-                    sections.Add(sec);
+                    double f = tb > ta ? (ts[s] - ta) / (tb - ta) : 0;
+                    var fromA = Carry(rail, placed[k].pts, ta, ts[s]);
+                    var fromB = Carry(rail, placed[k + 1].pts, tb, ts[s]);
+                    sections.Add(Enumerable.Range(0, n).Select(i => Geo.Lerp(fromA[i], fromB[i], f)).ToList());
                 }
                 for (int s = 0; s + 1 < sections.Count; s++)
                     for (int i = 0; i + 1 < n; i++)
                     {
-                        var quad = new List<Point3d> { sections[s][i], sections[s][i + 1], sections[s + 1][i + 1], sections[s + 1][i], sections[s][i] };
-                        if (b.AddPolygonFace(quad, null) == null)
-                        {
-                            var tri = new List<Point3d> { sections[s][i], sections[s][i + 1], sections[s + 1][i + 1], sections[s][i] };
-                            b.AddPolygonFace(tri, null);
-                        }
+                        var p0 = sections[s][i]; var p1 = sections[s][i + 1]; var p2 = sections[s + 1][i + 1]; var p3 = sections[s + 1][i];
+                        // Ruled quads that are not flat become two triangles.
+                        var quad = new List<Point3d> { p0, p1, p2, p3 };
+                        var nrm = Geo.Newell(quad);
+                        var frame = Geo.Len(nrm) > 0 ? Geo.PlaneFrom(p0, nrm) : Plane.WorldXY;
+                        double warp = quad.Max(p => Math.Abs(Geo.ToPlane(frame, p).Z));
+                        if (warp <= Math.Max(tolerance, 1e-9) && b.AddPolygonFace(new List<Point3d> { p0, p1, p2, p3, p0 }, null) != null) continue;
+                        b.AddPolygonFace(new List<Point3d> { p0, p1, p2, p0 }, null);
+                        b.AddPolygonFace(new List<Point3d> { p0, p2, p3, p0 }, null);
                     }
             }
             return b._faces.Count > 0 ? new[] { b } : null;
+        }
+
+        /// <summary>A shape sitting at rail parameter t0 moved to t1, turned in plan as the rail turns.</summary>
+        static List<Point3d> Carry(Curve rail, List<Point3d> pts, double t0, double t1)
+        {
+            var o0 = rail.PointAt(t0); var o1 = rail.PointAt(t1);
+            var d0 = rail.TangentAt(t0); var d1 = rail.TangentAt(t1);
+            double a = Math.Atan2(d1.Y, d1.X) - Math.Atan2(d0.Y, d0.X);
+            if (Math.Abs(d0.X) + Math.Abs(d0.Y) < 1e-12 || Math.Abs(d1.X) + Math.Abs(d1.Y) < 1e-12) a = 0;
+            double c = Math.Cos(a), s = Math.Sin(a);
+            return pts.Select(p =>
+            {
+                double x = p.X - o0.X, y = p.Y - o0.Y, z = p.Z - o0.Z;
+                return new Point3d(o1.X + c * x - s * y, o1.Y + s * x + c * y, o1.Z + z);
+            }).ToList();
         }
     }
 

@@ -598,13 +598,21 @@ namespace Rhino.Geometry
             var normal = Geo.Newell(outer);
             if (Geo.Len(normal) < 1e-20) return null;
             var plane = Geo.PlaneFrom(outer[0], normal);
-            var o2 = outer.Select(p => Geo.ToPlane(plane, p)).ToList();
-            var h2 = holes?.Select(h => h.Select(p => Geo.ToPlane(plane, p)).ToList()).ToList();
+            // Each local point remembers its own 3d point, so the mesh's vertices are the input's
+            // exactly (and weld with neighbouring faces).
+            var back = new Dictionary<PointKey, Point3d>();
+            Point3d Local(Point3d p)
+            {
+                var q = Geo.ToPlane(plane, p);
+                back[new PointKey(q)] = p;
+                return q;
+            }
+            var o2 = outer.Select(Local).ToList();
+            var h2 = holes?.Select(h => h.Select(Local).ToList()).ToList();
             var tris = Polygon2.Triangulate(o2, h2, out var pts);
             if (tris.Count == 0) return null;
             var m = new Mesh();
-            // The local points keep their offset from the plane, so non-planar input keeps its shape.
-            foreach (var p in pts) m.V.Add(Geo.FromPlane(plane, p.X, p.Y, p.Z));
+            foreach (var p in pts) m.V.Add(back.TryGetValue(new PointKey(p), out var orig) ? orig : Geo.FromPlane(plane, p.X, p.Y, p.Z));
             foreach (var t in tris) m.F.Add(new[] { t[0], t[1], t[2], t[2] });
             m.CombineIdentical(true);
             m.ComputeFaceNormals();
@@ -654,14 +662,10 @@ namespace Rhino.Geometry
             return FromPlanarLoops(outerBoundary.ToList(), holes);
         }
 
-        /// <summary>Approximation: no mesh booleans here, so the first set is returned unchanged
-        /// (appended into one mesh); null when there is nothing.</summary>
+        /// <summary>Not done here (mesh booleans need a CAD kernel): null, as for a failed boolean.</summary>
         public static Mesh[] CreateBooleanDifference(IEnumerable<Mesh> firstSet, IEnumerable<Mesh> secondSet)
         {
-            if (firstSet == null) return null;
-            var m = new Mesh();
-            foreach (var x in firstSet) m.Append(x);
-            return m.F.Count == 0 ? null : new[] { m };
+            return null;
         }
     }
 

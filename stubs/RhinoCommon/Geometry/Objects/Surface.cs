@@ -407,19 +407,22 @@ namespace Rhino.Geometry
         public override Brep ToBrep()
         {
             var b = new Brep();
-            if (_profile.IsPolyline())
+            // A closed profile runs anticlockwise about the path, so every face points outwards.
+            var profile = _profile.DuplicateCurve();
+            if (profile.IsClosed && Geo.Dot(Geo.Newell(profile.PolygonPoints()), _path) < 0) profile.Reverse();
+            if (profile.IsPolyline())
             {
-                var pts = _profile.PolylineVertices();
+                var pts = profile.PolylineVertices();
                 for (int i = 0; i + 1 < pts.Count; i++)
                 {
                     var a = pts[i]; var c = pts[i + 1];
                     b.AddPolygonFace(new List<Point3d> { a, c, Geo.Add(c, _path), Geo.Add(a, _path), a }, null);
                 }
             }
-            else b.AddSurfaceFace((Surface)Duplicate(), null);
+            else b.AddSurfaceFace(new Extrusion(profile, _path, false) { _start = _start }, null);
             if (_cap)
             {
-                var bottom = _profile.PolygonPoints();
+                var bottom = profile.PolygonPoints();
                 var top = bottom.Select(p => Geo.Add(p, _path)).ToList();
                 // Caps face outwards: the bottom against the path, the top along it.
                 var n = Geo.Newell(bottom);

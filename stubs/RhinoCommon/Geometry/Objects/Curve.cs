@@ -364,6 +364,7 @@ namespace Rhino.Geometry
         /// <summary>Inside, outside or on a closed curve, measured in the plane's coordinates.</summary>
         public PointContainment Contains(Point3d testPoint, Plane plane, double tolerance)
         {
+            if (!IsClosed) return PointContainment.Unset;
             var poly = PolygonPoints().Select(p => Geo.ToPlane(plane, p)).ToList();
             var q = Geo.ToPlane(plane, testPoint);
             if (Polygon2.OnBoundary(poly, q.X, q.Y, Math.Max(tolerance, 1e-12)))

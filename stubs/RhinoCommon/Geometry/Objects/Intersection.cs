@@ -319,11 +319,14 @@ namespace Rhino.Geometry.Intersect
 
         public static FaceGrid For(Mesh mesh)
         {
-            if (Cache.TryGetValue(mesh, out var g) && g._version == mesh.Version && g._faceCount == mesh.F.Count) return g;
-            g = new FaceGrid(mesh);
-            Cache.Remove(mesh);
-            Cache.Add(mesh, g);
-            return g;
+            lock (Cache)
+            {
+                if (Cache.TryGetValue(mesh, out var g) && g._version == mesh.Version && g._faceCount == mesh.F.Count) return g;
+                g = new FaceGrid(mesh);
+                Cache.Remove(mesh);
+                Cache.Add(mesh, g);
+                return g;
+            }
         }
 
         FaceGrid(Mesh mesh)

@@ -45,27 +45,6 @@ namespace Rhino.Geometry
 
         internal int CvCount => _cv.Length;
 
-        /// <summary>The exact circle as a rational quadratic (nine points, domain 0 .. 2 pi), for
-        /// the value types' ToNurbsCurve.</summary>
-        internal static NurbsCurve CreateFromCircle(Plane plane, double radius)
-        {
-            var cv = new double[9][];
-            double w = Math.Sqrt(0.5);
-            for (int i = 0; i < 9; i++)
-            {
-                double a = Math.PI / 4 * i;
-                bool corner = i % 2 == 1;
-                double r = corner ? radius / w : radius;
-                var p = Geo.FromPlane(plane, r * Math.Cos(a), r * Math.Sin(a));
-                double wi = corner ? w : 1.0;
-                cv[i] = new[] { p.X * wi, p.Y * wi, p.Z * wi, wi };
-            }
-            var knots = new List<double> { 0, 0 };
-            for (int k = 1; k < 4; k++) { knots.Add(k * Math.PI / 2); knots.Add(k * Math.PI / 2); }
-            knots.Add(2 * Math.PI); knots.Add(2 * Math.PI);
-            return new NurbsCurve(2, cv, knots);
-        }
-
         internal Point3d GetCv(int i)
         {
             var c = _cv[i];

@@ -549,16 +549,8 @@ namespace Rhino.Geometry
         /// outline for untrimmed faces, closest grid parameters for others (approximation).</summary>
         internal Curve Loop2d(List<Point3d> loop)
         {
-            if (Surface is PlaneSurface ps)
-            {
-                var pts = loop.Select(p =>
-                {
-                    var q = Geo.ToPlane(ps.Plane, p);
-                    ps.FromPlaneXY(q.X, q.Y, out double u, out double v);
-                    return new Point3d(u, v, 0);
-                }).ToList();
-                return new PolylineCurve(pts);
-            }
+            if (Surface is PlaneSurface)
+                return new PolylineCurve(loop.Select(UVOf).ToList());
             var du = Domain(0); var dv = Domain(1);
             if (!_trimmed)
             {
@@ -612,11 +604,78 @@ namespace Rhino.Geometry
             return PointFaceRelation.Interior;
         }
 
-        /// <summary>Approximation: the face is not cut; a copy of it is returned, so callers see
-        /// one piece.</summary>
+        /// <summary>The brep with this face cut by closed curves lying inside it: each such curve
+        /// gives an inner piece bounded by the curve and leaves a hole in the rest. Curves that
+        /// cross the face's edges need a CAD kernel and are not used, so such a split returns the
+        /// brep uncut (no extra faces).</summary>
         public Brep Split(IEnumerable<Curve> curves, double tolerance)
         {
-            return DuplicateFace(false);
+            var pieces = new List<BrepFace> { CopyTo(null) };
+            foreach (var c in curves ?? Enumerable.Empty<Curve>())
+            {
+                if (c == null || !c.IsClosed) continue;
+                var pts = c.PolygonPoints();
+                if (pts.Count < 3) continue;
+                for (int k = 0; k < pieces.Count; k++)
+                {
+                    var cut = pieces[k].CutInside(pts);
+                    if (cut == null) continue;
+                    pieces[k] = cut.Value.outside;
+                    pieces.Add(cut.Value.inside);
+                    break;
+                }
+            }
+            var b = new Brep();
+            foreach (var f in _brep._faces)
+            {
+                if (!ReferenceEquals(f, this)) { b._faces.Add(f.CopyTo(b)); continue; }
+                foreach (var piece in pieces) b._faces.Add(piece.CopyTo(b));
+            }
+            return b;
+        }
+
+        /// <summary>Splits this face by a closed loop lying inside it (in parameter space):
+        /// the inside piece and the rest with a new hole; null when the loop is not inside.</summary>
+        (BrepFace inside, BrepFace outside)? CutInside(List<Point3d> loop3d)
+        {
+            var uv = loop3d.Select(p => UVOf(p)).ToList();
+            var polys = _loops.Select(l => Loop2d(l).PolygonPoints()).ToList();
+            foreach (var q in uv)
+            {
+                if (!Polygon2.Inside(polys[0], q.X, q.Y)) return null;
+                for (int h = 1; h < polys.Count; h++) if (Polygon2.Inside(polys[h], q.X, q.Y)) return null;
+            }
+            // Holes inside the loop go with the inner piece; a hole crossing it stops the cut.
+            var innerHoles = new List<List<Point3d>>();
+            var outerLoops = new List<List<Point3d>> { _loops[0] };
+            for (int h = 1; h < polys.Count; h++)
+            {
+                int inside = polys[h].Count(p => Polygon2.Inside(uv, p.X, p.Y));
+                if (inside == polys[h].Count) innerHoles.Add(_loops[h]);
+                else if (inside == 0) outerLoops.Add(_loops[h]);
+                else return null;
+            }
+            // The loop's points are put on the surface.
+            var onSurface = uv.Select(q => PointAt(q.X, q.Y)).ToList();
+            var closedLoop = Brep.CloseLoop(onSurface);
+            var insideLoops = new List<List<Point3d>> { closedLoop };
+            insideLoops.AddRange(innerHoles);
+            outerLoops.Add(new List<Point3d>(closedLoop));
+            var a = new BrepFace(null, (Surface)Surface.Duplicate(), insideLoops) { _flipped = _flipped, _gridU = _gridU, _gridV = _gridV, _trimmed = true };
+            var b = new BrepFace(null, (Surface)Surface.Duplicate(), outerLoops) { _flipped = _flipped, _gridU = _gridU, _gridV = _gridV, _trimmed = true };
+            return (a, b);
+        }
+
+        /// <summary>Face parameters of a point (exact for planes and plan grids).</summary>
+        internal Point3d UVOf(Point3d p)
+        {
+            if (Surface is PlaneSurface ps)
+            {
+                var q = Geo.ToPlane(ps.Plane, p);
+                ps.FromPlaneXY(q.X, q.Y, out double u, out double v);
+                return new Point3d(u, v, 0);
+            }
+            return ClosestUV(p);
         }
 
         /// <summary>Grid faces whose centre lies inside the loops (a trimmed face's mesh follows its
@@ -649,7 +708,8 @@ namespace Rhino.Geometry
                 m = Mesh.FromPlanarLoops(_loops[0], _loops.Skip(1).ToList());
             else
             {
-                m = GridMesh(mp);
+                // A trimmed face is meshed on a finer grid, so its cut edge follows the trims closely.
+                m = GridMesh(mp, _trimmed ? 4 : 1);
                 if (_trimmed && m != null) m = KeepInside(m);
             }
             if (m == null) return null;

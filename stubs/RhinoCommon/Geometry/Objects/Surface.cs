@@ -46,9 +46,9 @@ namespace Rhino.Geometry
         }
 
         /// <summary>A quad mesh on a grid of the domain.</summary>
-        internal Mesh GridMesh(MeshingParameters mp)
+        internal Mesh GridMesh(MeshingParameters mp, int refine = 1)
         {
-            int nu = GridCount(0), nv = GridCount(1);
+            int nu = Math.Min(GridCount(0) * refine, 240), nv = Math.Min(GridCount(1) * refine, 240);
             var du = Domain(0); var dv = Domain(1);
             var m = new Mesh();
             for (int j = 0; j <= nv; j++)

@@ -191,6 +191,7 @@ namespace Rhino.Geometry.Intersect
             foreach (var fi in Candidates(mesh, o, d, t0, t1))
             {
                 var f = mesh.F[fi];
+                if (!mesh.Valid(f)) continue;
                 var c = Mesh.Corners(f);
                 for (int k = 1; k + 1 < c.Length; k++)
                 {
@@ -247,6 +248,7 @@ namespace Rhino.Geometry.Intersect
             var segs = new List<(long a, long b, Point3d pa, Point3d pb)>();
             for (int fi = 0; fi < mesh.F.Count; fi++)
             {
+                if (!mesh.Valid(mesh.F[fi])) continue;
                 var c = Mesh.Corners(mesh.F[fi]);
                 var cross = new List<(long key, Point3d p)>();
                 for (int k = 0; k < c.Length; k++)

@@ -93,6 +93,10 @@ namespace Rhino.Geometry
 
         internal static bool IsQuad(int[] f) => f[2] != f[3];
 
+        /// <summary>All corners index existing vertices.</summary>
+        internal bool Valid(int[] f) => f[0] >= 0 && f[1] >= 0 && f[2] >= 0 && f[3] >= 0
+            && f[0] < V.Count && f[1] < V.Count && f[2] < V.Count && f[3] < V.Count;
+
         /// <summary>The face's corners as 3 or 4 vertex indices.</summary>
         internal static int[] Corners(int[] f) => IsQuad(f) ? f : new[] { f[0], f[1], f[2] };
 
@@ -107,7 +111,7 @@ namespace Rhino.Geometry
 
         internal bool ComputeFaceNormals()
         {
-            FN = F.Select(f => ToF(Geo.Unit(FaceNormal(f)))).ToList();
+            FN = F.Select(f => Valid(f) ? ToF(Geo.Unit(FaceNormal(f))) : new Vector3f(0, 0, 0)).ToList();
             return true;
         }
 
@@ -119,6 +123,7 @@ namespace Rhino.Geometry
             var topo = GetTopology();
             foreach (var f in F)
             {
+                if (!Valid(f)) continue;
                 var n = FaceNormal(f);
                 foreach (var i in Corners(f))
                 {
@@ -153,6 +158,7 @@ namespace Rhino.Geometry
             {
                 foreach (var f in F)
                 {
+                    if (!Valid(f)) continue;
                     if (IsQuad(f)) { var t = f[1]; f[1] = f[3]; f[3] = t; }
                     else { var t = f[1]; f[1] = f[2]; f[2] = t; f[3] = f[2]; }
                 }
@@ -206,6 +212,7 @@ namespace Rhino.Geometry
 
         IEnumerable<(int, int)> TopoEdgesOf(int fi, Topology topo)
         {
+            if (!Valid(F[fi])) yield break;
             var c = Corners(F[fi]);
             for (int k = 0; k < c.Length; k++)
             {
@@ -374,7 +381,7 @@ namespace Rhino.Geometry
             if (N.Count == used.Length) N = Keep(N, used); else N.Clear();
             if (VC.Count == used.Length) VC = Keep(VC, used); else VC.Clear();
             if (TC.Count == used.Length) TC = Keep(TC, used); else TC.Clear();
-            foreach (var f in F) for (int k = 0; k < 4; k++) f[k] = map[f[k]];
+            foreach (var f in F) for (int k = 0; k < 4; k++) f[k] = f[k] >= 0 && f[k] < map.Length ? map[f[k]] : -1;
             Touch();
             return removed;
         }
@@ -402,7 +409,7 @@ namespace Rhino.Geometry
                 else { first[k] = i; map[i] = i; keep[i] = true; }
             }
             if (keep.All(x => x)) return false;
-            foreach (var f in F) for (int k = 0; k < 4; k++) f[k] = map[f[k]];
+            foreach (var f in F) for (int k = 0; k < 4; k++) f[k] = f[k] >= 0 && f[k] < map.Length ? map[f[k]] : -1;
             Touch();
             CullUnused();
             return true;
@@ -419,7 +426,7 @@ namespace Rhino.Geometry
         /// <summary>Gives faces meeting at more than the angle their own copies of shared vertices.</summary>
         public void Unweld(double angleToleranceRadians, bool modifyNormals)
         {
-            var fn = F.Select(f => Geo.Unit(FaceNormal(f))).ToList();
+            var fn = F.Select(f => Valid(f) ? Geo.Unit(FaceNormal(f)) : new Vector3d(0, 0, 0)).ToList();
             double cosTol = Math.Cos(angleToleranceRadians);
             var byVertex = new Dictionary<int, List<int>>();
             for (int fi = 0; fi < F.Count; fi++)
@@ -470,6 +477,7 @@ namespace Rhino.Geometry
             var faces = new List<int[]>();
             foreach (var f in F)
             {
+                if (!Valid(f)) continue;
                 int a = f[0], b = f[1], c = f[2];
                 int ab = Mid(a, b), bc = Mid(b, c), ca = Mid(c, a);
                 faces.Add(new[] { a, ab, ca, ca });
@@ -489,6 +497,7 @@ namespace Rhino.Geometry
             bool any = false;
             foreach (var f in F)
             {
+                if (!Valid(f)) continue;
                 if (!IsQuad(f)) { faces.Add(f); continue; }
                 any = true;
                 // Split along the shorter diagonal.
@@ -530,6 +539,7 @@ namespace Rhino.Geometry
             double v = 0;
             foreach (var f in F)
             {
+                if (!Valid(f)) continue;
                 var c = Corners(f);
                 for (int k = 1; k + 1 < c.Length; k++)
                 {
@@ -547,6 +557,7 @@ namespace Rhino.Geometry
             Point3d bestPoint = Point3d.Unset;
             for (int fi = 0; fi < F.Count; fi++)
             {
+                if (!Valid(F[fi])) continue;
                 var c = Corners(F[fi]);
                 for (int k = 1; k + 1 < c.Length; k++)
                 {

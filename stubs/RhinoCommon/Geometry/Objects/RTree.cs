@@ -20,6 +20,7 @@ namespace Rhino.Geometry
             for (int i = 0; i < mesh.F.Count; i++)
             {
                 var f = mesh.F[i];
+                if (!mesh.Valid(f)) continue;
                 t.Insert(Geo.Box(new[] { mesh.V[f[0]], mesh.V[f[1]], mesh.V[f[2]], mesh.V[f[3]] }), i);
             }
             return t;

@@ -1,5 +1,5 @@
-// Stand-in for Rhino's SDK (RhinoCommon): Rhino.Geometry.InstanceReferenceGeometry and
-// InstanceDefinitionGeometry, written from the plug-in's calls.
+// Stand-in for Rhino's SDK (RhinoCommon): Rhino.Geometry.InstanceReferenceGeometry, written from
+// the plug-in's calls.
 using System;
 using System.Collections.Generic;
 
@@ -30,11 +30,5 @@ namespace Rhino.Geometry
         {
             Xform = xform * Xform;
         }
-    }
-
-    /// <summary>Base of a block definition (the document's InstanceDefinition may build on it).</summary>
-    public class InstanceDefinitionGeometry
-    {
-        public string Description { get; set; }
     }
 }

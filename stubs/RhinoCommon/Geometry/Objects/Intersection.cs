@@ -28,7 +28,7 @@ namespace Rhino.Geometry.Intersect
         internal double ParameterB { get; }
     }
 
-    public class CurveIntersections : IEnumerable<IntersectionEvent>, IDisposable
+    public class CurveIntersections : IEnumerable<IntersectionEvent>
     {
         readonly List<IntersectionEvent> _events;
 
@@ -44,10 +44,6 @@ namespace Rhino.Geometry.Intersect
         public IEnumerator<IntersectionEvent> GetEnumerator() => _events.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
-        public void Dispose()
-        {
-        }
     }
 
     public static class Intersection

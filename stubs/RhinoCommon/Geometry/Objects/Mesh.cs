@@ -415,12 +415,13 @@ namespace Rhino.Geometry
             return true;
         }
 
-        /// <summary>Merges coincident vertices. Approximation: the angle tolerance is not used,
-        /// every coincident pair is merged; normals are recomputed.</summary>
+        /// <summary>Merges coincident vertices, then parts them again where faces meet at more
+        /// than the angle; normals are recomputed.</summary>
         public void Weld(double angleToleranceRadians)
         {
             CombineIdentical(true);
-            if (N.Count > 0) ComputeVertexNormals();
+            if (angleToleranceRadians < Math.PI) Unweld(angleToleranceRadians, false);
+            ComputeVertexNormals();
         }
 
         /// <summary>Gives faces meeting at more than the angle their own copies of shared vertices.</summary>

@@ -28,6 +28,12 @@ namespace Rhino.Geometry
         internal void Changed()
         {
             _sampling = null;
+            DropCaches();
+        }
+
+        /// <summary>Lets a kind of curve drop its own cached data.</summary>
+        internal virtual void DropCaches()
+        {
         }
 
         internal Sampling Samples()

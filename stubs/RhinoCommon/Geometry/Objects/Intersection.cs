@@ -118,6 +118,10 @@ namespace Rhino.Geometry.Intersect
                 var inf = new Line(o, Geo.Add(o, dir));
                 double fa, fb;
                 double t;
+                // Samples far from the line (beyond the tolerance plus the piece's own length,
+                // which bounds how far the curve strays from its chord) cannot meet it.
+                double chord = Geo.Dist(s.P[i], s.P[i + 1]);
+                if (Math.Min(DistToLine(s.P[i]), DistToLine(s.P[i + 1])) > tol + chord) continue;
                 if (LineLine(seg, inf, out fa, out fb, 0, false))
                 {
                     fa = Math.Max(0, Math.Min(1, fa));

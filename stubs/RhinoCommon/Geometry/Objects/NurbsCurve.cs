@@ -74,12 +74,21 @@ namespace Rhino.Geometry
         // ---- evaluation ----
 
         /// <summary>The full knot vector (one extra end knot each side).</summary>
+        double[] _full;
+
+        internal override void DropCaches()
+        {
+            _full = null;
+        }
+
         internal double[] Full()
         {
+            if (_full != null && _full.Length == _knots.Count + 2) return _full;
             var u = new double[_knots.Count + 2];
             u[0] = _knots[0];
             for (int i = 0; i < _knots.Count; i++) u[i + 1] = _knots[i];
             u[u.Length - 1] = _knots[_knots.Count - 1];
+            _full = u;
             return u;
         }
 

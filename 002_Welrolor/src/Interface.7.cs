@@ -6,15 +6,7 @@ using Rhino.Geometry;
 using UI;
 using System;
 using System.Linq;
-using static Welrolor.Architecture.Runtime;
-using static Welrolor.Architecture.ShapeData;
-using static Welrolor.Architecture.Shapes.CommonParameters;
-using static Welrolor.Architecture.Subdivision;
-using static Welrolor.Architecture.Terrains;
-using static Welrolor.Architecture.Topography;
-using static Welrolor.Architecture.Utils;
 using static Welrolor.Interface;
-using static Welrolor.ObjectListener;
 
 namespace Welrolor
 {

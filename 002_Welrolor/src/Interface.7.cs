@@ -129,7 +129,7 @@ namespace Welrolor
             {
                 into.BeginVertical(new Padding(0, 1, 4, 1), new Size(5, 2));
                 into.BeginHorizontal();
-                into.Add(Align(label));
+                into.Add(CreateRowLabel(label));
                 into.Add(null, true);   // hug: the field column absorbs the free width
                 into.Add(control, false);
                 into.EndHorizontal();
@@ -198,31 +198,13 @@ namespace Welrolor
             {
                 // This is the last riser index in a flight. For example, 12 max risers gives 11.
                 int last = (int)stair.MaxRisersPerFlight.CurrentValue - 1;
-                int placements = 0, riseRun = 0, min = 0, max = 0;
-                var destination = duplicate(stair.DuplicatedStairGround, stair.ShapeBaseContainer.PListSplitted);
-                MaterialiseReport(destination, stair, landingReport =>
-                {
-                    placements = landingReport.Placements;
-                    riseRun = landingReport.RiseRun;
-                    min = landingReport.MinWidth;
-                    max = landingReport.MaxWidth;
-                });
-                // With no placements the width goes back to the cached transient width, or stays
-                // as it is when there is none. The hint depends on whether the reported rise-run
-                // falls short of the last index.
+                int placements = stair.Landings.Count;
+                StairSchedule schedule = stair.PeekSchedule;
+                int riseRun = schedule != null ? schedule.MaxRisersInAFlight : 0;
+                // The hint depends on whether the longest flight falls short of the last index.
                 if (placements == 0)
-                {
-                    SetStairBinding(stair.Width, GeneratorCache.WidthTransient ?? stair.Width.CurrentValue);
                     return riseRun < last ? "Needs one more landing" : "Add a landing to shorten each flight";
-                }
-                // The landing overflows when its length exceeds the stair width by more than the
-                // orthogonal tolerance.
-                bool overflows = landingLength.CurrentValue > stair.Width.CurrentValue + Serializer.OrthogonalTolerance;
-                // On overflow the width is set to the report's maximum. Otherwise it is only
-                // capped at that maximum, never raised.
-                SetStairBinding(stair.Width, overflows ? max : Math.Min(stair.Width.CurrentValue, max));
-                return overflows ? $"Too long for its bay — {landingLength.CurrentValue.DisplayValue():0.#}, needs {max.DisplayValue():0.#}"
-                                 : max > min ? $"Moves in from {min.DisplayValue():0.#} to {max.DisplayValue():0.#}" : null;
+                return $"Landing {_stairPanelLanding + 1} of {placements}";
             }
 
             void RecalcPlacements()
@@ -232,82 +214,44 @@ namespace Welrolor
                     pullingLanding = true;
                     try
                     {
-                        // For example, 12 max risers gives first = 11.
-                        int first = (int)stair.MaxRisersPerFlight.CurrentValue - 1;  // the riser in front of the sheet
-                        double want = landingLength.CurrentValue;
-                        double current = SyncBindings();
-                        for (; ; )
-                        {
-                            var v = stair.ShapeBaseContainer.PListSplitted;
-                            if (v.Count == 0)
-                                break;
-                            // Counting back from the first riser: with first = 11, "At riser" 1
-                            // gives edge 11 and "At riser" 3 gives edge 9.
-                            int edge = first - (int)landingAt.CurrentValue + 1;      // risers before it
-                            double gap = Math.Abs((v[edge].Position - stair.Position).Length) - v[edge].TreadOverhang;
-
-                            // The requested change is applied on top of the current width and
-                            // capped by the free gap. For example, current 1.0, want 1.5,
-                            // transient 0.2 and gap 2.0 give 2.3 capped to 2.0.
-                            double size = Math.Min(current + (want - Runtime.GeneratorCache.LandingTransient), gap);
-                            // The size is committed only when it differs by more than LengthSniff,
-                            // which avoids redundant regenerations.
-                            if (Math.Abs(stair.LandingSize.CurrentValue - size) > LengthSniff)
-                                Commit(stair.LandingSize, size);
-
-                            // The loop repeats while the committed width falls short of the cached
-                            // transient width. If that cache is null, the lifted comparison is
-                            // false and the loop ends.
-                            if (current + LengthSniff < Runtime.GeneratorCache.WidthTransient)
-                            {
-                                Commit(stair.Width, Runtime.GeneratorCache.WidthTransient ?? current);
-                                current = stair.Width.CurrentValue;
-                                continue;
-                            }
-
-                            break;
-                        }
+                        // The shown landing takes the edited riser and length, then the bindings
+                        // are pulled back from what the stair kept.
+                        stair.SetLanding(_stairPanelLanding, (int)landingAt.CurrentValue, landingLength.CurrentValue);
+                        SyncBindings();
                     }
                     finally
                     {
-                        // The flag is cleared and the flow flag raised even when a commit throws,
-                        // so later edits are not shut out.
+                        // The flag is cleared even when a commit throws, so later edits are not
+                        // shut out.
                         pullingLanding = false;
-                        RaiseFlowFlag();
                     }
                 }
                 else
                 {
                     landingCaption.Text = LandingNote() ?? string.Empty;
                 }
-
-                // The pattern test skips this when the shadow is null or not a Shadow.
-                if (stair.FilletShadows is Shadow shadowDestination)
-                {
-                    shadowDestination.UseDashLines = true;
-                    shadowDestination.DashRange = (stair.MetersToGhostStartReached, stair.MetersToGhostEndReached)
-                        .Add(-GeneratorCache.LandingTransient);
-                }
-                // Segment cap dashes are set only while integral landings are enabled.
-                if (stair.SegmentCapShadows is Shadow shadowSegment && stair.IntegralLandingEnabled.CurrentValue)
-                {
-                    shadowSegment.UseDashLines = true;
-                    var range = FlowLandingSpecs(stair, false, out _);
-                    range = FlowLandingSpecs(stair, true, out _);
-                    shadowSegment.DashRange = (range.Item1, range.Item2);
-                }
             }
 
             double SyncBindings()
             {
-                landingCaption.Text = string.Empty;
-
-                // The stair's transient width, landing size plus transient, and placement are
-                // pulled back into the bindings with their ranges widened to fit. The resulting
-                // width is returned as the starting point of the pull loop.
-                SetStairBinding(stair.Width, stair.WidthTransient);
-                SetStairBinding(landingLength, stair.LandingSize.CurrentValue + GeneratorCache.LandingTransient);
-                SetStairBinding(landingAt, stair.LandingPlacement.CurrentValue);
+                // The shown landing's length and riser are pulled back into the bindings with
+                // their ranges widened to fit; with no landing they stay as they are. The flag
+                // keeps the first write from committing the other, not yet pulled, value.
+                bool pulling = pullingLanding;
+                pullingLanding = true;
+                try
+                {
+                    if (_stairPanelLanding < stair.Landings.Count)
+                    {
+                        SetStairBinding(landingLength, stair.Landings[_stairPanelLanding].Length);
+                        SetStairBinding(landingAt, stair.Landings[_stairPanelLanding].AtRiser);
+                    }
+                }
+                finally
+                {
+                    pullingLanding = pulling;
+                }
+                landingCaption.Text = LandingNote() ?? string.Empty;
                 return stair.Width.CurrentValue;
             }
             ((BindableBase)landingAt).PropertyChanged += (s, e) => RecalcPlacements();
@@ -327,14 +271,14 @@ namespace Welrolor
             var landingControls = new DynamicLayout { Spacing = new Size(5, 2) };
             landingControls.BeginVertical(new Padding(0, 1, 4, 1), new Size(5, 2));
             landingControls.BeginHorizontal();
-            landingControls.Add(Align("Auto land"));
+            landingControls.Add(CreateRowLabel("Auto land"));
             landingControls.Add(autoSwitch, false);
             landingControls.Add(null, true);
             landingControls.EndHorizontal();
             landingControls.EndVertical();
             landingControls.BeginVertical(new Padding(0, 1, 4, 1), new Size(5, 2));
             landingControls.BeginHorizontal();
-            landingControls.Add(Align("At turns"));
+            landingControls.Add(CreateRowLabel("At turns"));
             landingControls.Add(cornerSwitch, false);
             landingControls.Add(null, true);
             landingControls.EndHorizontal();
@@ -373,8 +317,8 @@ namespace Welrolor
                 fillSlopePanel.FinishedEdit += tf.WelrolorEditMode_DraggingEnded;
             }
 
-            var applySlopeButton   = TextButton("Apply Override", _labelWidth, () => Apply());
-            var resetSlopeButton   = TextButton("Reset Slopes", _labelWidth, () => ResetSlopes());
+            var applySlopeButton   = TextButton("Apply Override", _labelWidth, () => stair.ApplyOverriddenSlope(0.1));
+            var resetSlopeButton   = TextButton("Reset Slopes", _labelWidth, () => ResetSlopes(stair));
             var terminateInterface = TextButton("Bake Stair", _labelWidth, () => Stair.Bake(stair));
 
             // These empty fixed-width panels line the buttons up with the slider column under the
@@ -456,6 +400,35 @@ namespace Welrolor
             upperControls.EndVertical();
 
             return upperControls;
+        }
+
+        // Steps the panel to the landing before or after the shown one, wrapping at the ends.
+        private static void UpdateStairPlacements(Stair stair, bool forward)
+        {
+            int count = stair.Landings.Count;
+            if (count == 0)
+                return;
+
+            _stairPanelLanding = (_stairPanelLanding + (forward ? 1 : count - 1)) % count;
+            RefreshPropertyPanelFor(stair);
+        }
+
+        // Adds a landing and shows it, or removes the shown one and shows the one before it.
+        private static void UpdateLanding(Stair stair, bool add)
+        {
+            if (add)
+            {
+                int index = stair.AddLanding();
+                if (index >= 0)
+                    _stairPanelLanding = index;
+            }
+            else if (_stairPanelLanding < stair.Landings.Count)
+            {
+                stair.RemoveLanding(_stairPanelLanding);
+                _stairPanelLanding = Math.Max(0, Math.Min(_stairPanelLanding, stair.Landings.Count - 1));
+            }
+
+            RefreshPropertyPanelFor(stair);
         }
     }
 }

@@ -1662,6 +1662,12 @@ namespace Welrolor
             RhinoApp.WriteLine("Welrolor: baked " + baked.Count + " stair object(s) from " + stairs.Count + " stair(s).");
         }
 
+        public static void Bake(Stair stair)
+        {
+            if (stair is object)
+                stair.BakeStair();
+        }
+
         public void BakeStair()
         {
             RhinoDoc doc = RhinoDoc.ActiveDoc;

@@ -47,11 +47,12 @@ namespace Welrolor
             if (tile != null && tile.Faces.Count > 0)
                 e.Display.DrawMeshWires(tile, Runtime.Presets.Colors.ControlPointColorInactive);
 
+            // Drawn as a part other than the primary one, so ridges show their handles.
             Display.Draw(e, _session.Work,
-                lineColor: Runtime.Presets.Colors.CurveColor,
-                includeTags: true,
+                color: Runtime.Presets.Colors.CurveColor,
+                showLabels: true,
                 highlight: Highlight,
-                showHandles: true);
+                primary: false);
 
             DrawPending(e);
         }

@@ -44,12 +44,12 @@ namespace Welrolor
 
                 // Offset Slider
                 var sliderOffset = new UI.SliderStepperBuilder(_welrolorPath.Offset.Offset)
-                    .SetDisplayUnit(Runtime.DocumentUnit, doConversion: false)
+                    .SetDisplayUnit(Runtime.DocumentUnit, false)
                     .SetHeight(_sliderHeight)
                     .Build();
-                // Checks the reference objects as soon as dragging starts, before any rebuild
-                // happens on FinishedEdit.
-                sliderOffset.StartEditing += (s, e) => Runtime.ComputeTerrain.CheckReferenceObjects(TaskName.TerrainEditInteractive);
+                // Puts the terrain into its interactive edit display as soon as dragging starts,
+                // before any rebuild happens on FinishedEdit.
+                sliderOffset.StartEditing += (s, e) => (Runtime.ShapeData.Terrain.FirstOrDefault() as Terrain)?.WelrolorEditMode_DraggingStarted(s, e);
                 // The terrain is rebuilt once, when the edit finishes, and not on every value
                 // change.
                 sliderOffset.FinishedEdit += (s, e) =>
@@ -70,13 +70,13 @@ namespace Welrolor
                 // ---- Override 
                 // Slider 
                 var sliderCutSlope = new UI.SliderStepperBuilder(_welrolorPath.CuttingOffset.Slope)
-                    .SetDisplayUnit(new UnitBinding() { Unit = UI.Unit.Percentage }, doConversion: false)
+                    .SetDisplayUnit(new UnitBinding() { Unit = UI.Unit.Percentage }, false)
                     .SetHeight(_sliderHeight)
                     .Build();
 
                 // Fill
                 var sliderFillSlope = new UI.SliderStepperBuilder(_welrolorPath.FillingOffset.Slope)
-                    .SetDisplayUnit(new UnitBinding() { Unit = UI.Unit.Percentage }, doConversion: false)
+                    .SetDisplayUnit(new UnitBinding() { Unit = UI.Unit.Percentage }, false)
                     .SetHeight(_sliderHeight)
                     .Build();
 
@@ -400,7 +400,7 @@ namespace Welrolor
                     content.Add(new Panel() { Width = _labelWidth });
                     content.Add(SlopeButton("Edit Slope", () =>
                     {
-                        VelvaTecText.Slope.SlopeWizardDialog.Show(_welrolorPath);
+                        Welrolor_FloorSlope.OpenForFeature(_welrolorPath);
                     }), true);
                     // The remove button is only offered when a slope exists and is active. Its
                     // state is fixed at build time, like the status text.
@@ -408,12 +408,9 @@ namespace Welrolor
                     {
                         content.Add(SlopeButton("Remove Slope", () =>
                         {
-                            // After the slope is cleared, the view is redrawn and the object
-                            // values are refreshed. The status label above is not updated by this
-                            // handler.
-                            sslope.Clear();
-                            GraphicsHelper.RedrawIfValid(_welrolorPath);
-                            SettingObjectValues();
+                            // The slope is cleared (undoably), the view is redrawn and the panel
+                            // is rebuilt, which updates the status label above.
+                            Welrolor_FloorSlope.RemoveSlope(_welrolorPath);
                         }), true);
                     }
                     content.EndHorizontal();
@@ -438,7 +435,7 @@ namespace Welrolor
                     .SetStyle(VisualStyle.Primary)
                     .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
                     .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
-                    .SetClickAction((b) => ResetSlopes(_welrolorPath))
+                    .SetClickAction((b) => _welrolorPath.RiblineGroup.ClearAllRiblineActivations())
                     .Build(), true);
                 content.EndHorizontal(); 
 
@@ -455,7 +452,7 @@ namespace Welrolor
                     .SetStyle(VisualStyle.Primary)
                     .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
                     .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
-                    .SetClickAction((b) => BakeTerrainPathCommand())
+                    .SetClickAction((b) => _welrolorPath.BakeCurves())
                     .Build());
                 content.EndHorizontal();
 
@@ -492,6 +489,25 @@ namespace Welrolor
                 .SetClickAction((b) => action()).Build();
 
         } // End: BuildWelrolorPathPropertyPanel
+
+        /// <summary>
+        /// Drops the path's variable offset points, so the whole path takes the offset slider's
+        /// value again. One undo step brings them back.
+        /// </summary>
+        static void ResetOffsets(WelrolorPath welrolorPath)
+        {
+            var doc = RhinoDoc.ActiveDoc;
+            welrolorPath.CustomCurve.CreateUndoableAction(undo =>
+            {
+                Runtime.UndoRecord = doc.BeginUndoRecord("Reset Welrolor path offsets");
+                doc.AddCustomUndoEvent("Reset Welrolor path offsets", undo);
+                welrolorPath.Offset.ResetVariableOffsetData();
+            }, TransformOperation.ModifyingCustomCurveBinding);
+            welrolorPath.CustomCurve.TransformOperation = TransformOperation.None;
+            welrolorPath.Boundary?.UpdateBoundary();
+            Runtime.ComputeTerrain.UpdateTerrain();
+            doc.Views.Redraw();
+        }
 
 
 

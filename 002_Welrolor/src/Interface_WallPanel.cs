@@ -299,17 +299,16 @@ namespace Welrolor
             var popup = Popup.CreateDropDown(
                 anchor,
                 items,
-                orientation: 1,
-                background: null,
-                highlight: null,
+                columns: 1,
+                controlsBefore: null,
+                controlsAfter: null,
                 padding: new Padding(8, 6, 8, 6),
-                popupBackgroundColor: Eto.Drawing.Colors.Transparent,
+                backgroundColor: Eto.Drawing.Colors.Transparent,
                 popupPosition: PopupPosition.Right);
             // A fixed width, because the right-aligned placement is measured from this size.
             popup.Width = 100;
             popup.BackgroundColor = Settings.Instance.Colors.ButtonColorDark;
-            // The popup is modal, so the panel can't be used until it closes.
-            popup.Show(isModal: true);
+            popup.Show();
         }
 
         #endregion

@@ -113,7 +113,7 @@ namespace Welrolor
         /// Layer 0 is the topography itself (kept eagerly), every other layer is derived
         /// from its solid and then cached.
         /// </summary>
-        public Mesh GetTopographyMesh(int index)
+        public Mesh GetTopographyMesh(int index = 0)
         {
             // HashSet.Add returns false while the same index is already being extracted, so a
             // re-entrant call during ExtractTopSurface returns the current, still null, cache

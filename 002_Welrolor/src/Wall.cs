@@ -1663,7 +1663,7 @@ namespace Welrolor
                             (plusCoverage == minusCoverage && plusMedianNear <= minusMedianNear);
 
             WallSideHits hits = plusHolds ? plus : minus;
-            int ring = plusHolds ? plusRing : minusRing;
+            int heldRing = plusHolds ? plusRing : minusRing;
 
             int held = 0;
             double firstNear = double.MaxValue;
@@ -1672,7 +1672,7 @@ namespace Welrolor
             List<double> runs = new();
             for (int i = 0; i < hits.Ring.Count; i++)
             {
-                if (hits.Ring[i] != ring)
+                if (hits.Ring[i] != heldRing)
                     continue;
                 held++;
                 double near = hits.Near[i];

@@ -582,7 +582,7 @@ namespace Welrolor
             {
                 double t = (height - line.From.Z) / direction.Z;
                 local = line.From + direction * t;
-                if (source.Height == Drawing.GridType.no_height)
+                if (source.Height == WelrolorOffsetHeight.InPlane)
                     break;
                 height = WelrolorOffset.HeightAt(source, local.X, local.Y);
             }

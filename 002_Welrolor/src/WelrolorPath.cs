@@ -780,18 +780,18 @@ namespace Welrolor
                 // keeps its endpoints.
                 if (CustomCurve.CurvePolyline.IsClosed)
                 {
-                    _ = Offset.RemoveOffsetFactorsDomain(index);
+                    Offset.RemoveOffsetFactorsDomain(index);
                 }
                 else
                 {
                     int pathCountMinusOne = CustomCurve.CurvePolyline.Count - 1;
                     if (index == 0 || index == pathCountMinusOne)
                     {
-                        _ = Offset.AddOffsetFactorsDomain(this, 1, index, out _);
+                        Offset.AddOffsetFactorsDomain(this, 1, index, out _);
                     }
                     else
                     {
-                        _ = Offset.RemoveOffsetFactorsDomain(index);
+                        Offset.RemoveOffsetFactorsDomain(index);
                     }
                 }
                 Boundary.UpdateBoundary();

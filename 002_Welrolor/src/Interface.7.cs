@@ -24,6 +24,8 @@ namespace Welrolor
 
                 CurrentSelectedObjectBase = stair;
                 MountPropertiesPanel(BuildStairPanel(stair), stair);
+                // The viewport editor follows the stair whose panel is open.
+                StairHud.ShowFor(stair);
             }
             finally
             {

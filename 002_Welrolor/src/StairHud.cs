@@ -353,6 +353,11 @@ namespace Welrolor
                 () => stair.FitModeText(),
                 () => { stair.ToggleFitMode(); OnEdited(); }), ButtonRow);
 
+            // --- The stair's code, in its own window ---------------------
+            layout.AddFull(new HudDynamicButton(
+                () => stair.CodeButtonText(),
+                () => StairCodeWindow.Show(stair)), ButtonRow);
+
             AddSeparator(layout);
 
             AddToggle(layout, "Auto land",

@@ -11,7 +11,6 @@ namespace Welrolor
         Aspect,
         Sunlight,
         CutAndFill,
-        Off,
     }
 
     public enum BakeType

@@ -169,7 +169,7 @@ namespace Welrolor
             }
 
             Terrain terrain = Runtime.ShapeData.Terrain[0] as Terrain;
-            if (terrain.Analysis == AnalysisType.Off)
+            if (terrain.Analysis == AnalysisType.None)
             {
                 Legend?.Hide(false);
                 return;

@@ -52,6 +52,10 @@ public partial class Interface
             cutFillButton.Clicked += _ => { UpdateCutFillColormap(terrain); };
 
             var dynamicRowsPanel = new Panel();
+            var elevationValues = terrain.ElevationGradientControlBinding;
+            var slopeValues = terrain.SlopeGradientControlBinding;
+            var aspectValues = terrain.AspectGradientControlBinding;
+            var cutFillSections = new[] { terrain.CutFillFidelity, terrain.CutFillTransparency };
             // Every analysis button also rebuilds the rows, whichever recolour handler it has.
             foreach (var button in componentButtons) button.Clicked += _ => { UpdateRows(); };
             // This fills the rows once for the current analysis before any button is clicked.
@@ -66,9 +70,9 @@ public partial class Interface
                     // Each analysis case builds a fresh layout, so rows from the previous mode are
                     // dropped. Any value not matched here, including the plain mode, falls back to
                     // the base terrain rows.
-                    dynamicRowsPanel.Content = categoryAnalysis switch
+                    dynamicRowsPanel.Content = terrain.Analysis switch
                     {
-                        Slope => new DynamicLayout
+                        AnalysisType.Slope => new DynamicLayout
                         {
                             new UI.FitDivider(),
                             new DynamicLayout(new Padding(4, 1, 0, 1))
@@ -76,32 +80,32 @@ public partial class Interface
                             ElevationLimitsDivider(),
                             new SubTitle("Slope Analysis")
                         },
-                        Aspect => new DynamicLayout
+                        AnalysisType.Aspect => new DynamicLayout
                         {
                             new UI.FitDivider(),
                             new DynamicLayout(new Padding(4, 1, 0, 1)) { new AspectRow(aspectValues), new UI.FitDivider() },
                             ElevationLimitsDivider(),
                             new SubTitle("Aspect Analysis")
                         },
-                        Sunlight => new DynamicLayout
+                        AnalysisType.Sunlight => new DynamicLayout
                         {
-                            new UI.FitDivider(), sunlightDivider, new UI.FitDivider(),
+                            new UI.FitDivider(), SunlightDivider(terrain), new UI.FitDivider(),
                             new SubTitle("Sunlight Analysis"),
                         },
-                        CutFill => new DynamicLayout
+                        AnalysisType.CutAndFill => new DynamicLayout
                         {
                             new UI.FitDivider(),
                             new SimulatedCutFillRow(cutFillSections, terrain),
                             ElevationLimitsDivider(),
                             new SubTitle("Cut/Fill Plan")
                         },
-                        Elevation => new DynamicLayout
+                        AnalysisType.Elevation => new DynamicLayout
                         {
                             new UI.FitDivider(),
                             new DynamicLayout(new Padding(4, 1, 0, 1))
                             {
                                 new LocationsBasedRow(elevationValues),
-                                new UI.FitDivider {StartColor = UI.Settings.Instance.Colors.WhiteColor}
+                                new UI.FitDivider {StartColor = UI.Settings.Instance.Colors.WhiteColorOpaque}
                             },
                             ElevationLimitsDivider(),
                             new SubTitle("Elevation Analysis")

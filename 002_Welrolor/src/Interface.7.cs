@@ -320,7 +320,7 @@ namespace Welrolor
             }
 
             var applySlopeButton   = TextButton("Apply Override", _labelWidth, () => stair.ApplyOverriddenSlope(0.1));
-            var resetSlopeButton   = TextButton("Reset Slopes", _labelWidth, () => ResetSlopes(stair));
+            var resetSlopeButton   = TextButton("Reset Slopes", _labelWidth, () => stair.RiblineGroup.ClearAllRiblineActivations());
             var terminateInterface = TextButton("Bake Stair", _labelWidth, () => Stair.Bake(stair));
 
             // These empty fixed-width panels line the buttons up with the slider column under the

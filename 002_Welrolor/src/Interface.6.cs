@@ -435,7 +435,7 @@ namespace Welrolor
                     .SetStyle(VisualStyle.Primary)
                     .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
                     .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
-                    .SetClickAction((b) => _welrolorPath.RiblineGroup.ClearAllRiblineActivations())
+                    .SetClickAction((b) => ResetSlopes(_welrolorPath))
                     .Build(), true);
                 content.EndHorizontal(); 
 
@@ -507,6 +507,15 @@ namespace Welrolor
             welrolorPath.Boundary?.UpdateBoundary();
             Runtime.ComputeTerrain.UpdateTerrain();
             doc.Views.Redraw();
+        }
+
+        /// <summary>
+        /// Drops the slope-derived cut offsets and their active riblines (what Apply Override
+        /// set), and rebuilds the terrain.
+        /// </summary>
+        static void ResetSlopes(WelrolorPath welrolorPath)
+        {
+            welrolorPath.RiblineGroup?.ClearAllRiblineActivations();
         }
 
 

@@ -228,6 +228,12 @@ namespace Welrolor
             }
             return breps;
         }
+        // Rebuilds the cached sizable breps along the curve and shows them with the layer's others.
+        public void BuildSizableGeometry()
+        {
+            CachedSizableBreps = GetSizableBreps();
+            RefreshSizableVisuals(ParentLayer ?? Runtime.ShapeData.GetActiveLayer(out _));
+        }
         #region In Edit
         internal override void OnMouseHover(EventArgs e)
         {

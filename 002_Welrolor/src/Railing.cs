@@ -107,7 +107,7 @@ namespace Welrolor
                 
                 // The popup width is set to match the dropdown button, and closing it clears the
                 // global popup-visible flag.
-                var popUp = Popup.CreateDropDown(button, items, 1, paddingInner: new Padding(6));
+                var popUp = Popup.CreateDropDown(button, items, 1, null, null, new Padding(6), Settings.Instance.Colors.PopupBackgroundColor);
                 popUp.Width = button.Width;
                 popUp.Closed += (ds, de) =>
                 {
@@ -142,8 +142,8 @@ namespace Welrolor
                         bool sweepLayerExists = Runtime.ShapeData.SweepLayer?.IsDeleted == false;
                         bool arrayLayerExists = Runtime.ShapeData.ArrayLayer?.IsDeleted == false;
 
-                        var sweepLayerName = new UI.StringBinding() { Text = sweepLayerExists ? Runtime.ShapeData.SweepLayer.GetLayerFullPathFromLayer() : DefaultSweepBakeLayerPath };
-                        var arrayLayerName = new UI.StringBinding() { Text = arrayLayerExists ? Runtime.ShapeData.ArrayLayer.GetLayerFullPathFromLayer() : DefaultArrayBakeLayerPath };
+                        var sweepLayerName = new UI.StringBinding() { Text = sweepLayerExists ? GetLayerFullPathFromLayer(Runtime.ShapeData.SweepLayer) : DefaultSweepBakeLayerPath };
+                        var arrayLayerName = new UI.StringBinding() { Text = arrayLayerExists ? GetLayerFullPathFromLayer(Runtime.ShapeData.ArrayLayer) : DefaultArrayBakeLayerPath };
                         var bakeSection = new DynamicLayout() { Padding = 15, Spacing = new Size(15, 8) };
                         bakeSection.BeginVertical(new Padding(0,5), new Size(15, 5));
 
@@ -212,7 +212,7 @@ namespace Welrolor
                         bakeSection.EndVertical();
 
 
-                        var bbc = Popup.CreateDropDown(b, new ObservableCollection<Control>() { bakeSection }, 1);
+                        var bbc = Popup.CreateDropDown(b, new ObservableCollection<Control>() { bakeSection }, 1, null, null, new Padding(0), Settings.Instance.Colors.PopupBackgroundColor);
                         bbc.HeaderHeight = 40;
                         bbc.Width = 350;
                         bbc.Show();
@@ -234,7 +234,7 @@ namespace Welrolor
             allbreps.AddRange(ArrayBreps);
             // The bounding box covers both sweep and array geometry, so the view can include every
             // preview brep when it draws.
-            BoundingBox = allbreps.GetBoundingBoxUnion();
+            BoundingBox = Geometry.GetBoundingBoxUnion(allbreps);
             Rhino.RhinoDoc.ActiveDoc.Views.Redraw();
         }
 
@@ -256,11 +256,11 @@ namespace Welrolor
 
             if (!sweepLayerExists)
             {
-                Runtime.ShapeData.SweepLayer = DefaultSweepBakeLayerPath.CreateLayerFromString(Runtime.Presets.Colors.SweepColor);
+                Runtime.ShapeData.SweepLayer = CreateLayerFromString(DefaultSweepBakeLayerPath, Runtime.Presets.Colors.SweepColor);
             }
             if (!arrayLayerExists)
             {
-                Runtime.ShapeData.ArrayLayer = DefaultArrayBakeLayerPath.CreateLayerFromString(Runtime.Presets.Colors.ArrayColor);
+                Runtime.ShapeData.ArrayLayer = CreateLayerFromString(DefaultArrayBakeLayerPath, Runtime.Presets.Colors.ArrayColor);
             }
 
             // The group is named after the curve's Id, so every bake of the same curve gathers

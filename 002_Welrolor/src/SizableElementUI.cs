@@ -74,7 +74,7 @@ namespace Welrolor
 
                 layout.AddTrailing(
                     new HudLabel("Trim End", HudAlign.Right, HudTheme.Label, 12),
-                    trimEnd, lw:40f, tw:12f, leftInset:8f);
+                    trimEnd, 40f, 12f, 8f);
             }
 
             
@@ -95,9 +95,9 @@ namespace Welrolor
             var origin = _lastLocation ?? DefaultOrigin;
             _layout = layout;
             _panel = new SizableMenuPanel(layout, view, origin);
-            _panel.SetIconRow(
+            _panel.SetIconRow(new[] {
                 new SizableMenuPanel.HudIconButton { Icon = Runtime.Presets.LocalIcons.Sweep, Tooltip = "Add Sweep", Action = AddSweep },
-                new SizableMenuPanel.HudIconButton { Icon = Runtime.Presets.LocalIcons.Array, Tooltip = "Add Array", Action = AddArray });
+                new SizableMenuPanel.HudIconButton { Icon = Runtime.Presets.LocalIcons.Array, Tooltip = "Add Array", Action = AddArray } });
 
             if (obj != null)
             {
@@ -575,8 +575,8 @@ namespace Welrolor
             SelectionCache.BrepsCached = null;
             preset.AddArray(array);
             array.Select(false);
-            // reset false keeps anchors already captured for the other elements.
-            preset.CaptureCurveAnchors(guideCrv, reset: false);
+            // Anchors already captured for the other elements are kept.
+            preset.CaptureCurveAnchors(guideCrv, onlyUncaptured: true);
             ArrayLibrary.MarkProfileChanged();
             AfterStructureChange(preset, "SizableArray");
         }

@@ -121,8 +121,8 @@ namespace Welrolor
 
 			// Both callbacks restore the incoming preset state when the session ends.
 			_editSession.Begin(doc,
-				committed: () => RestorePresetSnapshot(presetSnapshotPath),
-				cancelled: () => RestorePresetSnapshot(presetSnapshotPath));
+				onCommit: () => RestorePresetSnapshot(presetSnapshotPath),
+				onCancel: () => RestorePresetSnapshot(presetSnapshotPath));
 
 			UpdateDisplay(true);
 
@@ -535,7 +535,7 @@ namespace Welrolor
 			// again, whichever way the window was closed.
 			footerLayout.Add(BuildFooterButton("Cancel", () =>
 			{
-				_editSession.End(committed: false);   // revert the live railing, close without baking
+				_editSession.End(commit: false);   // revert the live railing, close without baking
 				Popup?.Close();                       // closing handler also ends the session
 			}));
 
@@ -547,7 +547,7 @@ namespace Welrolor
 				// and try again.
 				if (CommitRailingToAsset())           // build, capture thumbnail and save to the library
 				{
-					_editSession.End(committed: true);
+					_editSession.End(commit: true);
 					Popup?.Close();
 				}
 			}));
@@ -584,7 +584,7 @@ namespace Welrolor
 			Popup.Closed -= Popup_Closed;
 			Popup.Closed += Popup_Closed;
 
-			Popup.Show(modal: true);
+			Popup.Show(true);
 			// Force hard clientsize
 			Popup.ClientSize = new Size(_leftLayoutWidth + _rightLayoutWidth + 30, _popupHeight + 80);
 		}
@@ -1139,7 +1139,7 @@ namespace Welrolor
 			RhinoDoc.BeginOpenDocument -= Instance_OnNewDocument;
 
 			// Edit abortion of doc level operations
-			_editSession.End(committed: false);
+			_editSession.End(commit: false);
 			RhinoDoc.ActiveDoc.Views.Redraw();
 		}
 	}

@@ -10,6 +10,22 @@ namespace Welrolor
         #region Terrain Analysis Rows
 
         /// <summary>
+        /// The given controls one under the other.
+        /// </summary>
+        private static DynamicLayout Rows(params Control[] rows)
+        {
+            return Rows(Padding.Empty, rows);
+        }
+
+        private static DynamicLayout Rows(Padding padding, params Control[] rows)
+        {
+            var layout = new DynamicLayout { Padding = padding };
+            foreach (var row in rows)
+                layout.Add(row);
+            return layout;
+        }
+
+        /// <summary>
         /// A divider carrying the elevation limits of the terrain the panel shows, lowest and
         /// highest point of its working mesh in the document unit.
         /// </summary>
@@ -23,15 +39,13 @@ namespace Welrolor
                        "  to  " + UI.Units.GetStringWithUnitSymbol(terrain.BoundingBox.Max.Z, unit);
             }
 
-            return new DynamicLayout(new Padding(4, 1, 0, 1))
-            {
+            return Rows(new Padding(4, 1, 0, 1),
                 new UI.LabelBuilder(text)
                     .AddStyle(UI.LabelFont.PlaceholderLabel)
                     .SetTextColor(UI.Settings.Instance.Colors.WhiteColorOpaque)
                     .SetTextAlignment(TextAlignment.Left)
                     .Build(),
-                new UI.FitDivider()
-            };
+                new UI.FitDivider());
         }
 
         /// <summary>

@@ -72,49 +72,42 @@ public partial class Interface
                     // the base terrain rows.
                     dynamicRowsPanel.Content = terrain.Analysis switch
                     {
-                        AnalysisType.Slope => new DynamicLayout
-                        {
+                        AnalysisType.Slope => Rows(
                             new UI.FitDivider(),
-                            new DynamicLayout(new Padding(4, 1, 0, 1))
-                                { new LocationsBasedRow(slopeValues), new UI.FitDivider() },
+                            Rows(new Padding(4, 1, 0, 1),
+                                new LocationsBasedRow(slopeValues), new UI.FitDivider()),
                             ElevationLimitsDivider(),
                             new SubTitle("Slope Analysis")
-                        },
-                        AnalysisType.Aspect => new DynamicLayout
-                        {
+                        ),
+                        AnalysisType.Aspect => Rows(
                             new UI.FitDivider(),
-                            new DynamicLayout(new Padding(4, 1, 0, 1)) { new AspectRow(aspectValues), new UI.FitDivider() },
+                            Rows(new Padding(4, 1, 0, 1), new AspectRow(aspectValues), new UI.FitDivider()),
                             ElevationLimitsDivider(),
                             new SubTitle("Aspect Analysis")
-                        },
-                        AnalysisType.Sunlight => new DynamicLayout
-                        {
+                        ),
+                        AnalysisType.Sunlight => Rows(
                             new UI.FitDivider(), SunlightDivider(terrain), new UI.FitDivider(),
-                            new SubTitle("Sunlight Analysis"),
-                        },
-                        AnalysisType.CutAndFill => new DynamicLayout
-                        {
+                            new SubTitle("Sunlight Analysis")
+                        ),
+                        AnalysisType.CutAndFill => Rows(
                             new UI.FitDivider(),
                             new SimulatedCutFillRow(cutFillSections, terrain),
                             ElevationLimitsDivider(),
                             new SubTitle("Cut/Fill Plan")
-                        },
-                        AnalysisType.Elevation => new DynamicLayout
-                        {
+                        ),
+                        AnalysisType.Elevation => Rows(
                             new UI.FitDivider(),
-                            new DynamicLayout(new Padding(4, 1, 0, 1))
-                            {
+                            Rows(new Padding(4, 1, 0, 1),
                                 new LocationsBasedRow(elevationValues),
                                 new UI.FitDivider {StartColor = UI.Settings.Instance.Colors.WhiteColorOpaque}
-                            },
+                            ),
                             ElevationLimitsDivider(),
                             new SubTitle("Elevation Analysis")
-                        },
-                        _ => new DynamicLayout
-                        {
+                        ),
+                        _ => Rows(
                             new UI.FitDivider(),
                             new SubTitle("Base Terrain")
-                        },
+                        ),
                     };
                 });
             }

@@ -138,6 +138,8 @@ namespace Welrolor
                 // Removing before adding keeps a single subscription if OnLoad runs more than
                 // once.
                 RhinoDoc.BeginOpenDocument += CleanUp;
+                // Templates committed this session go up to the server when a document closes.
+                SizableTemplateUpload.Install();
                 InitiateShapeData();
 
                 // The same remove-then-add pattern stops the edit-mode handler from firing twice

@@ -22,7 +22,7 @@ using static Welrolor.Runtime;
 using Eto.Drawing;
 namespace OpenGL
 {
-    public static class GLShaderBase
+    public static partial class GLShaderBase
     {
         private static GLSLViewModel _displayModel;
         private static BoundingBox _sculptBoundingBox;
@@ -1817,9 +1817,9 @@ namespace OpenGL
         // the per-vertex exposure ratios of the terrain and of any additional meshes.
         public static void ComputeSunlightAnalysis(Vector3d[] sunVectors, Welrolor.Terrain terrain)
         {
-            // The whole analysis needs a current GL context and does nothing without one.
+            // Without a current GL context the exposure is computed on the CPU instead.
             var ctxOk = ActivateGlContext();
-            if (!ctxOk) return;
+            if (!ctxOk) { ComputeSunlightAnalysisOnCpu(sunVectors, terrain); return; }
 
             // Release FBOs from a previous run, then recreate them
             if (_shadowFBO != 0)

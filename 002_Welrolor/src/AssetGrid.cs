@@ -360,7 +360,7 @@ namespace Welrolor
 
             g.FillRectangle(Eto.Drawing.Colors.White, r.X, r.Y, r.Width, r.Height);
 
-            var thumb = asset.ThumbnailPath();
+            var thumb = asset.ThumbnailPath(0);
             var bmp = GetThumbnail(thumb);
             if (bmp != null)
             {

@@ -153,13 +153,13 @@ namespace Welrolor
             {
                 _baseBoundaryPointsList = ClipperHelpers.UnionAndIntersection(baseBoundaryPointsList,
                                                                               endMultiPointsList,
-                                                                              unionSimplify: true,
-                                                                              unionFill: ClipperHelpers.FillRule.NonZero);
+                                                                              preserveCollinear: false,
+                                                                              fillRule: ClipperHelpers.FillRule.NonZero);
             }
             else
             {
                 _baseBoundaryPointsList = ClipperHelpers.Union(baseBoundaryPointsList,
-                                                               simplify: true,
+                                                               preserveCollinear: false,
                                                                fillRule: ClipperHelpers.FillRule.Positive);
             }
 
@@ -275,7 +275,7 @@ namespace Welrolor
             {
                 //...if there are no naked-edge boundaries, we do not perform the intersection
                 _cuttingBoundaryPoints = ClipperHelpers.Union(inflatedBoundaryPointsLists,
-                                                               simplify: true,
+                                                               preserveCollinear: false,
                                                                fillRule: ClipperHelpers.FillRule.Positive);
             }
             else
@@ -285,8 +285,8 @@ namespace Welrolor
                 // inside the terrain footprint.
                 _cuttingBoundaryPoints = ClipperHelpers.UnionAndIntersection(inflatedBoundaryPointsLists,
                                                                               endMultiPointsListDeflatedSmall,
-                                                                              unionSimplify: true,
-                                                                              unionFill: ClipperHelpers.FillRule.NonZero);
+                                                                              preserveCollinear: false,
+                                                                              fillRule: ClipperHelpers.FillRule.NonZero);
             }
 
             // Restore the geometry to its original location before publishing.

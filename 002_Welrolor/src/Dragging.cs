@@ -149,7 +149,7 @@ namespace Welrolor
 
             var onObject = e.Source.PointOnObject();
             var closestOsnapObjectEventArgs = onObject?.Object();
-            Osnap_triggered = e.Source.OsnapEventType != Rhino.DocObjects.OsnapModes.None;
+            Osnap_triggered = e.Source.OsnapEventType != Rhino.ApplicationSettings.OsnapModes.None;
             e.Source.EnableObjectSnapCursors(Osnap_triggered);
 
             // Constraints are cleared while snapping so the snapped point is used unchanged.

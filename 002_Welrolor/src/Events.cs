@@ -13,8 +13,8 @@ namespace Welrolor
         /// </summary>
         public static void Events_AltKeyUp(object sender, int key)
         {
-            Interface.BrushWidget?.Hide(forceExit: true);
-            Interface.SketchWidget?.Hide(forceExit: true);
+            Interface.BrushWidget?.Hide();
+            Interface.SketchWidget?.Hide();
         }
         public static void Events_AltKeyDown(object sender, int key)
         {

@@ -114,7 +114,7 @@ namespace Welrolor
         public TextBox[] HighResElevationTextBoxes;
         public TextBox[] LowResElevationTextBoxes;
         internal bool _textboxEnabled = false;
-        public ColorBinding Color { get; set; } = new ColorBinding() { Color = Runtime.Presets.Colors.CurveColor.ToEtoColor() };
+        public ColorBinding Color { get; set; } = new ColorBinding() { Color = UI.EtoHelpers.ToEtoColor(Runtime.Presets.Colors.CurveColor) };
         public FeatureBase() : base()
         {
             PickDisabled = false;

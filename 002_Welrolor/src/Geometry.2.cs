@@ -141,7 +141,7 @@ namespace Welrolor {
 		}
 
 		// Cut every piece by the curves: keepInsidePiece keeps only the parts inside a cutter, otherwise the parts outside the cutters survive
-		public static System.Collections.Generic.List<Rhino.Geometry.Brep> TrimPiecesByCurves(System.Collections.Generic.List<Rhino.Geometry.Brep> pieces, System.Collections.Generic.List<Rhino.Geometry.Curve> cutters, bool keepInsidePiece) {
+		public static System.Collections.Generic.List<Rhino.Geometry.Brep> TrimPiecesByCurves(System.Collections.Generic.List<Rhino.Geometry.Brep> pieces, System.Collections.Generic.List<Rhino.Geometry.Curve> cutters, bool keepInsidePiece = false) {
 			var result = new System.Collections.Generic.List<Rhino.Geometry.Brep>();
 			if (pieces == null) {
 				return result;

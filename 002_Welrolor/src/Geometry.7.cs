@@ -700,7 +700,7 @@ namespace Welrolor
             var lobes = TrimSurfaceByCurves(
                 patch,
                 new List<Curve> { boundary.ToNurbsCurve() },
-                donateNameFrom: true);
+                keepInsidePiece: true);
             if (lobes == null || lobes.Count == 0)
             {
                 RhinoApp.WriteLine("Welrolor " + label + ": self-trim produced nothing - keeping untrimmed surface.");

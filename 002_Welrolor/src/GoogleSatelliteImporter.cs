@@ -38,7 +38,7 @@ namespace Welrolor
         // bbox = [lat, lon, lat, lon] of two opposite corners (WGS84).
         public SatelliteResult DownloadStitched(double[] bbox, IProgress<ImportProgressInfo> progress, CancellationToken ct)
         {
-            progress.Report(new ImportProgressInfo("Creating Google satellite session…"));
+            progress.Report(new ImportProgressInfo("Creating Google satellite session…", null));
             // The session is created before any tile math, and every tile URL below reuses this
             // one token for the whole stitched area.
             _session = CreateSession(ct);

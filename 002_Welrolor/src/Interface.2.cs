@@ -83,7 +83,7 @@ namespace Welrolor
             // Offsetting by TopBar.Height places the panel below the top bar instead of under it.
             DisplayPanel = new PopupBuilder(mainLayout)
                 .SetBackgroundColor(Settings.Instance.Colors.ButtonColorDark).SetBorderColor(Eto.Drawing.Colors.Transparent)
-                .AddRoundCorners().DockToViewport().SetPosition(PopupPosition.Center).SetStatic().SetOffset(new Point(0, TopBar.Height))
+                .AddRoundCorners(6f).DockToViewport().SetPosition(PopupPosition.Center).SetStatic().SetOffset(new Point(0, TopBar.Height))
                 .Build();
 
             DisplayPanel.Show();
@@ -226,7 +226,7 @@ namespace Welrolor
 
             DisplayPanel = new PopupBuilder(mainLayout)
                 .SetBackgroundColor(Settings.Instance.Colors.ButtonColorDark).SetBorderColor(Eto.Drawing.Colors.Transparent)
-                .AddRoundCorners().DockToViewport().SetPosition(PopupPosition.Center).SetStatic().SetOffset(new Point(0, TopBar.Height))
+                .AddRoundCorners(6f).DockToViewport().SetPosition(PopupPosition.Center).SetStatic().SetOffset(new Point(0, TopBar.Height))
                 .Build();
 
             DisplayPanel.Show();
@@ -282,7 +282,7 @@ namespace Welrolor
 
             // The widget starts with sector 2 highlighted, which matches the PointEdit entry, but
             // MouseMode is not changed here and stays whatever it was before.
-            SketchWidget = new PopupBuilder(new DonutWidget(names, icons, actions, tooltips) { SectorActive = 2 }).SetBackgroundColor(Eto.Drawing.Colors.Transparent).SetBorderColor(Eto.Drawing.Colors.Transparent).DockToViewport().SetFocus().SetPosition().Build();
+            SketchWidget = new PopupBuilder(new DonutWidget(names, icons, actions, tooltips) { SectorActive = 2 }).SetBackgroundColor(Eto.Drawing.Colors.Transparent).SetBorderColor(Eto.Drawing.Colors.Transparent).DockToViewport().SetFocus().SetPosition(PopupPosition.Cursor).Build();
             // Removing before adding keeps a single EnterHUDControls handler attached.
             SketchWidget.MouseEnter -= EnterHUDControls;
             SketchWidget.MouseEnter += EnterHUDControls;

@@ -16,6 +16,8 @@ namespace Welrolor
         /// </summary>
         private static void UpdateHintLayout()
         {
+            // The hint labels' style: the HUD content font, under the name these labels use.
+            const UI.LabelFont PropertiesPanelChrome = UI.LabelFont.ContentOnHUD;
             DynamicLayout layout = new DynamicLayout();
             layout.Spacing = new Eto.Drawing.Size(5, 5);
             // Padding is given as left, top, right, bottom, so the right edge gets 6 and the other

@@ -24,7 +24,7 @@ namespace Welrolor
 
             // View state is saved before any change so the finally block can restore it even on
             // early return.
-            var savedVp = new ViewportInfo(vp);
+            var savedVp = new Rhino.DocObjects.ViewportInfo(vp);
             var savedDisplayMode = vp.DisplayMode;
 
             doc.Views.RedrawEnabled = false;

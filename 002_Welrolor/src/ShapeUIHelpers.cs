@@ -343,7 +343,7 @@ namespace Welrolor
 
             return buttonLayout;
         }
-        public static CustomButton CreateGenericButtonOnHUD(string labelText, Eto.Drawing.Image icon, int width = -1)
+        public static CustomButton CreateGenericButtonOnHUD(string labelText, Eto.Drawing.Image icon = null, int width = -1)
         {
             // text
             UI.Label textLabel = null;

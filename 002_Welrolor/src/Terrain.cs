@@ -113,7 +113,7 @@ namespace Welrolor
         /// Layer 0 is the topography itself (kept eagerly), every other layer is derived
         /// from its solid and then cached.
         /// </summary>
-        public Mesh GetTopographyMesh(int index)
+        public Mesh GetTopographyMesh(int index = 0)
         {
             // HashSet.Add returns false while the same index is already being extracted, so a
             // re-entrant call during ExtractTopSurface returns the current, still null, cache
@@ -1882,7 +1882,7 @@ namespace Welrolor
             if (Math.Abs(SlopeGradientControlBinding.MaxValue.CurrentValue - snapped) < snapped * 0.02) return;
 
             _applyingSlopeAutoRange = true;
-            try { SlopeGradientControlBinding.SetRange(SlopeGradientControlBinding.MinValue.CurrentValue, snapped); }
+            try { SlopeGradientControlBinding.SetRange(SlopeGradientControlBinding.MinValue.CurrentValue, snapped, false); }
             finally { _applyingSlopeAutoRange = false; }
         }
 
@@ -1988,7 +1988,7 @@ namespace Welrolor
                 {
                     // A Batch change refits the range to the terrain's height; Busy stops these
                     // assignments from re-entering this handler.
-                    if (e.PropertyName == nameof(ElevationGradientControlBinding.Batch))
+                    if (e.PropertyName == "Batch")
                     {
                         Runtime.Busy = true;
                         ElevationGradientControlBinding.MinValue.CurrentValue = BoundingBox.Min.Z;

@@ -1104,7 +1104,7 @@ namespace Welrolor
 
             Unit unit = default;
             double newValue = default;
-            bool isValidValue = Units.GetValueFromTextString(inputValue, ref unit, ref newValue);
+            bool isValidValue = Units.GetValueFromTextString(inputValue, out unit, out newValue);
             if (!isValidValue)
             {
                 // Unparseable input is still shown as typed, so the label follows each keystroke
@@ -1122,7 +1122,7 @@ namespace Welrolor
         {
             Unit unit = default;
             double slope = default;
-            if (!Units.GetValueFromTextString(Text, ref unit, ref slope))
+            if (!Units.GetValueFromTextString(Text, out unit, out slope))
             {
                 OnCancelling(this, EventArgs.Empty);
                 return;
@@ -1198,7 +1198,7 @@ namespace Welrolor
         {
             Unit unit = default;
             double elevation = default;
-            if (!Units.GetValueFromTextString(Text, ref unit, ref elevation))
+            if (!Units.GetValueFromTextString(Text, out unit, out elevation))
             {
                 OnCancelling(this, EventArgs.Empty);
                 return;

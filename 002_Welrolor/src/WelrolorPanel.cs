@@ -465,7 +465,7 @@ namespace Welrolor
                         else return;
 
                     })
-                    .AddLockButton()
+                    .AddLockButton("Locked")
                     .AddVisibilityButton("Visible")
                     .AddDeleteButton(btn =>
                     {
@@ -478,7 +478,7 @@ namespace Welrolor
                         }
                         ScrollablePanel?.RefreshContent();
                     })
-                    .EnableSingleSelection()
+                    .EnableSingleSelection("Selected")
                     .AddStroke()
                     .SetHighlightColor(Settings.Instance.Colors.ButtonColorDark)
                     .Build();
@@ -509,7 +509,7 @@ namespace Welrolor
 
         private static Control CreateAddFeatureButton(string label, string commandName)
         {
-            var result = ShapeUIHelpers.CreateButtonWithIconAndLabel(Settings.Instance.Icons.Add, label, alignment:HorizontalAlignment.Left, (button) =>
+            var result = ShapeUIHelpers.CreateButtonWithIconAndLabel(Settings.Instance.Icons.Add, label, horizontalAlignment:HorizontalAlignment.Left, (button) =>
             {
                 // Here the command is echoed; the outliner is refreshed right after the command
                 // returns so the new feature shows up in the layer list.

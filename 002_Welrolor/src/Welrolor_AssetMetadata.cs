@@ -22,7 +22,7 @@ namespace Welrolor
             {
                 return false;
             }
-            if (asset.Source == AssetOrigin.Sizable)
+            if (Welrolor_AssetInsertBridge.IsSizable(asset))
             {
                 return true;
             }

@@ -694,7 +694,7 @@ namespace Rhino.Geometry.Collections
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class BrepVertexList
+    public class BrepVertexList : IEnumerable<BrepVertex>
     {
         readonly List<Point3d> _points;
 
@@ -704,6 +704,24 @@ namespace Rhino.Geometry.Collections
         }
 
         public int Count => _points.Count;
+
+        public IEnumerator<BrepVertex> GetEnumerator()
+        {
+            foreach (var p in _points)
+                yield return new BrepVertex(p);
+        }
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class BrepVertex
+    {
+        internal BrepVertex(Point3d location)
+        {
+            Location = location;
+        }
+
+        public Point3d Location { get; }
     }
 
     public class BrepCurveList : IEnumerable<Curve>

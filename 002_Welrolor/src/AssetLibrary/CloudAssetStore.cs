@@ -270,10 +270,12 @@ namespace Welrolor.AssetLibrary
         }
     }
 
-    /// <summary>Public runtime config for the cloud asset library, fetched from a fixed URL.</summary>
+    /// <summary>Public runtime config for the cloud asset library, fetched from a fixed path under the
+    /// store's base address (the WELROLOR_CLOUD_URL setting, e.g. the stand-in in stubs/CloudStore).</summary>
     public class CloudConfig
     {
-        const string ConfigUrl = "https://objectstorage.example/n/NAMESPACE_PLACEHOLDER/b/asset-bucket/o/library/config.json";
+        static readonly string ConfigUrl = (Environment.GetEnvironmentVariable("WELROLOR_CLOUD_URL") ?? "https://objectstorage.example")
+            + "/n/NAMESPACE_PLACEHOLDER/b/asset-bucket/o/library/config.json";
         static readonly HttpClient Http = new HttpClient();
 
         public string ObjectBase { get; set; }

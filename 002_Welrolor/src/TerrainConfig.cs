@@ -23,7 +23,7 @@ namespace Welrolor
         }
 
         public static string TileUrl(int zoom, int tx, int ty)
-            => $"https://api.mapbox.com/v4/{TilesetId}/{zoom}/{tx}/{ty}.pngraw" +
+            => $"{System.Environment.GetEnvironmentVariable("WELROLOR_TERRAIN_TILES_URL") ?? "https://api.mapbox.com"}/v4/{TilesetId}/{zoom}/{tx}/{ty}.pngraw" +
                "?access_token=YOUR_MAPBOX_ACCESS_TOKEN";
     }
 }

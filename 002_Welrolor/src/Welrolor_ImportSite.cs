@@ -1291,7 +1291,7 @@ namespace Welrolor
             return new[] { lat - dLat, lon - dLon, lat + dLat, lon + dLon };
         }
 
-        private static readonly string[] _overpassMirrors = new[]
+        private static readonly string[] _overpassMirrors = Environment.GetEnvironmentVariable("WELROLOR_OVERPASS_URL")?.Split(';') ?? new[]
         {
             "https://overpass-api.de/api/interpreter",
             "https://overpass.kumi.systems/api/interpreter",
@@ -1412,7 +1412,7 @@ namespace Welrolor
 
             // bbox is {minLat, minLon, maxLat, maxLon}
             var url = string.Format(inv,
-                "https://api.openstreetmap.org/api/0.6/map?bbox={0:F6},{1:F6},{2:F6},{3:F6}",
+                (Environment.GetEnvironmentVariable("WELROLOR_OSM_API_URL") ?? "https://api.openstreetmap.org") + "/api/0.6/map?bbox={0:F6},{1:F6},{2:F6},{3:F6}",
                 bbox[1], bbox[0], bbox[3], bbox[2]);
             try
             {

@@ -193,12 +193,12 @@ namespace UI
         }
 
         /// <summary>
-        /// Default style gets the content font here; its colour is applied only when SetTextColor
-        /// was not called.
+        /// Default style, and a style AddStyle gives no font of its own, gets the content font
+        /// here; its colour is applied only when SetTextColor was not called.
         /// </summary>
         public Label Build()
         {
-            if (_label.LabelFont == LabelFont.Default)
+            if (_label.LabelFont == LabelFont.Default || _label.Font == null)
             {
                 _label.Font = Settings.Instance.Fonts.Content;
                 if (!_label.TextColorOverridden)

@@ -5,6 +5,8 @@
 # seeded at start from the seed/ folder beside this file. Uploads land in the folder and show up
 # in the listing. The library config (library/config.json) is written at start with this
 # server's own address, so every address the plug-in uses afterwards comes from it.
+# The seed holds two block assets: "Park Bench" (an OBJ mesh) and "Oak Tree" (geom_0.3dm: a block
+# with a material in the host stand-in's document format, as the library uploads block assets).
 #
 #   python3 cloudstore.py --port N --root DIR     (N = 0: any free port)
 #

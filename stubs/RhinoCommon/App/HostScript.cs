@@ -128,7 +128,8 @@ namespace Rhino
 
     /// <summary>
     /// The user's hands: @down/@move/@up x,y,z (a click with no command running selects the
-    /// object under the point, or deselects all), @key NAME, @click TEXT. The argument is the next
+    /// object under the point, or deselects all), @key NAME, @click TEXT, @clickat/@rclickat
+    /// NAME x,y, @type NAME TEXT. The argument is the next
     /// word. The running GetPoint, if any, gets the mouse too; the answer says when it picked,
     /// or that Escape or Enter was pressed (which end a running getter).
     /// </summary>
@@ -154,6 +155,20 @@ namespace Rhino
         case "click":
           if (!UI.HeadlessClick.Click(arg))
             RhinoApp.WriteLine("@click: nothing shown is called " + arg);
+          return HandResult.None;
+        case "clickat":
+        case "rclickat":
+          // @clickat NAME x,y: a click at x,y (control coordinates) on the control named by its
+          // Text, ToolTip or class name; @rclickat the same with the right button.
+          var at = NextWord();
+          if (!TryParsePoint(at, out var p) || !UI.HeadlessClick.ClickAt(arg, new Eto.Drawing.PointF((float)p.X, (float)p.Y), what == "rclickat"))
+            RhinoApp.WriteLine("@" + what + ": nothing shown is called " + arg + " (or not a point: " + at + ")");
+          return HandResult.None;
+        case "type":
+          // @type NAME TEXT: types TEXT into the text box named by its Text, placeholder or ToolTip.
+          var text = NextWord() ?? "";
+          if (!UI.HeadlessClick.Type(arg, text))
+            RhinoApp.WriteLine("@type: no text box shown is called " + arg);
           return HandResult.None;
         default:
           RhinoApp.WriteLine("Unknown hand word: " + word);

@@ -1,6 +1,7 @@
-// Stand-in for the user's hand on Eto controls (`@click TEXT` of the host script):
-// finds a shown control by its Text or ToolTip and raises its mouse and click events
-// through Eto's public callbacks.
+// Stand-in for the user's hand on Eto controls (`@click TEXT`, `@clickat`/`@rclickat NAME x,y`,
+// `@type NAME TEXT` of the host script): finds a shown control (or an item of the open context
+// menu) by its Text or ToolTip and raises its mouse, click and text events through Eto's public
+// callbacks.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,8 +25,18 @@ namespace Rhino.UI
       roots.Remove(control);
     }
 
+    // The context menu shown last (ContextMenu.Show), until one of its items is clicked.
+    internal static ContextMenu OpenMenu;
+
     public static bool Click(string text)
     {
+      var item = OpenMenu == null ? null : FindItem(OpenMenu.Items, text);
+      if (item != null)
+      {
+        OpenMenu = null;
+        item.PerformClick();
+        return true;
+      }
       var seen = new HashSet<Control>();
       foreach (var root in HeadlessWindows.Shown.Cast<Control>().Concat(roots).ToList())
       {
@@ -39,15 +50,64 @@ namespace Rhino.UI
       return false;
     }
 
-    static Control Find(Control control, string text, HashSet<Control> seen)
+    /// <summary>A click at a point of the shown control called name (its Text, ToolTip or class name).</summary>
+    public static bool ClickAt(string name, PointF point, bool right)
+    {
+      var control = FindShown(name, c => c.GetType().Name == name);
+      if (control == null)
+        return false;
+      var callback = (Control.ICallback)((Eto.ICallbackSource)control).Callback;
+      var button = right ? MouseButtons.Alternate : MouseButtons.Primary;
+      callback.OnMouseDown(control, new MouseEventArgs(button, Keys.None, point));
+      callback.OnMouseUp(control, new MouseEventArgs(button, Keys.None, point));
+      return true;
+    }
+
+    /// <summary>Types text into the shown text box called name (its Text, placeholder or ToolTip).</summary>
+    public static bool Type(string name, string text)
+    {
+      var box = FindShown(name, c => c is TextBox t && t.PlaceholderText == name) as TextControl;
+      if (box == null)
+        return false;
+      box.Text = text;
+      ((TextControl.ICallback)((Eto.ICallbackSource)box).Callback).OnTextChanged(box, EventArgs.Empty);
+      return true;
+    }
+
+    static Control FindShown(string text, Func<Control, bool> also)
+    {
+      var seen = new HashSet<Control>();
+      foreach (var root in HeadlessWindows.Shown.Cast<Control>().Concat(roots).ToList())
+      {
+        var control = Find(root, text, seen, also);
+        if (control != null)
+          return control;
+      }
+      return null;
+    }
+
+    static MenuItem FindItem(IEnumerable<MenuItem> items, string text)
+    {
+      foreach (var item in items)
+      {
+        if (item.Text == text)
+          return item;
+        var found = item is ButtonMenuItem b ? FindItem(b.Items, text) : null;
+        if (found != null)
+          return found;
+      }
+      return null;
+    }
+
+    static Control Find(Control control, string text, HashSet<Control> seen, Func<Control, bool> also = null)
     {
       if (control == null || !seen.Add(control) || !control.Visible)
         return null;
-      if (TextOf(control) == text || control.ToolTip == text)
+      if (TextOf(control) == text || control.ToolTip == text || (also != null && also(control)))
         return control;
       foreach (var child in Children(control))
       {
-        var found = Find(child, text, seen);
+        var found = Find(child, text, seen, also);
         if (found != null)
           return found;
       }

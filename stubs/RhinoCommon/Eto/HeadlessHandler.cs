@@ -50,9 +50,15 @@ namespace Rhino.UI
       switch (name)
       {
         case "Show":
+          if (Widget is ContextMenu menu)
+          {
+            HeadlessClick.OpenMenu = menu;
+            return null;
+          }
           if (Widget is Window shown)
           {
             closed = false;
+            values["Visible"] = true;
             HeadlessWindows.Add(shown);
             ControlCallback(shown)?.OnShown(shown, EventArgs.Empty);
             return null;
@@ -132,6 +138,11 @@ namespace Rhino.UI
         }
         else if ((key == "Width" || key == "Height") && args[0] is int && this is Control.IHandler)
           values["Size"] = new Size(Get<int>("Width"), Get<int>("Height"));
+        // A window made visible is shown, as by Show; made invisible, it is hidden.
+        else if (key == "Visible" && Widget is Window window && args[0] is bool visible)
+        {
+          if (visible) HeadlessWindows.Add(window); else HeadlessWindows.Remove(window);
+        }
         return null;
       }
       if (name.StartsWith("get_", StringComparison.Ordinal) && args.Length == 0)
@@ -146,11 +157,12 @@ namespace Rhino.UI
       return DefaultOf(method.ReturnType);
     }
 
-    // Defaults of a property never set: Visible/Enabled are on, a font measures from its size.
+    // Defaults of a property never set: Visible/Enabled are on (a window is visible only once
+    // shown), a font measures from its size.
     object PropertyDefault(string key, Type type)
     {
       if (type == typeof(bool) && (key == "Visible" || key == "Enabled"))
-        return true;
+        return key == "Enabled" || !(this is Window.IHandler);
       if (type == typeof(float))
       {
         switch (key)
@@ -326,6 +338,7 @@ namespace Rhino.UI
       if (closing.Cancel)
         return;
       closed = true;
+      values["Visible"] = false;
       HeadlessWindows.Remove(window);
       callback?.OnClosed(window, EventArgs.Empty);
     }
@@ -334,9 +347,11 @@ namespace Rhino.UI
     void ShowModal(Window dialog)
     {
       closed = false;
+      values["Visible"] = true;
       HeadlessWindows.Add(dialog);
       ControlCallback(dialog)?.OnShown(dialog, EventArgs.Empty);
       Rhino.HostScript.RunUntil(() => closed);
+      values["Visible"] = false;
       HeadlessWindows.Remove(dialog);
     }
 

@@ -96,6 +96,7 @@ namespace UI
                 Padding = new Padding(outerPad),
                 Cursor = Cursors.Pointer,
                 BackgroundColor = Eto.Drawing.Colors.Transparent,
+                ToolTip = caption,
             };
 
             // Caption below the image button.

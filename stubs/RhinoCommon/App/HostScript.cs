@@ -128,7 +128,7 @@ namespace Rhino
 
     /// <summary>
     /// The user's hands: @down/@move/@up x,y,z (a click with no command running selects the
-    /// object under the point, or deselects all), @key NAME, @click TEXT. The argument is the next
+    /// object under the point, or deselects all), @key NAME, @click TEXT, @close TITLE. The argument is the next
     /// word. The running GetPoint, if any, gets the mouse too; the answer says when it picked,
     /// or that Escape or Enter was pressed (which end a running getter).
     /// </summary>
@@ -154,6 +154,12 @@ namespace Rhino
         case "click":
           if (!UI.HeadlessClick.Click(arg))
             RhinoApp.WriteLine("@click: nothing shown is called " + arg);
+          return HandResult.None;
+        case "close":
+          // The close box of the shown window with that title.
+          foreach (var window in System.Linq.Enumerable.Reverse(UI.HeadlessWindows.Shown))
+            if (window.Title == arg) { window.Close(); return HandResult.None; }
+          RhinoApp.WriteLine("@close: no window is called " + arg);
           return HandResult.None;
         default:
           RhinoApp.WriteLine("Unknown hand word: " + word);

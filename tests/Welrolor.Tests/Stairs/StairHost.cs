@@ -1,0 +1,185 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Rhino;
+using Rhino.PlugIns;
+using Xunit;
+
+namespace Welrolor.Tests.Stairs
+{
+    [CollectionDefinition("Stair host", DisableParallelization = true)]
+    public class StairHostCollection { }
+
+    /// <summary>
+    /// Runs host scripts in the test process as the host example does: the plug-in is loaded
+    /// once, through its own OnLoad, and every script starts on a freshly opened empty document
+    /// (opening is what sets the plug-in's document unit and starts its shape data afresh).
+    /// After the beta cut-off the plug-in refuses to load; then Run asserts that refusal and
+    /// returns null, and the tests stop there.
+    /// </summary>
+    internal static class StairHost
+    {
+        private static readonly object Gate = new object();
+        private static bool _tried;
+        private static LoadReturnCode _code;
+        private static string _message;
+        private static string _empty;
+
+        private static readonly DateTime BetaEnd = new DateTime(2026, 12, 31, 23, 59, 59);
+
+        /// <summary>
+        /// Welrolor_AddStair carries its options from one run to the next, so every test sets
+        /// them: the command's own first values.
+        /// </summary>
+        public const string Options = "Riser=0.15 Run=0.35 Width=1.8 SmartLanding=On";
+
+        public static string Data(string name, [CallerFilePath] string here = "")
+        {
+            return Path.Combine(Path.GetDirectoryName(here), "data", name);
+        }
+
+        /// <summary>
+        /// The script's command-line output, or null when the plug-in (past its beta) refused to
+        /// load.
+        /// </summary>
+        public static string Run(string script)
+        {
+            lock (Gate)
+            {
+                Load();
+                if (DateTime.Now > BetaEnd)
+                {
+                    Assert.NotEqual(LoadReturnCode.Success, _code);
+                    Assert.Contains("beta period has ended", _message);
+                    return null;
+                }
+                Assert.True(_code == LoadReturnCode.Success, _message);
+
+                TextWriter before = Console.Out;
+                var output = new StringWriter();
+                Console.SetOut(output);
+                try
+                {
+                    Rhino.Runtime.HostPlugIns.RunScript("_-Open \"" + _empty + "\" " + script);
+                }
+                finally
+                {
+                    Console.SetOut(before);
+                }
+                return output.ToString();
+            }
+        }
+
+        /// <summary>The stairs of the document, built.</summary>
+        public static List<Stair> Stairs()
+        {
+            List<Stair> stairs = Runtime.ShapeData.GetAllFeatureBases().OfType<Stair>().ToList();
+            foreach (Stair stair in stairs)
+                stair.EnsureBuilt();
+            return stairs;
+        }
+
+        /// <summary>The one stair of the document.</summary>
+        public static Stair Single()
+        {
+            return Assert.Single(Stairs());
+        }
+
+        private static void Load()
+        {
+            if (_tried)
+                return;
+            _tried = true;
+
+            if (Eto.Platform.Instance == null)
+            {
+                var platform = new Rhino.UI.HeadlessPlatform();
+                Eto.Platform.Initialize(platform);
+                if (Eto.Forms.Application.Instance == null)
+                    new Eto.Forms.Application(platform).Attach();
+            }
+
+            string dll = Path.Combine(Path.GetDirectoryName(typeof(Stair).Assembly.Location), "Welrolor.dll");
+            _code = Rhino.Runtime.HostPlugIns.Load(dll, out _message);
+
+            // An empty document to open before each script.
+            _empty = Path.Combine(Path.GetTempPath(), "welrolor-stair-tests-empty.3dm");
+            if (_code == LoadReturnCode.Success)
+            {
+                TextWriter before = Console.Out;
+                Console.SetOut(TextWriter.Null);
+                try
+                {
+                    Rhino.Runtime.HostPlugIns.RunScript("_-Save \"" + _empty + "\"");
+                }
+                finally
+                {
+                    Console.SetOut(before);
+                }
+            }
+        }
+    }
+
+    /// <summary>The stair's build, read through its internal members.</summary>
+    internal sealed class Schedule
+    {
+        private readonly object _schedule;
+
+        public Schedule(Stair stair)
+        {
+            _schedule = Member(stair, "CurrentSchedule");
+            Assert.NotNull(_schedule);
+        }
+
+        public object Raw => _schedule;
+        public bool IsValid => (bool)Member(_schedule, "IsValid");
+        public string Message => (string)Member(_schedule, "Message");
+        public int RiserCount => (int)Member(_schedule, "RiserCount");
+        public double MinRiser => (double)Member(_schedule, "MinRiser");
+        public double MaxRiser => (double)Member(_schedule, "MaxRiser");
+        public double MinGoing => (double)Member(_schedule, "MinGoing");
+        public double MaxGoing => (double)Member(_schedule, "MaxGoing");
+        public int LandingCount => (int)Member(_schedule, "LandingCount");
+        public int FlightCount => (int)Member(_schedule, "FlightCount");
+        public int MaxRisersInAFlight => (int)Member(_schedule, "MaxRisersInAFlight");
+        public double MinLandingLength => (double)Member(_schedule, "MinLandingLength");
+        public double StartZ => (double)Member(_schedule, "StartZ");
+        public double EndZ => (double)Member(_schedule, "EndZ");
+        public double RequiredLength => (double)Member(_schedule, "RequiredLength");
+        public bool FollowsCurve => (bool)Member(_schedule, "FollowsCurve");
+
+        /// <summary>Each element: start, end, level, and whether it is a landing.</summary>
+        public List<(double Start, double End, double Z, bool IsLanding)> Elements
+        {
+            get
+            {
+                var list = new List<(double, double, double, bool)>();
+                foreach (object e in (System.Collections.IList)Member(_schedule, "Elements"))
+                    list.Add(((double)Member(e, "Start"), (double)Member(e, "End"), (double)Member(e, "Z"), (bool)Member(e, "IsLanding")));
+                return list;
+            }
+        }
+
+        /// <summary>The checks of a building code (StairCodes.Evaluate): label and result.</summary>
+        public Dictionary<string, StairCheckResult> Check(string codeKey)
+        {
+            MethodInfo evaluate = typeof(StairCodes).GetMethod("Evaluate", BindingFlags.NonPublic | BindingFlags.Static);
+            var items = (IEnumerable<StairCheckItem>)evaluate.Invoke(null, new[] { StairCodes.Get(codeKey), _schedule });
+            return items.ToDictionary(i => i.Label, i => i.Result);
+        }
+
+        internal static object Member(object o, string name)
+        {
+            const BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+            FieldInfo field = o.GetType().GetField(name, flags);
+            if (field != null)
+                return field.GetValue(o);
+            PropertyInfo property = o.GetType().GetProperty(name, flags);
+            Assert.True(property != null, o.GetType().Name + " has no " + name);
+            return property.GetValue(o);
+        }
+    }
+}

@@ -128,8 +128,8 @@ namespace Rhino
 
     /// <summary>
     /// The user's hands: @down/@move/@up x,y,z (a click with no command running selects the
-    /// object under the point, or deselects all), @key NAME, @click TEXT, @clickat/@rclickat
-    /// NAME x,y, @type NAME TEXT. The argument is the next
+    /// object under the point, or deselects all), @key NAME, @click TEXT, @close TITLE,
+    /// @clickat/@rclickat NAME x,y, @type NAME TEXT. The argument is the next
     /// word. The running GetPoint, if any, gets the mouse too; the answer says when it picked,
     /// or that Escape or Enter was pressed (which end a running getter).
     /// </summary>
@@ -169,6 +169,12 @@ namespace Rhino
           var text = NextWord() ?? "";
           if (!UI.HeadlessClick.Type(arg, text))
             RhinoApp.WriteLine("@type: no text box shown is called " + arg);
+          return HandResult.None;
+        case "close":
+          // The close box of the shown window with that title.
+          foreach (var window in System.Linq.Enumerable.Reverse(UI.HeadlessWindows.Shown))
+            if (window.Title == arg) { window.Close(); return HandResult.None; }
+          RhinoApp.WriteLine("@close: no window is called " + arg);
           return HandResult.None;
         default:
           RhinoApp.WriteLine("Unknown hand word: " + word);

@@ -1291,7 +1291,7 @@ namespace Welrolor
             return new[] { lat - dLat, lon - dLon, lat + dLat, lon + dLon };
         }
 
-        private static readonly string[] _overpassMirrors = Environment.GetEnvironmentVariable("WELROLOR_OVERPASS_URL")?.Split(';') ?? new[]
+        private static readonly string[] _overpassMirrors = new[]
         {
             "https://overpass-api.de/api/interpreter",
             "https://overpass.kumi.systems/api/interpreter",
@@ -1316,7 +1316,7 @@ namespace Welrolor
                 $"way[\"boundary\"]({b});way[\"place\"]({b});" +
                 $"relation[\"type\"=\"multipolygon\"]({b}););(._;>;);out body;";
 
-            foreach (var url in _overpassMirrors)
+            foreach (var url in Environment.GetEnvironmentVariable("WELROLOR_OVERPASS_URL")?.Split(';') ?? _overpassMirrors)
             {
                 ct.ThrowIfCancellationRequested();
                 var host = new Uri(url).Host;

@@ -224,8 +224,11 @@ namespace UI
 
             switch (ButtonStyle)
             {
+                // The styles that name a role (None, Button, Primary ...) hold their content as a
+                // rectangle does; without this their label or icon was never laid out.
                 case VisualStyle.Rectangle:
                 case VisualStyle.RoundedRectangle:
+                default:
                     layout.BeginVertical();
                     layout.AddSpace();
                     layout.BeginHorizontal();

@@ -274,7 +274,7 @@ namespace Welrolor.AssetLibrary
     /// store's base address (the WELROLOR_CLOUD_URL setting, e.g. the stand-in in stubs/CloudStore).</summary>
     public class CloudConfig
     {
-        static readonly string ConfigUrl = (Environment.GetEnvironmentVariable("WELROLOR_CLOUD_URL") ?? "https://objectstorage.example")
+        static string ConfigUrl => (Environment.GetEnvironmentVariable("WELROLOR_CLOUD_URL") ?? "https://objectstorage.example")
             + "/n/NAMESPACE_PLACEHOLDER/b/asset-bucket/o/library/config.json";
         static readonly HttpClient Http = new HttpClient();
 

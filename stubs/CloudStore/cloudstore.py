@@ -6,7 +6,9 @@
 # in the listing. The library config (library/config.json) is written at start with this
 # server's own address, so every address the plug-in uses afterwards comes from it.
 # The seed holds two block assets: "Park Bench" (an OBJ mesh) and "Oak Tree" (geom_0.3dm: a block
-# with a material in the host stand-in's document format, as the library uploads block assets).
+# with a material in the host stand-in's document format, as the library uploads block assets),
+# and a material asset, "Red Brick" (geom_0.terramat: the zip MaterialPackage writes, holding the
+# render material in the host stand-in's XML).
 #
 #   python3 cloudstore.py --port N --root DIR     (N = 0: any free port)
 #

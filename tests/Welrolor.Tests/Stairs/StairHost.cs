@@ -28,6 +28,18 @@ namespace Welrolor.Tests.Stairs
         private static string _message;
         private static string _empty;
 
+        private static string EmptyDocument
+        {
+            get
+            {
+                lock (Gate)
+                {
+                    Load();
+                    return _empty;
+                }
+            }
+        }
+
         private static readonly DateTime BetaEnd = new DateTime(2026, 12, 31, 23, 59, 59);
 
         /// <summary>
@@ -47,6 +59,12 @@ namespace Welrolor.Tests.Stairs
         /// </summary>
         public static string Run(string script)
         {
+            return Run("_-Open \"" + EmptyDocument + "\" ", script);
+        }
+
+        /// <summary>Runs more of a script on the document as it is (a null start).</summary>
+        public static string Run(string start, string script)
+        {
             lock (Gate)
             {
                 Load();
@@ -63,7 +81,7 @@ namespace Welrolor.Tests.Stairs
                 Console.SetOut(output);
                 try
                 {
-                    Rhino.Runtime.HostPlugIns.RunScript("_-Open \"" + _empty + "\" " + script);
+                    Rhino.Runtime.HostPlugIns.RunScript((start ?? "") + script);
                 }
                 finally
                 {
@@ -86,6 +104,60 @@ namespace Welrolor.Tests.Stairs
         public static Stair Single()
         {
             return Assert.Single(Stairs());
+        }
+
+        /// <summary>
+        /// Opens the stair's property panel as selecting it in edit mode does, the advanced
+        /// section open. (The HUD's Edit tab, which builds the main panel, cannot be clicked
+        /// headless yet, so the switch it makes is made directly.)
+        /// </summary>
+        public static void OpenPanel(Stair stair)
+        {
+            Interface.StairAdvancedExpanded.Active = true;
+            Run(null, "Welrolor_OpenWelrolorPanel");
+            Interface.SwitchDisplayPanel(DisplayMode.Prepare);
+            Interface.SwitchDisplayPanel(DisplayMode.Edit);
+            Interface.CreateOrUpdatePropertyPanel(stair).Wait();
+            Assert.Same(stair, Interface.PropertiesPanel?.Tag);
+        }
+
+        /// <summary>
+        /// Clicks the panel's button showing a text. The panel's buttons draw their labels
+        /// rather than holding them as child controls, so `@click` cannot find them; the
+        /// label is read from the button and its click action run, as a click runs it.
+        /// </summary>
+        public static void Press(string text)
+        {
+            global::UI.CustomButton button = FindButton(Interface.PropertiesPanel, text, new HashSet<object>());
+            Assert.True(button != null, "no panel button " + text);
+            button.Clicked(button);
+            // Panel rebuilds are queued on the UI loop.
+            Eto.Forms.Application.Instance.RunIteration();
+        }
+
+        private static global::UI.CustomButton FindButton(Eto.Forms.Control control, string text, HashSet<object> seen)
+        {
+            if (control == null || !seen.Add(control))
+                return null;
+            if (control is global::UI.CustomButton button &&
+                typeof(global::UI.CustomButton).GetField("_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(button) is global::UI.Label label &&
+                label.Text == text)
+                return button;
+
+            var children = new List<Eto.Forms.Control>();
+            if (control is Eto.Forms.Panel panel && panel.Content != null)
+                children.Add(panel.Content);
+            if (control is Eto.Forms.Container container)
+                children.AddRange(container.Controls);
+            if (control is global::UI.Expander expander)
+                children.Add((Eto.Forms.Control)typeof(global::UI.Expander).GetField("_expandedPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(expander));
+            foreach (Eto.Forms.Control child in children)
+            {
+                global::UI.CustomButton found = FindButton(child, text, seen);
+                if (found != null)
+                    return found;
+            }
+            return null;
         }
 
         private static void Load()

@@ -117,7 +117,7 @@ namespace Welrolor
         public static CustomButton CreateTabButton(string text, out UI.Label label)
         {
             label = new LabelBuilder(text)
-                .AddStyle(LabelFont.HUD)
+                .AddStyle(LabelFont.ContentOnHUD)
                 .SetTextColor(Settings.Instance.Colors.TextOnHUDColor)
                 .SetTextAlignment(TextAlignment.Center)
                 .SetWidth(-1)

@@ -69,6 +69,9 @@ namespace Rhino.UI
     // Eto's logical children and the controls it shows for them.
     static IEnumerable<Control> Children(Control control)
     {
+      // A dynamic layout builds its table when first loaded; a headless one is built here.
+      if (control is DynamicLayout dynamic && !dynamic.IsCreated)
+        dynamic.Create();
       if (control is Panel panel && panel.Content != null)
         yield return panel.Content;
       if (control is TableLayout table)

@@ -53,6 +53,7 @@ namespace Rhino.UI
           if (Widget is Window shown)
           {
             closed = false;
+            values["Visible"] = true;
             HeadlessWindows.Add(shown);
             ControlCallback(shown)?.OnShown(shown, EventArgs.Empty);
             return null;
@@ -124,6 +125,14 @@ namespace Rhino.UI
       {
         var key = name.Substring(4);
         values[key] = args[0];
+        // Setting a window visible shows it, as Show does; hiding it takes it off the screen.
+        if (key == "Visible" && Widget is Window window && args[0] is bool visible)
+        {
+          if (visible)
+            HeadlessWindows.Add(window);
+          else
+            HeadlessWindows.Remove(window);
+        }
         // A control's Size and its Width/Height are one value.
         if (key == "Size" && args[0] is Size size)
         {
@@ -146,9 +155,12 @@ namespace Rhino.UI
       return DefaultOf(method.ReturnType);
     }
 
-    // Defaults of a property never set: Visible/Enabled are on, a font measures from its size.
+    // Defaults of a property never set: Visible/Enabled are on (a window is not visible until
+    // shown), a font measures from its size.
     object PropertyDefault(string key, Type type)
     {
+      if (key == "Visible" && this is Window.IHandler)
+        return false;
       if (type == typeof(bool) && (key == "Visible" || key == "Enabled"))
         return true;
       if (type == typeof(float))
@@ -326,6 +338,7 @@ namespace Rhino.UI
       if (closing.Cancel)
         return;
       closed = true;
+      values["Visible"] = false;
       HeadlessWindows.Remove(window);
       callback?.OnClosed(window, EventArgs.Empty);
     }
@@ -334,6 +347,7 @@ namespace Rhino.UI
     void ShowModal(Window dialog)
     {
       closed = false;
+      values["Visible"] = true;
       HeadlessWindows.Add(dialog);
       ControlCallback(dialog)?.OnShown(dialog, EventArgs.Empty);
       Rhino.HostScript.RunUntil(() => closed);

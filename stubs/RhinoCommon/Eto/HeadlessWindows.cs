@@ -1,5 +1,6 @@
 // Stand-in for Rhino's window handling under Eto: the windows shown on the headless platform
-// (Show and ShowModal add a window, Close removes it), searched by `@click`.
+// (Show, ShowModal and Visible = true add a window; Close, Visible = false and Dispose remove it),
+// searched by `@click`.
 using System.Collections.Generic;
 
 namespace Rhino.UI
@@ -8,7 +9,14 @@ namespace Rhino.UI
   {
     static readonly List<Eto.Forms.Window> shown = new List<Eto.Forms.Window>();
 
-    public static IReadOnlyList<Eto.Forms.Window> Shown => shown;
+    public static IReadOnlyList<Eto.Forms.Window> Shown
+    {
+      get
+      {
+        shown.RemoveAll(w => w.IsDisposed);
+        return shown;
+      }
+    }
 
     internal static void Add(Eto.Forms.Window window)
     {

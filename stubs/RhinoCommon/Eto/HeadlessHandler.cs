@@ -50,6 +50,11 @@ namespace Rhino.UI
       switch (name)
       {
         case "Show":
+          if (Widget is ContextMenu menu)
+          {
+            HeadlessClick.OpenMenu = menu;
+            return null;
+          }
           if (Widget is Window shown)
           {
             closed = false;
@@ -125,14 +130,6 @@ namespace Rhino.UI
       {
         var key = name.Substring(4);
         values[key] = args[0];
-        // Setting a window visible shows it, as Show does; hiding it takes it off the screen.
-        if (key == "Visible" && Widget is Window window && args[0] is bool visible)
-        {
-          if (visible)
-            HeadlessWindows.Add(window);
-          else
-            HeadlessWindows.Remove(window);
-        }
         // A control's Size and its Width/Height are one value.
         if (key == "Size" && args[0] is Size size)
         {
@@ -141,6 +138,11 @@ namespace Rhino.UI
         }
         else if ((key == "Width" || key == "Height") && args[0] is int && this is Control.IHandler)
           values["Size"] = new Size(Get<int>("Width"), Get<int>("Height"));
+        // A window made visible is shown, as by Show; made invisible, it is hidden.
+        else if (key == "Visible" && Widget is Window window && args[0] is bool visible)
+        {
+          if (visible) HeadlessWindows.Add(window); else HeadlessWindows.Remove(window);
+        }
         return null;
       }
       if (name.StartsWith("get_", StringComparison.Ordinal) && args.Length == 0)
@@ -155,14 +157,12 @@ namespace Rhino.UI
       return DefaultOf(method.ReturnType);
     }
 
-    // Defaults of a property never set: Visible/Enabled are on (a window is not visible until
+    // Defaults of a property never set: Visible/Enabled are on (a window is visible only once
     // shown), a font measures from its size.
     object PropertyDefault(string key, Type type)
     {
-      if (key == "Visible" && this is Window.IHandler)
-        return false;
       if (type == typeof(bool) && (key == "Visible" || key == "Enabled"))
-        return true;
+        return key == "Enabled" || !(this is Window.IHandler);
       if (type == typeof(float))
       {
         switch (key)
@@ -351,6 +351,7 @@ namespace Rhino.UI
       HeadlessWindows.Add(dialog);
       ControlCallback(dialog)?.OnShown(dialog, EventArgs.Empty);
       Rhino.HostScript.RunUntil(() => closed);
+      values["Visible"] = false;
       HeadlessWindows.Remove(dialog);
     }
 

@@ -129,6 +129,10 @@ namespace Rhino.UI
     // Eto's logical children and the controls it shows for them.
     static IEnumerable<Control> Children(Control control)
     {
+      // A dynamic layout builds its table when it loads; one inside a custom control that
+      // nothing loaded is built here, as showing it would.
+      if (control is DynamicLayout dynamic && !dynamic.IsCreated)
+        dynamic.Create();
       if (control is Panel panel && panel.Content != null)
         yield return panel.Content;
       if (control is TableLayout table)

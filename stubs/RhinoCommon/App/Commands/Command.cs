@@ -85,8 +85,16 @@ namespace Rhino.Commands
 
     public virtual string LocalName => EnglishName;
 
-    /// <summary>The command's id: its class's GUID.</summary>
-    public virtual Guid Id => GetType().GUID;
+    /// <summary>The command's id: its class's GUID. Mono answers Guid.Empty for a class without a
+    /// Guid attribute, which would make every command the same; then the id is made from the
+    /// class's full name.</summary>
+    public virtual Guid Id => GetType().GUID != Guid.Empty ? GetType().GUID : NameId(GetType().FullName);
+
+    static Guid NameId(string name)
+    {
+      using (var md5 = System.Security.Cryptography.MD5.Create())
+        return new Guid(md5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(name)));
+    }
 
     protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 

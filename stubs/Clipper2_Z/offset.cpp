@@ -204,6 +204,16 @@ namespace
         double tolerance_;
     };
 
+    // The outline handed back repeats its first point at the end: the plug-in takes it as a closed
+    // polyline (its boundary mesh triangulates only closed ones, and InflateVariableWithoutUnion
+    // drops that repeat again when a boundary is offset once more).
+    Ring Closed(Ring ring)
+    {
+        if (!ring.empty())
+            ring.push_back(ring.front());
+        return ring;
+    }
+
     // Offsets one polyline. For an open line each vertex grows by its right delta on the right and
     // its left delta on the left; a closed ring grows outwards by the delta of its outer side
     // (negative shrinks it). unite: the raw outline is unioned and its largest outer ring kept.
@@ -287,8 +297,9 @@ namespace
             return;
         if (!unite)
         {
-            *outputPoints = ToBuffer(outline.points);
-            *outputCount = (int)outline.points.size();
+            Ring raw = Closed(outline.points);
+            *outputPoints = ToBuffer(raw);
+            *outputCount = (int)raw.size();
             return;
         }
 
@@ -318,7 +329,7 @@ namespace
         }
         if (best == nullptr)
             return;
-        Ring ring = map.Map(*best);
+        Ring ring = Closed(map.Map(*best));
         *outputPoints = ToBuffer(ring);
         *outputCount = (int)ring.size();
     }

@@ -101,7 +101,8 @@ namespace Rhino.UI
 
     static Control Find(Control control, string text, HashSet<Control> seen, Func<Control, bool> also = null)
     {
-      if (control == null || !seen.Add(control) || !control.Visible)
+      // A window disposed without being closed is gone from the screen as well.
+      if (control == null || control.IsDisposed || !seen.Add(control) || !control.Visible)
         return null;
       if (TextOf(control) == text || control.ToolTip == text || (also != null && also(control)))
         return control;

@@ -85,8 +85,10 @@ namespace Rhino.Commands
 
     public virtual string LocalName => EnglishName;
 
-    /// <summary>The command's id: its class's GUID.</summary>
-    public virtual Guid Id => GetType().GUID;
+    /// <summary>The command's id: its class's GUID. Mono gives Guid.Empty for a class without a
+    /// GuidAttribute, so such a command gets one made from its class name, as unique.</summary>
+    public virtual Guid Id => GetType().GUID != Guid.Empty ? GetType().GUID
+      : new Guid(System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(GetType().FullName)));
 
     protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 

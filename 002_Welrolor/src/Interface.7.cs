@@ -415,7 +415,8 @@ namespace Welrolor
             RefreshPropertyPanelFor(stair);
         }
 
-        // Adds a landing and shows it, or removes the shown one and shows the one before it.
+        // Adds a landing and shows it, or removes the shown one and shows the one now in its
+        // place, or the last.
         private static void UpdateLanding(Stair stair, bool add)
         {
             if (add)

@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Welrolor.Tests.Assets
+{
+    [CollectionDefinition("Asset library", DisableParallelization = true)]
+    public class AssetLibraryCollection { }
+
+    /// <summary>
+    /// Jobs A1 and A2 from the host's command line, against the stand-in cloud store seeded with
+    /// Park Bench (an OBJ mesh), Oak Tree (a block, 4 x 4 x 6 with its base centred on the
+    /// origin) and Red Brick (a material). A grid tile is clicked at its centre: with one column,
+    /// tile n sits at 72,72+132n; on the Custom tab the add card takes the first place.
+    /// </summary>
+    [Collection("Asset library")]
+    public class AssetLibraryTests : IDisposable
+    {
+        private readonly CloudStoreServer _cloud = new CloudStoreServer();
+        private readonly string _home = CloudStoreServer.TempFolder("welrolor-home-");
+
+        public void Dispose()
+        {
+            _cloud.Dispose();
+            try { Directory.Delete(_home, true); } catch { }
+        }
+
+        private const string InsertOak = "@type Search oak @clickat AssetGrid 72,72 @click Insert 10,0,0 ";
+
+        [Fact]
+        public void A1_a_block_asset_made_from_the_selection_is_shared_to_the_cloud_and_listed_there()
+        {
+            string output = AssetHost.Run("Welrolor_AssetLibrary " + InsertOak +
+                // A new custom asset from the selected block, renamed, shared to the cloud.
+                "@click \"Custom Assets\" @clickat AssetGrid 72,72 #0 Enter " +
+                "@rclickat AssetGrid 72,204 @click Rename… @type \"Oak Tree\" \"Garden Oak\" @click OK " +
+                "@rclickat AssetGrid 72,204 @click \"Share to Cloud\" " +
+                // Listed in the cloud library: found by search and inserted from there.
+                "@click \"Open Assets\" @type Search garden @clickat AssetGrid 72,72 @click Insert 0,20,0",
+                _cloud, _home);
+            if (output == null) return;
+
+            Assert.Contains("Uploaded 1 asset(s) to the network server.", output);
+            var manifests = Directory.GetFiles(_cloud.File("library/assets"), "asset.json", SearchOption.AllDirectories)
+                .Where(f => File.ReadAllText(f).Contains("\"Garden Oak\"")).ToList();
+            string shared = Path.GetDirectoryName(Assert.Single(manifests));
+            Assert.True(File.Exists(Path.Combine(shared, "geom_0.3dm")));
+
+            Assert.Contains("Objects: 2", output);
+            Assert.Contains("#0 InstanceReference layer=\"Default\" name=\"\" box=(8,-2,0)..(12,2,6) 2 objects in block", output);
+            Assert.Contains("#1 InstanceReference layer=\"Default\" name=\"\" box=(-2,18,0)..(2,22,6) 2 objects in block", output);
+        }
+
+        [Fact]
+        public void A2_two_assets_are_inserted_at_two_points_and_a_material_is_applied()
+        {
+            string output = AssetHost.Run("Welrolor_AssetLibrary " + InsertOak +
+                "@type Search bench @clickat AssetGrid 72,72 @click Insert -10,5,0 " +
+                "@type Search brick @clickat AssetGrid 72,72 @click Apply #1 Enter",
+                _cloud, _home);
+            if (output == null) return;
+
+            Assert.Contains("Objects: 2", output);
+            Assert.Contains("#0 InstanceReference layer=\"Default\" name=\"\" box=(8,-2,0)..(12,2,6) 2 objects in block", output);
+            Assert.Contains("#1 Mesh layer=\"Default\" name=\"\" box=(-11,4.75,0)..(-9,5.25,0.45) 8 vertices 6 faces", output);
+            Assert.Contains("Applied 'Red Brick' to 1 object(s).", output);
+        }
+    }
+}

@@ -266,7 +266,9 @@ namespace Rhino.DocObjects.Tables
       var old = FindId(id);
       if (old == null || geometry == null) return false;
       RhinoObject replacement;
-      if (ObjectTypes.Create(geometry).GetType().IsAssignableFrom(old.GetType()) && !(old is InstanceObject))
+      // A plug-in's custom object given plain geometry becomes a plain object of that geometry.
+      if (ObjectTypes.Create(geometry).GetType().IsAssignableFrom(old.GetType()) && !(old is InstanceObject)
+          && old.GetType().Assembly == typeof(RhinoObject).Assembly)
       {
         replacement = old.HostCopy();
         replacement.Geometry = geometry;

@@ -1678,7 +1678,10 @@ namespace OpenGL
                 return _terrainExposureRatios;
 
             var accumData = ReadAccumulationData();
-            if (accumData == null) return null;
+            // Without GL there is no texture to sample; a copy of the terrain's mesh (same
+            // vertices in the same order, as the bake makes) reads the terrain's exposure.
+            if (accumData == null)
+                return _terrainExposureRatios != null && _terrainExposureRatios.Length == mesh.Vertices.Count ? _terrainExposureRatios : null;
 
             var ratios = new float[mesh.Vertices.Count];
             for (int vi = 0; vi < mesh.Vertices.Count; vi++)

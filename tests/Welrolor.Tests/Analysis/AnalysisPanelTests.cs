@@ -124,5 +124,39 @@ namespace Welrolor.Tests.Analysis
             Assert.Equal(AnalysisType.None, terrain.Analysis);
             Assert.False(Interface.Legend.Visible);
         }
+
+        [Fact]
+        public void Cut_fill_follows_a_path_added_to_the_terrain()
+        {
+            Terrain terrain = AnalysisHost.RaisedTerrain();
+            if (terrain == null) return;
+
+            Click("Cut/Fill");
+            AnalysisHost.More(AnalysisHost.Import("path.obj") + "Welrolor_AddPath #1 Enter");
+
+            // The path 3 m up is filled under; the legend tells the net of the volumes.
+            Assert.True(terrain.FillVolume > 0, "fill " + terrain.FillVolume);
+            Assert.NotNull(terrain.FillVolumeMesh);
+            double net = terrain.CutVolume - terrain.FillVolume;
+            var texts = AnalysisHost.Find<Eto.Forms.Label>(Interface.Legend).Select(l => l.Text);
+            Assert.Contains("Deficit:  " + CutFillBarChart.FormatVolume(-net), texts);
+            Assert.Single(AnalysisHost.Find<CutFillBarChart>(Interface.Legend));
+        }
+
+        [Fact]
+        public void A_baked_sunlight_analysis_is_coloured_by_exposure()
+        {
+            Terrain terrain = AnalysisHost.RaisedTerrain();
+            if (terrain == null) return;
+
+            Click("Sunlight");
+            terrain.BakeMesh();
+
+            var baked = (Rhino.Geometry.Mesh)Rhino.RhinoDoc.ActiveDoc.Objects.Last().Geometry;
+            // Shaded ground and the lit top of the block take different colours.
+            var colours = Enumerable.Range(0, baked.Vertices.Count).Select(i => baked.VertexColors[i].ToArgb()).Distinct().ToList();
+            Assert.True(colours.Count > 1, colours.Count + " colours");
+            Assert.DoesNotContain(System.Drawing.Color.Black.ToArgb(), colours);
+        }
     }
 }

@@ -40,7 +40,7 @@ namespace Rhino.UI
       var seen = new HashSet<Control>();
       foreach (var root in HeadlessWindows.Shown.Cast<Control>().Concat(roots).ToList())
       {
-        var control = Find(root, text, seen);
+        var control = Find(root, seen, c => Called(c, text));
         if (control != null)
         {
           Press(control);
@@ -53,7 +53,7 @@ namespace Rhino.UI
     /// <summary>A click at a point of the shown control called name (its Text, ToolTip or class name).</summary>
     public static bool ClickAt(string name, PointF point, bool right)
     {
-      var control = FindShown(name, c => c.GetType().Name == name);
+      var control = FindShown(c => Called(c, name) || c.GetType().Name == name);
       if (control == null)
         return false;
       var callback = (Control.ICallback)((Eto.ICallbackSource)control).Callback;
@@ -63,10 +63,11 @@ namespace Rhino.UI
       return true;
     }
 
-    /// <summary>Types text into the shown text box called name (its Text, placeholder or ToolTip).</summary>
+    /// <summary>Types text into the shown text box called name (its Text, placeholder or ToolTip),
+    /// in the window shown last first.</summary>
     public static bool Type(string name, string text)
     {
-      var box = FindShown(name, c => c is TextBox t && t.PlaceholderText == name) as TextControl;
+      var box = (TextControl)FindShown(c => (c is TextBox || c is TextArea) && (Called(c, name) || (c is TextBox b && b.PlaceholderText == name)));
       if (box == null)
         return false;
       box.Text = text;
@@ -74,12 +75,12 @@ namespace Rhino.UI
       return true;
     }
 
-    static Control FindShown(string text, Func<Control, bool> also)
+    static Control FindShown(Func<Control, bool> match)
     {
       var seen = new HashSet<Control>();
-      foreach (var root in HeadlessWindows.Shown.Cast<Control>().Concat(roots).ToList())
+      foreach (var root in HeadlessWindows.Shown.Reverse().Cast<Control>().Concat(roots).ToList())
       {
-        var control = Find(root, text, seen, also);
+        var control = Find(root, seen, match);
         if (control != null)
           return control;
       }
@@ -99,15 +100,17 @@ namespace Rhino.UI
       return null;
     }
 
-    static Control Find(Control control, string text, HashSet<Control> seen, Func<Control, bool> also = null)
+    static bool Called(Control control, string text) => TextOf(control) == text || control.ToolTip == text;
+
+    static Control Find(Control control, HashSet<Control> seen, Func<Control, bool> match)
     {
       if (control == null || control.IsDisposed || !seen.Add(control) || !control.Visible)
         return null;
-      if (TextOf(control) == text || control.ToolTip == text || (also != null && also(control)))
+      if (match(control))
         return control;
       foreach (var child in Children(control))
       {
-        var found = Find(child, text, seen, also);
+        var found = Find(child, seen, match);
         if (found != null)
           return found;
       }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -50,6 +51,32 @@ namespace Welrolor.Tests.Assets
             Assert.Contains("Objects: 2", output);
             Assert.Contains("#0 InstanceReference layer=\"Default\" name=\"\" box=(8,-2,0)..(12,2,6) 2 objects in block", output);
             Assert.Contains("#1 InstanceReference layer=\"Default\" name=\"\" box=(-2,18,0)..(2,22,6) 2 objects in block", output);
+        }
+
+        [Fact]
+        public void A1_a_model_material_is_picked_into_the_library_and_tagged()
+        {
+            string wall = Path.Combine(_home, "wall.obj");
+            File.WriteAllText(wall, "v 0 0 0\nv 4 0 0\nv 4 0 3\nv 0 0 3\nf 1 2 3 4\n");
+            string output = AssetHost.Run("-_Import \"" + wall + "\" Welrolor_AssetLibrary " +
+                // Red Brick from the cloud onto the wall puts it in the model's materials.
+                "@type Search brick @clickat AssetGrid 72,72 @click Apply #0 Enter " +
+                "@click \"Custom Assets\" @clickat AssetGrid 72,72 AddMaterials " +
+                "@click \"Red Brick    (Basic Material)\" @click \"Add to Library\" " +
+                "@rclickat AssetGrid 72,204 @click \"Add Tags…\" @type \"\" \"red, clay\" @click OK",
+                _cloud, _home);
+            if (output == null) return;
+
+            Assert.Contains("Added 1 material(s) to the library.", output);
+            string custom = Path.Combine(_home, ".config", "Welrolor", "AssetLibrary", "Custom");
+            var asset = Assert.Single(Newtonsoft.Json.JsonConvert.DeserializeObject<List<AssetLibrary.Asset>>(
+                File.ReadAllText(Path.Combine(custom, "index.json"))));
+            Assert.Equal("Red Brick", asset.Name);
+            Assert.Equal("Materials", asset.Category);
+            Assert.Equal(new[] { "red", "clay" }, asset.Tags);
+            // The package is a zip (MaterialPackage's .terramat).
+            byte[] package = File.ReadAllBytes(Path.Combine(custom, asset.Id, asset.Variants.Single().GeometryFile));
+            Assert.Equal(new byte[] { (byte)'P', (byte)'K' }, package.Take(2));
         }
 
         [Fact]

@@ -100,7 +100,8 @@ namespace Rhino.UI
       return null;
     }
 
-    static bool Called(Control control, string text) => TextOf(control) == text || control.ToolTip == text;
+    // Its Text, or a ToolTip it has (an empty name is only a Text: every control's ToolTip starts empty).
+    static bool Called(Control control, string text) => TextOf(control) == text || (text != "" && control.ToolTip == text);
 
     static Control Find(Control control, HashSet<Control> seen, Func<Control, bool> match)
     {

@@ -80,6 +80,25 @@ namespace Welrolor.Tests.Assets
         }
 
         [Fact]
+        public void A1_a_code_asset_is_made_from_pasted_python_and_run()
+        {
+            string output = AssetHost.Run("Welrolor_AssetLibrary @click \"Custom Assets\" @clickat AssetGrid 72,72 CreateFromPythonCode " +
+                "@type \"Asset name (required)\" \"Hello Code\" @type \"\" \"print('hello')\" @click Create Esc Esc " +
+                "@clickat AssetGrid 72,204 @click Run",
+                _cloud, _home);
+            if (output == null) return;
+
+            string custom = Path.Combine(_home, ".config", "Welrolor", "AssetLibrary", "Custom");
+            var asset = Assert.Single(Newtonsoft.Json.JsonConvert.DeserializeObject<List<AssetLibrary.Asset>>(
+                File.ReadAllText(Path.Combine(custom, "index.json"))));
+            Assert.Equal("Hello Code", asset.Name);
+            string script = Path.Combine(custom, asset.Id, asset.Variants.Single().GeometryFile);
+            Assert.Equal("print('hello')", File.ReadAllText(script));
+            // The host answers _-RunPythonScript plainly, naming the script it was given.
+            Assert.Contains("RunPythonScript: this host runs no Python; skipped " + script, output);
+        }
+
+        [Fact]
         public void A2_two_assets_are_inserted_at_two_points_and_a_material_is_applied()
         {
             string output = AssetHost.Run("Welrolor_AssetLibrary " + InsertOak +

@@ -52,11 +52,12 @@ namespace OpenGL
                 sums.Add(new float[target?.Vertices.Count ?? 0]);
             }
 
+            var triangles = SunShadowGrid.Triangles(occluders, out double epsilon);
             foreach (var sunInitVec in sunVectors)
             {
                 var sunDir = sunInitVec;
                 if (!sunDir.Unitize()) continue;
-                var shadow = new SunShadowGrid(occluders, sunDir);
+                var shadow = new SunShadowGrid(triangles, epsilon, sunDir);
                 for (int mi = 0; mi < targets.Count; mi++)
                 {
                     var target = targets[mi];
@@ -94,32 +95,42 @@ namespace OpenGL
             private readonly Vector3d _dir;
             private readonly Vector3d _right;
             private readonly Vector3d _up;
-            private readonly List<Point3d[]> _triangles = new List<Point3d[]>();
+            private readonly List<Point3d[]> _triangles;
             private readonly List<int>[] _cells;
             private readonly int _size;
             private readonly double _u0, _w0, _cell;
             private readonly double _epsilon;
 
-            public SunShadowGrid(List<Mesh> meshes, Vector3d sunDir)
+            /// <summary>
+            /// The triangles of the meshes (quads split in two), and the distance under which a
+            /// hit counts as the start point's own face.
+            /// </summary>
+            public static List<Point3d[]> Triangles(List<Mesh> meshes, out double epsilon)
             {
-                _dir = sunDir;
-                Vector3d up = Math.Abs(sunDir.Z) > 0.9 ? (Math.Abs(sunDir.X) > 0.9 ? Vector3d.YAxis : Vector3d.XAxis) : Vector3d.ZAxis;
-                _right = Vector3d.CrossProduct(sunDir, up); _right.Unitize();
-                _up = Vector3d.CrossProduct(_right, sunDir); _up.Unitize();
-
+                var triangles = new List<Point3d[]>();
                 BoundingBox bbox = BoundingBox.Empty;
                 foreach (var m in meshes)
                 {
                     bbox.Union(m.GetBoundingBox(false));
                     foreach (var f in m.Faces)
                     {
-                        _triangles.Add(new[] { m.Vertices.Point3dAt(f.A), m.Vertices.Point3dAt(f.B), m.Vertices.Point3dAt(f.C) });
+                        triangles.Add(new[] { m.Vertices.Point3dAt(f.A), m.Vertices.Point3dAt(f.B), m.Vertices.Point3dAt(f.C) });
                         if (f.IsQuad)
-                            _triangles.Add(new[] { m.Vertices.Point3dAt(f.C), m.Vertices.Point3dAt(f.D), m.Vertices.Point3dAt(f.A) });
+                            triangles.Add(new[] { m.Vertices.Point3dAt(f.C), m.Vertices.Point3dAt(f.D), m.Vertices.Point3dAt(f.A) });
                     }
                 }
-                // Hits this close to the ray's start are the vertex's own faces.
-                _epsilon = Math.Max(bbox.IsValid ? bbox.Diagonal.Length * 1e-6 : 0, 1e-9);
+                epsilon = Math.Max(bbox.IsValid ? bbox.Diagonal.Length * 1e-6 : 0, 1e-9);
+                return triangles;
+            }
+
+            public SunShadowGrid(List<Point3d[]> triangles, double epsilon, Vector3d sunDir)
+            {
+                _triangles = triangles;
+                _epsilon = epsilon;
+                _dir = sunDir;
+                Vector3d up = Math.Abs(sunDir.Z) > 0.9 ? (Math.Abs(sunDir.X) > 0.9 ? Vector3d.YAxis : Vector3d.XAxis) : Vector3d.ZAxis;
+                _right = Vector3d.CrossProduct(sunDir, up); _right.Unitize();
+                _up = Vector3d.CrossProduct(_right, sunDir); _up.Unitize();
 
                 double uMin = double.MaxValue, uMax = double.MinValue, wMin = double.MaxValue, wMax = double.MinValue;
                 foreach (var t in _triangles)

@@ -1,0 +1,77 @@
+using System.Linq;
+using Rhino.Geometry;
+using Welrolor.Tests.Stairs;
+using Xunit;
+using static Welrolor.Tests.Paths.PathsData;
+
+namespace Welrolor.Tests.Paths
+{
+    /// <summary>
+    /// Welrolor_AddPath from the host's command line: picked curves become paths (or walls with
+    /// Type=Wall), each bounded by its offset outline; the source curves go.
+    /// </summary>
+    [Collection("Stair host")]
+    public class AddPathTests
+    {
+        [Fact]
+        public void Open_and_closed_curves_become_paths_bounded_at_their_offset()
+        {
+            string output = StairHost.Run(Import("curves.obj") + "Welrolor_AddPath #0,#1,#2 Enter");
+            if (output == null) return;
+
+            Assert.Equal(3, AllPaths().Count);
+            // The sources are replaced by the paths' own curves.
+            Assert.Empty(PlainCurves());
+            Assert.Equal(3, Objects().OfType<CustomCurve>().Count());
+
+            foreach (WelrolorPath path in AllPaths())
+            {
+                Polyline ring = path.Boundary.BoundaryPolyline;
+                Assert.True(ring.IsClosed, "the outline is a closed ring");
+                Assert.NotNull(path.Boundary.BoundaryMesh);
+            }
+            // A new path is offset 2 m with mitred corners and butt ends.
+            BoundingBox square = Box(PathAt(30, 0).Boundary.BoundaryPolyline);
+            Assert.Equal(new Point3d(28, -2, 0), square.Min);
+            Assert.Equal(new Point3d(42, 12, 0), square.Max);
+            BoundingBox line = Box(PathAt(0, 0).Boundary.BoundaryPolyline);
+            Assert.Equal(0, line.Min.X, 6);
+            Assert.Equal(-2, line.Min.Y, 6);
+        }
+
+        [Fact]
+        public void Type_wall_makes_walls_of_open_curves()
+        {
+            string output = StairHost.Run(Import("curves.obj") + "Welrolor_AddPath Type=Wall #0,#1 Enter");
+            if (output == null) return;
+
+            Assert.Equal(2, Walls().Count);
+            Assert.Empty(AllPaths());
+            Assert.Single(PlainCurves());
+        }
+
+        [Fact]
+        public void A_closed_curve_picked_for_a_wall_is_refused_and_nothing_changes()
+        {
+            string output = StairHost.Run(Import("curves.obj") + "Welrolor_AddPath Type=Wall #0,#2 Enter");
+            if (output == null) return;
+
+            Assert.Contains("a wall needs an open curve", output);
+            Assert.Empty(Walls());
+            Assert.Equal(3, PlainCurves().Count);
+        }
+
+        [Fact]
+        public void On_a_terrain_the_paths_cut_into_it()
+        {
+            string output = StairHost.Run(Import("curves.obj") + Import("terrain.obj") + OnTerrain + "Welrolor_AddPath #0,#2 Enter");
+            if (output == null) return;
+
+            Assert.Single(Runtime.ShapeData.Terrain);
+            Assert.Equal(2, AllPaths().Count);
+            TerrainLayer layer = Runtime.ShapeData.GetActiveLayer(out _);
+            Assert.NotEmpty(layer.UnionPolylines);
+            Assert.NotEmpty(layer.CuttingPolylines);
+        }
+    }
+}

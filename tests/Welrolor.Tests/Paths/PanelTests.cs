@@ -1,0 +1,175 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Rhino.Geometry;
+using Welrolor.Tests.Stairs;
+using Xunit;
+using static Welrolor.Tests.Paths.PathsData;
+
+namespace Welrolor.Tests.Paths
+{
+    /// <summary>
+    /// The path panel (Interface.6.cs) and the wall panel (Interface_WallPanel.cs): their buttons
+    /// pressed as a click presses them, the commands they start driven by the script words after
+    /// them.
+    /// </summary>
+    [Collection("Stair host")]
+    public class PanelTests
+    {
+        /// <summary>Opens a feature's property panel as selecting it in edit mode does.</summary>
+        private static void OpenPanel(ObjectBase feature)
+        {
+            StairHost.Run(null, "Welrolor_OpenWelrolorPanel");
+            Interface.SwitchDisplayPanel(DisplayMode.Edit);
+            Interface.CreateOrUpdatePropertyPanel(feature).Wait();
+            Assert.Same(feature, Interface.PropertiesPanel?.Tag);
+        }
+
+        /// <summary>
+        /// Presses the panel's button showing a text. The buttons draw their labels rather than
+        /// hold them as child controls, so `@click` cannot find them; a button holds its label
+        /// directly or in a layout of its own (Bake Curves, Reset Offsets, Reset Slopes). The
+        /// button's click action runs, as a click runs it.
+        /// </summary>
+        private static void Press(string text)
+        {
+            global::UI.CustomButton button = FindButton(Interface.PropertiesPanel, text, new HashSet<object>());
+            Assert.True(button != null, "no panel button " + text);
+            button.Clicked(button);
+            Eto.Forms.Application.Instance.RunIteration();
+        }
+
+        private static global::UI.CustomButton FindButton(Eto.Forms.Control control, string text, HashSet<object> seen)
+        {
+            if (control == null || !seen.Add(control))
+                return null;
+            if (control is global::UI.CustomButton button &&
+                typeof(global::UI.CustomButton).GetField("_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(button) is Eto.Forms.Control shown &&
+                Labels(shown).Any(l => l.Text == text))
+                return button;
+            foreach (Eto.Forms.Control child in Children(control))
+            {
+                global::UI.CustomButton found = FindButton(child, text, seen);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        private static IEnumerable<global::UI.Label> Labels(Eto.Forms.Control control)
+        {
+            if (control is global::UI.Label label)
+                yield return label;
+            foreach (Eto.Forms.Control child in Children(control))
+                foreach (global::UI.Label inner in Labels(child))
+                    yield return inner;
+        }
+
+        private static IEnumerable<Eto.Forms.Control> Children(Eto.Forms.Control control)
+        {
+            if (control is Eto.Forms.Panel panel && panel.Content != null)
+                yield return panel.Content;
+            if (control is Eto.Forms.DynamicLayout dynamic && dynamic.Content == null)
+                dynamic.Create();
+            if (control is Eto.Forms.Container container)
+                foreach (Eto.Forms.Control child in container.Controls)
+                    yield return child;
+            if (control is global::UI.Expander)
+                yield return (Eto.Forms.Control)typeof(global::UI.Expander).GetField("_expandedPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control);
+        }
+
+        /// <summary>The path of curve #2 (the square, by default) with its panel open.</summary>
+        private static WelrolorPath Square(int curve = 2, double x = 30)
+        {
+            if (StairHost.Run(Import("curves.obj") + "Welrolor_AddPath #" + curve + " Enter" + ClickAway) == null)
+                return null;
+            WelrolorPath path = PathAt(x, 0);
+            OpenPanel(path);
+            return path;
+        }
+
+        [Fact]
+        public void Bake_curves_adds_the_path_outline_to_the_document()
+        {
+            if (Square() == null) return;
+            Press("Bake Curves");
+
+            // Beside the two open curves left from the import.
+            Curve baked = Assert.Single(PlainCurves().Where(c => c.IsClosed));
+            Assert.True(baked.IsClosed);
+            BoundingBox box = baked.GetBoundingBox(true);
+            Assert.Equal(new Point3d(28, -2, 0), box.Min);
+            Assert.Equal(new Point3d(42, 12, 0), box.Max);
+        }
+
+        [Fact]
+        public void Reset_offsets_drops_the_variable_offset_points()
+        {
+            // The open path of (0,0)-(10,0)-(20,5).
+            WelrolorPath path = Square(0, 0);
+            if (path == null) return;
+            // A wider offset at the start than at the end.
+            path.Offset.CurveDomain.Add(0);
+            path.Offset.OffsetFactors.Add(1.5);
+            path.Offset.CurveDomain.Add(2);
+            path.Offset.OffsetFactors.Add(1);
+            path.Boundary.UpdateBoundary();
+            Assert.True(path.Offset.HasVariableOffset);
+            Assert.True(path.Boundary.BoundaryPolyline.BoundingBox.Min.Y < -2.5, "the start is offset 3 m");
+
+            Press("Reset Offsets");
+
+            Assert.False(path.Offset.HasVariableOffset);
+            Assert.Equal(-2, path.Boundary.BoundaryPolyline.BoundingBox.Min.Y, 6);
+        }
+
+        [Fact]
+        public void Reset_slopes_drops_the_slope_derived_offsets_and_their_riblines()
+        {
+            WelrolorPath path = Square();
+            if (path == null) return;
+            path.CuttingOffset.CurveDomain.Add(1);
+            path.CuttingOffset.OffsetFactors.Add(1.5);
+            path.RiblineGroup.ActiveRiblines.Add(1);
+
+            Press("Reset Slopes");
+
+            Assert.Empty(path.CuttingOffset.CurveDomain);
+            Assert.Empty(path.CuttingOffset.OffsetFactors);
+            Assert.Empty(path.RiblineGroup.ActiveRiblines);
+        }
+
+        [Fact]
+        public void Edit_slope_runs_the_floor_slope_on_the_path_and_remove_slope_clears_it()
+        {
+            WelrolorPath path = Square();
+            if (path == null) return;
+
+            Press("Edit Slope");
+            // The command starts on the next idle moment and takes the words that follow.
+            string output = StairHost.Run(null, "DefaultSlopePercent=2 31,5,0 39,5,0 Done");
+            Assert.Contains("Welrolor_FloorSlope", output);
+            Assert.Single(path.SurfaceSlope.Arrows);
+
+            OpenPanel(path);
+            Press("Remove Slope");
+            Assert.Null(path.SurfaceSlope);
+        }
+
+        [Fact]
+        public void The_wall_panel_bakes_the_wall_outline_and_its_solid_on_a_terrain()
+        {
+            if (StairHost.Run(Import("curves.obj") + Import("terrain.obj") + OnTerrain + "Welrolor_AddWall Thickness=0.4 #0 Enter" + ClickAway) == null)
+                return;
+            Wall wall = Assert.Single(Walls());
+            OpenPanel(wall);
+            int before = Objects().Count;
+
+            Press("Bake");
+
+            var added = Objects().Skip(before).ToList();
+            Assert.Contains(added, o => o.Geometry is Curve c && c.IsClosed);
+            Assert.Contains(added, o => o.Geometry is Mesh);
+        }
+    }
+}

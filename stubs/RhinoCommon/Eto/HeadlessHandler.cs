@@ -5,6 +5,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -59,6 +60,7 @@ namespace Rhino.UI
           {
             closed = false;
             values["Visible"] = true;
+            LoadChildren(shown);
             HeadlessWindows.Add(shown);
             ControlCallback(shown)?.OnShown(shown, EventArgs.Empty);
             return null;
@@ -141,7 +143,7 @@ namespace Rhino.UI
         // A window made visible is shown, as by Show; made invisible, it is hidden.
         else if (key == "Visible" && Widget is Window window && args[0] is bool visible)
         {
-          if (visible) HeadlessWindows.Add(window); else HeadlessWindows.Remove(window);
+          if (visible) { LoadChildren(window); HeadlessWindows.Add(window); } else HeadlessWindows.Remove(window);
         }
         return null;
       }
@@ -323,6 +325,24 @@ namespace Rhino.UI
       }
     }
 
+    // Eto loads a window itself but leaves its controls to the platform: a shown window's
+    // controls get their PreLoad, Load and LoadComplete here (a panel building its content in
+    // OnLoad, as the outliner does, has it then).
+    static void LoadChildren(Control control)
+    {
+      if (!(control is Eto.Forms.Container container))
+        return;
+      foreach (var child in container.Controls.ToList())
+      {
+        if (child == null)
+          continue;
+        if (!child.Loaded)
+          foreach (var step in new[] { "TriggerPreLoad", "TriggerLoad", "TriggerLoadComplete" })
+            typeof(Control).GetMethod(step, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(child, new object[] { EventArgs.Empty });
+        LoadChildren(child);
+      }
+    }
+
     static Control.ICallback ControlCallback(Control control)
     {
       return ((Eto.ICallbackSource)control).Callback as Control.ICallback;
@@ -348,6 +368,7 @@ namespace Rhino.UI
     {
       closed = false;
       values["Visible"] = true;
+      LoadChildren(dialog);
       HeadlessWindows.Add(dialog);
       ControlCallback(dialog)?.OnShown(dialog, EventArgs.Empty);
       Rhino.HostScript.RunUntil(() => closed);

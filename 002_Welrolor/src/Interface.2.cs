@@ -121,7 +121,8 @@ namespace Welrolor
             hudMesh.TooltipText = "Subdivide Mesh";
             // The three buttons are joined into one toggle group, bound to the BakeType preset on
             // Runtime.Presets, so the order of the array decides which button maps to which value.
-            DynamicLayout buttonLayoutAxonometry = ShapeUIHelpers.CreateCustomToggleIconLayoutFromEnum("BakeType", Runtime.Presets, new[] { hudSurface, hudSurfacePlus, hudMesh });
+            // Brep (a feature's own bake) has no button here.
+            DynamicLayout buttonLayoutAxonometry = ShapeUIHelpers.CreateCustomToggleIconLayoutFromEnum("BakeType", Runtime.Presets, new[] { hudSurface, hudSurfacePlus, hudMesh }, new System.Collections.Generic.List<string> { nameof(BakeType.Brep) });
             mainLayout.Add(new LabelBuilder(new StringBinding { Text = "Bake Type" }).AddStyle(LabelFont.Subheader)
                 .SetTextColor(Settings.Instance.Colors.WhiteColorOpaque).SetTextAlignment(TextAlignment.Right).SetWidth(_labelWidth).Build(), false);
             mainLayout.Add(buttonLayoutAxonometry, false);

@@ -103,7 +103,7 @@ namespace Rhino.UI
     {
       if (control == null || control.IsDisposed || !seen.Add(control) || !control.Visible)
         return null;
-      if (TextOf(control) == text || control.ToolTip == text || (also != null && also(control)))
+      if (TextOf(control) == text || control.ToolTip == text || TooltipTextOf(control) == text || (also != null && also(control)))
         return control;
       foreach (var child in Children(control))
       {
@@ -112,6 +112,13 @@ namespace Rhino.UI
           return found;
       }
       return null;
+    }
+
+    // A custom control's own tooltip (a TooltipText property it shows itself), if it has one.
+    static string TooltipTextOf(Control control)
+    {
+      var property = control.GetType().GetProperty("TooltipText", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+      return property != null && property.PropertyType == typeof(string) ? (string)property.GetValue(control) : null;
     }
 
     // The control's own Text property (Eto's or a custom control's), if it has one.

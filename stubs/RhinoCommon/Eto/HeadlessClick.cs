@@ -100,7 +100,7 @@ namespace Rhino.UI
       return null;
     }
 
-    static bool Called(Control control, string text) => TextOf(control) == text || control.ToolTip == text;
+    static bool Called(Control control, string text) => TextOf(control) == text || control.ToolTip == text || TooltipTextOf(control) == text;
 
     static Control Find(Control control, HashSet<Control> seen, Func<Control, bool> match)
     {
@@ -115,6 +115,13 @@ namespace Rhino.UI
           return found;
       }
       return null;
+    }
+
+    // A custom control's own tooltip (a TooltipText property it shows itself), if it has one.
+    static string TooltipTextOf(Control control)
+    {
+      var property = control.GetType().GetProperty("TooltipText", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance);
+      return property != null && property.PropertyType == typeof(string) ? (string)property.GetValue(control) : null;
     }
 
     // The control's own Text property (Eto's or a custom control's), if it has one.

@@ -150,7 +150,7 @@ namespace Welrolor
             Runtime.Busy = true;
             LayersCollection.Add(new TerrainLayer()
             {
-                Name = new UI.StringBinding() { Text = "Layer 1" },
+                Name = new UI.StringBinding() { Text = "Layer 0" },
                 Active = new UI.BooleanBinding { Active = true }
             });
             Runtime.Busy = busy;

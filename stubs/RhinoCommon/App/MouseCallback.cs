@@ -28,9 +28,9 @@ namespace Rhino.UI
 
     public MouseButton MouseButton { get; }
 
-    public bool CtrlKeyDown => false;
+    public bool CtrlKeyDown => RhinoApp.KeyHeld(17);
 
-    public bool ShiftKeyDown => false;
+    public bool ShiftKeyDown => RhinoApp.KeyHeld(16);
 
     /// <summary>Set by a callback to keep the event from the running command.</summary>
     public bool Cancel { get; set; }

@@ -3,6 +3,9 @@
 using System;
 using System.Collections.Generic;
 
+// The keyboard of WPF's stand-in (stubs/PresentationCore) reads the keys the host holds.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("PresentationCore")]
+
 namespace Rhino
 {
   public static class RhinoApp
@@ -70,6 +73,14 @@ namespace Rhino
       Idle?.Invoke(null, EventArgs.Empty);
     }
 
+    static readonly HashSet<int> held = new HashSet<int>();
+
+    /// <summary>
+    /// Whether a key is held (by its key code): Shift, Ctrl and Alt stay held from their `@key` to
+    /// the next one; any other key only while its press is handled.
+    /// </summary>
+    internal static bool KeyHeld(int code) => held.Contains(code);
+
     /// <summary>`@key NAME`: a key by its name (Escape, Enter, Shift, Ctrl, Alt, Tab, letters ...); gives its key code.</summary>
     internal static int PressKey(string name)
     {
@@ -86,7 +97,10 @@ namespace Rhino
           else { WriteLine("@key: unknown key " + name); return 0; }
           break;
       }
+      bool modifier = code >= 16 && code <= 18;
+      if (!modifier || !held.Remove(code)) held.Add(code);
       KeyboardEvent?.Invoke(code);
+      if (!modifier) held.Remove(code);
       if (code == 27) EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
       return code;
     }

@@ -123,7 +123,32 @@ namespace Rhino.Input.Custom
     {
       pickOnMouseUp = onMouseUp;
       pickedCurve = null;
+      // Rhino runs a point get made outside any command inside its own "GetPointProxy" command.
+      if (!Commands.Command.InCommand()) return GetPointProxy.Run(this);
       return Read();
+    }
+
+    [Commands.CommandStyle(Commands.Style.Hidden | Commands.Style.NotUndoable)]
+    sealed class GetPointProxy : Commands.Command
+    {
+      GetPoint get;
+      GetResult result = GetResult.Cancel;
+
+      public override string EnglishName => "GetPointProxy";
+
+      internal static GetResult Run(GetPoint get)
+      {
+        var proxy = new GetPointProxy { get = get };
+        Register(proxy);
+        proxy.Run(Commands.RunMode.Interactive);
+        return proxy.result;
+      }
+
+      protected override Commands.Result RunCommand(RhinoDoc doc, Commands.RunMode mode)
+      {
+        result = get.Read();
+        return result == GetResult.Cancel ? Commands.Result.Cancel : Commands.Result.Success;
+      }
     }
 
     /// <summary>The constrained curve and the parameter of the picked point on it.</summary>

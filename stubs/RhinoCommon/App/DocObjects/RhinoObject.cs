@@ -132,8 +132,16 @@ namespace Rhino.DocObjects
     {
       var geometry = Geometry?.Duplicate();
       RhinoObject copy;
-      try { copy = (RhinoObject)Activator.CreateInstance(GetType(), true); }
-      catch (MissingMethodException) { copy = this is InstanceObject ? new InstanceObject() : ObjectTypes.Create(geometry); }
+      // Rhino makes the copy of a plug-in's object with its parameterless constructor on a copy
+      // that already holds the geometry.
+      var ctor = GetType().GetConstructor(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+      if (ctor != null)
+      {
+        copy = (RhinoObject)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(GetType());
+        copy.Geometry = geometry;
+        ctor.Invoke(copy, null);
+      }
+      else copy = this is InstanceObject ? new InstanceObject() : ObjectTypes.Create(geometry);
       copy.Geometry = geometry;
       copy.attributes = attributes.Duplicate();
       if (copy is InstanceObject ci && this is InstanceObject si)

@@ -698,6 +698,8 @@ namespace Welrolor
             {
                 polyline.RemoveAt(polyline.Count - 1);
                 endType = EndType.Polygon; // Force EndType to Polygon for closed polylines
+                // The closing point's offset (CalculateOffset gives one per point) goes with it.
+                offsets = offsets.Take(polyline.Count).ToArray();
             }
 
             // Validate that offsets array matches polyline points count

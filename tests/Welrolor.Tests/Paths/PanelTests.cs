@@ -124,6 +124,26 @@ namespace Welrolor.Tests.Paths
         }
 
         [Fact]
+        public void A_closed_path_takes_variable_offsets_and_reset_offsets_drops_them()
+        {
+            WelrolorPath path = Square();
+            if (path == null) return;
+            // 3 m at the corner (30,0), 2 m at the opposite corner (40,10).
+            path.Offset.CurveDomain.Add(0);
+            path.Offset.OffsetFactors.Add(1.5);
+            path.Offset.CurveDomain.Add(2);
+            path.Offset.OffsetFactors.Add(1);
+            path.Boundary.UpdateBoundary();
+            Assert.True(path.Boundary.BoundaryPolyline.IsClosed);
+            Assert.True(path.Boundary.BoundaryPolyline.BoundingBox.Min.X < 27.5, "the corner (30,0) is offset 3 m");
+
+            Press("Reset Offsets");
+
+            Assert.False(path.Offset.HasVariableOffset);
+            Assert.Equal(new Point3d(28, -2, 0), path.Boundary.BoundaryPolyline.BoundingBox.Min);
+        }
+
+        [Fact]
         public void Reset_slopes_drops_the_slope_derived_offsets_and_their_riblines()
         {
             WelrolorPath path = Square();

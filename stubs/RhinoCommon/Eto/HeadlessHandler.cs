@@ -328,13 +328,18 @@ namespace Rhino.UI
       return ((Eto.ICallbackSource)control).Callback as Control.ICallback;
     }
 
+    bool closingNow;
+
     void CloseWindow(Window window)
     {
-      if (closed)
+      // A Close asked for by a Closing handler of the same window is the close already running.
+      if (closed || closingNow)
         return;
       var callback = ((Eto.ICallbackSource)window).Callback as Window.ICallback;
       var closing = new CancelEventArgs();
-      callback?.OnClosing(window, closing);
+      closingNow = true;
+      try { callback?.OnClosing(window, closing); }
+      finally { closingNow = false; }
       if (closing.Cancel)
         return;
       closed = true;

@@ -99,7 +99,12 @@ namespace Rhino
       }
       bool modifier = code >= 16 && code <= 18;
       if (!modifier || !held.Remove(code)) held.Add(code);
-      KeyboardEvent?.Invoke(code);
+      // Rhino reports an exception thrown by a keyboard hook and goes on with the next.
+      foreach (KeyboardHookEvent hook in KeyboardEvent?.GetInvocationList() ?? new Delegate[0])
+      {
+        try { hook(code); }
+        catch (Exception e) { WriteLine("Keyboard hook " + hook.Method.DeclaringType?.Name + "." + hook.Method.Name + " failed: " + e.GetType().Name + ": " + e.Message); }
+      }
       if (!modifier) held.Remove(code);
       if (code == 27) EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
       return code;

@@ -1,0 +1,45 @@
+using System.Linq;
+using Rhino.DocObjects;
+using Welrolor.Tests.Stairs;
+using Xunit;
+using static Welrolor.Tests.Terrains.TerrainData;
+
+namespace Welrolor.Tests.Terrains
+{
+    /// <summary>
+    /// T2 The outliner (the main panel of the HUD's Edit tab), clicked with @click: layers added,
+    /// the terrain hidden, a path added from a layer's button, the terrain deleted back to its mesh.
+    /// </summary>
+    [Collection("Stair host")]
+    public class OutlinerTests
+    {
+        // The plug-in is loaded before a test's body is compiled: Mono runs the static
+        // constructors of the plug-in's classes it names (Interface, Runtime) at that point.
+        public OutlinerTests() => StairHost.Run("");
+
+        [Fact]
+        public void Layers_visibility_add_path_and_delete_from_the_outliner()
+        {
+            string output = StairHost.Run(Import("hill.obj") + Import("line.obj") + OpenHud +
+                "@click \"Click To Set A Terrain!\" #0 @click Prepare @click Edit " +
+                "@click \"Add Layer\" @click \"Add Layer\" @click Visibility @click Zoom @click \"Add Path\" #1 Enter");
+            if (output == null) return;
+
+            Assert.DoesNotContain("nothing shown", output);
+            var terrain = Single();
+            // New layers go on top; the base layer keeps its name.
+            Assert.Equal(new[] { "Layer 2", "Layer 1", "Layer 0" },
+                Runtime.ShapeData.LayersCollection.Cast<TerrainLayer>().Select(l => l.Name.Text));
+            Assert.False(terrain.Visible.Active);
+            Assert.Single(Runtime.ShapeData.GetAllFeatureBases().OfType<WelrolorPath>());
+
+            output = StairHost.Run(null, "@click Delete");
+            Assert.DoesNotContain("nothing shown", output);
+            Assert.Empty(Runtime.ShapeData.Terrain);
+            Assert.Null(Interface.CurrentSelectedObjectBase);
+            RhinoObject mesh = Objects().Single(o => o.ObjectType == ObjectType.Mesh);
+            Assert.False(mesh is CustomTerrainObject);
+            Assert.Equal(100, ((Rhino.Geometry.Mesh)mesh.Geometry).Faces.Count);
+        }
+    }
+}

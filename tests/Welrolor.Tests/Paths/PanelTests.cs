@@ -177,6 +177,34 @@ namespace Welrolor.Tests.Paths
         }
 
         [Fact]
+        public void The_wall_panel_settings_drop_down_offers_the_curve_and_sizables_bake_toggles()
+        {
+            if (StairHost.Run(Import("curves.obj") + "Welrolor_AddWall Thickness=0.4 #0 Enter" + ClickAway) == null)
+                return;
+            Wall wall = Assert.Single(Walls());
+            OpenPanel(wall);
+            var anchor = new global::UI.CustomButton(new Eto.Forms.Panel()) { Width = 30, Height = 30 };
+
+            typeof(Interface).GetMethod("ShowBakeSettingsDropdown", BindingFlags.NonPublic | BindingFlags.Static)
+                .Invoke(null, new object[] { anchor, wall });
+
+            var popup = Assert.Single(Rhino.UI.HeadlessWindows.Shown.OfType<global::UI.Popup>(),
+                p => Descendants(p).OfType<global::UI.CheckBox>().Any());
+            var boxes = Descendants(popup).OfType<global::UI.CheckBox>().Distinct().Select(b => b.Text).ToList();
+            Assert.Equal(new[] { "Curve", "Sizables" }, boxes);
+            Assert.Equal(100, popup.Width);
+            popup.Close();
+        }
+
+        private static IEnumerable<Eto.Forms.Control> Descendants(Eto.Forms.Control control)
+        {
+            yield return control;
+            foreach (Eto.Forms.Control child in Children(control))
+                foreach (Eto.Forms.Control inner in Descendants(child))
+                    yield return inner;
+        }
+
+        [Fact]
         public void The_wall_panel_bakes_the_wall_outline_and_its_solid_on_a_terrain()
         {
             if (StairHost.Run(Import("curves.obj") + Import("terrain.obj") + OnTerrain + "Welrolor_AddWall Thickness=0.4 #0 Enter" + ClickAway) == null)

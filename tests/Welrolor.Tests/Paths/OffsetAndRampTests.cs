@@ -35,6 +35,23 @@ namespace Welrolor.Tests.Paths
         }
 
         [Fact]
+        public void Offset_one_side_of_a_closed_curve_goes_outside_and_chamfers_its_corners()
+        {
+            string output = StairHost.Run(Import("curves.obj") + "Welrolor_Offset #2 Distance=1 Sides=Single Corner=Chamfer Enter");
+            if (output == null) return;
+
+            Assert.Contains("1 curve added, 1.00 m outside", output);
+            Curve ring = Assert.Single(PlainCurves().Skip(3));
+            Assert.True(ring.TryGetPolyline(out Polyline p));
+            // Each corner cut by one chamfer edge: 8 corners and the closing point.
+            Assert.Equal(9, p.Count);
+            Assert.Equal(new Point3d(29, -1, 0), BoxOf(ring).Min);
+            Assert.Equal(new Point3d(41, 11, 0), BoxOf(ring).Max);
+            // No point lies inside the square.
+            Assert.DoesNotContain(p, q => q.X > 30 && q.X < 40 && q.Y > 0 && q.Y < 10);
+        }
+
+        [Fact]
         public void Offset_of_an_open_curve_with_round_caps_is_a_loop_around_it()
         {
             string output = StairHost.Run(Import("curves.obj") + "Welrolor_Offset #1 Distance=1 Sides=Both Corner=Round Cap=Round Enter");

@@ -554,7 +554,10 @@ public partial class Interface
                         .SetHoverColor(Settings.Instance.Colors.ButtonColorDark)
                         .SetClickAction((b) =>
                         {
-                            RhinoApp.RunScript("Welrolor_ShowTerrain", true);
+                            // No Welrolor_ShowTerrain command exists: the click turns the clean terrain view
+                            // (Runtime.ShowCleanTerrain, read by the terrain and feature draws) on and off.
+                            Runtime.ShowCleanTerrain = !Runtime.ShowCleanTerrain;
+                            RhinoDoc.ActiveDoc.Views.Redraw();
                         })
                         .Build();
         showTerrain.TooltipText = "Show Clean Terrain";

@@ -101,6 +101,9 @@ namespace Welrolor
         {
           objRefs = pending.Select(id => new ObjRef(doc, id)).ToArray();
         }
+        // The scatter library's chosen set comes as block definitions: hidden temp instances of them.
+        else if (Welrolor_ScatterBridge.IsLibraryModeActive)
+          objRefs = Welrolor_ScatterBridge.InsertTempInstances(doc);
         else
         {
           GetObject go = new GetObject();

@@ -1,5 +1,5 @@
 // Stand-in for Rhino itself: Rhino's own commands that the plug-in and the scripts run -
-// Import, Save, Open, SetDisplayMode and RunPythonScript.
+// Import, Save, Open, SetDisplayMode, RunPythonScript and Block.
 using System;
 
 namespace Rhino.Commands
@@ -15,6 +15,7 @@ namespace Rhino.Commands
         case "open": return new OpenCommand();
         case "setdisplaymode": return new SetDisplayModeCommand();
         case "runpythonscript": return new RunPythonScriptCommand();
+        case "block": return new BlockCommand();
         default: return null;
       }
     }
@@ -126,6 +127,42 @@ namespace Rhino.Commands
         if (path == null) return Result.Cancel;
         RhinoApp.WriteLine("RunPythonScript: this host runs no Python; skipped " + path);
         return Result.Nothing;
+      }
+    }
+    /// <summary>
+    /// `-_Block`: objects, Enter, a base point and a name make a block definition (its geometry
+    /// moved so the base point is its origin); the objects give way to one instance of it.
+    /// </summary>
+    sealed class BlockCommand : Command
+    {
+      public override string EnglishName => "Block";
+
+      protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+      {
+        var go = new Input.Custom.GetObject();
+        go.SetCommandPrompt("Select objects to define block");
+        if (go.GetMultiple(1, 0) != Input.GetResult.Object) return Result.Cancel;
+        var gp = new Input.Custom.GetPoint();
+        gp.SetCommandPrompt("Block base point");
+        if (gp.Get() != Input.GetResult.Point) return Result.Cancel;
+        var gs = new Input.Custom.GetString();
+        gs.SetCommandPrompt("Block definition name");
+        if (gs.Get() != Input.GetResult.String) return Result.Cancel;
+        var toOrigin = Geometry.Transform.Translation(Geometry.Point3d.Origin - gp.Point());
+        var geometry = new System.Collections.Generic.List<Geometry.GeometryBase>();
+        var attributes = new System.Collections.Generic.List<DocObjects.ObjectAttributes>();
+        foreach (var r in go.Objects())
+        {
+          var g = r.Object().Geometry.Duplicate();
+          g.Transform(toOrigin);
+          geometry.Add(g);
+          attributes.Add(r.Object().Attributes.Duplicate());
+        }
+        int index = doc.InstanceDefinitions.Add(gs.StringResult, "", gp.Point(), geometry, attributes);
+        if (index < 0) return Result.Failure;
+        foreach (var r in go.Objects()) doc.Objects.Delete(r.Object(), true);
+        doc.Objects.AddInstanceObject(index, Geometry.Transform.Translation(gp.Point() - Geometry.Point3d.Origin));
+        return Result.Success;
       }
     }
   }

@@ -129,7 +129,7 @@ namespace Rhino
     /// <summary>
     /// The user's hands: @down/@move/@up x,y,z (a click with no command running selects the
     /// object under the point, or deselects all), @key NAME, @click TEXT, @close TITLE,
-    /// @clickat/@rclickat NAME x,y, @type NAME TEXT. The argument is the next
+    /// @clickat/@rclickat/@dclickat NAME x,y, @type NAME TEXT. The argument is the next
     /// word. The running GetPoint, if any, gets the mouse too; the answer says when it picked,
     /// or that Escape or Enter was pressed (which end a running getter).
     /// </summary>
@@ -158,10 +158,12 @@ namespace Rhino
           return HandResult.None;
         case "clickat":
         case "rclickat":
+        case "dclickat":
           // @clickat NAME x,y: a click at x,y (control coordinates) on the control named by its
-          // Text, ToolTip or class name; @rclickat the same with the right button.
+          // Text, ToolTip or class name; @rclickat the same with the right button, @dclickat a
+          // double click.
           var at = NextWord();
-          if (!TryParsePoint(at, out var p) || !UI.HeadlessClick.ClickAt(arg, new Eto.Drawing.PointF((float)p.X, (float)p.Y), what == "rclickat"))
+          if (!TryParsePoint(at, out var p) || !UI.HeadlessClick.ClickAt(arg, new Eto.Drawing.PointF((float)p.X, (float)p.Y), what == "rclickat", what == "dclickat"))
             RhinoApp.WriteLine("@" + what + ": nothing shown is called " + arg + " (or not a point: " + at + ")");
           return HandResult.None;
         case "type":

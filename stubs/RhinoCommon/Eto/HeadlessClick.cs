@@ -51,7 +51,7 @@ namespace Rhino.UI
     }
 
     /// <summary>A click at a point of the shown control called name (its Text, ToolTip or class name).</summary>
-    public static bool ClickAt(string name, PointF point, bool right)
+    public static bool ClickAt(string name, PointF point, bool right, bool twice = false)
     {
       var control = FindShown(c => Called(c, name) || c.GetType().Name == name);
       if (control == null)
@@ -60,6 +60,8 @@ namespace Rhino.UI
       var button = right ? MouseButtons.Alternate : MouseButtons.Primary;
       callback.OnMouseDown(control, new MouseEventArgs(button, Keys.None, point));
       callback.OnMouseUp(control, new MouseEventArgs(button, Keys.None, point));
+      if (twice)
+        callback.OnMouseDoubleClick(control, new MouseEventArgs(button, Keys.None, point));
       return true;
     }
 

@@ -99,6 +99,23 @@ namespace Welrolor.Tests.Assets
         }
 
         [Fact]
+        public void A1_a_preview_shows_the_cloud_block_and_takes_it_away_when_closed()
+        {
+            // Open: the preview holds the block, fetched from the cloud on use.
+            string open = AssetHost.Run("Welrolor_AssetLibrary @type Search oak @dclickat AssetGrid 72,72", _cloud, _home);
+            if (open == null) return;
+            Assert.True(File.Exists(Path.Combine(_home, ".local", "share", "Welrolor", "AssetLibrary", "ServerCache",
+                "7d2e9c4b1a6f4e3d9c8b7a6f5e4d3c22", "geom_0.3dm")));
+            Assert.Contains("Objects: 1", open);
+            Assert.Contains("#0 InstanceReference layer=\"Default\" name=\"\" box=(-2,-2,0)..(2,2,6) 2 objects in block", open);
+
+            // Closed: the document is as it was.
+            string closed = AssetHost.Run("Welrolor_AssetLibrary @type Search oak @dclickat AssetGrid 72,72 @close \"Oak Tree\"", _cloud, _home);
+            Assert.DoesNotContain("Preview failed", closed);
+            Assert.Contains("Objects: 0", closed);
+        }
+
+        [Fact]
         public void A2_two_assets_are_inserted_at_two_points_and_a_material_is_applied()
         {
             string output = AssetHost.Run("Welrolor_AssetLibrary " + InsertOak +

@@ -115,6 +115,32 @@ namespace Welrolor.Tests.Assets
             Assert.Contains("Objects: 0", closed);
         }
 
+        private static string NewCodeAsset(string name) =>
+            "@clickat AssetGrid 72,72 CreateFromPythonCode @type \"Asset name (required)\" \"" + name + "\" " +
+            "@type \"\" \"print('" + name + "')\" @click Create Esc Esc ";
+
+        [Fact]
+        public void A1_the_context_menu_favours_sets_the_category_and_deletes_within_the_favourites()
+        {
+            // Two custom assets, the newer first: Second in the first tile after the add card, First next.
+            string made = AssetHost.Run("Welrolor_AssetLibrary @click \"Custom Assets\" " + NewCodeAsset("First") + NewCodeAsset("Second") +
+                "@rclickat AssetGrid 72,336 @click \"Add to Favorites\" " +
+                "@rclickat AssetGrid 72,336 @click \"Furniture (Interior)\"", _cloud, _home);
+            if (made == null) return;
+            string library = Path.Combine(_home, ".config", "Welrolor", "AssetLibrary");
+            List<AssetLibrary.Asset> Index() => Newtonsoft.Json.JsonConvert.DeserializeObject<List<AssetLibrary.Asset>>(
+                File.ReadAllText(Path.Combine(library, "Custom", "index.json")));
+            var first = Index().Single(a => a.Name == "First");
+            Assert.Equal("Furniture (Interior)", first.Category);
+            Assert.Equal("Uncategorised", Index().Single(a => a.Name == "Second").Category);
+            Assert.Contains(first.Id, File.ReadAllText(Path.Combine(library, "favorites.json")));
+
+            // Next session: the favourites show First alone, and Delete takes it with its folder.
+            AssetHost.Run("Welrolor_AssetLibrary @click \"Custom Assets\" @click \"Favorites (1)\" @rclickat AssetGrid 72,204 @click Delete", _cloud, _home);
+            Assert.Equal(new[] { "Second" }, Index().Select(a => a.Name));
+            Assert.False(Directory.Exists(Path.Combine(library, "Custom", first.Id)));
+        }
+
         [Fact]
         public void A2_two_assets_are_inserted_at_two_points_and_a_material_is_applied()
         {

@@ -146,13 +146,14 @@ namespace Welrolor.Tests.Assets
         {
             string output = AssetHost.Run("Welrolor_AssetLibrary " + InsertOak +
                 "@type Search bench @clickat AssetGrid 72,72 @click Insert -10,5,0 " +
-                "@type Search brick @clickat AssetGrid 72,72 @click Apply #1 Enter",
+                "@type Search brick @rclickat AssetGrid 72,72 @click \"Add to Model Materials\" @click Apply #1 Enter",
                 _cloud, _home);
             if (output == null) return;
 
             Assert.Contains("Objects: 2", output);
             Assert.Contains("#0 InstanceReference layer=\"Default\" name=\"\" box=(8,-2,0)..(12,2,6) 2 objects in block", output);
             Assert.Contains("#1 Mesh layer=\"Default\" name=\"\" box=(-11,4.75,0)..(-9,5.25,0.45) 8 vertices 6 faces", output);
+            Assert.Contains("Added to the model's materials: Red Brick.", output);
             Assert.Contains("Applied 'Red Brick' to 1 object(s).", output);
         }
     }

@@ -1335,6 +1335,8 @@ namespace Welrolor
                 Runtime.ShapeData.Terrain.RemoveAt(0);
             }
             Runtime.ShapeData.Terrain.Add(this);
+            // The outliner's header shows the terrain in place of its "Click To Set A Terrain!".
+            Interface.ShapePanel?.UpdateTerrainButton();
             // -1 appears to request a rebuild that is not limited to a single layer.
             Runtime.ComputeTerrain.DelayToUpdateMesh(-1);
         }
@@ -1482,6 +1484,7 @@ namespace Welrolor
             {
                 Runtime.ShapeData.Terrain.RemoveAt(0);
             }
+            Interface.ShapePanel?.UpdateTerrainButton();
             GLShaderBase.RemoveMeshForDisplay(this);
         }
 

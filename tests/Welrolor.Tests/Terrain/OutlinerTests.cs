@@ -7,8 +7,9 @@ using static Welrolor.Tests.Terrains.TerrainData;
 namespace Welrolor.Tests.Terrains
 {
     /// <summary>
-    /// T2 The outliner (the main panel of the HUD's Edit tab), clicked with @click: layers added,
-    /// the terrain hidden, a path added from a layer's button, the terrain deleted back to its mesh.
+    /// T2 The outliner (the main panel of the HUD's Edit tab), clicked with @click: the terrain
+    /// set from its header, layers added, the terrain hidden, a path added from a layer's button,
+    /// the terrain deleted back to its mesh and the header offering to set one again.
     /// </summary>
     [Collection("Stair host")]
     public class OutlinerTests
@@ -21,7 +22,7 @@ namespace Welrolor.Tests.Terrains
         public void Layers_visibility_add_path_and_delete_from_the_outliner()
         {
             string output = StairHost.Run(Import("hill.obj") + Import("line.obj") + OpenHud +
-                "@click \"Click To Set A Terrain!\" #0 @click Prepare @click Edit " +
+                "@click \"Click To Set A Terrain!\" #0 " +
                 "@click \"Add Layer\" @click \"Add Layer\" @click Visibility @click Zoom @click \"Add Path\" #1 Enter");
             if (output == null) return;
 
@@ -40,6 +41,11 @@ namespace Welrolor.Tests.Terrains
             RhinoObject mesh = Objects().Single(o => o.ObjectType == ObjectType.Mesh);
             Assert.False(mesh is CustomTerrainObject);
             Assert.Equal(100, ((Rhino.Geometry.Mesh)mesh.Geometry).Faces.Count);
+
+            // The outliner offers to set a terrain again.
+            output = StairHost.Run(null, "@click \"Click To Set A Terrain!\" #1");
+            Assert.DoesNotContain("nothing shown", output);
+            Assert.IsType<CustomTerrainObject>(Objects()[1]);
         }
     }
 }

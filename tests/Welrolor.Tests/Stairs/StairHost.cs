@@ -178,7 +178,8 @@ namespace Welrolor.Tests.Stairs
             _code = Rhino.Runtime.HostPlugIns.Load(dll, out _message);
 
             // An empty document to open before each script.
-            _empty = Path.Combine(Path.GetTempPath(), "welrolor-stair-tests-empty.3dm");
+            // One per test process: test runs of other worktrees share the temp folder.
+            _empty = Path.Combine(Path.GetTempPath(), "welrolor-stair-tests-empty-" + System.Diagnostics.Process.GetCurrentProcess().Id + ".3dm");
             if (_code == LoadReturnCode.Success)
             {
                 TextWriter before = Console.Out;

@@ -108,10 +108,15 @@ namespace Welrolor
         }
 
         public BoundingBox BoundingBox;
+        [JsonIgnore]
         public Boundary Boundary;
+        [JsonIgnore]
         public TextBox[] LowResSlopeTextBoxes;
+        [JsonIgnore]
         public TextBox[] HighResSlopeTextBoxes;
+        [JsonIgnore]
         public TextBox[] HighResElevationTextBoxes;
+        [JsonIgnore]
         public TextBox[] LowResElevationTextBoxes;
         internal bool _textboxEnabled = false;
         public ColorBinding Color { get; set; } = new ColorBinding() { Color = UI.EtoHelpers.ToEtoColor(Runtime.Presets.Colors.CurveColor) };

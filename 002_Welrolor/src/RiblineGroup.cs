@@ -24,6 +24,7 @@ namespace Welrolor
         public WelrolorPath ParentPath;
 
         #region Drawing
+        [JsonIgnore]
         public TextBox[] RiblineTextBoxes;
         private Color[] _textBoxColors;
         public bool _textBoxUpdated;

@@ -19,13 +19,15 @@ namespace Welrolor
     {
         /// <summary>
         /// Elements of the object collections are stored with their type name, since the
-        /// collections are declared over object.
+        /// collections are declared over object. Members an object's constructor already made
+        /// (a path's rib line group, the bindings) are filled in place, not made anew. An object
+        /// met twice is stored once and referred to, so back references (a feature's layer, a
+        /// rib line group's path) come back as the same object.
         /// </summary>
         private static readonly JsonSerializerSettings _serializerSettings = new JsonSerializerSettings
         {
             TypeNameHandling = TypeNameHandling.Auto,
-            ObjectCreationHandling = ObjectCreationHandling.Replace,
-            ReferenceLoopHandling = ReferenceLoopHandling.Ignore
+            PreserveReferencesHandling = PreserveReferencesHandling.Objects
         };
 
         #region Model
@@ -257,9 +259,10 @@ namespace Welrolor
         }
 
         /// <summary>
-        /// Reads the string Write wrote, then lets each object find its document objects again
-        /// (Deserialize) and hook its events, as the default constructors used by the reader do
-        /// not.
+        /// Reads the string Write wrote, in place of the model's own collections (the stored
+        /// layers replace the new model's base layer), then lets each object find its document
+        /// objects again (Deserialize) and hook its events, as the default constructors used by
+        /// the reader do not.
         /// </summary>
         public void Read(BinaryArchiveReader archive)
         {
@@ -267,6 +270,9 @@ namespace Welrolor
             if (string.IsNullOrEmpty(json))
                 return;
 
+            Terrain.Clear();
+            LayersCollection.Clear();
+            RailingPresetsCollection.Clear();
             JsonConvert.PopulateObject(json, this, _serializerSettings);
 
             var objects = Terrain.OfType<ObjectBase>()

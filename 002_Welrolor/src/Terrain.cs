@@ -130,6 +130,7 @@ namespace Welrolor
             return _topographyMeshesCache[index];
         }
 
+        [JsonIgnore]
         public Func<Mesh, Mesh>[] ActionStack = new Func<Mesh, Mesh>[10];
 
         [JsonIgnore]

@@ -72,6 +72,13 @@ namespace Rhino.PlugIns
     internal static LoadReturnCode Load(Assembly assembly, out string message)
     {
       message = null;
+      // Rhino loads a plug-in once: a second load of the same assembly finds it loaded.
+      var loadedBefore = Find(assembly);
+      if (loadedBefore != null)
+      {
+        message = loadedBefore.GetType().Name + " is loaded already.";
+        return LoadReturnCode.Success;
+      }
       Type[] types;
       try { types = assembly.GetTypes(); }
       catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }

@@ -1,0 +1,31 @@
+using System;
+using System.Linq;
+using Rhino.Commands;
+using Rhino.PlugIns;
+using Xunit;
+
+namespace Welrolor.Tests.Plugin
+{
+    /// <summary>L1: the plug-in loads through OnLoad and registers every command.</summary>
+    [Collection(PluginHost.Collection)]
+    public class LoadTests
+    {
+        [Fact]
+        public void LoadsAndRegistersEveryCommand() => PluginHost.Job(() =>
+        {
+            Assert.Equal(LoadReturnCode.Success, PluginHost.LoadCode);
+            Assert.True(ShapePlugin.LicenseCheck);
+            Assert.DoesNotContain("[Welrolor OnLoad]", PluginHost.LoadOutput);
+
+            var commands = typeof(ShapePlugin).Assembly.GetTypes()
+                .Where(t => !t.IsAbstract && typeof(Command).IsAssignableFrom(t))
+                .Select(t => ((Command)Activator.CreateInstance(t, true)).EnglishName)
+                .ToList();
+            Assert.Equal(30, commands.Count);
+            Assert.Contains("Welrolor_OpenWelrolorPanel", commands);
+            foreach (var name in commands)
+                Assert.True(Command.LookupCommandId(name, true) != Guid.Empty, name + " is not registered");
+            Assert.NotNull(Rhino.PlugIns.PlugIn.Find(typeof(ShapePlugin).Assembly));
+        });
+    }
+}

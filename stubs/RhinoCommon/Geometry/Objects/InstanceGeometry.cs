@@ -20,10 +20,19 @@ namespace Rhino.Geometry
 
         public override GeometryBase Duplicate() => new InstanceReferenceGeometry(ParentIdefId, Xform);
 
-        /// <summary>The insertion point only; the document knows the definition's geometry.</summary>
+        /// <summary>The active document's definition geometry, placed; the insertion point when the
+        /// document has no such definition.</summary>
         internal override IEnumerable<Point3d> BoxPoints()
         {
-            yield return Geo.Xform(Xform, new Point3d(0, 0, 0));
+            var definition = RhinoDoc.ActiveDoc?.InstanceDefinitions.FindId(ParentIdefId);
+            if (definition == null)
+            {
+                yield return Geo.Xform(Xform, new Point3d(0, 0, 0));
+                yield break;
+            }
+            foreach (var o in definition.GetObjects())
+                foreach (var p in o.Geometry?.BoxPoints() ?? new Point3d[0])
+                    yield return Geo.Xform(Xform, p);
         }
 
         internal override void ApplyTransform(Transform xform)

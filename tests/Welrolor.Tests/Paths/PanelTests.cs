@@ -141,6 +141,11 @@ namespace Welrolor.Tests.Paths
 
             Assert.False(path.Offset.HasVariableOffset);
             Assert.Equal(new Point3d(28, -2, 0), path.Boundary.BoundaryPolyline.BoundingBox.Min);
+
+            // One undo brings the offset points back.
+            StairHost.Run(null, "Undo");
+            WelrolorPath restored = PathAt(30, 0);
+            Assert.True(restored.Offset.HasVariableOffset);
         }
 
         [Fact]

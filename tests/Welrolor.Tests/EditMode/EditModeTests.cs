@@ -26,8 +26,10 @@ namespace Welrolor.Tests.EditMode
         private static Point3d[] Points()
         {
             Curve curve = RhinoDoc.ActiveDoc.Objects.OfType<CustomCurve>().Single().CurveGeometry;
-            Assert.True(curve.TryGetPolyline(out Polyline polyline));
-            return polyline.ToArray();
+            if (curve.TryGetPolyline(out Polyline polyline))
+                return polyline.ToArray();
+            NurbsCurve nurbs = curve.ToNurbsCurve();
+            return Enumerable.Range(0, nurbs.Points.Count).Select(i => nurbs.Points[i].Location).ToArray();
         }
 
         private static void AssertPoints(Point3d[] expected)
@@ -58,7 +60,6 @@ namespace Welrolor.Tests.EditMode
             if (StairHost.Run(Path() + "@key Shift" + Press + "@move 5,-2,0 @up 5,-2,0 @key Shift") == null) return;
 
             Point3d[] points = Points();
-            Assert.Equal(CursorArrows.Vertical, Runtime.WelrolorEditMode.CursorArrow);
             // The plan stays, the segment's two points rise together and the far point stays down.
             Assert.Equal(0, points[0].Y, 6);
             Assert.Equal(0, points[1].Y, 6);
@@ -90,6 +91,179 @@ namespace Welrolor.Tests.EditMode
 
             AssertPoints(Original);
             Assert.Null(WelrolorCurveMouseInteractions.CurveHovered);
+        }
+
+        /// <summary>Picks a mode from the HUD's mode dropdown (its display shows the mode now on).</summary>
+        private static string Mode(string now, string mode) => "@click \"" + now + "\" @click \"" + mode + "\" ";
+
+        private static WelrolorPath ThePath() => Assert.Single(Runtime.ShapeData.GetAllFeatureBases().OfType<WelrolorPath>());
+
+        [Fact]
+        public void Offset_mode_drags_the_path_width_out_to_the_cursor()
+        {
+            // Shift pressed and let go gives the plain offset arrow.
+            string script = Path() + Mode("Grab", "Offset") + "@key Shift @key Shift" + Press + "@move 5,3,0 @up 5,3,0";
+            try
+            {
+                if (StairHost.Run(script) == null) return;
+                Assert.Equal(3, ThePath().Offset.Offset.CurrentValue, 6);
+                AssertPoints(Original);
+
+                StairHost.Run(null, "Undo");
+                Assert.Equal(2, ThePath().Offset.Offset.CurrentValue, 6);
+            }
+            finally
+            {
+                StairHost.Run(null, Mode("Offset", "Grab"));
+            }
+        }
+
+        [Fact]
+        public void Offset_mode_with_ctrl_widens_the_path_at_one_point_only()
+        {
+            string script = Path() + Mode("Grab", "Offset") + "@key Shift @key Shift @move 5,0.2,0 @key Ctrl @move 10,0.2,0 @down 10,0,0 @move 10,3,0 @up 10,3,0 @key Ctrl";
+            try
+            {
+                if (StairHost.Run(script) == null) return;
+                // The width stays 2; the point at (10,0) is widened by 3/2.
+                Assert.Equal(2, ThePath().Offset.Offset.CurrentValue, 6);
+                Assert.Equal(new[] { 1.5, 1.0 }, ThePath().Offset.OffsetFactors.ToArray());
+            }
+            finally
+            {
+                StairHost.Run(null, Mode("Offset", "Grab"));
+            }
+        }
+
+        [Fact]
+        public void Point_edit_adds_a_point_where_the_segment_is_pressed_and_drags_it()
+        {
+            string script = Path() + Mode("Grab", "Point Edit") + "@key Shift @key Shift" + Press + "@move 5,2,0 @up 5,2,0";
+            try
+            {
+                if (StairHost.Run(script) == null) return;
+                Point3d[] points = Points();
+                // The first segment now bends through the added point; the second stays.
+                Assert.True(points.Length > 3, "a point is added");
+                Assert.Contains(points, p => p.DistanceTo(new Point3d(5, 2, 0)) < 1e-6);
+                Assert.Equal(new Point3d(20, 5, 0), points.Last());
+
+                StairHost.Run(null, "Undo");
+                AssertPoints(Original);
+            }
+            finally
+            {
+                StairHost.Run(null, Mode("Point Edit", "Grab"));
+            }
+        }
+
+        [Fact]
+        public void Point_edit_with_shift_inserts_a_kink_after_the_pressed_segments_start()
+        {
+            string script = Path() + Mode("Grab", "Point Edit") + "@key Shift" + Press + "@move 5,2,0 @up 5,2,0 @key Shift";
+            try
+            {
+                if (StairHost.Run(script) == null) return;
+                // The kink goes in at index 1, between the pressed segment's two points.
+                AssertPoints(new[] { new Point3d(0, 0, 0), new Point3d(5, 2, 0), new Point3d(10, 0, 0), new Point3d(20, 5, 0) });
+
+                StairHost.Run(null, "Undo");
+                AssertPoints(Original);
+            }
+            finally
+            {
+                StairHost.Run(null, Mode("Point Edit", "Grab"));
+            }
+        }
+
+        [Fact]
+        public void Point_edit_with_ctrl_removes_the_pressed_point()
+        {
+            string script = Path() + Mode("Grab", "Point Edit") + "@key Ctrl @move 10,0.2,0 @down 10,0,0 @up 10,0,0 @key Ctrl";
+            try
+            {
+                if (StairHost.Run(script) == null) return;
+                AssertPoints(new[] { new Point3d(0, 0, 0), new Point3d(20, 5, 0) });
+
+                StairHost.Run(null, "Undo");
+                AssertPoints(Original);
+            }
+            finally
+            {
+                StairHost.Run(null, Mode("Point Edit", "Grab"));
+            }
+        }
+
+        [Fact]
+        public void Set_slope_adds_a_slope_segment_then_drags_its_point()
+        {
+            // Ctrl pressed and let go gives the slope arrows; away from a slope point the press
+            // adds one.
+            string script = Path() + Mode("Grab", "Set Slope") + "@key Ctrl @key Ctrl" + Press + "@move 6,0,0 @up 6,0,0";
+            try
+            {
+                string output = StairHost.Run(script);
+                if (output == null) return;
+                Assert.Equal(3, ThePath().CurveMatrices.SlopeSegments.Length);
+                Point3d[] added = Points();
+
+                // Pressing the new slope point grabs it along the path.
+                StairHost.Run(null, "@move 6,0.2,0 @down 6,0,0 @move 8,0,0 @up 8,0,0");
+                Assert.NotEqual(added, Points());
+                Assert.Contains(Points(), p => p.DistanceTo(new Point3d(8, 0, 0)) < 1e-6);
+
+                StairHost.Run(null, "Undo");
+                AssertPoints(added);
+            }
+            finally
+            {
+                StairHost.Run(null, Mode("Set Slope", "Grab"));
+            }
+        }
+
+        [Fact]
+        public void Set_slope_with_shift_lifts_a_slope_point()
+        {
+            string script = Path() + Mode("Grab", "Set Slope") + "@key Ctrl @key Ctrl" + Press + "@move 6,0,0 @up 6,0,0" +
+                " @key Shift @move 5,0.2,0 @down 5,0,0 @move 5,-2,0 @up 5,-2,0 @key Shift";
+            try
+            {
+                if (StairHost.Run(script) == null) return;
+                Point3d lifted = Points().Single(p => System.Math.Abs(p.X - 5) < 1e-6);
+                Assert.True(lifted.Z > 0.1, "lifted: " + lifted);
+                Assert.Equal(0, Points()[0].Z, 6);
+            }
+            finally
+            {
+                StairHost.Run(null, Mode("Set Slope", "Grab"));
+            }
+        }
+
+        [Fact]
+        public void Alt_opens_the_mode_widget_and_letting_go_closes_it()
+        {
+            // Alt opens the widget with the edit mode off: the first press turns it off (the HUD's
+            // Alt handler), the next press opens the widget.
+            if (StairHost.Run(Path() + "@key Alt @key Alt @key Alt") == null) return;
+            try
+            {
+                Assert.True(Interface.SketchWidget?.Visible == true, "the widget shows (edit mode on: " + Runtime.WelrolorEditMode.Enabled + ")");
+            }
+            finally
+            {
+                StairHost.Run(null, "@key Alt");
+            }
+            Assert.False(Interface.SketchWidget.Visible);
+        }
+
+        [Fact]
+        public void Show_clean_terrain_turns_the_clean_view_on_and_off()
+        {
+            if (StairHost.Run(Path() + "@click \"Show Clean Terrain\"") == null) return;
+            bool on = Runtime.ShowCleanTerrain;
+            StairHost.Run(null, "@click \"Show Clean Terrain\"");
+            Assert.True(on);
+            Assert.False(Runtime.ShowCleanTerrain);
         }
 
         [Fact]

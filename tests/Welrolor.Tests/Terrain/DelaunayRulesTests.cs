@@ -9,7 +9,8 @@ namespace Welrolor.Tests.Terrains
     /// <summary>
     /// The rule a terrain rests on: Geometry.TryRebuildMeshWithDelaunay accepts a mesh with one
     /// border as it is, rebuilds one of several pieces by Delaunay (the Grasshopper stand-in) into
-    /// one triangulation through all their points, and refuses a mesh without faces.
+    /// one triangulation through all their points with one border, and refuses a mesh without
+    /// faces.
     /// </summary>
     [Collection("Stair host")]
     public class DelaunayRulesTests
@@ -44,6 +45,7 @@ namespace Welrolor.Tests.Terrains
             Assert.Equal(2, two.GetNakedEdges().Length);
 
             Assert.True(Geometry.TryRebuildMeshWithDelaunay(two, out Mesh result));
+            Assert.Single(result.GetNakedEdges());
             Assert.Equal(0, result.Faces.QuadCount);
             // Every point of both pieces is kept, and no buffer point is left.
             Assert.Equal(72, result.Vertices.Count);

@@ -517,13 +517,17 @@ namespace Rhino.Geometry
             return true;
         }
 
-        /// <summary>Closes each naked loop with triangles clipped in its best-fit plane.</summary>
+        /// <summary>Closes each hole with triangles clipped in its best-fit plane. A hole is a naked
+        /// loop inside another loop of the mesh (seen from above); the outer border of an open
+        /// mesh stays open (a terrain keeps its border through the plug-in's mesh clean-up).</summary>
         public bool FillHoles()
         {
             var loops = GetNakedEdges();
             if (loops.Length == 0) return true;
             foreach (var loop in loops)
             {
+                var box = loop.BoundingBox;
+                if (!loops.Any(other => !ReferenceEquals(other, loop) && Encloses(other.BoundingBox, box))) continue;
                 var patch = CreateFromClosedPolyline(loop);
                 if (patch == null) continue;
                 // The hole's edges run the other way round from the patch's.
@@ -532,6 +536,12 @@ namespace Rhino.Geometry
             }
             CombineIdentical(true);
             return true;
+        }
+
+        static bool Encloses(BoundingBox outer, BoundingBox inner)
+        {
+            return outer.Min.X <= inner.Min.X && outer.Min.Y <= inner.Min.Y && outer.Max.X >= inner.Max.X && outer.Max.Y >= inner.Max.Y
+                && (outer.Max.X - outer.Min.X) * (outer.Max.Y - outer.Min.Y) > (inner.Max.X - inner.Min.X) * (inner.Max.Y - inner.Min.Y);
         }
 
         /// <summary>Enclosed volume (divergence theorem); meaningful for closed meshes.</summary>

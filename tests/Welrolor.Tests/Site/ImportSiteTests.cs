@@ -4,7 +4,7 @@ using System.Linq;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Welrolor.Tests.Stairs;
+using Welrolor.Tests.Plugin;
 using Xunit;
 
 namespace Welrolor.Tests.Site
@@ -19,8 +19,8 @@ namespace Welrolor.Tests.Site
     {
         private static string Import(string card, double lat, double lon, double radius)
         {
-            return StairHost.Run(string.Format(CultureInfo.InvariantCulture,
-                "Welrolor_ImportSite @click \"{0}\" @close \"Welrolor - Select Area to Import\" {1} {2} {3}",
+            return PluginHost.Run(PluginHost.FreshDocument + string.Format(CultureInfo.InvariantCulture,
+                " Welrolor_ImportSite @click \"{0}\" @close \"Welrolor - Select Area to Import\" {1} {2} {3}",
                 card, lat, lon, radius));
         }
 
@@ -33,10 +33,9 @@ namespace Welrolor.Tests.Site
         }
 
         [Fact]
-        public void Millbrook_comes_in_with_roads_extruded_buildings_water_and_terrain()
+        public void Millbrook_comes_in_with_roads_extruded_buildings_water_and_terrain() => PluginHost.Job(() =>
         {
             string output = Import("3D Context (OSM)", 45.0968, 9.1955, 300);
-            if (output == null) return;
 
             Assert.Contains("UTM Zone 32N", output);
             var doc = RhinoDoc.ActiveDoc;
@@ -93,13 +92,12 @@ namespace Welrolor.Tests.Site
             double dLat = 300.0 / 6378137.0 * 180.0 / Math.PI;
             Assert.Equal(45.0968 - dLat, stored[0], 9);
             Assert.Equal(45.0968 + dLat, stored[2], 9);
-        }
+        });
 
         [Fact]
-        public void Riverside_south_of_the_equator_brings_its_multipolygon_hall()
+        public void Riverside_south_of_the_equator_brings_its_multipolygon_hall() => PluginHost.Job(() =>
         {
             string output = Import("3D Context (OSM)", -37.7968, 145.0085, 350);
-            if (output == null) return;
 
             Assert.Contains("UTM Zone 55S", output);
             // The hall is a multipolygon relation: outer and inner rings, both 12 m + 1 m.
@@ -112,19 +110,18 @@ namespace Welrolor.Tests.Site
             var terrain = Assert.Single(RhinoDoc.ActiveDoc.Objects, o => o.Geometry is Mesh).Geometry.GetBoundingBox(true);
             Assert.InRange(terrain.Min.Z, 0.0, 5.0);
             Assert.InRange(terrain.Max.Z, 10.0, 20.0);
-        }
+        });
 
         [Fact]
-        public void An_empty_place_and_the_keyless_google_route_add_nothing()
+        public void An_empty_place_and_the_keyless_google_route_add_nothing() => PluginHost.Job(() =>
         {
             string output = Import("3D Context (OSM)", 10.5, 20.5, 200);
-            if (output == null) return;
             Assert.Contains("No OSM data to import.", output);
             Assert.Empty(RhinoDoc.ActiveDoc.Objects);
 
             output = Import("3D Photorealistic (Geolocation)", 45.0968, 9.1955, 300);
             Assert.Contains("need a Map Tiles API key", output);
             Assert.Empty(RhinoDoc.ActiveDoc.Objects);
-        }
+        });
     }
 }

@@ -1,7 +1,7 @@
 using System.Linq;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Welrolor.Tests.Stairs;
+using Welrolor.Tests.Plugin;
 using Xunit;
 using static Welrolor.Tests.Terrains.TerrainData;
 
@@ -11,19 +11,14 @@ namespace Welrolor.Tests.Terrains
     /// T1 Welrolor_AddTerrain from the host's command line and from the outliner's button, and
     /// the terrain's property panel (T3) it opens.
     /// </summary>
-    [Collection("Stair host")]
+    [Collection(PluginHost.Collection)]
     public class AddTerrainTests
     {
-        // The plug-in is loaded before a test's body is compiled: Mono runs the static
-        // constructors of the plug-in's classes it names (Interface, Runtime) at that point.
-        public AddTerrainTests() => StairHost.Run("");
-
         [Fact]
-        public void A_curve_picked_by_mistake_is_refused_then_the_mesh_becomes_the_terrain()
+        public void A_curve_picked_by_mistake_is_refused_then_the_mesh_becomes_the_terrain() => PluginHost.Job(() =>
         {
-            string output = StairHost.Run(Import("line.obj") + Import("hill.obj") +
+            string output = PluginHost.Run(PluginHost.FreshDocument + " " + Import("line.obj") + Import("hill.obj") +
                 "Welrolor_AddTerrain #0" + ClickAway + "Welrolor_AddTerrain #1");
-            if (output == null) return;
 
             Assert.Single(output.Split('\n'), l => l.Contains("terrain accepted with 100 faces"));
             var terrain = Single();
@@ -37,19 +32,18 @@ namespace Welrolor.Tests.Terrains
             Assert.Equal(100, custom.MeshGeometry.Faces.Count);
             Assert.IsType<Mesh>(custom.OriginalGeometry);
             Assert.Equal(40, terrain.NakedEdgesBoundary.Single().BoundingBox.Max.X, 6);
-        }
+        });
 
         [Fact]
-        public void The_outliners_button_sets_the_terrain_and_opens_its_panel()
+        public void The_outliners_button_sets_the_terrain_and_opens_its_panel() => PluginHost.Job(() =>
         {
-            string output = StairHost.Run(Import("hill.obj") + OpenHud + "@click \"Click To Set A Terrain!\" #0");
-            if (output == null) return;
+            string output = PluginHost.Run(PluginHost.FreshDocument + " " + Import("hill.obj") + OpenHud + "@click \"Click To Set A Terrain!\" #0");
 
             Assert.DoesNotContain("nothing shown", output);
             var terrain = Single();
             Assert.IsType<CustomTerrainObject>(Assert.Single(Objects()));
             Assert.Same(terrain, Interface.PropertiesPanel?.Tag);
             Assert.True(Interface.PropertiesPanel.Visible);
-        }
+        });
     }
 }

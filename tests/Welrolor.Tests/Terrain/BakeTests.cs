@@ -2,7 +2,7 @@ using System.Linq;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Welrolor.Tests.Stairs;
+using Welrolor.Tests.Plugin;
 using Xunit;
 using static Welrolor.Tests.Terrains.TerrainData;
 
@@ -12,28 +12,23 @@ namespace Welrolor.Tests.Terrains
     /// T4 The Bake panel and Welrolor_BakeSurfacePlus, and the rule per bake type Terrain.Bake
     /// follows (Surface patches, Mesh the trimmed topography).
     /// </summary>
-    [Collection("Stair host")]
+    [Collection(PluginHost.Collection)]
     public class BakeTests
     {
-        // The plug-in is loaded before a test's body is compiled: Mono runs the static
-        // constructors of the plug-in's classes it names (Interface, Runtime) at that point.
-        public BakeTests() => StairHost.Run("");
-
         private static Terrain HillTerrain(string more = "")
         {
-            if (StairHost.Run(Import("hill.obj") + Import("line.obj") + "Welrolor_AddTerrain #0 " + more + ClickAway) == null)
-                return null;
+            PluginHost.Run(PluginHost.FreshDocument + " " + Import("hill.obj") + Import("line.obj") + "Welrolor_AddTerrain #0 " + more + ClickAway);
             return Single();
         }
 
         [Fact]
-        public void Surface_plus_from_the_bake_panel_bakes_the_subdivided_path()
+        public void Surface_plus_from_the_bake_panel_bakes_the_subdivided_path() => PluginHost.Job(() =>
         {
-            if (HillTerrain("Welrolor_AddPath #1 Enter") == null) return;
+            HillTerrain("Welrolor_AddPath #1 Enter");
             Runtime.Presets.BakeWithCurves.Active = false;
             int before = Objects().Count;
 
-            string output = StairHost.Run(null, OpenHud + "@click Bake " +
+            string output = PluginHost.Run(OpenHud + "@click Bake " +
                 "@click \"Subdivide Surface, Works only in the current Layer\" @click \"Bake Terrain/Features\" Enter");
 
             Assert.DoesNotContain("nothing shown", output);
@@ -46,13 +41,12 @@ namespace Welrolor.Tests.Terrains
             var group = RhinoDoc.ActiveDoc.Groups.FindName("Boundary Surfaces");
             Assert.NotNull(group);
             Assert.Equal(ObjectType.Brep, Assert.Single(added, o => o.GetGroupList()?.Contains(group.Index) == true).ObjectType);
-        }
+        });
 
         [Fact]
-        public void Surface_bake_patches_the_topography_as_one_surface()
+        public void Surface_bake_patches_the_topography_as_one_surface() => PluginHost.Job(() =>
         {
             var terrain = HillTerrain();
-            if (terrain == null) return;
             Runtime.Presets.BakeType = BakeType.Surface;
             Runtime.Presets.BakeWithOriginalTopography.Active = true;
             Runtime.Presets.BakeWithCurves.Active = false;
@@ -66,13 +60,12 @@ namespace Welrolor.Tests.Terrains
             Assert.Equal(0, box.Min.X, 3);
             Assert.Equal(40, box.Max.Y, 3);
             Assert.DoesNotContain(added, o => o.ObjectType == ObjectType.Mesh);
-        }
+        });
 
         [Fact]
-        public void Mesh_bake_adds_the_topography_mesh_and_its_border()
+        public void Mesh_bake_adds_the_topography_mesh_and_its_border() => PluginHost.Job(() =>
         {
             var terrain = HillTerrain();
-            if (terrain == null) return;
             Runtime.Presets.BakeType = BakeType.Mesh;
             Runtime.Presets.BakeWithOriginalTopography.Active = true;
             Runtime.Presets.BakeWithCurves.Active = false;
@@ -86,6 +79,6 @@ namespace Welrolor.Tests.Terrains
             var border = Assert.Single(added, o => o.ObjectType == ObjectType.Curve);
             Assert.Equal(40, border.Geometry.GetBoundingBox(true).Max.X, 3);
             Assert.DoesNotContain(added, o => o.ObjectType == ObjectType.Brep);
-        }
+        });
     }
 }

@@ -1,7 +1,6 @@
-using System.IO;
 using Rhino.Geometry;
 using Rhino;
-using Welrolor.Tests.Stairs;
+using Welrolor.Tests.Plugin;
 using Xunit;
 using static Welrolor.Tests.Terrains.TerrainData;
 
@@ -10,19 +9,14 @@ namespace Welrolor.Tests.Terrains
     /// <summary>
     /// T5 Welrolor_CommitActiveLayer and Welrolor_ClearSiteExtent, X1 Welrolor_ExportDWG.
     /// </summary>
-    [Collection("Stair host")]
+    [Collection(PluginHost.Collection)]
     public class CommitSiteExportTests
     {
-        // The plug-in is loaded before a test's body is compiled: Mono runs the static
-        // constructors of the plug-in's classes it names (Interface, Runtime) at that point.
-        public CommitSiteExportTests() => StairHost.Run("");
-
         [Fact]
-        public void Commit_builds_the_layer_above_the_active_one()
+        public void Commit_builds_the_layer_above_the_active_one() => PluginHost.Job(() =>
         {
             // Committing before there is a terrain does nothing and fails nothing.
-            string output = StairHost.Run("Welrolor_CommitActiveLayer " + Import("hill.obj") + "Welrolor_AddTerrain #0 Welrolor_CommitActiveLayer");
-            if (output == null) return;
+            string output = PluginHost.Run(PluginHost.FreshDocument + " Welrolor_CommitActiveLayer " + Import("hill.obj") + "Welrolor_AddTerrain #0 Welrolor_CommitActiveLayer");
 
             Assert.DoesNotContain("failed", output);
             var terrain = Single();
@@ -32,34 +26,33 @@ namespace Welrolor.Tests.Terrains
             Assert.Equal(0, box.Min.X, 3);
             Assert.Equal(40, box.Max.X, 3);
             Assert.True(box.Min.Z < -0.498);
-        }
+        });
 
         [Fact]
-        public void Clearing_the_site_extent_forgets_it_in_memory_and_in_the_document()
+        public void Clearing_the_site_extent_forgets_it_in_memory_and_in_the_document() => PluginHost.Job(() =>
         {
-            if (StairHost.Run("") == null) return;
             SiteExtent.Set(RhinoDoc.ActiveDoc, new double[] { 11.0, 45.0, 11.1, 45.1 }, true, 14);
             Assert.True(SiteExtent.Has);
 
-            string output = StairHost.Run(null, "Welrolor_ClearSiteExtent");
+            string output = PluginHost.Run("Welrolor_ClearSiteExtent");
 
             Assert.Contains("site extent cleared", output);
             Assert.False(SiteExtent.Has);
             SiteExtent.LoadFromDocument(RhinoDoc.ActiveDoc);
             Assert.False(SiteExtent.Has);
-        }
+        });
 
         [Fact]
-        public void Export_opens_each_chosen_file_apart_from_the_document()
+        public void Export_opens_each_chosen_file_apart_from_the_document() => PluginHost.Job(() =>
         {
-            string saved = Path.Combine(Path.GetTempPath(), "welrolor-terrain-export.3dm");
-            if (StairHost.Run(Import("hill.obj") + Import("line.obj") + "_-Save \"" + saved + "\"") == null) return;
+            string saved = PluginHost.TempFile("export.3dm");
+            PluginHost.Run(PluginHost.FreshDocument + " " + Import("hill.obj") + Import("line.obj") + "_-Save \"" + saved + "\"");
 
-            string output = StairHost.Run("Welrolor_ExportDWG \"" + saved + ";" + saved + "\" Welrolor_ExportDWG Esc");
+            string output = PluginHost.Run(PluginHost.FreshDocument + " Welrolor_ExportDWG \"" + saved + ";" + saved + "\" Welrolor_ExportDWG Esc");
 
             Assert.DoesNotContain("failed", output);
             Assert.DoesNotContain("Unknown command", output);
             Assert.Empty(Objects());
-        }
+        });
     }
 }

@@ -1,6 +1,6 @@
 using System.Linq;
 using Rhino.Geometry;
-using Welrolor.Tests.Stairs;
+using Welrolor.Tests.Plugin;
 using Xunit;
 using static Welrolor.Tests.Terrains.TerrainData;
 
@@ -12,36 +12,30 @@ namespace Welrolor.Tests.Terrains
     /// one triangulation through all their points with one border, and refuses a mesh without
     /// faces.
     /// </summary>
-    [Collection("Stair host")]
+    [Collection(PluginHost.Collection)]
     public class DelaunayRulesTests
     {
-        // The plug-in is loaded before a test's body is compiled: Mono runs the static
-        // constructors of the plug-in's classes it names (Interface, Runtime) at that point.
-        public DelaunayRulesTests() => StairHost.Run("");
-
         private static Mesh Imported(string name)
         {
-            if (StairHost.Run(Import(name)) == null) return null;
+            PluginHost.Run(PluginHost.FreshDocument + " " + Import(name));
             return (Mesh)Assert.Single(Objects()).Geometry;
         }
 
         [Fact]
-        public void A_mesh_with_one_border_is_accepted_as_it_is()
+        public void A_mesh_with_one_border_is_accepted_as_it_is() => PluginHost.Job(() =>
         {
             Mesh hill = Imported("hill.obj");
-            if (hill == null) return;
 
             Assert.True(Geometry.TryRebuildMeshWithDelaunay(hill, out Mesh result));
             Assert.Equal(100, result.Faces.Count);
             Assert.Equal(121, result.Vertices.Count);
             Assert.Single(result.GetNakedEdges());
-        }
+        });
 
         [Fact]
-        public void Two_pieces_are_rebuilt_as_one_surface_through_all_their_points()
+        public void Two_pieces_are_rebuilt_as_one_surface_through_all_their_points() => PluginHost.Job(() =>
         {
             Mesh two = Imported("two.obj");
-            if (two == null) return;
             Assert.Equal(2, two.GetNakedEdges().Length);
 
             Assert.True(Geometry.TryRebuildMeshWithDelaunay(two, out Mesh result));
@@ -53,15 +47,13 @@ namespace Welrolor.Tests.Terrains
             Assert.Equal(0, box.Min.X, 6);
             Assert.Equal(35, box.Max.X, 6);
             Assert.Equal(25, box.Max.Y, 6);
-        }
+        });
 
         [Fact]
-        public void A_mesh_without_faces_is_refused()
+        public void A_mesh_without_faces_is_refused() => PluginHost.Job(() =>
         {
-            if (StairHost.Run("") == null) return;
-
             Assert.False(Geometry.TryRebuildMeshWithDelaunay(new Mesh(), out Mesh result));
             Assert.Null(result);
-        }
+        });
     }
 }

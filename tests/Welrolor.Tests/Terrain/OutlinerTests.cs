@@ -1,6 +1,6 @@
 using System.Linq;
 using Rhino.DocObjects;
-using Welrolor.Tests.Stairs;
+using Welrolor.Tests.Plugin;
 using Xunit;
 using static Welrolor.Tests.Terrains.TerrainData;
 
@@ -11,20 +11,15 @@ namespace Welrolor.Tests.Terrains
     /// set from its header, layers added, the terrain hidden, a path added from a layer's button,
     /// the terrain deleted back to its mesh and the header offering to set one again.
     /// </summary>
-    [Collection("Stair host")]
+    [Collection(PluginHost.Collection)]
     public class OutlinerTests
     {
-        // The plug-in is loaded before a test's body is compiled: Mono runs the static
-        // constructors of the plug-in's classes it names (Interface, Runtime) at that point.
-        public OutlinerTests() => StairHost.Run("");
-
         [Fact]
-        public void Layers_visibility_add_path_and_delete_from_the_outliner()
+        public void Layers_visibility_add_path_and_delete_from_the_outliner() => PluginHost.Job(() =>
         {
-            string output = StairHost.Run(Import("hill.obj") + Import("line.obj") + OpenHud +
+            string output = PluginHost.Run(PluginHost.FreshDocument + " " + Import("hill.obj") + Import("line.obj") + OpenHud +
                 "@click \"Click To Set A Terrain!\" #0 " +
                 "@click \"Add Layer\" @click \"Add Layer\" @click Visibility @click Zoom @click \"Add Path\" #1 Enter");
-            if (output == null) return;
 
             Assert.DoesNotContain("nothing shown", output);
             var terrain = Single();
@@ -34,7 +29,7 @@ namespace Welrolor.Tests.Terrains
             Assert.False(terrain.Visible.Active);
             Assert.Single(Runtime.ShapeData.GetAllFeatureBases().OfType<WelrolorPath>());
 
-            output = StairHost.Run(null, "@click Delete");
+            output = PluginHost.Run("@click Delete");
             Assert.DoesNotContain("nothing shown", output);
             Assert.Empty(Runtime.ShapeData.Terrain);
             Assert.Null(Interface.CurrentSelectedObjectBase);
@@ -43,9 +38,9 @@ namespace Welrolor.Tests.Terrains
             Assert.Equal(100, ((Rhino.Geometry.Mesh)mesh.Geometry).Faces.Count);
 
             // The outliner offers to set a terrain again.
-            output = StairHost.Run(null, "@click \"Click To Set A Terrain!\" #1");
+            output = PluginHost.Run("@click \"Click To Set A Terrain!\" #1");
             Assert.DoesNotContain("nothing shown", output);
             Assert.IsType<CustomTerrainObject>(Objects()[1]);
-        }
+        });
     }
 }

@@ -12,9 +12,9 @@ namespace Welrolor.Tests.Terrains
     /// quad grid over 0..40 x 0..40, rising to the east and waving to the north; two.obj: two
     /// 5 x 5 grids over 0..20 x 0..20 and 15..35 x 5..25, one mesh of two pieces; line.obj: an
     /// open polyline (5,5)-(35,5)-(35,30)), the words that open the HUD on its Edit tab, and reads
-    /// of the document. Scripts run in the shared in-process host (StairHost: the plug-in loaded
-    /// once through its OnLoad, an empty document opened before each script, null when the
-    /// plug-in refused to load after its beta).
+    /// of the document. Scripts run in the plug-in's host (PluginHost: the plug-in loaded once
+    /// through its OnLoad; each test starts on the fresh document, and after the beta asserts
+    /// the plug-in's refusal instead).
     /// </summary>
     internal static class TerrainData
     {

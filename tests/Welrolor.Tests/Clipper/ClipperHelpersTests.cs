@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rhino.Geometry;
-using Welrolor.Tests.Stairs;
+using Welrolor.Tests.Plugin;
 using Xunit;
 
 namespace Welrolor.Tests.Clipper
@@ -14,10 +14,10 @@ namespace Welrolor.Tests.Clipper
     /// and an empty metre document opened first (ClipperHelpers reads the document unit and the
     /// shape data).
     /// </summary>
-    [Collection("Stair host")]
+    [Collection(PluginHost.Collection)]
     public class ClipperHelpersTests
     {
-        private static bool Ready() => StairHost.Run("") != null;
+        private static bool Ready() => Paths.PathsData.Run("") != null;
 
         private static Polyline Square(double x0, double y0, double size) => new Polyline(new[]
         {

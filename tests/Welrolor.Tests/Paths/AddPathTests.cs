@@ -1,6 +1,6 @@
 using System.Linq;
 using Rhino.Geometry;
-using Welrolor.Tests.Stairs;
+using Welrolor.Tests.Plugin;
 using Xunit;
 using static Welrolor.Tests.Paths.PathsData;
 
@@ -10,13 +10,13 @@ namespace Welrolor.Tests.Paths
     /// Welrolor_AddPath from the host's command line: picked curves become paths (or walls with
     /// Type=Wall), each bounded by its offset outline; the source curves go.
     /// </summary>
-    [Collection("Stair host")]
+    [Collection(PluginHost.Collection)]
     public class AddPathTests
     {
         [Fact]
         public void Open_and_closed_curves_become_paths_bounded_at_their_offset()
         {
-            string output = StairHost.Run(Import("curves.obj") + "Welrolor_AddPath #0,#1,#2 Enter");
+            string output = Run(Import("curves.obj") + "Welrolor_AddPath #0,#1,#2 Enter");
             if (output == null) return;
 
             Assert.Equal(3, AllPaths().Count);
@@ -42,7 +42,7 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void Type_wall_makes_walls_of_open_curves()
         {
-            string output = StairHost.Run(Import("curves.obj") + "Welrolor_AddPath Type=Wall #0,#1 Enter");
+            string output = Run(Import("curves.obj") + "Welrolor_AddPath Type=Wall #0,#1 Enter");
             if (output == null) return;
 
             Assert.Equal(2, Walls().Count);
@@ -53,7 +53,7 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void A_closed_curve_picked_for_a_wall_is_refused_and_nothing_changes()
         {
-            string output = StairHost.Run(Import("curves.obj") + "Welrolor_AddPath Type=Wall #0,#2 Enter");
+            string output = Run(Import("curves.obj") + "Welrolor_AddPath Type=Wall #0,#2 Enter");
             if (output == null) return;
 
             Assert.Contains("a wall needs an open curve", output);
@@ -64,7 +64,7 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void On_a_terrain_the_paths_cut_into_it()
         {
-            string output = StairHost.Run(Import("curves.obj") + Import("terrain.obj") + OnTerrain + "Welrolor_AddPath #0,#2 Enter");
+            string output = Run(Import("curves.obj") + Import("terrain.obj") + OnTerrain + "Welrolor_AddPath #0,#2 Enter");
             if (output == null) return;
 
             Assert.Single(Runtime.ShapeData.Terrain);

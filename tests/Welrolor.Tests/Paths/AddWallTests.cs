@@ -1,6 +1,6 @@
 using System.Linq;
 using Rhino.Geometry;
-using Welrolor.Tests.Stairs;
+using Welrolor.Tests.Plugin;
 using Xunit;
 using static Welrolor.Tests.Paths.PathsData;
 
@@ -10,13 +10,13 @@ namespace Welrolor.Tests.Paths
     /// Welrolor_AddWall from the host's command line: picked open curves become walls of the
     /// chosen thickness, closed ones are skipped; Enter sketches a wall point by point.
     /// </summary>
-    [Collection("Stair host")]
+    [Collection(PluginHost.Collection)]
     public class AddWallTests
     {
         [Fact]
         public void Open_curves_become_walls_half_their_thickness_each_side_and_a_closed_one_is_skipped()
         {
-            string output = StairHost.Run(Import("curves.obj") + "Welrolor_AddWall Thickness=0.4 #0,#1,#2 Enter");
+            string output = Run(Import("curves.obj") + "Welrolor_AddWall Thickness=0.4 #0,#1,#2 Enter");
             if (output == null) return;
 
             Assert.Contains("a wall has to be an open curve - a closed curve was skipped", output);
@@ -31,7 +31,7 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void Enter_sketches_a_wall_through_the_picked_points()
         {
-            string output = StairHost.Run(Import("terrain.obj") + "Welrolor_AddTerrain #0 Welrolor_AddWall Thickness=0.2 Enter 0,20,0 10,20,0 10,30,0 Enter");
+            string output = Run(Import("terrain.obj") + "Welrolor_AddTerrain #0 Welrolor_AddWall Thickness=0.2 Enter 0,20,0 10,20,0 10,30,0 Enter");
             if (output == null) return;
 
             Wall wall = Assert.Single(Walls());

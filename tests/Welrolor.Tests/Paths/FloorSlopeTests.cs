@@ -1,6 +1,6 @@
 using System.Linq;
 using Rhino.Geometry;
-using Welrolor.Tests.Stairs;
+using Welrolor.Tests.Plugin;
 using Xunit;
 using static Welrolor.Tests.Paths.PathsData;
 
@@ -11,7 +11,7 @@ namespace Welrolor.Tests.Paths
     /// tilts its floor; the default slope is typed in percent within -1000..1000 %; only a
     /// closed path takes a floor slope.
     /// </summary>
-    [Collection("Stair host")]
+    [Collection(PluginHost.Collection)]
     public class FloorSlopeTests
     {
         // The square path, deselected, then the command on it; it starts with the arrow tool.
@@ -20,7 +20,7 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void An_arrow_inside_a_closed_path_slopes_its_floor_downhill()
         {
-            string output = StairHost.Run(Import("curves.obj") + SquarePath + "DefaultSlopePercent=2 31,5,0 39,5,0 Done");
+            string output = Run(Import("curves.obj") + SquarePath + "DefaultSlopePercent=2 31,5,0 39,5,0 Done");
             if (output == null) return;
 
             WelrolorPath path = PathAt(30, 0);
@@ -39,26 +39,26 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void The_default_slope_is_typed_in_percent_and_held_within_1000_percent()
         {
-            string output = StairHost.Run(Import("curves.obj") + SquarePath + "DefaultSlopePercent=2500 31,5,0 39,5,0 Done");
+            string output = Run(Import("curves.obj") + SquarePath + "DefaultSlopePercent=2500 31,5,0 39,5,0 Done");
             if (output == null) return;
             Assert.Equal(10.0, PathAt(30, 0).SurfaceSlope.DefaultSlope, 9);
 
-            output = StairHost.Run(Import("curves.obj") + SquarePath + "DefaultSlopePercent=-2500 31,5,0 39,5,0 Done");
+            output = Run(Import("curves.obj") + SquarePath + "DefaultSlopePercent=-2500 31,5,0 39,5,0 Done");
             Assert.Equal(-10.0, PathAt(30, 0).SurfaceSlope.DefaultSlope, 9);
 
-            output = StairHost.Run(Import("curves.obj") + SquarePath + "DefaultSlopePercent=5 31,5,0 39,5,0 Done");
+            output = Run(Import("curves.obj") + SquarePath + "DefaultSlopePercent=5 31,5,0 39,5,0 Done");
             Assert.Equal(0.05, PathAt(30, 0).SurfaceSlope.DefaultSlope, 9);
         }
 
         [Fact]
         public void An_open_path_takes_no_floor_slope_and_an_arrow_outside_is_refused()
         {
-            string output = StairHost.Run(Import("curves.obj") + "Welrolor_AddPath #0 Enter" + ClickAway + "Welrolor_FloorSlope #2");
+            string output = Run(Import("curves.obj") + "Welrolor_AddPath #0 Enter" + ClickAway + "Welrolor_FloorSlope #2");
             if (output == null) return;
             Assert.Contains("only a closed Welrolor path can take a floor slope", output);
             Assert.Null(PathAt(0, 0).SurfaceSlope);
 
-            output = StairHost.Run(Import("curves.obj") + SquarePath + "50,5,0 Done");
+            output = Run(Import("curves.obj") + SquarePath + "50,5,0 Done");
             Assert.Contains("the slope arrow has to lie within the feature", output);
             WelrolorPath square = PathAt(30, 0);
             Assert.True(square.SurfaceSlope == null || !square.SurfaceSlope.IsActive);

@@ -1,6 +1,6 @@
 using System.Linq;
 using Rhino.Geometry;
-using Welrolor.Tests.Stairs;
+using Welrolor.Tests.Plugin;
 using Xunit;
 using static Welrolor.Tests.Paths.PathsData;
 
@@ -10,7 +10,7 @@ namespace Welrolor.Tests.Paths
     /// Welrolor_Offset (Distance, Sides, Corner, Cap), Welrolor_Ramp and Welrolor_OffsetVariable
     /// from the host's command line.
     /// </summary>
-    [Collection("Stair host")]
+    [Collection(PluginHost.Collection)]
     public class OffsetAndRampTests
     {
         private static BoundingBox BoxOf(Curve c) => c.GetBoundingBox(true);
@@ -18,7 +18,7 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void Offset_both_sides_with_sharp_corners_puts_a_curve_each_side_of_a_closed_curve()
         {
-            string output = StairHost.Run(Import("curves.obj") + "Welrolor_Offset #2 Distance=2 Sides=Both Corner=Sharp Enter");
+            string output = Run(Import("curves.obj") + "Welrolor_Offset #2 Distance=2 Sides=Both Corner=Sharp Enter");
             if (output == null) return;
 
             Assert.Contains("2 curves added, 2.00 m both sides", output);
@@ -37,7 +37,7 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void Offset_one_side_of_a_closed_curve_goes_outside_and_chamfers_its_corners()
         {
-            string output = StairHost.Run(Import("curves.obj") + "Welrolor_Offset #2 Distance=1 Sides=Single Corner=Chamfer Enter");
+            string output = Run(Import("curves.obj") + "Welrolor_Offset #2 Distance=1 Sides=Single Corner=Chamfer Enter");
             if (output == null) return;
 
             Assert.Contains("1 curve added, 1.00 m outside", output);
@@ -54,7 +54,7 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void Offset_of_an_open_curve_with_round_caps_is_a_loop_around_it()
         {
-            string output = StairHost.Run(Import("curves.obj") + "Welrolor_Offset #1 Distance=1 Sides=Both Corner=Round Cap=Round Enter");
+            string output = Run(Import("curves.obj") + "Welrolor_Offset #1 Distance=1 Sides=Both Corner=Round Cap=Round Enter");
             if (output == null) return;
 
             Curve loop = Assert.Single(PlainCurves().Skip(3));
@@ -72,7 +72,7 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void Ramp_slopes_an_open_curve_and_makes_a_surface_between_two_landings_of_a_closed_one()
         {
-            string output = StairHost.Run(Import("curves.obj") + "Welrolor_Ramp #0 SlopePercent=5 Enter" + ClickAway +
+            string output = Run(Import("curves.obj") + "Welrolor_Ramp #0 SlopePercent=5 Enter" + ClickAway +
                 "Welrolor_Ramp #2 30,5,0 30,8,0 40,5,0 40,8,0 SlopePercent=8 Enter");
             if (output == null) return;
 
@@ -88,7 +88,7 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void Offset_variable_runs_on_the_selected_curve()
         {
-            string output = StairHost.Run(Import("curves.obj") + "@down 10,0,0 @up 10,0,0 Welrolor_OffsetVariable");
+            string output = Run(Import("curves.obj") + "@down 10,0,0 @up 10,0,0 Welrolor_OffsetVariable");
             if (output == null) return;
 
             Assert.DoesNotContain("failed", output);

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Rhino.Geometry;
-using Welrolor.Tests.Stairs;
+using Welrolor.Tests.Plugin;
 using Xunit;
 using static Welrolor.Tests.Paths.PathsData;
 
@@ -13,13 +13,13 @@ namespace Welrolor.Tests.Paths
     /// pressed as a click presses them, the commands they start driven by the script words after
     /// them.
     /// </summary>
-    [Collection("Stair host")]
+    [Collection(PluginHost.Collection)]
     public class PanelTests
     {
         /// <summary>Opens a feature's property panel as selecting it in edit mode does.</summary>
         private static void OpenPanel(ObjectBase feature)
         {
-            StairHost.Run(null, "Welrolor_OpenWelrolorPanel");
+            Continue("Welrolor_OpenWelrolorPanel");
             Interface.SwitchDisplayPanel(DisplayMode.Edit);
             Interface.CreateOrUpdatePropertyPanel(feature).Wait();
             Assert.Same(feature, Interface.PropertiesPanel?.Tag);
@@ -81,7 +81,7 @@ namespace Welrolor.Tests.Paths
         /// <summary>The path of curve #2 (the square, by default) with its panel open.</summary>
         private static WelrolorPath Square(int curve = 2, double x = 30)
         {
-            if (StairHost.Run(Import("curves.obj") + "Welrolor_AddPath #" + curve + " Enter" + ClickAway) == null)
+            if (Run(Import("curves.obj") + "Welrolor_AddPath #" + curve + " Enter" + ClickAway) == null)
                 return null;
             WelrolorPath path = PathAt(x, 0);
             OpenPanel(path);
@@ -143,7 +143,7 @@ namespace Welrolor.Tests.Paths
             Assert.Equal(new Point3d(28, -2, 0), path.Boundary.BoundaryPolyline.BoundingBox.Min);
 
             // One undo brings the offset points back.
-            StairHost.Run(null, "Undo");
+            Continue("Undo");
             WelrolorPath restored = PathAt(30, 0);
             Assert.True(restored.Offset.HasVariableOffset);
         }
@@ -172,7 +172,7 @@ namespace Welrolor.Tests.Paths
 
             Press("Edit Slope");
             // The command starts on the next idle moment and takes the words that follow.
-            string output = StairHost.Run(null, "DefaultSlopePercent=2 31,5,0 39,5,0 Done");
+            string output = Continue("DefaultSlopePercent=2 31,5,0 39,5,0 Done");
             Assert.Contains("Welrolor_FloorSlope", output);
             Assert.Single(path.SurfaceSlope.Arrows);
 
@@ -184,7 +184,7 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void The_wall_panel_settings_drop_down_offers_the_curve_and_sizables_bake_toggles()
         {
-            if (StairHost.Run(Import("curves.obj") + "Welrolor_AddWall Thickness=0.4 #0 Enter" + ClickAway) == null)
+            if (Run(Import("curves.obj") + "Welrolor_AddWall Thickness=0.4 #0 Enter" + ClickAway) == null)
                 return;
             Wall wall = Assert.Single(Walls());
             OpenPanel(wall);
@@ -212,7 +212,7 @@ namespace Welrolor.Tests.Paths
         [Fact]
         public void The_wall_panel_bakes_the_wall_outline_and_its_solid_on_a_terrain()
         {
-            if (StairHost.Run(Import("curves.obj") + Import("terrain.obj") + OnTerrain + "Welrolor_AddWall Thickness=0.4 #0 Enter" + ClickAway) == null)
+            if (Run(Import("curves.obj") + Import("terrain.obj") + OnTerrain + "Welrolor_AddWall Thickness=0.4 #0 Enter" + ClickAway) == null)
                 return;
             Wall wall = Assert.Single(Walls());
             OpenPanel(wall);

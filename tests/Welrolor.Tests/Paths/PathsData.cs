@@ -5,7 +5,8 @@ using System.Runtime.CompilerServices;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Welrolor.Tests.Stairs;
+using Rhino.PlugIns;
+using Welrolor.Tests.Plugin;
 using Xunit;
 
 namespace Welrolor.Tests.Paths
@@ -14,11 +15,41 @@ namespace Welrolor.Tests.Paths
     /// What the paths tests share: their input files under Paths/Data (curves.obj: #0 an open
     /// polyline (0,0)-(10,0)-(20,5), #1 an open line (0,10)-(15,12), #2 the closed square
     /// 30..40 x 0..10; terrain.obj: a grid over -20..60 x -20..40 rising 5 % to the east), and
-    /// reads of the document after a script (run by the stair tests' host, StairHost, which loads
-    /// the plug-in once and opens an empty document before each script).
+    /// reads of the document after a script run by the plug-in host (PluginHost), each script on
+    /// a freshly opened blank document (opening is what sets the plug-in's document unit).
     /// </summary>
     internal static class PathsData
     {
+        /// <summary>
+        /// The script's command-line output, on a fresh document; null after the beta's end, when
+        /// the plug-in refused to load (that refusal is asserted instead).
+        /// </summary>
+        public static string Run(string script)
+        {
+            if (!Loaded())
+                return null;
+            return PluginHost.Run(PluginHost.FreshDocument + " " + script);
+        }
+
+        /// <summary>More script words on the document as it is.</summary>
+        public static string Continue(string script)
+        {
+            Assert.True(Loaded());
+            return PluginHost.Run(script);
+        }
+
+        private static bool Loaded()
+        {
+            if (System.DateTime.Now > PluginHost.BetaCutoff)
+            {
+                Assert.NotEqual(LoadReturnCode.Success, PluginHost.LoadCode);
+                Assert.Contains("beta period has ended", PluginHost.LoadMessage);
+                return false;
+            }
+            Assert.True(PluginHost.LoadCode == LoadReturnCode.Success, "The plug-in did not load: " + PluginHost.LoadMessage);
+            return true;
+        }
+
         /// <summary>Clicking empty space clears the selection (a new feature selects itself).</summary>
         public const string ClickAway = " @down 500,500,0 @up 500,500,0 ";
 

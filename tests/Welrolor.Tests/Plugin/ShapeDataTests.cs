@@ -54,7 +54,7 @@ namespace Welrolor.Tests.Plugin
 
             SaveAndReopen();
 
-            // A new model starts with its own "Layer 1"; the stored layer takes its place.
+            // A new model starts with its own base layer; the stored layer takes its place.
             var layer = Assert.IsType<TerrainLayer>(Assert.Single(Runtime.ShapeData.LayersCollection));
             Assert.Equal("Only layer", layer.Name.Text);
             Assert.True(layer.Active.Active);

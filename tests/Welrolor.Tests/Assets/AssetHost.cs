@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Welrolor.Tests.Plugin;
 using Xunit;
 
 namespace Welrolor.Tests.Assets
@@ -14,8 +15,6 @@ namespace Welrolor.Tests.Assets
     /// </summary>
     internal static class AssetHost
     {
-        private static readonly DateTime BetaEnd = new DateTime(2026, 12, 31, 23, 59, 59);
-
         /// <summary>The host's standard output for the script.</summary>
         public static string Run(string script, CloudStoreServer cloud, string home)
         {
@@ -43,14 +42,7 @@ namespace Welrolor.Tests.Assets
                 output += error.Result;
             }
 
-            if (DateTime.Now > BetaEnd)
-            {
-                Assert.Contains("The plug-in did not load", output);
-                Assert.Contains("beta period has ended", output);
-                return null;
-            }
-            Assert.Contains("ShapePlugin loaded", output);
-            return output;
+            return PluginHost.Loaded(output) ? output : null;
         }
     }
 }

@@ -40,14 +40,7 @@ namespace Welrolor.Tests.Paths
 
         private static bool Loaded()
         {
-            if (System.DateTime.Now > PluginHost.BetaCutoff)
-            {
-                Assert.NotEqual(LoadReturnCode.Success, PluginHost.LoadCode);
-                Assert.Contains("beta period has ended", PluginHost.LoadMessage);
-                return false;
-            }
-            Assert.True(PluginHost.LoadCode == LoadReturnCode.Success, "The plug-in did not load: " + PluginHost.LoadMessage);
-            return true;
+            return PluginHost.Loaded();
         }
 
         /// <summary>Clicking empty space clears the selection (a new feature selects itself).</summary>

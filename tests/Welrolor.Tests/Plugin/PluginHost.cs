@@ -46,24 +46,58 @@ namespace Welrolor.Tests.Plugin
         public static string LoadOutput { get { Start(); return loadOutput; } }
 
         /// <summary>
+        /// Whether the beta has ended: the one place the tests read the clock against the
+        /// cut-off.
+        /// </summary>
+        public static bool BetaEnded { get { return DateTime.Now > BetaCutoff; } }
+
+        /// <summary>
         /// The one switch between the jobs and the beta's end: before the cut-off the plug-in
         /// must have loaded, and the job's test runs; after it, the plug-in must have refused to
         /// load, and that refusal is what is asserted instead.
         /// </summary>
         public static void Job(Action test)
         {
+            if (!Loaded())
+                return;
+            try { test(); }
+            // Other tests of this process find the document as the load left it.
+            finally { Run(FreshDocument); }
+        }
+
+        /// <summary>
+        /// The switch for tests that go on themselves: true when the plug-in loaded and the job
+        /// is to run; after the cut-off the refusal is asserted and the answer is false.
+        /// </summary>
+        public static bool Loaded()
+        {
             Start();
-            if (DateTime.Now > BetaCutoff)
+            if (BetaEnded)
             {
                 Assert.NotEqual(LoadReturnCode.Success, loadCode);
                 Assert.Contains("beta period has ended", loadMessage);
                 Assert.False(ShapePlugin.LicenseCheck);
-                return;
+                return false;
             }
             Assert.True(loadCode == LoadReturnCode.Success, "The plug-in did not load: " + loadMessage);
-            try { test(); }
-            // Other tests of this process find the document as the load left it.
-            finally { Run(FreshDocument); }
+            return true;
+        }
+
+        /// <summary>
+        /// The same switch for a host run in another process (the host example), read from its
+        /// output: true when the plug-in loaded there; after the cut-off the refusal is asserted
+        /// and the answer is false.
+        /// </summary>
+        public static bool Loaded(string hostOutput)
+        {
+            if (BetaEnded)
+            {
+                Assert.Contains("The plug-in did not load", hostOutput);
+                Assert.Contains("beta period has ended", hostOutput);
+                return false;
+            }
+            Assert.Contains("ShapePlugin loaded", hostOutput);
+            return true;
         }
 
         /// <summary>

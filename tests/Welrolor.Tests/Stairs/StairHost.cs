@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Rhino;
-using Rhino.PlugIns;
+using Welrolor.Tests.Plugin;
 using Xunit;
 
 namespace Welrolor.Tests.Stairs
@@ -14,34 +14,14 @@ namespace Welrolor.Tests.Stairs
     public class StairHostCollection { }
 
     /// <summary>
-    /// Runs host scripts in the test process as the host example does: the plug-in is loaded
-    /// once, through its own OnLoad, and every script starts on a freshly opened empty document
-    /// (opening is what sets the plug-in's document unit and starts its shape data afresh).
-    /// After the beta cut-off the plug-in refuses to load; then Run asserts that refusal and
-    /// returns null, and the tests stop there.
+    /// Runs host scripts in the test process on the shared plug-in host (PluginHost: the plug-in
+    /// loaded once, through its own OnLoad); every script starts on a freshly opened empty
+    /// document (opening is what sets the plug-in's document unit and starts its shape data
+    /// afresh). After the beta cut-off the plug-in refuses to load; then Run asserts that refusal
+    /// (PluginHost decides) and returns null, and the tests stop there.
     /// </summary>
     internal static class StairHost
     {
-        private static readonly object Gate = new object();
-        private static bool _tried;
-        private static LoadReturnCode _code;
-        private static string _message;
-        private static string _empty;
-
-        private static string EmptyDocument
-        {
-            get
-            {
-                lock (Gate)
-                {
-                    Load();
-                    return _empty;
-                }
-            }
-        }
-
-        private static readonly DateTime BetaEnd = new DateTime(2026, 12, 31, 23, 59, 59);
-
         /// <summary>
         /// Welrolor_AddStair carries its options from one run to the next, so every test sets
         /// them: the command's own first values.
@@ -59,36 +39,15 @@ namespace Welrolor.Tests.Stairs
         /// </summary>
         public static string Run(string script)
         {
-            return Run("_-Open \"" + EmptyDocument + "\" ", script);
+            return Run(PluginHost.FreshDocument + " ", script);
         }
 
         /// <summary>Runs more of a script on the document as it is (a null start).</summary>
         public static string Run(string start, string script)
         {
-            lock (Gate)
-            {
-                Load();
-                if (DateTime.Now > BetaEnd)
-                {
-                    Assert.NotEqual(LoadReturnCode.Success, _code);
-                    Assert.Contains("beta period has ended", _message);
-                    return null;
-                }
-                Assert.True(_code == LoadReturnCode.Success, _message);
-
-                TextWriter before = Console.Out;
-                var output = new StringWriter();
-                Console.SetOut(output);
-                try
-                {
-                    Rhino.Runtime.HostPlugIns.RunScript((start ?? "") + script);
-                }
-                finally
-                {
-                    Console.SetOut(before);
-                }
-                return output.ToString();
-            }
+            if (!PluginHost.Loaded())
+                return null;
+            return PluginHost.Run((start ?? "") + script);
         }
 
         /// <summary>The stairs of the document, built.</summary>
@@ -158,41 +117,6 @@ namespace Welrolor.Tests.Stairs
                     return found;
             }
             return null;
-        }
-
-        private static void Load()
-        {
-            if (_tried)
-                return;
-            _tried = true;
-
-            if (Eto.Platform.Instance == null)
-            {
-                var platform = new Rhino.UI.HeadlessPlatform();
-                Eto.Platform.Initialize(platform);
-                if (Eto.Forms.Application.Instance == null)
-                    new Eto.Forms.Application(platform).Attach();
-            }
-
-            string dll = Path.Combine(Path.GetDirectoryName(typeof(Stair).Assembly.Location), "Welrolor.dll");
-            _code = Rhino.Runtime.HostPlugIns.Load(dll, out _message);
-
-            // An empty document to open before each script.
-            // One per test process: test runs of other worktrees share the temp folder.
-            _empty = Path.Combine(Path.GetTempPath(), "welrolor-stair-tests-empty-" + System.Diagnostics.Process.GetCurrentProcess().Id + ".3dm");
-            if (_code == LoadReturnCode.Success)
-            {
-                TextWriter before = Console.Out;
-                Console.SetOut(TextWriter.Null);
-                try
-                {
-                    Rhino.Runtime.HostPlugIns.RunScript("_-Save \"" + _empty + "\"");
-                }
-                finally
-                {
-                    Console.SetOut(before);
-                }
-            }
         }
     }
 

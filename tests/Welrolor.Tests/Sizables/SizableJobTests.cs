@@ -25,21 +25,27 @@ namespace Welrolor.Tests.Sizables
         static int OnLayer(string layer) =>
             RhinoDoc.ActiveDoc.Objects.Count(o => RhinoDoc.ActiveDoc.Layers[o.Attributes.LayerIndex]?.Name == layer);
 
+        // The window a command showed (the command's own instance is the one the host registered;
+        // tests may have made others).
+        static global::UI.Popup NewPopup(System.Collections.Generic.List<Eto.Forms.Window> before) =>
+            HeadlessWindows.Shown.Except(before).OfType<global::UI.Popup>().SingleOrDefault();
+
         // A3: the builder opens its editor on its own guide with the preset shown live; Cancel
         // ends the edit session and leaves the document as it was.
         [Fact]
         public void SizableBuilderOpensAnEditSessionAndCancelEndsIt() => PluginHost.Job(() =>
         {
             PluginHost.Run(PluginHost.FreshDocument + " " + Import("guides.obj"));
-            var builder = Welrolor_SizableBuilder.Instance;
+            // No sizable active yet, as in a new Rhino session: the builder starts a new one.
+            Runtime.ActiveSizablePreset = null;
+            var before = HeadlessWindows.Shown.ToList();
 
             var output = PluginHost.Run("Welrolor_SizableBuilder");
 
-            Assert.DoesNotContain("failed", output);
-            Assert.True(builder.EditSession.IsActive, output);
-            Assert.Same(builder.EditSession, SizableEditSession.Current);
-            Assert.Contains(builder.Popup, HeadlessWindows.Shown);
-            Assert.NotNull(builder.EditSession.GuideCurve);
+            var session = SizableEditSession.Current;
+            var popup = NewPopup(before);
+            Assert.True(!output.Contains("failed") && session != null && session.IsActive && popup != null, output);
+            Assert.NotNull(session.GuideCurve);
             Assert.NotNull(Runtime.ActiveSizablePreset);
             Assert.Single(Runtime.ActiveSizablePreset.Sweeps);
             Assert.Single(Runtime.ActiveSizablePreset.Arrays);
@@ -47,9 +53,9 @@ namespace Welrolor.Tests.Sizables
             output = PluginHost.Run("@click Cancel");
 
             Assert.DoesNotContain("nothing shown", output);
-            Assert.False(builder.EditSession.IsActive);
+            Assert.False(session.IsActive);
             Assert.Null(SizableEditSession.Current);
-            Assert.DoesNotContain(builder.Popup, HeadlessWindows.Shown);
+            Assert.DoesNotContain(popup, HeadlessWindows.Shown);
             Assert.Equal(2, RhinoDoc.ActiveDoc.Objects.Count());
         });
 
@@ -97,18 +103,18 @@ namespace Welrolor.Tests.Sizables
         public void RailingBuilderOpensItsSessionAndCancelRestoresTheDocument() => PluginHost.Job(() =>
         {
             PluginHost.Run(PluginHost.FreshDocument + " " + Import("guides.obj"));
-            var builder = Welrolor_RailingBuilder.Instance;
+            var before = HeadlessWindows.Shown.ToList();
 
             var output = PluginHost.Run("Welrolor_RailingBuilder");
 
-            Assert.DoesNotContain("failed", output);
-            Assert.Contains(builder.Popup, HeadlessWindows.Shown);
+            var popup = NewPopup(before);
+            Assert.True(!output.Contains("failed") && popup != null, output);
             Assert.All(RhinoDoc.ActiveDoc.Objects, o => Assert.True(o.IsHidden));
 
             output = PluginHost.Run("@click Cancel");
 
             Assert.DoesNotContain("nothing shown", output);
-            Assert.DoesNotContain(builder.Popup, HeadlessWindows.Shown);
+            Assert.DoesNotContain(popup, HeadlessWindows.Shown);
             Assert.Equal(2, RhinoDoc.ActiveDoc.Objects.Count());
             Assert.All(RhinoDoc.ActiveDoc.Objects, o => Assert.False(o.IsHidden));
         });

@@ -66,7 +66,7 @@ namespace Welrolor
 
         public void CalculatePolylineCurve(Curve curve)
         {
-            CurvePolyline = curve.ToPolyline();
+            CurvePolyline = Welrolor.Geometry.ToPolyline(curve);
             BoundingBox = CurveGeometry.GetBoundingBox(false);
             // The display box is grown by 10 units on every side, so drawing done by the binding
             // just outside the curve is not clipped.

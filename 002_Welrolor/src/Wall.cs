@@ -1541,7 +1541,7 @@ namespace Welrolor
                 return false;
             central = ModifiedCurve is not null ? ModifiedCurvePolyline : CustomCurve?.CurvePolyline;
             if (central is null || central.Count < 2)
-                central = centralCurve.ToPolyline();
+                central = Geometry.ToPolyline(centralCurve);
             return central is not null && central.Count >= 2;
         }
 

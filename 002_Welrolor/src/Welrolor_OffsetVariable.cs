@@ -26,7 +26,7 @@ namespace Welrolor
                 return Result.Cancel;
 
             // Only the first picked curve is used; any others are ignored.
-            var generatrix = curveObjs[0].CurveGeometry.ToPolyline();
+            var generatrix = Geometry.ToPolyline(curveObjs[0].CurveGeometry);
             var gene = generatrix.ToArray();
 
             double vari = 5;

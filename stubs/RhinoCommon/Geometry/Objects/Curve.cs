@@ -516,13 +516,6 @@ namespace Rhino.Geometry
             return pts;
         }
 
-        /// <summary>The curve's points as a polyline: the vertices of a polyline curve, the samples
-        /// of any other (the plug-in calls this on curves of every kind).</summary>
-        public Polyline ToPolyline()
-        {
-            if (this is PolylineCurve pc) return new Polyline(pc._pts);
-            return new Polyline(IsPolyline() ? PolylineVertices() : Samples().P.ToList());
-        }
 
         /// <summary>A polyline through the samples, dropping points that turn less than the angle
         /// tolerance and splitting edges longer than the maximum length.</summary>

@@ -31,6 +31,7 @@ namespace Welrolor.Tests.SculptScatter
             Assert.Equal(0.0, HeightAt(ground, 30, 30), 9);
             Assert.Equal(0.225, ground.GetBoundingBox(true).Max.Z, 6);
             Assert.Equal(0.0, ground.GetBoundingBox(true).Min.Z, 9);
+            Assert.IsType<Welrolor.CustomTerrainObject>(Doc.Objects.Single(o => o.Geometry is Mesh));
         }
 
         /// <summary>A surface is sculpted on a mesh of it and refitted: a surface again, in its place.</summary>

@@ -239,9 +239,10 @@ namespace Rhino.DocObjects.Tables
       all.Remove(newObject);
       all.Insert(all.IndexOf(old) + 1, newObject);
       old.deleted = true;
-      old.HostDeleteFromDocument(doc);
-      newObject.HostAddToDocument(doc);
+      // The replace event comes first, while the old object is still hooked; then the new one is added, the old one leaves.
       RhinoDoc.RaiseReplace(old, newObject);
+      newObject.HostAddToDocument(doc);
+      old.HostDeleteFromDocument(doc);
       RhinoDoc.RaiseDelete(old);
       RhinoDoc.RaiseAdd(newObject);
       if (wasSelected) newObject.Select(true);
@@ -250,10 +251,10 @@ namespace Rhino.DocObjects.Tables
         if (newObject.deleted) return;
         newObject.deleted = true;
         newObject.selected = false;
-        newObject.HostDeleteFromDocument(doc);
         old.deleted = false;
-        old.HostAddToDocument(doc);
         RhinoDoc.RaiseReplace(newObject, old);
+        old.HostAddToDocument(doc);
+        newObject.HostDeleteFromDocument(doc);
         RhinoDoc.RaiseDelete(newObject);
         RhinoDoc.RaiseAdd(old);
       });

@@ -16,6 +16,8 @@ namespace Welrolor.Tests.EditMode
     [Collection("Stair host")]
     public class EditModeTests
     {
+        private static string Data([CallerFilePath] string here = "") => here;
+
         private static string Path([CallerFilePath] string here = "") =>
             "-_Import \"" + System.IO.Path.Combine(System.IO.Path.GetDirectoryName(here), "Data", "bend.obj") + "\" " +
             "Welrolor_AddPath #0 Enter Welrolor_OpenWelrolorPanel ";
@@ -236,6 +238,31 @@ namespace Welrolor.Tests.EditMode
             finally
             {
                 StairHost.Run(null, Mode("Set Slope", "Grab"));
+            }
+        }
+
+        [Fact]
+        public void Glue_mode_drags_a_ribline_out_over_the_terrain_and_widens_the_path_there()
+        {
+            // The terrain (Terrain/Data/hill.obj) comes first, so the path's curve is #1; hovering
+            // the rib end at (8.8,5) (the boundary point of the path's middle vertex) picks it.
+            string hill = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Data()), "..", "Terrain", "Data", "hill.obj");
+            string script = "-_Import \"" + hill + "\" Welrolor_AddTerrain #0 " + Path().Replace("#0", "#1") + Mode("Grab", "Glue") +
+                "@move 8.82,5,0 @down 8.82,5,0 @move 8.6,6,0 @move 8.4,7,0 @up 8.4,7,0";
+            try
+            {
+                if (StairHost.Run(script) == null) return;
+                double[] factors = ThePath().CuttingOffset.OffsetFactors.ToArray();
+                Assert.Equal(1, factors[0], 6);
+                Assert.True(factors[1] > 1.5, "glued factor: " + factors[1]);
+
+                // Undo goes back to no widening (the factors as before the glue: none set).
+                StairHost.Run(null, "Undo");
+                Assert.All(ThePath().CuttingOffset.OffsetFactors, f => Assert.Equal(1, f, 6));
+            }
+            finally
+            {
+                StairHost.Run(null, Mode("Glue", "Grab"));
             }
         }
 

@@ -28,8 +28,10 @@ namespace Rhino.Geometry
 
         public double DistanceTo(Point3d other) => Math.Sqrt(DistanceToSquared(other));
 
+        /// <summary>0 when either point is not valid (Unset), as Rhino documents.</summary>
         public double DistanceToSquared(Point3d other)
         {
+            if (!IsValid || !other.IsValid) return 0;
             double dx = other._x - _x, dy = other._y - _y, dz = other._z - _z;
             return dx * dx + dy * dy + dz * dz;
         }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using Rhino.Geometry;
 using Welrolor.Tests.Plugin;
+using Welrolor.Tests.Stairs;
 using Xunit;
 using static Welrolor.Tests.Paths.PathsData;
 
@@ -25,59 +26,6 @@ namespace Welrolor.Tests.Paths
             Assert.Same(feature, Interface.PropertiesPanel?.Tag);
         }
 
-        /// <summary>
-        /// Presses the panel's button showing a text. The buttons draw their labels rather than
-        /// hold them as child controls, so `@click` cannot find them; a button holds its label
-        /// directly or in a layout of its own (Bake Curves, Reset Offsets, Reset Slopes). The
-        /// button's click action runs, as a click runs it.
-        /// </summary>
-        private static void Press(string text)
-        {
-            global::UI.CustomButton button = FindButton(Interface.PropertiesPanel, text, new HashSet<object>());
-            Assert.True(button != null, "no panel button " + text);
-            button.Clicked(button);
-            Eto.Forms.Application.Instance.RunIteration();
-        }
-
-        private static global::UI.CustomButton FindButton(Eto.Forms.Control control, string text, HashSet<object> seen)
-        {
-            if (control == null || !seen.Add(control))
-                return null;
-            if (control is global::UI.CustomButton button &&
-                typeof(global::UI.CustomButton).GetField("_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(button) is Eto.Forms.Control shown &&
-                Labels(shown).Any(l => l.Text == text))
-                return button;
-            foreach (Eto.Forms.Control child in Children(control))
-            {
-                global::UI.CustomButton found = FindButton(child, text, seen);
-                if (found != null)
-                    return found;
-            }
-            return null;
-        }
-
-        private static IEnumerable<global::UI.Label> Labels(Eto.Forms.Control control)
-        {
-            if (control is global::UI.Label label)
-                yield return label;
-            foreach (Eto.Forms.Control child in Children(control))
-                foreach (global::UI.Label inner in Labels(child))
-                    yield return inner;
-        }
-
-        private static IEnumerable<Eto.Forms.Control> Children(Eto.Forms.Control control)
-        {
-            if (control is Eto.Forms.Panel panel && panel.Content != null)
-                yield return panel.Content;
-            if (control is Eto.Forms.DynamicLayout dynamic && dynamic.Content == null)
-                dynamic.Create();
-            if (control is Eto.Forms.Container container)
-                foreach (Eto.Forms.Control child in container.Controls)
-                    yield return child;
-            if (control is global::UI.Expander)
-                yield return (Eto.Forms.Control)typeof(global::UI.Expander).GetField("_expandedPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control);
-        }
-
         /// <summary>The path of curve #2 (the square, by default) with its panel open.</summary>
         private static WelrolorPath Square(int curve = 2, double x = 30)
         {
@@ -92,7 +40,7 @@ namespace Welrolor.Tests.Paths
         public void Bake_curves_adds_the_path_outline_to_the_document()
         {
             if (Square() == null) return;
-            Press("Bake Curves");
+            StairHost.Press("Bake Curves");
 
             // Beside the two open curves left from the import.
             Curve baked = Assert.Single(PlainCurves().Where(c => c.IsClosed));
@@ -117,7 +65,7 @@ namespace Welrolor.Tests.Paths
             Assert.True(path.Offset.HasVariableOffset);
             Assert.True(path.Boundary.BoundaryPolyline.BoundingBox.Min.Y < -2.5, "the start is offset 3 m");
 
-            Press("Reset Offsets");
+            StairHost.Press("Reset Offsets");
 
             Assert.False(path.Offset.HasVariableOffset);
             Assert.Equal(-2, path.Boundary.BoundaryPolyline.BoundingBox.Min.Y, 6);
@@ -137,7 +85,7 @@ namespace Welrolor.Tests.Paths
             Assert.True(path.Boundary.BoundaryPolyline.IsClosed);
             Assert.True(path.Boundary.BoundaryPolyline.BoundingBox.Min.X < 27.5, "the corner (30,0) is offset 3 m");
 
-            Press("Reset Offsets");
+            StairHost.Press("Reset Offsets");
 
             Assert.False(path.Offset.HasVariableOffset);
             Assert.Equal(new Point3d(28, -2, 0), path.Boundary.BoundaryPolyline.BoundingBox.Min);
@@ -157,7 +105,7 @@ namespace Welrolor.Tests.Paths
             path.CuttingOffset.OffsetFactors.Add(1.5);
             path.RiblineGroup.ActiveRiblines.Add(1);
 
-            Press("Reset Slopes");
+            StairHost.Press("Reset Slopes");
 
             Assert.Empty(path.CuttingOffset.CurveDomain);
             Assert.Empty(path.CuttingOffset.OffsetFactors);
@@ -170,14 +118,14 @@ namespace Welrolor.Tests.Paths
             WelrolorPath path = Square();
             if (path == null) return;
 
-            Press("Edit Slope");
+            StairHost.Press("Edit Slope");
             // The command starts on the next idle moment and takes the words that follow.
             string output = Continue("DefaultSlopePercent=2 31,5,0 39,5,0 Done");
             Assert.Contains("Welrolor_FloorSlope", output);
             Assert.Single(path.SurfaceSlope.Arrows);
 
             OpenPanel(path);
-            Press("Remove Slope");
+            StairHost.Press("Remove Slope");
             Assert.Null(path.SurfaceSlope);
         }
 
@@ -204,7 +152,7 @@ namespace Welrolor.Tests.Paths
         private static IEnumerable<Eto.Forms.Control> Descendants(Eto.Forms.Control control)
         {
             yield return control;
-            foreach (Eto.Forms.Control child in Children(control))
+            foreach (Eto.Forms.Control child in StairHost.Children(control))
                 foreach (Eto.Forms.Control inner in Descendants(child))
                     yield return inner;
         }
@@ -218,7 +166,7 @@ namespace Welrolor.Tests.Paths
             OpenPanel(wall);
             int before = Objects().Count;
 
-            Press("Bake");
+            StairHost.Press("Bake");
 
             var added = Objects().Skip(before).ToList();
             Assert.Contains(added, o => o.Geometry is Curve c && c.IsClosed);

@@ -82,8 +82,9 @@ namespace Welrolor.Tests.Stairs
 
         /// <summary>
         /// Clicks the panel's button showing a text. The panel's buttons draw their labels
-        /// rather than holding them as child controls, so `@click` cannot find them; the
-        /// label is read from the button and its click action run, as a click runs it.
+        /// rather than holding them as child controls, so `@click` cannot find them; a button
+        /// holds its label directly or in a layout of its own. The label is read from the
+        /// button and its click action run, as a click runs it.
         /// </summary>
         public static void Press(string text)
         {
@@ -99,24 +100,38 @@ namespace Welrolor.Tests.Stairs
             if (control == null || !seen.Add(control))
                 return null;
             if (control is global::UI.CustomButton button &&
-                typeof(global::UI.CustomButton).GetField("_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(button) is global::UI.Label label &&
-                label.Text == text)
+                typeof(global::UI.CustomButton).GetField("_control", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(button) is Eto.Forms.Control shown &&
+                Labels(shown).Any(l => l.Text == text))
                 return button;
-
-            var children = new List<Eto.Forms.Control>();
-            if (control is Eto.Forms.Panel panel && panel.Content != null)
-                children.Add(panel.Content);
-            if (control is Eto.Forms.Container container)
-                children.AddRange(container.Controls);
-            if (control is global::UI.Expander expander)
-                children.Add((Eto.Forms.Control)typeof(global::UI.Expander).GetField("_expandedPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(expander));
-            foreach (Eto.Forms.Control child in children)
+            foreach (Eto.Forms.Control child in Children(control))
             {
                 global::UI.CustomButton found = FindButton(child, text, seen);
                 if (found != null)
                     return found;
             }
             return null;
+        }
+
+        private static IEnumerable<global::UI.Label> Labels(Eto.Forms.Control control)
+        {
+            if (control is global::UI.Label label)
+                yield return label;
+            foreach (Eto.Forms.Control child in Children(control))
+                foreach (global::UI.Label inner in Labels(child))
+                    yield return inner;
+        }
+
+        internal static IEnumerable<Eto.Forms.Control> Children(Eto.Forms.Control control)
+        {
+            if (control is Eto.Forms.Panel panel && panel.Content != null)
+                yield return panel.Content;
+            if (control is Eto.Forms.DynamicLayout dynamic && dynamic.Content == null)
+                dynamic.Create();
+            if (control is Eto.Forms.Container container)
+                foreach (Eto.Forms.Control child in container.Controls)
+                    yield return child;
+            if (control is global::UI.Expander)
+                yield return (Eto.Forms.Control)typeof(global::UI.Expander).GetField("_expandedPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control);
         }
     }
 

@@ -9,114 +9,55 @@ using UI;
 namespace Welrolor
 {
     /// <summary>
-    /// Modal progress window of the site import. Run shows it, runs the import's work inside it
-    /// and closes it as soon as the work ends, so Run returns once the work is done.
+    /// Progress window of the site import: the bake's progress window (status, bar, Cancel) stays
+    /// up while the import's work runs and closes as soon as the work ends, so Run returns once
+    /// the work is done.
     /// </summary>
-    public class ImportProgressDialog : Dialog
+    public static class ImportProgressDialog
     {
-        readonly Eto.Forms.Label _status;
-        readonly ProgressBar _bar;
-        readonly Button _cancel;
-        readonly CancellationTokenSource _cts = new CancellationTokenSource();
-        readonly Func<IProgress<ImportProgressInfo>, CancellationToken, Task> _work;
-        bool _started;
-        bool _succeeded;
-
-        ImportProgressDialog(string title, Func<IProgress<ImportProgressInfo>, CancellationToken, Task> work)
-        {
-            _work = work;
-            Title = title;
-            Resizable = false;
-            Minimizable = false;
-            Maximizable = false;
-            ShowInTaskbar = false;
-            Width = 440;
-
-            _status = new Eto.Forms.Label { Text = "Preparing...", Wrap = WrapMode.Word };
-            _bar = new ProgressBar { MinValue = 0, MaxValue = 1000, Indeterminate = true };
-            _cancel = new Button { Text = "Cancel" };
-            _cancel.Click += (s, e) =>
-            {
-                _cancel.Enabled = false;
-                _cancel.Text = "Cancelling...";
-                _cts.Cancel();
-            };
-
-            var layout = new DynamicLayout
-            {
-                Padding = new Eto.Drawing.Padding(16),
-                Spacing = new Eto.Drawing.Size(8, 12)
-            };
-            layout.AddRow(_status);
-            layout.AddRow(_bar);
-            layout.AddRow(null, _cancel);
-            Content = layout;
-
-            // The work starts once the window is up; closing the window by its X cancels it.
-            Shown += (s, e) => RunWork();
-            Closing += (s, e) =>
-            {
-                if (_started && !_cts.IsCancellationRequested)
-                    _cts.Cancel();
-            };
-        }
+        const int Steps = 1000;
 
         /// <summary>
-        /// Shows the modal progress window while work runs. True when the work ran to its end;
+        /// Shows the progress window while work runs. True when the work ran to its end;
         /// false when it was cancelled or failed (the failure is written to the command line).
         /// </summary>
         public static bool Run(Window parent, string title, Func<IProgress<ImportProgressInfo>, CancellationToken, Task> work)
         {
-            var dialog = new ImportProgressDialog(title, work);
-            dialog.ShowModal(parent);
-            // A platform that shows the window without raising Shown still runs the work.
-            if (!dialog._started)
-                dialog.RunWork();
-            dialog._cts.Dispose();
-            return dialog._succeeded;
-        }
+            var dialog = new BakeProgressDialog(title) { Owner = parent };
+            dialog.SetMaximum(Steps);
+            dialog.SetIndeterminate(true);
+            dialog.Show();
 
-        /// <summary>
-        /// Runs the work on this thread: its awaits come back here, and progress reports update
-        /// the window, while the window's events go on being handled. Closes the window at the end.
-        /// </summary>
-        void RunWork()
-        {
-            if (_started) return;
-            _started = true;
-
+            // The work runs on this thread: its awaits come back here, and progress reports update
+            // the window, while the window's events go on being handled.
             var previous = SynchronizationContext.Current;
             var context = new WorkContext();
             SynchronizationContext.SetSynchronizationContext(context);
+            Task task;
             try
             {
-                var progress = new Progress<ImportProgressInfo>(ShowProgress);
-                Task task;
-                try { task = _work(progress, _cts.Token); }
+                var progress = new Progress<ImportProgressInfo>(info =>
+                {
+                    dialog.SetIndeterminate(!info.Fraction.HasValue);
+                    dialog.Report((int)Math.Round(Math.Max(0, Math.Min(1, info.Fraction ?? 0)) * Steps), info.Status);
+                });
+                try { task = work(progress, dialog.Token); }
                 catch (Exception ex) { task = Task.FromException(ex); }
                 context.RunUntilDone(task);
-
-                if (task.Status == TaskStatus.RanToCompletion)
-                    _succeeded = true;
-                else if (task.IsCanceled || task.Exception?.GetBaseException() is OperationCanceledException)
-                    RhinoApp.WriteLine(Title + ": cancelled.");
-                else
-                    RhinoApp.WriteLine(Title + " failed: " + task.Exception?.GetBaseException().Message);
             }
             finally
             {
                 SynchronizationContext.SetSynchronizationContext(previous);
+                dialog.Finish();
             }
-            Close();
-        }
 
-        void ShowProgress(ImportProgressInfo info)
-        {
-            if (info.Status != null)
-                _status.Text = info.Status;
-            _bar.Indeterminate = !info.Fraction.HasValue;
-            if (info.Fraction.HasValue)
-                _bar.Value = (int)Math.Round(Math.Max(0, Math.Min(1, info.Fraction.Value)) * _bar.MaxValue);
+            if (task.Status == TaskStatus.RanToCompletion)
+                return true;
+            if (task.IsCanceled || task.Exception?.GetBaseException() is OperationCanceledException)
+                RhinoApp.WriteLine(title + ": cancelled.");
+            else
+                RhinoApp.WriteLine(title + " failed: " + task.Exception?.GetBaseException().Message);
+            return false;
         }
 
         /// <summary>Queues the work's continuations and progress reports for the thread that runs it.</summary>

@@ -18,7 +18,7 @@ namespace Welrolor
         private static readonly System.Drawing.Color OrangeBorder = Color.FromArgb(255, 125, 0);
         private static readonly System.Drawing.Color LabelText = Color.White;
         private static readonly System.Drawing.Color LabelBack = Color.FromArgb(190, 30, 30, 30);
-        private static readonly System.Drawing.Color GuideLine = Color.FromArgb(220, 80, 80, 80);
+        protected virtual System.Drawing.Color GuideLine => Color.FromArgb(220, 80, 80, 80);
         private static readonly System.Drawing.Color PreviewWire = Color.FromArgb(60, 60, 60);
 
         private const int BorderThickness = 6;
@@ -26,9 +26,9 @@ namespace Welrolor
         private const int LabelBottomMargin = 24;
         private const int GuideThickness = 2;
 
-        private const string LabelString = "Editing Railing";
+        protected virtual string LabelString => "Editing Railing";
 
-        private readonly DisplayMaterial _previewMaterial =
+        protected readonly DisplayMaterial _previewMaterial =
             new DisplayMaterial(Color.FromArgb(150, 150, 155));
 
         public RailingEditConduit() { }

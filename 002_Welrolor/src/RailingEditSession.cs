@@ -31,7 +31,7 @@ namespace Welrolor
         public Curve GuideCurve => _guideCurve;
         public bool IsActive => _active;
 
-        private static ObjectEnumeratorSettings AllObjects() => new ObjectEnumeratorSettings
+        internal static ObjectEnumeratorSettings AllObjects() => new ObjectEnumeratorSettings
         {
             NormalObjects = true,
             HiddenObjects = true,

@@ -52,17 +52,6 @@ namespace Welrolor
         public bool IsActive => _active;
         public Curve GuideCurve => _guideCurve;
 
-        private static ObjectEnumeratorSettings AllObjects() => new ObjectEnumeratorSettings
-        {
-            NormalObjects = true,
-            HiddenObjects = true,
-            LockedObjects = true,
-            IncludeLights = false,
-            IncludeGrips = false,
-            DeletedObjects = false,
-            ReferenceObjects = false
-        };
-
         /// <summary>
         /// Starts the session on the guide curve; without one the session lays its own editing
         /// guide, a straight line along +X through the origin.
@@ -107,7 +96,7 @@ namespace Welrolor
             // Baseline: every object in the document now, so End removes only what the session
             // left behind.
             _baselineIds.Clear();
-            foreach (var obj in doc.Objects.GetObjectList(AllObjects()))
+            foreach (var obj in doc.Objects.GetObjectList(RailingEditSession.AllObjects()))
                 _baselineIds.Add(obj.Id);
 
             if (_manageTools)
@@ -286,7 +275,7 @@ namespace Welrolor
             {
                 if (!keepObjects)
                 {
-                    var created = doc.Objects.GetObjectList(AllObjects())
+                    var created = doc.Objects.GetObjectList(RailingEditSession.AllObjects())
                         .Where(o => !_baselineIds.Contains(o.Id) && !_keptIds.Contains(o.Id))
                         .Select(o => o.Id).ToList();
                     foreach (var id in created)

@@ -129,7 +129,8 @@ namespace Rhino
     /// <summary>
     /// The user's hands: @down/@move/@up x,y,z (a click with no command running selects the
     /// object under the point, or deselects all), @key NAME, @click TEXT, @close TITLE,
-    /// @clickat/@rclickat/@dclickat NAME x,y, @type NAME TEXT. The argument is the next
+    /// @clickat/@rclickat/@dclickat NAME x,y, @dragto NAME x,y X,Y,Z (a drag from a control to
+    /// a world point of the top view), @type NAME TEXT. The argument is the next
     /// word. The running GetPoint, if any, gets the mouse too; the answer says when it picked,
     /// or that Escape or Enter was pressed (which end a running getter).
     /// </summary>
@@ -166,6 +167,15 @@ namespace Rhino
           if (!TryParsePoint(at, out var p) || !UI.HeadlessClick.ClickAt(arg, new Eto.Drawing.PointF((float)p.X, (float)p.Y), what == "rclickat", what == "dclickat"))
             RhinoApp.WriteLine("@" + what + ": nothing shown is called " + arg + " (or not a point: " + at + ")");
           return HandResult.None;
+        case "dragto":
+          // @dragto NAME x,y X,Y,Z: a press at x,y on the control named as for @clickat, the
+          // system cursor moved to the world point X,Y,Z of the top view, then the release there.
+          var from = NextWord();
+          var to = NextWord();
+          if (!TryParsePoint(from, out var f) || !TryParsePoint(to, out var world)
+              || !UI.HeadlessClick.DragTo(arg, new Eto.Drawing.PointF((float)f.X, (float)f.Y), ToScreen(RhinoDoc.ActiveDoc.Views.ActiveView?.ActiveViewport, world)))
+            RhinoApp.WriteLine("@dragto: nothing shown is called " + arg + " (or not points: " + from + " " + to + ")");
+          return HandResult.None;
         case "type":
           // @type NAME TEXT: types TEXT into the text box named by its Text, placeholder or ToolTip.
           var text = NextWord() ?? "";
@@ -189,13 +199,7 @@ namespace Rhino
       var doc = RhinoDoc.ActiveDoc;
       var view = doc.Views.ActiveView;
       var viewport = view?.ActiveViewport;
-      var screen = new System.Drawing.Point();
-      if (viewport != null)
-      {
-        var toScreen = viewport.GetTransform(DocObjects.CoordinateSystem.World, DocObjects.CoordinateSystem.Screen);
-        var s = toScreen * world;
-        screen = new System.Drawing.Point((int)Math.Round(s.X), (int)Math.Round(s.Y));
-      }
+      var screen = ToScreen(viewport, world);
       if (what == "down") mouseDown = true;
       var button = mouseDown ? UI.MouseButton.Left : UI.MouseButton.None;
       if (what == "down" || what == "up") button = UI.MouseButton.Left;
@@ -211,6 +215,14 @@ namespace Rhino
     }
 
     static bool mouseDown;
+
+    // The screen pixel of a world point in the viewport (the origin without one).
+    static System.Drawing.Point ToScreen(Display.RhinoViewport viewport, Point3d world)
+    {
+      if (viewport == null) return new System.Drawing.Point();
+      var s = viewport.GetTransform(DocObjects.CoordinateSystem.World, DocObjects.CoordinateSystem.Screen) * world;
+      return new System.Drawing.Point((int)Math.Round(s.X), (int)Math.Round(s.Y));
+    }
 
     /// <summary>"x,y,z" or "x,y" as a point.</summary>
     internal static bool TryParsePoint(string word, out Point3d point)

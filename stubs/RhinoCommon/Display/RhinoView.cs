@@ -1,9 +1,11 @@
 // Stand-in for Rhino's SDK (RhinoCommon): Rhino.Display.RhinoView.
 // A view window with one viewport. The document's main view is a top view; its window sits at
-// the screen's origin, so screen and client pixels are the same.
+// the screen's origin, so screen and client pixels are the same. Each view is a window of the
+// host's window table (stubs/User32), a child of the main window (handle zero).
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Runtime.InteropServices;
 using Rhino.DocObjects.Tables;
 
 namespace Rhino.Display
@@ -24,6 +26,17 @@ namespace Rhino.Display
                 RuntimeSerialNumber = _nextSerial++;
                 _bySerial[RuntimeSerialNumber] = this;
             }
+            Place();
+        }
+
+        [DllImport("libUser32.so")]
+        static extern void HostSetWindow(IntPtr handle, IntPtr parent, int left, int top, int width, int height);
+
+        // The view's window in the host's window table, at its screen rectangle.
+        void Place()
+        {
+            var r = ScreenRectangle;
+            HostSetWindow(Handle, IntPtr.Zero, r.X, r.Y, r.Width, r.Height);
         }
 
         public static RhinoView FromRuntimeSerialNumber(uint serialNumber)
@@ -37,6 +50,7 @@ namespace Rhino.Display
 
         internal void RaiseModified()
         {
+            Place();
             Modified?.Invoke(this, EventArgs.Empty);
         }
 
@@ -47,8 +61,8 @@ namespace Rhino.Display
         public RhinoViewport MainViewport { get { return ActiveViewport; } }
         public Guid ActiveViewportID { get { return ActiveViewport.Id; } }
 
-        /// <summary>There is no window: the handle is zero.</summary>
-        public IntPtr Handle { get { return IntPtr.Zero; } }
+        /// <summary>The view's window in the host's window table.</summary>
+        public IntPtr Handle { get { return new IntPtr(RuntimeSerialNumber); } }
 
         public Rectangle ScreenRectangle
         {
@@ -79,6 +93,7 @@ namespace Rhino.Display
         public void Close()
         {
             _table?.Remove(this);
+            HostSetWindow(Handle, IntPtr.Zero, 0, 0, 0, 0);
             lock (_bySerial)
                 _bySerial.Remove(RuntimeSerialNumber);
         }

@@ -1,5 +1,5 @@
 // Stand-in for the user's hand on Eto controls (`@click TEXT`, `@clickat`/`@rclickat NAME x,y`,
-// `@type NAME TEXT` of the host script): finds a shown control (or an item of the open context
+// `@dragto NAME x,y X,Y,Z`, `@type NAME TEXT` of the host script): finds a shown control (or an item of the open context
 // menu) by its Text or ToolTip and raises its mouse, click and text events through Eto's public
 // callbacks.
 using System;
@@ -62,6 +62,22 @@ namespace Rhino.UI
       callback.OnMouseUp(control, new MouseEventArgs(button, Keys.None, point));
       if (twice)
         callback.OnMouseDoubleClick(control, new MouseEventArgs(button, Keys.None, point));
+      return true;
+    }
+
+    /// <summary>A drag from a point of the shown control called name (as for ClickAt) to a screen
+    /// point: the press, the system cursor moved there, a move well past any drag threshold, the release.</summary>
+    public static bool DragTo(string name, PointF point, System.Drawing.Point screen)
+    {
+      var control = FindShown(c => Called(c, name) || c.GetType().Name == name);
+      if (control == null)
+        return false;
+      var callback = (Control.ICallback)((Eto.ICallbackSource)control).Callback;
+      callback.OnMouseDown(control, new MouseEventArgs(MouseButtons.Primary, Keys.None, point));
+      System.Windows.Forms.Cursor.Position = screen;
+      var away = new PointF(point.X + 100, point.Y + 100);
+      callback.OnMouseMove(control, new MouseEventArgs(MouseButtons.Primary, Keys.None, away));
+      callback.OnMouseUp(control, new MouseEventArgs(MouseButtons.Primary, Keys.None, away));
       return true;
     }
 

@@ -80,6 +80,21 @@ namespace Welrolor.Tests.Assets
         }
 
         [Fact]
+        public void A1_a_material_dragged_from_the_library_onto_a_mesh_in_the_viewport_is_applied_to_it()
+        {
+            string ground = Path.Combine(_home, "ground.obj");
+            File.WriteAllText(ground, "v 0 0 0\nv 4 0 0\nv 4 4 0\nv 0 4 0\nf 1 2 3 4\n");
+            // Dropped over empty space first: only added to the model's materials; then onto the
+            // mesh, which takes it with no further pick.
+            string output = AssetHost.Run("-_Import \"" + ground + "\" Welrolor_AssetLibrary @type Search brick " +
+                "@dragto AssetGrid 72,72 20,10,0 @dragto AssetGrid 72,72 2,2,0", _cloud, _home);
+            if (output == null) return;
+
+            Assert.Contains("Added to the model's materials: Red Brick.", output);
+            Assert.Contains("Applied 'Red Brick' to 1 object(s).", output);
+        }
+
+        [Fact]
         public void A1_a_code_asset_is_made_from_pasted_python_and_run()
         {
             string output = AssetHost.Run("Welrolor_AssetLibrary @click \"Custom Assets\" @clickat AssetGrid 72,72 CreateFromPythonCode " +

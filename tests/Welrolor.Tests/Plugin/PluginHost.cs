@@ -131,6 +131,9 @@ namespace Welrolor.Tests.Plugin
                 if (started)
                     return;
                 started = true;
+                // The plug-in keeps its stores (custom assets, sizable templates) in the user's
+                // config folder, read at use: the tests get a fresh one of their own.
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetDirectoryName(TempFile("config")));
                 if (Eto.Platform.Instance == null)
                 {
                     var platform = new Rhino.UI.HeadlessPlatform();

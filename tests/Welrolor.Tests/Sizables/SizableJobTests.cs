@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Rhino;
 using Rhino.Geometry;
@@ -30,33 +31,81 @@ namespace Welrolor.Tests.Sizables
         static global::UI.Popup NewPopup(System.Collections.Generic.List<Eto.Forms.Window> before) =>
             HeadlessWindows.Shown.Except(before).OfType<global::UI.Popup>().SingleOrDefault();
 
-        // A3: the builder opens its editor on its own guide with the preset shown live; Cancel
-        // ends the edit session and leaves the document as it was.
+        // A3: the builder opens its editor on its own guide with a new preset (a default sweep and
+        // array); the profile and the array objects are picked through its buttons, a second
+        // (default, NURBS-profiled) sweep is added, Commit saves the sizable to the custom asset
+        // library, and the library's Build bakes the saved sizable along both guides.
         [Fact]
-        public void SizableBuilderOpensAnEditSessionAndCancelEndsIt() => PluginHost.Job(() =>
+        public void SizableBuilderSavesASizableThatTheLibraryBakesAlongTwoCurves() => PluginHost.Job(() =>
         {
-            PluginHost.Run(PluginHost.FreshDocument + " " + Import("guides.obj"));
-            // No sizable active yet, as in a new Rhino session: the builder starts a new one.
+            PluginHost.Run(PluginHost.FreshDocument + " " + Import("guides.obj", "profile.obj"));
+            // The import gives meshes only, so the array object is added in code: a 0.2 x 0.2 x 1 post.
+            var square = new Rectangle3d(new Plane(new Point3d(-8, 0, 0), Vector3d.ZAxis), new Interval(-0.1, 0.1), new Interval(-0.1, 0.1));
+            RhinoDoc.ActiveDoc.Objects.AddBrep(Extrusion.Create(square.ToNurbsCurve(), 1, true).ToBrep());
+            // No sizable active yet and no window open (another test may have left the asset
+            // library open), as in a new Rhino session: the builder starts a new one.
             Runtime.ActiveSizablePreset = null;
+            foreach (var window in HeadlessWindows.Shown.ToList())
+                window.Close();
+            // The builder's lists reach it through Welrolor_SizableBuilder.Instance, the instance
+            // made last; LoadTests makes one more of every command, so the one the host runs (the
+            // only one, in Rhino) is made current again.
+            var registered = (System.Collections.Generic.Dictionary<string, Rhino.Commands.Command>)typeof(Rhino.Commands.Command)
+                .GetField("registered", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            typeof(Welrolor_SizableBuilder).GetProperty(nameof(Welrolor_SizableBuilder.Instance)).SetValue(null, registered["Welrolor_SizableBuilder"]);
             var before = HeadlessWindows.Shown.ToList();
 
             var output = PluginHost.Run("Welrolor_SizableBuilder");
 
             var session = SizableEditSession.Current;
-            var popup = NewPopup(before);
-            Assert.True(!output.Contains("failed") && session != null && session.IsActive && popup != null, output);
+            Assert.True(!output.Contains("failed") && session != null && session.IsActive && NewPopup(before) != null, output);
             Assert.NotNull(session.GuideCurve);
-            Assert.NotNull(Runtime.ActiveSizablePreset);
-            Assert.Single(Runtime.ActiveSizablePreset.Sweeps);
-            Assert.Single(Runtime.ActiveSizablePreset.Arrays);
+            var preset = Runtime.ActiveSizablePreset;
+            var array = preset.Arrays.OfType<SizableArray>().Single();
+            // The array's spacing set on its slider, range then value, as its right-click menu and
+            // text editor would (they take keys the host's @key does not send): 1 m.
+            array.Spacing.MaxValue = 2000;
+            array.Spacing.CurrentValue = 1000;
 
-            output = PluginHost.Run("@click Cancel");
+            output = PluginHost.Run("@click \"Replace Sweep Profile\" #2 -5,0,0 @click \"Add Sweep\" " +
+                "@click \"Array 1\" @click \"Edit Array Objects\" #3 -8,0,0");
 
-            Assert.DoesNotContain("nothing shown", output);
+            Assert.True(!output.Contains("nothing shown"), output);
+            Assert.Equal(2, preset.Sweeps.Count);
+            Assert.Equal(1, array.ArrayBreps.Single().GetBoundingBox(false).Max.Z, 6);
+
+            // Saved under a name of this run's own (the library may hold earlier ones), then found
+            // by it in the custom assets.
+            string name = "Rail" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+            output = PluginHost.Run("@click Commit @type Sizable " + name + " @click Save");
+
+            Assert.Contains("Sizable '" + name + "' saved to the custom asset library.", output);
             Assert.False(session.IsActive);
-            Assert.Null(SizableEditSession.Current);
-            Assert.DoesNotContain(popup, HeadlessWindows.Shown);
-            Assert.Equal(2, RhinoDoc.ActiveDoc.Objects.Count());
+            Assert.Equal(4, RhinoDoc.ActiveDoc.Objects.Count());
+
+            output = PluginHost.Run("@click \"Custom Assets\" @type Search " + name + " @clickat AssetGrid 72,204 @click Build #0,#1 Enter");
+
+            Assert.Contains("Baked sizable on 2 curve(s)", output);
+            var guides = RhinoDoc.ActiveDoc.Objects.Take(2).Select(o => (Curve)o.Geometry).ToList();
+            foreach (var guide in guides)
+            {
+                // Each guide holds both sweeps, running its length, and posts 1 m apart standing on it.
+                var span = guide.GetBoundingBox(false);
+                var near = span;
+                near.Inflate(0.6, 0.6, 1.5);
+                var baked = RhinoDoc.ActiveDoc.Objects.Where(o => near.Contains(o.Geometry.GetBoundingBox(false).Min) && near.Contains(o.Geometry.GetBoundingBox(false).Max)).ToList();
+                var sweeps = baked.Where(o => RhinoDoc.ActiveDoc.Layers[o.Attributes.LayerIndex].Name == "Sweeps").Select(o => o.Geometry.GetBoundingBox(false)).ToList();
+                Assert.Equal(2, sweeps.Count);
+                Assert.All(sweeps, box => Assert.True(box.Max.X - box.Min.X > span.Max.X - span.Min.X - 0.5, "sweep box " + box.Min + ".." + box.Max));
+                Assert.Contains(sweeps, box => box.Max.Z > 0.45);
+                var posts = baked.Where(o => RhinoDoc.ActiveDoc.Layers[o.Attributes.LayerIndex].Name == "Arrays").Select(o => o.Geometry.GetBoundingBox(false)).ToList();
+                Assert.InRange(posts.Count, (int)guide.GetLength() - 1, (int)guide.GetLength() + 1);
+                foreach (var box in posts)
+                {
+                    Assert.Equal(1, box.Max.Z - box.Min.Z, 3);
+                    Assert.True(guide.ClosestPoint(box.Center, out double t) && guide.PointAt(t).DistanceTo(new Point3d(box.Center.X, box.Center.Y, 0)) < 0.05, "post at " + box.Center);
+                }
+            }
         });
 
         // A4: a curve and a sweep profile picked in the viewport (the mesh offered as array object

@@ -15,6 +15,9 @@ namespace Rhino.DocObjects.Tables
     readonly RhinoDoc doc;
     // Every object ever added, deleted ones too (undo brings them back).
     readonly List<RhinoObject> all = new List<RhinoObject>();
+    // The same objects by id (a replaced object and its replacement share one), so finding one
+    // does not walk the whole table.
+    readonly Dictionary<Guid, List<RhinoObject>> byId = new Dictionary<Guid, List<RhinoObject>>();
 
     internal ObjectTable(RhinoDoc doc) { this.doc = doc; }
 
@@ -33,14 +36,24 @@ namespace Rhino.DocObjects.Tables
       if (obj == null) return Guid.Empty;
       if (attributes != null) obj.Attributes = attributes;
       else if (obj.Document == null && obj.Attributes.LayerIndex == 0) obj.Attributes.LayerIndex = doc.Layers.CurrentLayerIndex;
-      if (obj.Id == Guid.Empty || all.Any(o => o.Id == obj.Id && !ReferenceEquals(o, obj))) obj.Id = Guid.NewGuid();
+      if (obj.Id == Guid.Empty || WithId(obj.Id).Any(o => !ReferenceEquals(o, obj))) obj.Id = Guid.NewGuid();
       obj.Document = doc;
       obj.deleted = false;
-      if (!all.Contains(obj)) all.Add(obj);
+      if (!WithId(obj.Id).Contains(obj)) Insert(all.Count, obj);
       obj.HostAddToDocument(doc);
       RhinoDoc.RaiseAdd(obj);
       doc.RecordUndo(() => Remove(obj));
       return obj.Id;
+    }
+
+    IEnumerable<RhinoObject> WithId(Guid id) =>
+      byId.TryGetValue(id, out var list) ? list : Enumerable.Empty<RhinoObject>();
+
+    void Insert(int position, RhinoObject obj)
+    {
+      all.Insert(position, obj);
+      if (!byId.TryGetValue(obj.Id, out var list)) byId[obj.Id] = list = new List<RhinoObject>();
+      list.Add(obj);
     }
 
     void Remove(RhinoObject obj)
@@ -113,7 +126,7 @@ namespace Rhino.DocObjects.Tables
     public RhinoObject FindId(Guid id)
     {
       if (id == Guid.Empty) return null;
-      return all.FirstOrDefault(o => o.Id == id && !o.deleted);
+      return WithId(id).FirstOrDefault(o => o.Id == id && !o.deleted);
     }
 
     public RhinoObject Find(Guid id) => FindId(id);
@@ -236,8 +249,9 @@ namespace Rhino.DocObjects.Tables
       newObject.deleted = false;
       bool wasSelected = old.selected;
       old.selected = false;
-      all.Remove(newObject);
-      all.Insert(all.IndexOf(old) + 1, newObject);
+      if (all.Remove(newObject))
+        foreach (var list in byId.Values) list.Remove(newObject);
+      Insert(all.IndexOf(old) + 1, newObject);
       old.deleted = true;
       // The replace event comes first, while the old object is still hooked; then the new one is added, the old one leaves.
       RhinoDoc.RaiseReplace(old, newObject);
@@ -455,6 +469,7 @@ namespace Rhino.DocObjects.Tables
     {
       foreach (var o in Live) Remove(o);
       all.Clear();
+      byId.Clear();
     }
   }
 }

@@ -13,13 +13,38 @@ using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry
 {
-    public class Brep : GeometryBase
+    // Serializable as Rhino's geometry is (a plug-in's JSON keeps it): each face's loops, flags
+    // and surface; a planar face is built again from its loops.
+    [Serializable]
+    public class Brep : GeometryBase, System.Runtime.Serialization.ISerializable
     {
         internal List<BrepFace> _faces = new List<BrepFace>();
         bool _flippedSolid;
 
         public Brep()
         {
+        }
+
+        protected Brep(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+        {
+            _flippedSolid = info.GetBoolean("FlippedSolid");
+            var surfaces = (Surface[])info.GetValue("Surfaces", typeof(Surface[]));
+            var loops = (double[][][])info.GetValue("Loops", typeof(double[][][]));
+            var flags = (int[])info.GetValue("Flags", typeof(int[]));
+            for (int i = 0; i < surfaces.Length; i++)
+            {
+                var l = loops[i].Select(xyz => Enumerable.Range(0, xyz.Length / 3).Select(k => new Point3d(xyz[3 * k], xyz[3 * k + 1], xyz[3 * k + 2])).ToList()).ToList();
+                var f = surfaces[i] == null ? AddPolygonFace(l[0], l.Skip(1).ToList()) : AddSurfaceFace(surfaces[i], l);
+                f._flipped = flags[4 * i] != 0; f._trimmed = flags[4 * i + 1] != 0; f._gridU = flags[4 * i + 2]; f._gridV = flags[4 * i + 3];
+            }
+        }
+
+        public void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+        {
+            info.AddValue("FlippedSolid", _flippedSolid);
+            info.AddValue("Surfaces", _faces.Select(f => f.Surface is PlaneSurface ? null : f.Surface).ToArray());
+            info.AddValue("Loops", _faces.Select(f => f._loops.Select(l => l.SelectMany(p => new[] { p.X, p.Y, p.Z }).ToArray()).ToArray()).ToArray());
+            info.AddValue("Flags", _faces.SelectMany(f => new[] { f._flipped ? 1 : 0, f._trimmed ? 1 : 0, f._gridU, f._gridV }).ToArray());
         }
 
         // ---- building ----

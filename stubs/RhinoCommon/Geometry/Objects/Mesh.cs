@@ -119,24 +119,26 @@ namespace Rhino.Geometry
         {
             var acc = new Vector3d[V.Count];
             for (int i = 0; i < acc.Length; i++) acc[i] = new Vector3d(0, 0, 0);
-            // Vertices at the same place share their normal, as welded vertices would.
-            var topo = GetTopology();
+            // Vertices at the same place share their normal, as welded vertices would: each sums
+            // into the first vertex at its place (the places alone, not the whole topology).
+            var first = new int[V.Count];
+            var places = new Dictionary<PointKey, int>();
+            for (int i = 0; i < V.Count; i++)
+                if (!places.TryGetValue(new PointKey(V[i]), out first[i])) places[new PointKey(V[i])] = first[i] = i;
             foreach (var f in F)
             {
                 if (!Valid(f)) continue;
                 var n = FaceNormal(f);
                 foreach (var i in Corners(f))
                 {
-                    int t = topo.VertexToTopo[i];
-                    var a = acc[topo.TopoVertices[t][0]];
-                    acc[topo.TopoVertices[t][0]] = new Vector3d(a.X + n.X, a.Y + n.Y, a.Z + n.Z);
+                    var a = acc[first[i]];
+                    acc[first[i]] = new Vector3d(a.X + n.X, a.Y + n.Y, a.Z + n.Z);
                 }
             }
             N = new List<Vector3f>(V.Count);
             for (int i = 0; i < V.Count; i++)
             {
-                int t = topo.VertexToTopo[i];
-                var n = Geo.Unit(acc[topo.TopoVertices[t][0]]);
+                var n = Geo.Unit(acc[first[i]]);
                 N.Add(ToF(Geo.Len(n) > 0 ? n : new Vector3d(0, 0, 1)));
             }
             return true;

@@ -8,7 +8,9 @@ using Rhino.Geometry.Collections;
 
 namespace Rhino.Geometry
 {
-    public class NurbsCurve : Curve
+    // Serializable as Rhino's geometry is (a plug-in's JSON keeps it): degree, points, knots.
+    [Serializable]
+    public class NurbsCurve : Curve, System.Runtime.Serialization.ISerializable
     {
         internal int _degree;
         // Homogeneous control points: x*w, y*w, z*w, w.
@@ -37,6 +39,21 @@ namespace Rhino.Geometry
             _degree = other._degree;
             _cv = other._cv.Select(c => (double[])c.Clone()).ToArray();
             _knots = new List<double>(other._knots);
+        }
+
+        protected NurbsCurve(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+        {
+            _degree = info.GetInt32("Degree");
+            var cv = (double[])info.GetValue("Points", typeof(double[]));
+            _cv = Enumerable.Range(0, cv.Length / 4).Select(i => cv.Skip(4 * i).Take(4).ToArray()).ToArray();
+            _knots = ((double[])info.GetValue("Knots", typeof(double[]))).ToList();
+        }
+
+        public void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+        {
+            info.AddValue("Degree", _degree);
+            info.AddValue("Points", _cv.SelectMany(c => c).ToArray());
+            info.AddValue("Knots", _knots.ToArray());
         }
 
         public NurbsCurvePointList Points => new NurbsCurvePointList(this);

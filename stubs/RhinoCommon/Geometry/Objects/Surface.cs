@@ -121,7 +121,9 @@ namespace Rhino.Geometry
         }
     }
 
-    public class NurbsSurface : Surface
+    // Serializable as Rhino's geometry is (inside a brep): degrees, knots, points.
+    [Serializable]
+    public class NurbsSurface : Surface, System.Runtime.Serialization.ISerializable
     {
         internal int DegU, DegV;
         internal List<double> KnotsU, KnotsV;
@@ -139,6 +141,25 @@ namespace Rhino.Geometry
             P = new double[countU, countV, 4];
             KnotsU = Uniform(countU, degU, 0, 1);
             KnotsV = Uniform(countV, degV, 0, 1);
+        }
+
+        protected NurbsSurface(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+            : this(info.GetInt32("DegreeU"), info.GetInt32("DegreeV"), info.GetInt32("CountU"), info.GetInt32("CountV"))
+        {
+            KnotsU = ((double[])info.GetValue("KnotsU", typeof(double[]))).ToList();
+            KnotsV = ((double[])info.GetValue("KnotsV", typeof(double[]))).ToList();
+            var p = (double[])info.GetValue("Points", typeof(double[]));
+            Buffer.BlockCopy(p, 0, P, 0, p.Length * sizeof(double));
+        }
+
+        public void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+        {
+            info.AddValue("DegreeU", DegU); info.AddValue("DegreeV", DegV);
+            info.AddValue("CountU", CountU); info.AddValue("CountV", CountV);
+            info.AddValue("KnotsU", KnotsU.ToArray()); info.AddValue("KnotsV", KnotsV.ToArray());
+            var p = new double[P.Length];
+            Buffer.BlockCopy(P, 0, p, 0, p.Length * sizeof(double));
+            info.AddValue("Points", p);
         }
 
         static List<double> Uniform(int n, int d, double a, double b)
@@ -335,12 +356,30 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A profile curve swept along a straight path, optionally capped.</summary>
-    public class Extrusion : Surface
+    // Serializable as Rhino's geometry is (inside a brep): profile, start, path, cap.
+    [Serializable]
+    public class Extrusion : Surface, System.Runtime.Serialization.ISerializable
     {
         Curve _profile;
         Vector3d _path;
         bool _cap;
         Point3d _start;
+
+        protected Extrusion(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+        {
+            _profile = (Curve)info.GetValue("Profile", typeof(Curve));
+            var v = (double[])info.GetValue("StartAndPath", typeof(double[]));
+            _start = new Point3d(v[0], v[1], v[2]);
+            _path = new Vector3d(v[3], v[4], v[5]);
+            _cap = info.GetBoolean("Cap");
+        }
+
+        public void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+        {
+            info.AddValue("Profile", _profile);
+            info.AddValue("StartAndPath", new[] { _start.X, _start.Y, _start.Z, _path.X, _path.Y, _path.Z });
+            info.AddValue("Cap", _cap);
+        }
 
         internal Extrusion(Curve profile, Vector3d path, bool cap)
         {

@@ -17,9 +17,11 @@ namespace Welrolor.Tests.Plugin
             Assert.True(ShapePlugin.LicenseCheck);
             Assert.DoesNotContain("[Welrolor OnLoad]", PluginHost.LoadOutput);
 
+            // Names read without running a constructor: a command's constructor makes itself the
+            // plug-in's current Instance, which must stay the one the host registered.
             var commands = typeof(ShapePlugin).Assembly.GetTypes()
                 .Where(t => !t.IsAbstract && typeof(Command).IsAssignableFrom(t))
-                .Select(t => ((Command)Activator.CreateInstance(t, true)).EnglishName)
+                .Select(t => ((Command)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(t)).EnglishName)
                 .ToList();
             Assert.Equal(30, commands.Count);
             Assert.Contains("Welrolor_OpenWelrolorPanel", commands);

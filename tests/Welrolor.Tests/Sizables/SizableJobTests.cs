@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using Rhino;
 using Rhino.Geometry;
@@ -47,12 +46,6 @@ namespace Welrolor.Tests.Sizables
             Runtime.ActiveSizablePreset = null;
             foreach (var window in HeadlessWindows.Shown.ToList())
                 window.Close();
-            // The builder's lists reach it through Welrolor_SizableBuilder.Instance, the instance
-            // made last; LoadTests makes one more of every command, so the one the host runs (the
-            // only one, in Rhino) is made current again.
-            var registered = (System.Collections.Generic.Dictionary<string, Rhino.Commands.Command>)typeof(Rhino.Commands.Command)
-                .GetField("registered", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            typeof(Welrolor_SizableBuilder).GetProperty(nameof(Welrolor_SizableBuilder.Instance)).SetValue(null, registered["Welrolor_SizableBuilder"]);
             var before = HeadlessWindows.Shown.ToList();
 
             var output = PluginHost.Run("Welrolor_SizableBuilder");

@@ -109,7 +109,8 @@ namespace Welrolor.Tests.Sizables
         {
             PluginHost.Run(PluginHost.FreshDocument + " " + Import("guides.obj", "profile.obj", "post.obj"));
             var before = Runtime.ActiveSizablePreset;
-            Runtime.ActiveSizablePreset = new SizablePreset { Name = new global::UI.StringBinding("Sizable") };
+            // No sizable active, as in a new Rhino session: the library starts from the shipped Default template.
+            Runtime.ActiveSizablePreset = null;
             try
             {
                 var output = PluginHost.Run("Welrolor_Array #0 #2 -5,0,0 #3 Enter");
@@ -157,6 +158,22 @@ namespace Welrolor.Tests.Sizables
 
             Assert.DoesNotContain("nothing shown", output);
             Assert.DoesNotContain(popup, HeadlessWindows.Shown);
+            Assert.Equal(2, RhinoDoc.ActiveDoc.Objects.Count());
+            Assert.All(RhinoDoc.ActiveDoc.Objects, o => Assert.False(o.IsHidden));
+        });
+
+        // A5: Commit builds the railing on the builder's guide and saves it, under the name the
+        // user gives, to the custom asset library; the document is left as it was.
+        [Fact]
+        public void RailingBuilderCommitSavesTheRailingToTheLibrary() => PluginHost.Job(() =>
+        {
+            PluginHost.Run(PluginHost.FreshDocument + " " + Import("guides.obj"));
+            string name = "Rail" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+
+            var output = PluginHost.Run("Welrolor_RailingBuilder @click Commit @type Railing " + name + " @click Save");
+
+            Assert.Contains("Railing '" + name + "' saved to the custom asset library.", output);
+            Assert.Contains(Welrolor.AssetLibrary.AssetStore.Custom.Assets, a => a.Name == name);
             Assert.Equal(2, RhinoDoc.ActiveDoc.Objects.Count());
             Assert.All(RhinoDoc.ActiveDoc.Objects, o => Assert.False(o.IsHidden));
         });

@@ -22,7 +22,7 @@ using static Welrolor.Runtime;
 using Eto.Drawing;
 namespace OpenGL
 {
-    public static partial class GLShaderBase
+    public static class GLShaderBase
     {
         private static GLSLViewModel _displayModel;
         private static BoundingBox _sculptBoundingBox;
@@ -1678,10 +1678,7 @@ namespace OpenGL
                 return _terrainExposureRatios;
 
             var accumData = ReadAccumulationData();
-            // Without GL there is no texture to sample; a copy of the terrain's mesh (same
-            // vertices in the same order, as the bake makes) reads the terrain's exposure.
-            if (accumData == null)
-                return _terrainExposureRatios != null && _terrainExposureRatios.Length == mesh.Vertices.Count ? _terrainExposureRatios : null;
+            if (accumData == null) return null;
 
             var ratios = new float[mesh.Vertices.Count];
             for (int vi = 0; vi < mesh.Vertices.Count; vi++)
@@ -1820,9 +1817,9 @@ namespace OpenGL
         // the per-vertex exposure ratios of the terrain and of any additional meshes.
         public static void ComputeSunlightAnalysis(Vector3d[] sunVectors, Welrolor.Terrain terrain)
         {
-            // Without a current GL context the exposure is computed on the CPU instead.
+            // The whole analysis needs a current GL context and does nothing without one.
             var ctxOk = ActivateGlContext();
-            if (!ctxOk) { ComputeSunlightAnalysisOnCpu(sunVectors, terrain); return; }
+            if (!ctxOk) return;
 
             // Release FBOs from a previous run, then recreate them
             if (_shadowFBO != 0)

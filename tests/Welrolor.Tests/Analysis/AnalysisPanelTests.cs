@@ -76,26 +76,6 @@ namespace Welrolor.Tests.Analysis
         }
 
         [Fact]
-        public void Sunlight_legend_shows_hours_of_sun_computed_without_GL()
-        {
-            Terrain terrain = AnalysisHost.RaisedTerrain();
-            if (terrain == null) return;
-
-            Click("Sunlight");
-
-            Assert.Equal(AnalysisType.Sunlight, terrain.Analysis);
-            float[] ratios = OpenGL.GLShaderBase.ReadSunlightExposureRatios(terrain.WorkingMesh);
-            Assert.NotNull(ratios);
-            // The block's top sees every sun; the ground beside it is shaded at times.
-            Assert.True(ratios.Max() > 0.95f);
-            Assert.True(ratios.Min() < ratios.Max());
-            var classes = Legend().Classes;
-            Assert.Equal(1, classes.Sum(c => c.Share), 6);
-            var detail = AnalysisHost.Find<Eto.Forms.Label>(Interface.Legend).Select(l => l.Text).Where(t => t != null);
-            Assert.Contains(detail, t => t.Contains("Fully exposed:") && t.Contains("h/day"));
-        }
-
-        [Fact]
         public void Cut_fill_of_an_unchanged_terrain_is_balanced_and_bakes_nothing()
         {
             Terrain terrain = AnalysisHost.RaisedTerrain();
@@ -141,22 +121,6 @@ namespace Welrolor.Tests.Analysis
             var texts = AnalysisHost.Find<Eto.Forms.Label>(Interface.Legend).Select(l => l.Text);
             Assert.Contains("Deficit:  " + CutFillBarChart.FormatVolume(-net), texts);
             Assert.Single(AnalysisHost.Find<CutFillBarChart>(Interface.Legend));
-        }
-
-        [Fact]
-        public void A_baked_sunlight_analysis_is_coloured_by_exposure()
-        {
-            Terrain terrain = AnalysisHost.RaisedTerrain();
-            if (terrain == null) return;
-
-            Click("Sunlight");
-            terrain.BakeMesh();
-
-            var baked = (Rhino.Geometry.Mesh)Rhino.RhinoDoc.ActiveDoc.Objects.Last().Geometry;
-            // Shaded ground and the lit top of the block take different colours.
-            var colours = Enumerable.Range(0, baked.Vertices.Count).Select(i => baked.VertexColors[i].ToArgb()).Distinct().ToList();
-            Assert.True(colours.Count > 1, colours.Count + " colours");
-            Assert.DoesNotContain(System.Drawing.Color.Black.ToArgb(), colours);
         }
     }
 }

@@ -1,6 +1,4 @@
-using System;
 using System.Linq;
-using OpenGL;
 using Rhino.Geometry;
 using Xunit;
 
@@ -8,8 +6,7 @@ namespace Welrolor.Tests.Analysis
 {
     /// <summary>
     /// What the terrain's analyses compute from its mesh on the CPU, on surfaces of known shape:
-    /// slope and aspect per face, the slope range fitted to the ground, the legend's classes, and
-    /// the sunlight exposure (no GL context here, so the CPU path runs).
+    /// slope and aspect per face, the slope range fitted to the ground and the legend's classes.
     /// </summary>
     public class TerrainAnalysisRulesTests
     {
@@ -104,54 +101,6 @@ namespace Welrolor.Tests.Analysis
             Assert.Equal(10, classes.Count);
             Assert.Equal(0.75, classes[0].Share, 6);
             Assert.Equal(0.25, classes[9].Share, 6);
-        }
-
-        private static Vector3d Sun(double azimuthFromEastDeg, double elevationDeg)
-        {
-            double a = azimuthFromEastDeg * Math.PI / 180, e = elevationDeg * Math.PI / 180;
-            return new Vector3d(Math.Cos(e) * Math.Cos(a), Math.Cos(e) * Math.Sin(a), Math.Sin(e));
-        }
-
-        [Fact]
-        public void Flat_ground_under_suns_above_the_horizon_is_fully_lit()
-        {
-            var terrain = TerrainOf(Surfaces.Flat());
-            GLShaderBase.SetAdditionalMeshes(null);
-            GLShaderBase.ClearContextMeshes();
-
-            GLShaderBase.ComputeSunlightAnalysis(new[] { Sun(0, 30), Sun(90, 60), Sun(200, 10) }, terrain);
-            float[] ratios = GLShaderBase.ReadSunlightExposureRatios(terrain.WorkingMesh);
-
-            Assert.Equal(terrain.WorkingMesh.Vertices.Count, ratios.Length);
-            Assert.All(ratios, r => Assert.Equal(1f, r, 4));
-            Assert.Equal(3f, GLShaderBase.GetTotalSunVectorLength());
-        }
-
-        [Fact]
-        public void A_block_shades_the_ground_on_its_side_away_from_a_low_sun()
-        {
-            var mesh = Surfaces.Block(2);
-            var terrain = TerrainOf(mesh);
-            GLShaderBase.SetAdditionalMeshes(null);
-            GLShaderBase.ClearContextMeshes();
-
-            // The sun in the east, 20 degrees up: the 2 m block casts a 5.5 m shadow westward.
-            GLShaderBase.ComputeSunlightAnalysis(new[] { Sun(0, 20) }, terrain);
-            float[] ratios = GLShaderBase.ReadSunlightExposureRatios(mesh);
-
-            float At(double x, double y)
-            {
-                for (int i = 0; i < mesh.Vertices.Count; i++)
-                    if (Math.Abs(mesh.Vertices[i].X - x) < 1e-4 && Math.Abs(mesh.Vertices[i].Y - y) < 1e-4)
-                        return ratios[i];
-                throw new ArgumentException("no vertex at " + x + "," + y);
-            }
-
-            Assert.Equal(0f, At(2.5, 10));   // west of the block, within the shadow
-            Assert.Equal(0f, At(0, 7.5));    // 5.25 m west: still within 5.5 m
-            Assert.Equal(1f, At(17.5, 10));  // east of the block, facing the sun
-            Assert.Equal(1f, At(10, 10));    // the block's top
-            Assert.Equal(1f, At(2.5, 2.5));  // west, but south of the block
         }
     }
 }

@@ -87,6 +87,7 @@ namespace Welrolor
       Runtime.Presets.IsAltWidgetEnabled.Active = true;
       // Track modifier keys only for the duration of the scatter session.
       RhinoApp.KeyboardEvent += HandleModifierKeys;
+      RhinoCommonHelpers.CheckUnit();
       try
       {
         // Scatter state from any earlier session is cleared before new objects are chosen.

@@ -62,6 +62,7 @@ public class Welrolor_ScatterFromLibrary : Command
             // This subscription must be matched by the removal in finally; RunCommand is the only
             // place it is added.
             RhinoApp.KeyboardEvent += new RhinoApp.KeyboardHookEvent(HandleModifierKeys);
+            RhinoCommonHelpers.CheckUnit();
 
             // --- Step 1: Select terrain meshes ---
             Mesh terrainMesh;

@@ -35,5 +35,17 @@ namespace Welrolor.Tests.SculptScatter
             }
             Assert.All(Sources(), o => Assert.Equal(0, o.IsSelected(false)));
         }
+
+        [Fact]
+        public void Scatter_on_plain_meshes_with_no_panel_run_first_places_the_blocks()
+        {
+            ScatterBrush();
+            if (StairHost.Run("") == null) return;
+            // As the plug-in starts: no panel has read the document's unit yet.
+            Runtime.DocumentUnit.Unit = global::UI.Unit.None;
+            StairHost.Run(null, Import("flat.obj") + Blocks() + "Welrolor_Scatter #1,#2 #0 " + LongStroke() + "Enter");
+
+            Assert.NotEmpty(Scattered());
+        }
     }
 }

@@ -202,7 +202,8 @@ namespace Welrolor
             base.ReadDocument(doc, archive, options);
 
             // When opening an existing file, or creating a new one, read the shape data from the archive
-            if (options.OpenMode || options.NewMode)
+            // (a file read into a headless document, not the active one, leaves the shape data as it is)
+            if ((options.OpenMode || options.NewMode) && doc == RhinoDoc.ActiveDoc)
             {
                 // Busy stays true while the old data is swapped for the archive's contents.
                 Runtime.Busy = true;

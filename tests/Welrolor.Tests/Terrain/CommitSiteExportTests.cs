@@ -54,5 +54,17 @@ namespace Welrolor.Tests.Terrains
             Assert.DoesNotContain("Unknown command", output);
             Assert.Empty(Objects());
         });
+
+        [Fact]
+        public void Export_leaves_the_model_worked_in_as_it_is() => PluginHost.Job(() =>
+        {
+            string empty = PluginHost.TempFile("empty.3dm");
+            PluginHost.Run(PluginHost.FreshDocument + " _-Save \"" + empty + "\" " + Import("hill.obj") + "Welrolor_AddTerrain #0 " + Import("line.obj") + "Welrolor_AddPath #1 Enter");
+            var terrain = Single();
+
+            PluginHost.Run("Welrolor_ExportDWG \"" + empty + "\"");
+
+            Assert.Same(terrain, Single());
+        });
     }
 }

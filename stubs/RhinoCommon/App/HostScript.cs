@@ -130,7 +130,7 @@ namespace Rhino
     /// The user's hands: @down/@move/@up x,y,z (a click with no command running selects the
     /// object under the point, or deselects all), @key NAME, @click TEXT, @close TITLE,
     /// @clickat/@rclickat/@dclickat NAME x,y, @dragto NAME x,y X,Y,Z (a drag from a control to
-    /// a world point of the top view), @type NAME TEXT. The argument is the next
+    /// a world point of the active view), @type NAME TEXT. The argument is the next
     /// word. The running GetPoint, if any, gets the mouse too; the answer says when it picked,
     /// or that Escape or Enter was pressed (which end a running getter).
     /// </summary>
@@ -169,7 +169,7 @@ namespace Rhino
           return HandResult.None;
         case "dragto":
           // @dragto NAME x,y X,Y,Z: a press at x,y on the control named as for @clickat, the
-          // system cursor moved to the world point X,Y,Z of the top view, then the release there.
+          // system cursor moved to the world point X,Y,Z of the active view, then the release there.
           var from = NextWord();
           var to = NextWord();
           if (!TryParsePoint(from, out var f) || !TryParsePoint(to, out var world)

@@ -1,7 +1,7 @@
 // Stand-in for Rhino's SDK (RhinoCommon): Rhino.Display.RhinoView.
-// A view window with one viewport. The document's main view is a top view; its window sits at
-// the screen's origin, so screen and client pixels are the same. Each view is a window of the
-// host's window table (stubs/User32), a child of the main window (handle zero).
+// A view window with one viewport. The document's main view starts as a top view; its window
+// sits at the screen's origin, so screen and client pixels are the same. Each view is a window
+// of the host's window table (stubs/User32), a child of the main window (handle zero).
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,8 +1,8 @@
 // Stand-in for Rhino's SDK (RhinoCommon): Rhino.Display.RhinoViewport.
-// One camera looking along a direction (the main view looks straight down), drawn with a
-// parallel projection onto a screen of Width x Height pixels. The world<->screen maths is real:
-// the script's mouse words reach the plug-in through it. A perspective request only sets the
-// flag; the projection stays parallel.
+// One camera looking along a direction (the main view starts looking straight down), drawn
+// with a parallel projection onto a screen of Width x Height pixels. The world<->screen maths
+// is real: the script's mouse words reach the plug-in through it. A perspective request only
+// sets the flag; the projection stays parallel.
 using System;
 using Rhino.DocObjects;
 using Rhino.Geometry;

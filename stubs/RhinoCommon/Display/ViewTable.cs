@@ -1,7 +1,8 @@
 // Stand-in for Rhino's SDK (RhinoCommon): Rhino.DocObjects.Tables.ViewTable (RhinoDoc.Views).
-// The document has one view, "Top". Redraw() runs the display pipeline once for each view:
-// the bounding box channel, then pre-draw, each document object's draw, post-draw, foreground
-// and overlay, calling the static DisplayPipeline events and the enabled conduits.
+// The document has one view, "Top" (-_SetView turns it). Redraw() runs the display pipeline
+// once for each view: the bounding box channel, then pre-draw, each document object's draw,
+// post-draw, foreground and overlay, calling the static DisplayPipeline events and the enabled
+// conduits.
 using System;
 using System.Collections;
 using System.Collections.Generic;

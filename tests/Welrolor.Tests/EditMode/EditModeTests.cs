@@ -57,20 +57,26 @@ namespace Welrolor.Tests.EditMode
         }
 
         [Fact]
-        public void With_shift_held_the_segment_is_lifted_not_moved_on_the_plan()
+        public void With_shift_held_in_the_front_view_the_segment_is_lifted_by_the_drag()
         {
-            if (StairHost.Run(Path() + "@key Shift" + Press + "@move 5,-2,0 @up 5,-2,0 @key Shift") == null) return;
+            // Seen from the front, a drag 2 up lifts the segment's two points by 2 (up to a pixel)
+            // and the far point stays down.
+            string script = Path() + "-_SetView _World _Front @key Shift @move 5,0,0 @down 5,0,0 @move 5,0,2 @up 5,0,2 @key Shift";
+            try
+            {
+                if (StairHost.Run(script) == null) return;
 
-            Point3d[] points = Points();
-            // The plan stays, the segment's two points rise together and the far point stays down.
-            Assert.Equal(0, points[0].Y, 6);
-            Assert.Equal(0, points[1].Y, 6);
-            Assert.True(points[0].Z > 0.1, "lifted: " + points[0]);
-            Assert.Equal(points[0].Z, points[1].Z, 6);
-            Assert.Equal(0, points[2].Z, 6);
+                Point3d[] points = Points();
+                Assert.InRange(points[0].Z, 1.9, 2.1);
+                AssertPoints(new[] { new Point3d(0, 0, points[0].Z), new Point3d(10, 0, points[0].Z), Original[2] });
 
-            StairHost.Run(null, "Undo");
-            AssertPoints(Original);
+                StairHost.Run(null, "Undo");
+                AssertPoints(Original);
+            }
+            finally
+            {
+                StairHost.Run(null, "-_SetView _World _Top");
+            }
         }
 
         [Fact]

@@ -1,5 +1,5 @@
 // Stand-in for Rhino itself: Rhino's own commands that the plug-in and the scripts run -
-// Import, Save, Open, SetDisplayMode, RunPythonScript and Block.
+// Import, Save, Open, SetView, SetDisplayMode, RunPythonScript and Block.
 using System;
 
 namespace Rhino.Commands
@@ -13,6 +13,7 @@ namespace Rhino.Commands
         case "import": return new ImportCommand();
         case "save": case "saveas": return new SaveCommand();
         case "open": return new OpenCommand();
+        case "setview": return new SetViewCommand();
         case "setdisplaymode": return new SetDisplayModeCommand();
         case "runpythonscript": return new RunPythonScriptCommand();
         case "block": return new BlockCommand();
@@ -91,6 +92,43 @@ namespace Rhino.Commands
         }
         RhinoApp.WriteLine("Opened " + path);
         return Result.Success;
+      }
+    }
+
+    /// <summary>
+    /// `-_SetView _World _Front` (or `_Top`, `_Right`): the active view looks along that world
+    /// axis at the same target. The host's construction plane is the world's, so `_CPlane` is
+    /// the same as `_World`.
+    /// </summary>
+    [CommandStyle(Style.Hidden | Style.NotUndoable)]
+    sealed class SetViewCommand : Command
+    {
+      public override string EnglishName => "SetView";
+
+      protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+      {
+        while (true)
+        {
+          var word = HostScript.NextWord();
+          if (word == null || HostScript.IsWord(word, "Esc") || HostScript.IsWord(word, "Enter")) return Result.Cancel;
+          var name = word.TrimStart('_');
+          Geometry.Vector3d direction;
+          switch (name.ToLowerInvariant())
+          {
+            case "world": case "cplane": continue;
+            case "top": direction = new Geometry.Vector3d(0, 0, -1); break;
+            case "front": direction = new Geometry.Vector3d(0, 1, 0); break;
+            case "right": direction = new Geometry.Vector3d(-1, 0, 0); break;
+            default:
+              RhinoApp.WriteLine("SetView: no view " + name);
+              return Result.Cancel;
+          }
+          var viewport = doc.Views.ActiveView.ActiveViewport;
+          viewport.SetCameraDirection(direction, false);
+          viewport.Name = name;
+          doc.Views.Redraw();
+          return Result.Success;
+        }
       }
     }
 

@@ -64,18 +64,25 @@ namespace Rhino.UI
     /// <summary>Never raised: the host's mouse does not leave the view.</summary>
     protected virtual void OnMouseLeave(MouseCallbackEventArgs e) { }
 
-    /// <summary>A mouse word ("down", "move", "up") to every enabled callback.</summary>
+    /// <summary>
+    /// A mouse word ("down", "move", "up") to every enabled callback. An exception thrown by one
+    /// is reported, as Rhino reports it, and the next callback goes on.
+    /// </summary>
     internal static void Raise(string what, MouseCallbackEventArgs e)
     {
       foreach (var c in enabled.ToArray())
       {
         if (!c.Enabled) continue;
-        switch (what)
+        try
         {
-          case "down": c.OnMouseDown(e); break;
-          case "move": c.OnMouseMove(e); break;
-          case "up": c.OnMouseUp(e); break;
+          switch (what)
+          {
+            case "down": c.OnMouseDown(e); break;
+            case "move": c.OnMouseMove(e); break;
+            case "up": c.OnMouseUp(e); break;
+          }
         }
+        catch (Exception ex) { RhinoApp.ReportException("Mouse callback " + c.GetType().Name + " (mouse " + what + ")", ex); }
       }
     }
   }

@@ -68,9 +68,20 @@ namespace Rhino
 
     public static void WriteLine(string format, object arg0, object arg1, object arg2) => Console.WriteLine(format, arg0, arg1, arg2);
 
+    // Rhino reports an exception thrown by an Idle handler and goes on with the next.
     internal static void RaiseIdle()
     {
-      Idle?.Invoke(null, EventArgs.Empty);
+      foreach (EventHandler handler in Idle?.GetInvocationList() ?? new Delegate[0])
+      {
+        try { handler(null, EventArgs.Empty); }
+        catch (Exception e) { ReportException("Idle handler " + handler.Method.DeclaringType?.Name + "." + handler.Method.Name, e); }
+      }
+    }
+
+    /// <summary>A plug-in's exception in a host event, on the command line: where, its type and message.</summary>
+    internal static void ReportException(string where, Exception e)
+    {
+      WriteLine(where + " failed: " + e.GetType().Name + ": " + e.Message);
     }
 
     static readonly HashSet<int> held = new HashSet<int>();

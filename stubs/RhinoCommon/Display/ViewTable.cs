@@ -122,7 +122,7 @@ namespace Rhino.DocObjects.Tables
             }
             catch (Exception ex)
             {
-                Console.Error.WriteLine("Display: " + ex.GetType().Name + ": " + ex.Message);
+                RhinoApp.ReportException("Display", ex);
             }
         }
     }

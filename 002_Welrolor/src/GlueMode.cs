@@ -34,7 +34,9 @@ namespace Welrolor
       }
     }
 
-    Point3d _cursorPoint;
+    // Handed to the edit mode's cursor when the glue is accepted; the drag never sets it, so it stays
+    // unset (as after Disable) and the next rib hover is not measured against the origin.
+    Point3d _cursorPoint = Point3d.Unset;
     VariableOffset _currentVariableOffset;
     int _mouseDownIndexAtBasePlyline;
     Ribline _originalRibline;

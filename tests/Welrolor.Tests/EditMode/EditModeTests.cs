@@ -266,6 +266,38 @@ namespace Welrolor.Tests.EditMode
             }
         }
 
+        /// <summary>The cutting-offset factor glued at the boundary vertex nearest a point, of the path starting at start.</summary>
+        private static double GluedFactor(Point3d start, Point3d vertex)
+        {
+            WelrolorPath path = Runtime.ShapeData.GetAllFeatureBases().OfType<WelrolorPath>().Single(p => p.CustomCurve.CurvePolyline[0].DistanceTo(start) < 1e-6);
+            Polyline boundary = path.Boundary.BoundaryPolyline;
+            int at = path.CuttingOffset.CurveDomain.IndexOf(Enumerable.Range(0, boundary.Count).First(i => boundary[i].DistanceTo(vertex) < 0.01));
+            Assert.True(at >= 0, "no factor at " + vertex + ": " + string.Join(",", path.CuttingOffset.CurveDomain));
+            return path.CuttingOffset.OffsetFactors[at];
+        }
+
+        [Fact]
+        public void Glue_mode_writes_each_factor_at_its_ribs_vertex_and_a_second_drag_follows_straight_on()
+        {
+            // Data/glue.obj: a terrain, then paths A (2,10)-(12,10)-(22,15) and B (5,30)-(25,30) with a
+            // cutting offset of 3. A's rib at (10.82,15) grows from A's inner corner (11.53,12), B's rib
+            // at (25,35) from B's corner (25,32); B's drag follows A's with no command between.
+            string glue = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Data()), "Data", "glue.obj");
+            string script = "-_Import \"" + glue + "\" Welrolor_AddTerrain #0 Welrolor_AddPath #1,#2 Enter Welrolor_OpenWelrolorPanel " + Mode("Grab", "Glue") +
+                "@move 10.82,15,0 @down 10.82,15,0 @move 10.6,16,0 @move 10.4,17,0 @up 10.4,17,0 " +
+                "@move 25,35,0 @down 25,35,0 @move 25,36,0 @move 25,37.5,0 @up 25,37.5,0";
+            try
+            {
+                if (StairHost.Run(script) == null) return;
+                Assert.True(GluedFactor(new Point3d(2, 10, 0), new Point3d(11.53, 12, 0)) > 1.5);
+                Assert.Equal(5.5 / 3, GluedFactor(new Point3d(5, 30, 0), new Point3d(25, 32, 0)), 6);
+            }
+            finally
+            {
+                StairHost.Run(null, Mode("Glue", "Grab"));
+            }
+        }
+
         [Fact]
         public void Alt_opens_the_mode_widget_and_letting_go_closes_it()
         {

@@ -133,7 +133,7 @@ namespace Welrolor
 
         // Editing guide when none is given: at least 3 m, or the preset's own viewport guide
         // length when that is longer.
-        private static Curve DefaultGuide()
+        internal static Curve DefaultGuide()
         {
             var unit = ShapeUIHelpers.GetDocumentUnit();
             UI.Units.ConvertUnit(3.0, UI.Unit.Meter, unit, out double minLength);

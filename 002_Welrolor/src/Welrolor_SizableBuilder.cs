@@ -68,6 +68,8 @@ namespace Welrolor
         bool _arrayCommitted;
         List<Curve> _arrayCurves;
         List<Guid> _arrayCurveIds;
+        // The guide handed to the session on opening (null: the session lays its own).
+        Curve _openingGuide;
 
         bool _templateImported;
         bool _templateSaveMode;
@@ -120,6 +122,8 @@ namespace Welrolor
             // Array mode needs at least one curve, which is what lets the session start below read
             // _arrayCurves[0] without a bounds check.
             _arrayMode = _arrayCurves != null && _arrayCurves.Count > 0;
+            // Array mode previews on the first captured curve only.
+            _openingGuide = _arrayMode ? _arrayCurves[0] : claimedGuide;
             _arrayCommitted = false;
 
             // "Add" in the sizable library landed us here to build a new sizable template.
@@ -201,9 +205,8 @@ namespace Welrolor
                 SeedFromDefaultOrNew();
             CreatePopup();
 
-            // Array mode previews on the first captured curve only. Seeding from the curve happens
-            // only for a single claimed guide.
-            var initialCurve = _arrayMode ? _arrayCurves[0] : claimedGuide;
+            // Seeding from the curve happens only for a single claimed guide.
+            var initialCurve = _openingGuide;
             bool seed = !_arrayMode && initialCurve != null;
             // Both restore callbacks bring back the opening snapshot. Whichever way the session
             // ends without commit, the pre-open preset returns.
@@ -1265,10 +1268,14 @@ namespace Welrolor
             UI.Units.ConvertUnit(distance, UI.Unit.Meter, ShapeUIHelpers.GetDocumentUnit(), out double distanceInUnit);
             var circleBrep = Surface.CreateExtrusion(new Circle(Plane.WorldXY, profileRadius).ToNurbsCurve(), Vector3d.ZAxis * distanceInUnit)
                 .ToBrep().CapPlanarHoles(RhinoDoc.ActiveDoc.ModelAbsoluteTolerance);
-            return new SizableArray(new List<Brep> { circleBrep }, Point3d.Origin)
+            var array = new SizableArray(new List<Brep> { circleBrep }, Point3d.Origin)
             {
                 Name = new StringBinding { Text = $"Array {preset.Arrays.Count + 1}" }
             };
+            // First-pick defaults along the builder's guide (before the session starts, the one it
+            // will lay).
+            array.ApplyCurveDefaults(EditSession.GuideCurve ?? _openingGuide ?? SizableEditSession.DefaultGuide());
+            return array;
         }
         public SizablePreset AddPreset(bool withDefaults = true)
         {

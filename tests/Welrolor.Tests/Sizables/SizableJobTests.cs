@@ -31,9 +31,10 @@ namespace Welrolor.Tests.Sizables
             HeadlessWindows.Shown.Except(before).OfType<global::UI.Popup>().SingleOrDefault();
 
         // A3: the builder opens its editor on its own guide with a new preset (a default sweep and
-        // array); the profile and the array objects are picked through its buttons, a second
-        // (default, NURBS-profiled) sweep is added, Commit saves the sizable to the custom asset
-        // library, and the library's Build bakes the saved sizable along both guides.
+        // array, spaced along the guide); the profile and the array objects are picked through its
+        // buttons, a second (default, NURBS-profiled) sweep is added, Commit saves the sizable to
+        // the custom asset library, and the library's Build bakes the saved sizable along both
+        // guides.
         [Fact]
         public void SizableBuilderSavesASizableThatTheLibraryBakesAlongTwoCurves() => PluginHost.Job(() =>
         {
@@ -55,10 +56,9 @@ namespace Welrolor.Tests.Sizables
             Assert.NotNull(session.GuideCurve);
             var preset = Runtime.ActiveSizablePreset;
             var array = preset.Arrays.OfType<SizableArray>().Single();
-            // The array's spacing set on its slider, range then value, as its right-click menu and
-            // text editor would (they take keys the host's @key does not send): 1 m.
-            array.Spacing.MaxValue = 2000;
-            array.Spacing.CurrentValue = 1000;
+            // The default array's first spacing is a twentieth of the builder's guide (in mm).
+            double spacing = session.GuideCurve.GetLength() / 20;
+            Assert.Equal(spacing * 1000, array.Spacing.CurrentValue, 6);
 
             output = PluginHost.Run("@click \"Replace Sweep Profile\" #2 -5,0,0 @click \"Add Sweep\" " +
                 "@click \"Array 1\" @click \"Edit Array Objects\" #3 -8,0,0");
@@ -82,7 +82,7 @@ namespace Welrolor.Tests.Sizables
             var guides = RhinoDoc.ActiveDoc.Objects.Take(2).Select(o => (Curve)o.Geometry).ToList();
             foreach (var guide in guides)
             {
-                // Each guide holds both sweeps, running its length, and posts 1 m apart standing on it.
+                // Each guide holds both sweeps, running its length, and posts a spacing apart standing on it.
                 var span = guide.GetBoundingBox(false);
                 var near = span;
                 near.Inflate(0.6, 0.6, 1.5);
@@ -92,7 +92,7 @@ namespace Welrolor.Tests.Sizables
                 Assert.All(sweeps, box => Assert.True(box.Max.X - box.Min.X > span.Max.X - span.Min.X - 0.5, "sweep box " + box.Min + ".." + box.Max));
                 Assert.Contains(sweeps, box => box.Max.Z > 0.45);
                 var posts = baked.Where(o => RhinoDoc.ActiveDoc.Layers[o.Attributes.LayerIndex].Name == "Arrays").Select(o => o.Geometry.GetBoundingBox(false)).ToList();
-                Assert.InRange(posts.Count, (int)guide.GetLength() - 1, (int)guide.GetLength() + 1);
+                Assert.InRange(posts.Count, (int)(guide.GetLength() / spacing) - 1, (int)(guide.GetLength() / spacing) + 1);
                 foreach (var box in posts)
                 {
                     Assert.Equal(1, box.Max.Z - box.Min.Z, 3);

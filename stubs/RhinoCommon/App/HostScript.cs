@@ -128,7 +128,8 @@ namespace Rhino
 
     /// <summary>
     /// The user's hands: @down/@move/@up x,y,z (a click with no command running selects the
-    /// object under the point, or deselects all), @key NAME, @click TEXT, @close TITLE,
+    /// object under the point, or deselects all), @key NAME (to the focused control too),
+    /// @click TEXT (an expander by its title too), @close TITLE,
     /// @clickat/@rclickat/@dclickat NAME x,y, @dragto NAME x,y X,Y,Z (a drag from a control to
     /// a world point of the top view), @type NAME TEXT. The argument is the next
     /// word. The running GetPoint, if any, gets the mouse too; the answer says when it picked,

@@ -28,7 +28,7 @@ namespace Rhino
     /// <summary>The headless host has no main window: the handle is zero.</summary>
     public static IntPtr MainWindowHandle() => IntPtr.Zero;
 
-    public static void SetFocusToMainWindow() { }
+    public static void SetFocusToMainWindow() => UI.HeadlessHandler.SetFocus(null);
 
     /// <summary>The host has no message queue to pump.</summary>
     public static void Wait() { }
@@ -105,7 +105,11 @@ namespace Rhino
         try { hook(code); }
         catch (Exception e) { WriteLine("Keyboard hook " + hook.Method.DeclaringType?.Name + "." + hook.Method.Name + " failed: " + e.GetType().Name + ": " + e.Message); }
       }
-      if (!modifier) held.Remove(code);
+      if (!modifier)
+      {
+        UI.HeadlessHandler.PressKey(name);
+        held.Remove(code);
+      }
       if (code == 27) EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
       return code;
     }

@@ -1,7 +1,8 @@
 // Stand-in for the native side of Eto that Rhino provides: one proxy class answers every
 // Eto handler interface. It keeps property values (set_X stores, get_X gives back what was
 // stored or a default) and returns defaults for methods; a few members have hand-written
-// answers (screen, windows, modal dialogs, file dialogs, bitmaps, fonts, invoke).
+// answers (screen, windows, loading and sizes of shown controls, focus and keys, modal dialogs,
+// file dialogs, bitmaps, fonts, invoke).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -122,6 +123,33 @@ namespace Rhino.UI
           break;
         case "MeasureString":
           return Measure(args.Length == 2 ? args[0] as Font : Widget as Font, (string)args[args.Length - 1]);
+        case "OnLoad":
+          // No layout runs here: a control shown keeps the size it asks for, else a plain one.
+          if (this is Control.IHandler && !(this is Window.IHandler))
+          {
+            var width = Get<int>("Width") > 0 ? Get<int>("Width") : 100;
+            var height = Get<int>("Height") > 0 ? Get<int>("Height") : 20;
+            values["Size"] = new Size(width, height);
+            values["Width"] = width;
+            values["Height"] = height;
+          }
+          return null;
+        case "Focus":
+          if (Widget is Control focus)
+          {
+            SetFocus(focus);
+            return null;
+          }
+          break;
+        case "get_HasFocus":
+          if (Widget is Control)
+            return Widget == focused;
+          break;
+        case "get_VisualControls":
+          // A container shows its children: Eto loads them with it.
+          if (Widget is Eto.Forms.Container children)
+            return children.Controls;
+          break;
         case "Lock":
           return LockBitmap();
         case "Unlock":
@@ -160,11 +188,11 @@ namespace Rhino.UI
     }
 
     // Defaults of a property never set: Visible/Enabled are on (a window is visible only once
-    // shown), a font measures from its size.
+    // shown), a container loads its children with it, a font measures from its size.
     object PropertyDefault(string key, Type type)
     {
-      if (type == typeof(bool) && (key == "Visible" || key == "Enabled"))
-        return key == "Enabled" || !(this is Window.IHandler);
+      if (type == typeof(bool) && (key == "Visible" || key == "Enabled" || key == "RecurseToChildren"))
+        return key != "Visible" || !(this is Window.IHandler);
       if (type == typeof(float))
       {
         switch (key)
@@ -325,21 +353,51 @@ namespace Rhino.UI
       }
     }
 
-    // Eto loads a window itself but leaves its controls to the platform: a shown window's
-    // controls get their PreLoad, Load and LoadComplete here (a panel building its content in
-    // OnLoad, as the outliner does, has it then).
-    static void LoadChildren(Control control)
+    // Eto loads a window and its controls when it is shown (Show, ShowModal) and leaves the
+    // LoadComplete that follows to the platform: a shown window's controls get it here (a control
+    // building its content then, as the expander does, has it); a window made visible is loaded
+    // whole.
+    static void LoadChildren(Window window)
     {
-      if (!(control is Eto.Forms.Container container))
+      foreach (var step in window.Loaded ? new[] { "TriggerLoadComplete" } : new[] { "TriggerPreLoad", "TriggerLoad", "TriggerLoadComplete" })
+        typeof(Control).GetMethod(step, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(window, new object[] { EventArgs.Empty });
+    }
+
+    // The control that has the keyboard focus; none while the main window has it.
+    static Control focused;
+
+    /// <summary>Moves the keyboard focus to a control (null: the main window), which raises the
+    /// LostFocus of the one that had it and the GotFocus of the new one.</summary>
+    internal static void SetFocus(Control control)
+    {
+      var old = focused;
+      if (old == control)
         return;
-      foreach (var child in container.Controls.ToList())
+      focused = control;
+      if (old != null && !old.IsDisposed)
+        ControlCallback(old)?.OnLostFocus(old, EventArgs.Empty);
+      if (control != null)
+        ControlCallback(control)?.OnGotFocus(control, EventArgs.Empty);
+    }
+
+    /// <summary>A key pressed goes to the control that has the focus in a shown window, as its
+    /// KeyDown and KeyUp (a text box being edited takes Enter and Tab).</summary>
+    internal static void PressKey(string name)
+    {
+      var lower = name.ToLowerInvariant();
+      name = lower == "esc" ? "Escape" : lower == "return" ? "Enter" : name;
+      if (!Enum.TryParse(name, true, out Keys key))
+        return;
+      foreach (var type in new[] { KeyEventType.KeyDown, KeyEventType.KeyUp })
       {
-        if (child == null)
-          continue;
-        if (!child.Loaded)
-          foreach (var step in new[] { "TriggerPreLoad", "TriggerLoad", "TriggerLoadComplete" })
-            typeof(Control).GetMethod(step, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(child, new object[] { EventArgs.Empty });
-        LoadChildren(child);
+        var control = focused;
+        if (control == null || control.IsDisposed || !HeadlessWindows.Shown.Contains(control.ParentWindow))
+          return;
+        var e = new KeyEventArgs(key, type);
+        if (type == KeyEventType.KeyDown)
+          ControlCallback(control)?.OnKeyDown(control, e);
+        else
+          ControlCallback(control)?.OnKeyUp(control, e);
       }
     }
 

@@ -130,6 +130,20 @@ namespace Welrolor.Tests.Assets
             Assert.Contains("Objects: 0", closed);
         }
 
+        [Fact]
+        public void A1_the_filter_dropdown_choosing_materials_shows_the_materials_alone()
+        {
+            // Unfiltered, Park Bench is the second tile; with Materials chosen, Red Brick is alone.
+            string output = AssetHost.Run("Welrolor_AssetLibrary @click Filter @click Materials " +
+                "@rclickat AssetGrid 72,72 @click \"Add to Model Materials\" @clickat AssetGrid 72,204 @click Insert 0,0,0",
+                _cloud, _home);
+            if (output == null) return;
+
+            Assert.Contains("Added to the model's materials: Red Brick.", output);
+            Assert.Contains("@click: nothing shown is called Insert", output);
+            Assert.Contains("Objects: 0", output);
+        }
+
         private static string NewCodeAsset(string name) =>
             "@clickat AssetGrid 72,72 CreateFromPythonCode @type \"Asset name (required)\" \"" + name + "\" " +
             "@type \"\" \"print('" + name + "')\" @click Create Esc Esc ";

@@ -21,6 +21,8 @@ namespace Welrolor.Tests.Paths
         private static void OpenPanel(ObjectBase feature)
         {
             Continue("Welrolor_OpenWelrolorPanel");
+            // As the tabs switch: Edit from another tab (the Edit tab ignores a click on itself).
+            Interface.SwitchDisplayPanel(DisplayMode.Prepare);
             Interface.SwitchDisplayPanel(DisplayMode.Edit);
             Interface.CreateOrUpdatePropertyPanel(feature).Wait();
             Assert.Same(feature, Interface.PropertiesPanel?.Tag);
@@ -48,6 +50,23 @@ namespace Welrolor.Tests.Paths
             BoundingBox box = baked.GetBoundingBox(true);
             Assert.Equal(new Point3d(28, -2, 0), box.Min);
             Assert.Equal(new Point3d(42, 12, 0), box.Max);
+        }
+
+        [Fact]
+        public void An_offset_typed_in_the_panel_widens_the_baked_outline_on_a_terrain()
+        {
+            // The open path of (0,0)-(10,0)-(20,5).
+            if (Run(Import("curves.obj") + Import("terrain.obj") + OnTerrain + "Welrolor_AddPath #0 Enter" + ClickAway) == null)
+                return;
+            OpenPanel(PathAt(0, 0));
+
+            // The Offset slider's number, double-clicked, typed over and entered.
+            Continue("@dclickat SliderStepper 50,10 @type \"2.00 m\" 3 @key Enter @click \"Bake Curves\"");
+
+            // Baked after the square from the import.
+            Curve baked = PlainCurves().Last();
+            Assert.True(baked.IsClosed);
+            Assert.Equal(-3, baked.GetBoundingBox(true).Min.Y, 6);
         }
 
         [Fact]

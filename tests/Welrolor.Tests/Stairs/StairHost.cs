@@ -66,13 +66,12 @@ namespace Welrolor.Tests.Stairs
         }
 
         /// <summary>
-        /// Opens the stair's property panel as selecting it in edit mode does, the advanced
-        /// section open. (The HUD's Edit tab, which builds the main panel, cannot be clicked
-        /// headless yet, so the switch it makes is made directly.)
+        /// Opens the stair's property panel as selecting it in edit mode does. (The HUD's Edit
+        /// tab, which builds the main panel, cannot be clicked headless yet, so the switch it
+        /// makes is made directly.)
         /// </summary>
         public static void OpenPanel(Stair stair)
         {
-            Interface.StairAdvancedExpanded.Active = true;
             Run(null, "Welrolor_OpenWelrolorPanel");
             Interface.SwitchDisplayPanel(DisplayMode.Prepare);
             Interface.SwitchDisplayPanel(DisplayMode.Edit);
@@ -130,8 +129,6 @@ namespace Welrolor.Tests.Stairs
             if (control is Eto.Forms.Container container)
                 foreach (Eto.Forms.Control child in container.Controls)
                     yield return child;
-            if (control is global::UI.Expander)
-                yield return (Eto.Forms.Control)typeof(global::UI.Expander).GetField("_expandedPanel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(control);
         }
     }
 

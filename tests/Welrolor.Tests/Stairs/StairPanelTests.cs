@@ -36,21 +36,23 @@ namespace Welrolor.Tests.Stairs
         }
 
         [Fact]
-        public void The_landing_buttons_add_step_through_and_remove_landings()
+        public void The_landing_buttons_behind_advanced_add_step_through_and_remove_landings()
         {
             Stair stair = Turning();
             if (stair == null) return;
 
             StairHost.OpenPanel(stair);
-            StairHost.Press("+");
-            StairHost.Press("+");
+            // The landing buttons are in the Advanced section, opened by its title.
+            StairHost.Run(null, "@click Advanced @click + @click +");
             Assert.Equal(2, stair.Landings.Count);
             Assert.Equal(new[] { 2, 4 }, stair.Landings.Select(l => l.AtRiser));
 
-            StairHost.Press(">");
-            StairHost.Press("-");
+            StairHost.Run(null, "@click > @click -");
             // The second landing was shown, so the one at riser 4 goes.
             Assert.Equal(2, Assert.Single(stair.Landings).AtRiser);
+
+            // Its title closes the section again.
+            Assert.Contains("nothing shown is called +", StairHost.Run(null, "@click Advanced @click +"));
         }
 
         [Fact]

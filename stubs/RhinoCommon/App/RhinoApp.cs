@@ -28,7 +28,7 @@ namespace Rhino
     /// <summary>The headless host has no main window: the handle is zero.</summary>
     public static IntPtr MainWindowHandle() => IntPtr.Zero;
 
-    public static void SetFocusToMainWindow() { }
+    public static void SetFocusToMainWindow() => UI.HeadlessHandler.SetFocus(null);
 
     /// <summary>The host has no message queue to pump.</summary>
     public static void Wait() { }
@@ -114,9 +114,13 @@ namespace Rhino
       foreach (KeyboardHookEvent hook in KeyboardEvent?.GetInvocationList() ?? new Delegate[0])
       {
         try { hook(code); }
-        catch (Exception e) { WriteLine("Keyboard hook " + hook.Method.DeclaringType?.Name + "." + hook.Method.Name + " failed: " + e.GetType().Name + ": " + e.Message); }
+        catch (Exception e) { ReportException("Keyboard hook " + hook.Method.DeclaringType?.Name + "." + hook.Method.Name, e); }
       }
-      if (!modifier) held.Remove(code);
+      if (!modifier)
+      {
+        UI.HeadlessHandler.PressKey(name);
+        held.Remove(code);
+      }
       if (code == 27) EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
       return code;
     }

@@ -66,9 +66,8 @@ namespace Welrolor.Tests.Stairs
         }
 
         /// <summary>
-        /// Opens the stair's property panel as selecting it in edit mode does. (The HUD's Edit
-        /// tab, which builds the main panel, cannot be clicked headless yet, so the switch it
-        /// makes is made directly.)
+        /// Opens the stair's property panel as selecting it in edit mode does (the switch the
+        /// HUD's tabs make, from Prepare to Edit, is made directly).
         /// </summary>
         public static void OpenPanel(Stair stair)
         {
@@ -80,10 +79,11 @@ namespace Welrolor.Tests.Stairs
         }
 
         /// <summary>
-        /// Clicks the panel's button showing a text. The panel's buttons draw their labels
-        /// rather than holding them as child controls, so `@click` cannot find them; a button
-        /// holds its label directly or in a layout of its own. The label is read from the
-        /// button and its click action run, as a click runs it.
+        /// Clicks the property panel's button showing a text, without the idle moment a script
+        /// word brings (a command the button starts then takes the words that follow) and not
+        /// the HUD's tab of the same text ("Bake"); a button holds its label directly or in a
+        /// layout of its own. The label is read from the button and its click action run, as a
+        /// click runs it.
         /// </summary>
         public static void Press(string text)
         {

@@ -196,7 +196,7 @@ public abstract class AnimatedControlBase : Drawable
         // stored.
         if (!Visible || rate >= 1f || AnimationDuration - elapsedMilliseconds <= Interval)
         {
-            foreach (var key in _startValues.Keys)
+            foreach (var key in new List<string>(_startValues.Keys))
             {
                 if (IsAnimationActive(key))
                 {
@@ -224,7 +224,7 @@ public abstract class AnimatedControlBase : Drawable
         if (EnableAnimationSmoothing)
             rate = Animation.EaseOutQuart(rate);
 
-        foreach (var key in _startValues.Keys)
+        foreach (var key in new List<string>(_startValues.Keys))
         {
             if (IsAnimationActive(key))
             {

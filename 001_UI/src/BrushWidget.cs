@@ -182,6 +182,7 @@ public class BrushWidget : Drawable
         base.OnMouseWheel(e);
         // Each wheel step moves strength by one increment; the delta sign sets the direction.
         BrushStrength.CurrentValue += (e.Delta.Height) * BrushStrength.Increment.Value;
+        Invalidate();
     }
 
     protected override void OnMouseMove(MouseEventArgs e)
@@ -306,6 +307,14 @@ public class BrushWidget : Drawable
             popup.Hiding -= Popup_Hiding;
             popup.Hiding += Popup_Hiding;
         }
+        Settings.Instance.Events.ViewModified -= Events_ViewModified;
+        Settings.Instance.Events.ViewModified += Events_ViewModified;
+        BrushSize.PropertyChanged -= UpdateValues;
+        BrushSize.PropertyChanged += UpdateValues;
+        BrushFallOff.PropertyChanged -= UpdateValues;
+        BrushFallOff.PropertyChanged += UpdateValues;
+        BrushStrength.PropertyChanged -= UpdateValues;
+        BrushStrength.PropertyChanged += UpdateValues;
         EnsureBrushSizeHeadroom();
         DrawGraphics();
     }

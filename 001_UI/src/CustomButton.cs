@@ -128,12 +128,13 @@ namespace UI
         {
             if (DisableHover)
             {
+                _backgroundColor = (DataBinding.Active && ToggleBackgroundColor) ? HighlightColor : BackgroundColor;
                 return;
             }
 
             // When toggled and ToggleBackgroundColor is set, the highlight colour is used, and
             // hover derives a variant of it. Otherwise the plain background and hover colours
-            // apply. DisableHover leaves the colour untouched altogether.
+            // apply. DisableHover keeps the base colour and skips the hover variant.
             _backgroundColor = (DataBinding.Active && ToggleBackgroundColor) ? HighlightColor : BackgroundColor;
 
             if (IsHovered)

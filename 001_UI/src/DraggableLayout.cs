@@ -493,6 +493,8 @@ public class DraggableLayout : Drawable
             objBindings.Move(SelectedControlIndex, _targetIndex);
         else if (_originalBindings is ObservableCollection<Control> ctrlBindings)
             ctrlBindings.Move(SelectedControlIndex, _targetIndex);
+        else
+            ContentControls.Move(SelectedControlIndex, _targetIndex);
 
         // The bounds check skips recoloring when the target index falls outside the controls.
         if (_targetIndex >= 0 && _targetIndex < ContentControls.Count)

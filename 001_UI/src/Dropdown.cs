@@ -34,6 +34,7 @@ namespace UI
         internal bool ControlsAreDraggable { get; set; }
 
         private bool _isExternalCollection = false;
+        private object _syncSource;
 
         public ObservableCollection<object> Items => _items;
         public StringBinding DisplayTextBinding => _displayTextBinding;
@@ -328,8 +329,9 @@ namespace UI
             if (collection == null) return this;
 
             // Only this control's handler is removed. A sync handler attached to an earlier typed
-            // collection stays subscribed.
+            // collection stays subscribed but ignores changes once another collection is bound.
             DetachFromCollection();
+            _syncSource = collection;
 
             if (typeof(T) == typeof(object))
             {
@@ -349,7 +351,8 @@ namespace UI
 
                 collection.CollectionChanged += (sender, e) =>
                 {
-                    SynchronizeCollections(sender, e);
+                    if (ReferenceEquals(sender, _syncSource))
+                        SynchronizeCollections(sender, e);
                 };
             }
 

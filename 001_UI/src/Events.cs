@@ -120,7 +120,7 @@ namespace UI
             CleanUpKeyEvent(ref CtrlKeyUp);
             CleanUpKeyEvent(ref ShiftKeyDown);
             CleanUpKeyEvent(ref ShiftKeyUp);
-            CleanUpKeyEvent(ref ShiftKeyUp);
+            CleanUpKeyEvent(ref TabDown);
             CleanUpEvents(ref Idle);
             CleanUpEvents(ref ViewModified);
             CleanUpEvents(ref EscapeKeyPressed);

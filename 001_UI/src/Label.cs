@@ -40,6 +40,7 @@ namespace UI
         /// </summary>
         public Func<string, string> FormatText;
 
+        private BindableBase _dataBinding;
         private Eto.Forms.UITimer _focusGuardTimer;
         private bool _editing;
         private Eto.Forms.Label _label;
@@ -131,6 +132,7 @@ namespace UI
             NumericalBinding = dataBinding as NumericalBinding;
             StringBinding = dataBinding as StringBinding;
             InitiateControls();
+            _dataBinding = dataBinding;
             // Removing first prevents a double subscription if the same handler was already
             // attached.
             dataBinding.PropertyChanged -= Binding_PropertyChanged;
@@ -405,6 +407,7 @@ namespace UI
                     // Runs later on the UI thread, so the box may already be disposed or focused
                     // again by then.
                     if (textbox.IsDisposed) return;
+                    if (!_editing) return;
                     if (textbox.HasFocus) return;                          // re-focused, skip
                     // Focus lost during the startup guard is ignored, since the guard timer puts
                     // it back.
@@ -483,6 +486,7 @@ namespace UI
             // has ended.
             _editing = false;
             _focusGuardTimer?.Stop();
+            Settings.Instance.Events.EscapeKeyPressed -= CancelEditing;
             DrawLayout(_label);
 
             // Inside a popup this control keeps focus so the popup stays open; otherwise focus
@@ -620,6 +624,7 @@ namespace UI
             {
                 // Release DisplayUnit.PropertyChanged subscription.
                 DisplayUnit.PropertyChanged -= DisplayUnit_PropertyChanged;
+                _dataBinding.PropertyChanged -= Binding_PropertyChanged;
             }
             base.Dispose(disposing);
         }

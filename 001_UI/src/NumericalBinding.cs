@@ -240,6 +240,7 @@ namespace UI
             MinAllowedValue = numericalBinding.MinAllowedValue;
             MaxAllowedValue = numericalBinding.MaxAllowedValue;
             Increment = numericalBinding.Increment;
+            _minValue = double.NegativeInfinity;
             MaxValue = numericalBinding.MaxValue;
             MinValue = numericalBinding.MinValue;
             Unit = numericalBinding.Unit;
@@ -253,8 +254,10 @@ namespace UI
         {
             // A negative factor flips the order of the bounds, and the setters then clamp one onto
             // the other.
+            var newMin = MinValue * factor;
+            _minValue = double.NegativeInfinity;
             MaxValue *= factor;
-            MinValue *= factor;
+            MinValue = newMin;
             CurrentValue *= factor;
         }
 
@@ -285,6 +288,7 @@ namespace UI
                 // The value is restored before the bounds, so it is clamped against whatever range
                 // is in place at that moment.
                 CurrentValue = _defaultSettings["InitialValue"];
+                _minValue = double.NegativeInfinity;
                 MaxValue = _defaultSettings["MaxValue"];
                 MinValue = _defaultSettings["MinValue"];
             }

@@ -185,7 +185,7 @@ public class PopupBuilder
         {
             // The transparent style is applied only when no window style was set.
             // DisableTransparency has no effect once SetWindowStyle is used.
-            if (!_disableTransparency)
+            if (!_disableTransparency && !_popup.HasShadow)
                 _popup.Style = "transparent";
             _popup.WindowStyle = WindowStyle.None;
         }

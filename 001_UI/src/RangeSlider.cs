@@ -296,8 +296,11 @@ namespace UI
                 // Snaps to the nearest multiple of Increment measured from zero, not from
                 // MinRangeBounds, then rounds to 6 places to drop float noise. Example: increment
                 // 0.1, raw 0.30000000004 gives 0.3.
-                startValue = Math.Round(Math.Round(startValue / Increment) * Increment, 6);
-                endValue = Math.Round(Math.Round(endValue / Increment) * Increment, 6);
+                if (Increment > 0)
+                {
+                    startValue = Math.Round(Math.Round(startValue / Increment) * Increment, 6);
+                    endValue = Math.Round(Math.Round(endValue / Increment) * Increment, 6);
+                }
 
                 if (_nearLeftHandle)
                 {

@@ -138,6 +138,7 @@ namespace UI
             ViewFrameHeight = Math.Max(1, (this.Height > 0 ? this.Height : this.Size.Height));
             _stackLayout.Height = ViewFrameHeight;
 
+            RecomputeScrollMetrics();
             UpdateBackgroundContainer();
             UpdateScrollBar();
             Invalidate();
@@ -240,9 +241,10 @@ namespace UI
             // Maximum top position the scrollbar can have *inside* the view frame
             _maxScrollBarPosition = ViewFrameHeight - _scrollBarHeight;
 
-            // Only a shrink pulls the offset back, so content that grows keeps the user's place;
-            // content 1200 shrinking to 500 in a 300 frame caps the offset at 200.
-            if (_contentHeight < _lastKnownContentHeight)
+            // A shrink, or an offset beyond the scrollable range, pulls the offset back, so content
+            // that grows keeps the user's place; content 1200 shrinking to 500 in a 300 frame caps
+            // the offset at 200.
+            if (_contentHeight < _lastKnownContentHeight || _contentOffset > Math.Max(0, _contentHeight - ViewFrameHeight))
             {
                 _contentOffset = Math.Min(_contentOffset, Math.Max(0, _contentHeight - ViewFrameHeight));
             }

@@ -98,8 +98,11 @@ namespace UI
 
                 case "StepperIconColor":
                     {
-                        // These brushes exist only after OnLoadComplete, so a color change
-                        // arriving earlier would hit null here.
+                        // These brushes exist only after OnLoadComplete, which reads the
+                        // current color when it creates them.
+                        if (_stepLeft is null || _stepRight is null)
+                            break;
+
                         _stepLeft.ForegroundBrush = new SolidBrush(newColor);
                         _stepRight.ForegroundBrush = new SolidBrush(newColor);
 
@@ -680,8 +683,10 @@ namespace UI
                     (button) =>
                     {
                         // The increment is restored before the bounds, and the bounds before the
-                        // value, so the value is set against the original range.
+                        // value, so the value is set against the original range. The minimum is
+                        // set on both sides of the maximum, so no edited bound clamps the other.
                         DataBinding.Increment = initialValues["Increment"];
+                        DataBinding.MinValue = initialValues["MinValue"];
                         DataBinding.MaxValue = initialValues["MaxValue"];
                         DataBinding.MinValue = initialValues["MinValue"];
                         DataBinding.CurrentValue = initialValues["InitialValue"];

@@ -44,14 +44,16 @@ namespace UI
         {
             VisualStyle = visualStyle;
             DataBinding = dataBinding;
-            // Subscribing here ties the control's lifetime to the binding; the handler is never
-            // removed in the shown code, so the binding keeps this control reachable.
+            // Subscribing here ties the control's lifetime to the binding; the handler is removed
+            // on unload and added again on load.
             DataBinding.PropertyChanged += DataBinding_PropertyChanged;
         }
 
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
+            DataBinding.PropertyChanged -= DataBinding_PropertyChanged;
+            DataBinding.PropertyChanged += DataBinding_PropertyChanged;
         }
 
         public void OnColorChanged(string propertyName, Color newColor)
@@ -76,6 +78,7 @@ namespace UI
         protected override void OnUnLoad(EventArgs e)
         {
             base.OnUnLoad(e);
+            DataBinding.PropertyChanged -= DataBinding_PropertyChanged;
         }
 
         /// <summary>

@@ -102,6 +102,7 @@ namespace UI
         {
             if (propertyName == "MainPanelBackgroundColor")
             {
+                BackgroundFill = newColor;
                 Invalidate();
             }
         }

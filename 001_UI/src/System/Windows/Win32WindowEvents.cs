@@ -33,6 +33,12 @@ namespace System.Windows
 		/// Window we're subscribed to
 		/// </summary>
 		Win32Window _subscribed_Window;
+
+		/// <summary>
+		/// Keeps the focus and reorder callbacks reachable while native code holds them
+		/// </summary>
+		WinEventDelegate _focusEventDelegate;
+		WinEventDelegate _reorderEventDelegate;
 		#endregion
 
 		#region Constructor
@@ -57,6 +63,7 @@ namespace System.Windows
 			// window's thread, rather than every process on the desktop.
 			uint threadId = GetWindowThreadProcessId(hWnd, out lpdwProcessId);
 			// subscribe
+			_focusEventDelegate = procdelegate;
 			_hhookForFocusEvent = SetWinEventHook((uint)EventTypes.EVENT_OBJECT_FOCUS,
 													(uint)EventTypes.EVENT_OBJECT_FOCUS,
 													hWnd,
@@ -78,6 +85,7 @@ namespace System.Windows
 			// the stored handle, and the earlier hook is then never unhooked by StopListening.
 			uint threadId = GetWindowThreadProcessId(hWnd, out lpdwProcessId);
 			// subscribe
+			_reorderEventDelegate = procdelegate;
 			_hhookForReorderEvent = SetWinEventHook((uint)EventTypes.EVENT_OBJECT_REORDER,
 													(uint)EventTypes.EVENT_OBJECT_REORDER,
 													hWnd,

@@ -169,7 +169,7 @@ namespace Welrolor
             else if (!_isControlPointHovered)
                 _featureBase.CurveMatrices.AddCP(_zOnMasterCurve);
 
-            if (!_isControlPointHovered)
+            if (_isReplacingKink || !_isControlPointHovered)
             {
                 _featureBase.CurveMatrices.UpdateSlopeSegmentsDomains(
                     _featureBase.CustomCurve.CurveGeometry,

@@ -315,7 +315,7 @@ namespace Welrolor
             double curveLength = curve.GetLength();
 
             // Cancel right away when there's no room for at least one tile
-            if (curveLength < sp || curveLength == 0)
+            if (curveLength < sp || curveLength == 0 || sp <= 0)
                 return new List<Brep>();
 
             BoundingBox arrayObjectBounds = Geometry.GetBoundingBoxUnion(ArrayBreps);
@@ -344,12 +344,13 @@ namespace Welrolor
 
                 var divisions = curve.DivideByLength(sp, false).ToList();
 
-                // Trimming drops the first and last division points, so fewer than two points
-                // throws when removing.
+                // Trimming drops the first and last division points, so a single point leaves
+                // no divisions.
                 if (TrimEnd.Active)
                 {
                     divisions.RemoveAt(0);
-                    divisions.RemoveAt(divisions.Count - 1);
+                    if (divisions.Count > 0)
+                        divisions.RemoveAt(divisions.Count - 1);
                 }
 
                 List<Plane> tilePlanes = new List<Plane>();

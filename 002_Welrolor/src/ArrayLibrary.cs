@@ -114,6 +114,11 @@ namespace Welrolor
             // Event sink, theme reader and host window - the minimum the panel's own buttons need.
             EnsureUi();
 
+            // A panel still open from an earlier run is closed first, so its teardown finishes
+            // before this run's state is set. Its close releases the singleton, which this run
+            // takes back.
+            if (_popup != null) { _popup.Close(); _popup = null; _instance = this; }
+
             _curves             = curves;
             _ids     = ids;
             _committed           = false;
@@ -463,7 +468,7 @@ namespace Welrolor
             if (!_session.IsActive || _suppressDocHooks) return;
             // TickCount differences stay correct across the int wrap-around because the
             // subtraction wraps too.
-            if (Environment.TickCount - _lastWatchTicks < 200) return;
+            if (unchecked((uint)(Environment.TickCount - _lastWatchTicks)) < 200) return;
             _lastWatchTicks = Environment.TickCount;
             var sig = BuildWatchSignature();
             if (sig == _watchSignature) return;

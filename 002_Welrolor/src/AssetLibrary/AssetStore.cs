@@ -66,10 +66,12 @@ namespace Welrolor.AssetLibrary
                 var list = JsonConvert.DeserializeObject<List<Asset>>(File.ReadAllText(IndexPath)) ?? new List<Asset>();
                 foreach (var a in list)
                 {
+                    if (a == null)
+                        continue;
                     // Source and FolderPath are reassigned on every load, so values stored in the
                     // index never decide where files are read from.
                     a.Source = Source;
-                    a.FolderPath = Path.Combine(Root, a.Id);
+                    a.FolderPath = a.Id == null ? null : Path.Combine(Root, a.Id);
                     // Assets indexed without a created time fall back to their folder's creation
                     // time; assets with no folder keep null.
                     if (!a.CreatedUtc.HasValue && Directory.Exists(a.FolderPath))
@@ -77,7 +79,12 @@ namespace Welrolor.AssetLibrary
                     _assets.Add(a);
                 }
             }
-            catch (Exception) { /* ignore corrupt index */ }
+            catch (Exception)
+            {
+                // A corrupt index is copied aside so the next Save does not replace its only copy.
+                try { File.Copy(IndexPath, IndexPath + ".bak", true); }
+                catch { /* best effort */ }
+            }
         }
 
         /// <summary>Persists the index.</summary>

@@ -34,7 +34,7 @@ namespace Welrolor
         NormalObjects = true,
         LockedObjects = true,
         HiddenObjects = true,
-        IncludeLights = false,
+        IncludeLights = true,
         IncludeGrips = false
       };
       // Locked and hidden objects are included in the snapshot, so the diff after import flags
@@ -297,7 +297,7 @@ namespace Welrolor
           var def = _doc.InstanceDefinitions.FindId(id);
           // A definition is deleted only once it has no remaining references. One still placed
           // elsewhere in the document is kept.
-          if (def != null && !def.IsDeleted && def.ObjectCount == 0)
+          if (def != null && !def.IsDeleted && def.GetReferences(0).Length == 0)
             _doc.InstanceDefinitions.Delete(def.Index, true, true);
         }
         catch { }

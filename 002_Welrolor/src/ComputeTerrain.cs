@@ -121,9 +121,8 @@ namespace Welrolor
                                                 polyline.ToArray().Select((pt, idx) => new BoundaryPoint(pt, Position.End, idx)).ToArray()).ToList();
                 }
 
-                // This checks NakedEdgesBoundaryDeflated but reads
-                // NakedEdgesBoundaryDeflatedSmall.
-                if (terrain?.NakedEdgesBoundaryDeflated != null)
+                // This checks and reads NakedEdgesBoundaryDeflatedSmall.
+                if (terrain?.NakedEdgesBoundaryDeflatedSmall != null)
                 {
                     endMultiPointsListDeflatedSmall = terrain.NakedEdgesBoundaryDeflatedSmall.Select(polyline =>
                                                          polyline.ToArray().Select((pt, idx) => new BoundaryPoint(pt, Position.End, idx)).ToArray()).ToList();
@@ -591,7 +590,7 @@ namespace Welrolor
                         return;
                     }
                     //Now, compute the draping patch that will be updated in computeFloatingPointsMedium if a ControlPoint changes ...
-                    activeTerrainLayer.DrapingControlPoints = PerfProbe.Time("CalculateControlPoints (riblines)", () => CalculateControlPoints());
+                    activeTerrainLayer.DrapingControlPoints = PerfProbe.Time("CalculateControlPoints (riblines)", () => CalculateControlPoints(activeTerrainLayer));
                     PerfProbe.Count("ribline control points", activeTerrainLayer.DrapingControlPoints.Sum(g => g.Count));
 
                     //Compute Walls Control Points (we are going to use them in the colored mesh)
@@ -637,9 +636,12 @@ namespace Welrolor
         /// </summary>
         public List<List<Point3d>> CalculateControlPoints()
         {
-            // Always reads the active layer, whichever layer index UpdateTerrain was called with.
-            var activeTerrainLayer = Runtime.ShapeData.GetActiveLayer(out int index);
+            // Reads the active layer.
+            return CalculateControlPoints(Runtime.ShapeData.GetActiveLayer(out int index));
+        }
 
+        private List<List<Point3d>> CalculateControlPoints(TerrainLayer activeTerrainLayer)
+        {
             var toReturn = new List<List<Point3d>>();
             if (activeTerrainLayer.CuttingRiblinesGroups == null)
                 return toReturn;

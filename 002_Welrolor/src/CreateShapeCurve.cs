@@ -486,9 +486,12 @@ public class CreateShapeCurve:GetPoint
                 // Undo drops the last point together with its elevation label and snap flag so the
                 // three lists stay in step.
                 _points.Remove(_points.Last());
-                var labels                                    = _elevationLabels.ToList();
-                labels.Remove(labels.Last());
-                _elevationLabels                        = labels.ToArray();
+                if (_elevationLabels != null)
+                {
+                    var labels                                    = _elevationLabels.ToList();
+                    labels.Remove(labels.Last());
+                    _elevationLabels                        = labels.ToArray();
+                }
                 _oSnap.RemoveAt(_oSnap.Count-1);
                 if (_points.Count == 0)
                 {
@@ -558,14 +561,14 @@ public class CreateShapeCurve:GetPoint
     {
         // Degree is lowered to fit the point count: two points give a line, three points at degree
         // 3 give degree 2.
-        var degree                                          = _points.Count == 2 ? 1 : _points.Count == 3 && Degree.CurrentValue == 3 ? 2 : Degree.CurrentValue;
+        var degree                                          = Math.Min(_points.Count - 1, _points.Count == 2 ? 1 : _points.Count == 3 && Degree.CurrentValue == 3 ? 2 : Degree.CurrentValue);
         _curve                                              = Sketching.CreateNurbsFromGrevillePoints(_points, degree);
         double[] _params                                    = _curve.GrevilleParameters();
         var grevPoints                                      = _points.ToList();
         var segments                                        = _curve.Split(_params);
         var z                                               = grevPoints[0].Z;
         // Unlike RebuildCurve, every span is levelled here including the last, since no cursor
-        // span remains; snapped points still do not update z.
+        // span remains; snapped points keep their height and become the new base z.
         for (int i = 0; i < segments.Length; i++)
         {
             if (_oSnap[i+1])
@@ -577,6 +580,10 @@ public class CreateShapeCurve:GetPoint
                 new_pt.Z                                    = rel_height + z;
                 grevPoints[i+1]                             = new_pt;
                 z                                           = new_pt.Z;
+            }
+            else
+            {
+                z                                           = grevPoints[i+1].Z;
             }
         }
         _points                                             = new List<Point3d>(grevPoints);

@@ -130,7 +130,8 @@ namespace Welrolor
 
             // The rebuilt curve spans the full 0..1 range; closed curves are joined separately so
             // the seam closes.
-            Sketching.CreateCurveBasedOnSlopeSegments(MasterCurve, ParentFeatureBase, intervals, slopes, new Interval(0, 1),  out segments, out zDelta);
+            if (!Sketching.CreateCurveBasedOnSlopeSegments(MasterCurve, ParentFeatureBase, intervals, slopes, new Interval(0, 1),  out segments, out zDelta))
+                return MasterCurve.DuplicateCurve();
             if (MasterCurve.IsClosed)
             {
                 return Sketching.JoinToFormClosedCurve(segments.ToList());
@@ -174,6 +175,11 @@ namespace Welrolor
                         param = intersections[0].ParameterA;
                     }
 
+                    // On a closed curve the seam is both 0 and 1; any point after the first that
+                    // lands on 0 is treated as 1.
+                    if (displayCrv.IsClosed && param == 0 && j != 0) {
+                        param = 1;
+                    }
                     // Shared kink points occur twice in the matrix and add only one parameter.
                     if (!greville_parameters.Contains(param))
                     {

@@ -373,7 +373,7 @@ namespace Welrolor
             {
                 Binding?.OnTransformed();
                 CalculatePolylineCurve(CurveGeometry);
-                Binding.OnReplaced();
+                Binding?.OnReplaced();
             }
 
             // Reset after each add so the next event starts from None.

@@ -184,7 +184,7 @@ namespace Welrolor
         {
             // An empty BoundingBox is invalid, and Union with the first valid box takes that box,
             // so the loop gives the extent of all ghosts.
-            BoundingBox boundingBox = new BoundingBox();
+            BoundingBox boundingBox = BoundingBox.Empty;
             foreach (CustomGhostObject customGhostObject in _ghostObjects)
             {
                 BoundingBox bb = customGhostObject.BrepGeometry.GetBoundingBox(false);

@@ -245,7 +245,7 @@ public class CustomTerrainObject : Rhino.DocObjects.Custom.CustomMeshObject
                     Terrain.CustomTerrain.TransformOperation = TransformOperation.ReplacingCustomCurveWithCustomCurve;
                     // Swaps the bound object back in where this one was, keeping the terrain tied
                     // to its existing object.
-                    RhinoDoc.ActiveDoc.Objects.Replace(new ObjRef(Terrain.CustomTerrain), this);
+                    RhinoDoc.ActiveDoc.Objects.Replace(new ObjRef(this), Terrain.CustomTerrain);
                     Terrain?.BindCustomTerrain(Terrain.CustomTerrain);
                     RhinoDoc.ActiveDoc.Objects.Delete(this);
                 }

@@ -78,10 +78,9 @@ namespace Welrolor
         {
             viewportControl.Viewport.ConstructionGridVisible = true;
             var plane = viewportControl.Viewport.GetConstructionPlane();
-            // This converts 0.1 metre into document units; the cast to int truncates, so in metres
-            // the spacing 0.1 becomes 0.
+            // This converts 0.1 metre into document units and keeps the fractional value.
             UI.Units.ConvertUnit(0.1, Unit.Meter, ShapeUIHelpers.GetDocumentUnit(), out var spacingResult);
-            plane.GridSpacing = (int)spacingResult;
+            plane.GridSpacing = spacingResult;
             viewportControl.Viewport.SetConstructionPlane(plane);
 
             // This changes the shared Ambient Occlusion display mode itself, so the settings

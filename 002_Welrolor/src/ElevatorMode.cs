@@ -332,7 +332,7 @@ namespace Welrolor
                          Math.Round(domainsWithinAffectedSegment.Last(), 5))
             {
                 var domain = new Interval(domainsWithinAffectedSegment.Last(), t0t1.T1);
-                double slope = slopesWithinAffectedSegment.Last();
+                double slope = m_cm_o.SlopeSegments.Last(x => x.DomainAtParentCurve.T0 <= domainsWithinAffectedSegment.Last()).Slope;
                 SlopeSetting.InsertDomain(domain, slope, ref domains, ref slopes);
             }
 

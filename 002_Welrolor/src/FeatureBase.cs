@@ -652,7 +652,7 @@ namespace Welrolor
 
             // The layer and its cached topography from this layer's position onward are marked
             // stale so the terrain recomputes.
-            var layer = Runtime.ShapeData.GetActiveLayer(out _);
+            var layer = ParentLayer ?? Runtime.ShapeData.GetActiveLayer(out _);
             layer.FeatureChanged = true;
 
             if (Runtime.ShapeData.Terrain.Count > 0)

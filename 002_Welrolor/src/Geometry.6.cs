@@ -75,7 +75,7 @@ namespace Welrolor
             UI.Units.ConvertUnit(Runtime.ShapeData.Fidelity.CurrentValue / 5.0, UI.Unit.Meter, Runtime.DocumentUnit.Unit, out max);
             mp.MaximumEdgeLength = max;
             mp.GridAspectRatio = 0;
-            Mesh[] meshArray = Mesh.CreateFromBrep(brep, mp);
+            Mesh[] meshArray = Mesh.CreateFromBrep(brep, mp) ?? new Mesh[0];
 
             foreach (Mesh m in meshArray)
             {
@@ -223,6 +223,7 @@ namespace Welrolor
 
             // مقیاس بین min و max به صورت ژئومتریک
             double targetEdgeLength = maxEdgeInMeter * System.Math.Pow(minEdgeInMeter / maxEdgeInMeter, t);
+            UI.Units.ConvertUnit(targetEdgeLength, UI.Unit.Meter, Runtime.DocumentUnit.Unit, out targetEdgeLength);
 
             // تعداد مش تقریبی
             int approxQuadCount = (int)System.Math.Ceiling(lineLength / targetEdgeLength);

@@ -383,7 +383,9 @@ namespace Welrolor {
                     }
 
                     List<Curve> innerCuttingCurves = group.InnerBoundaries.Select(p => (Curve)p.ToNurbsCurve()).ToList();
-                    List<Brep> innerTrimmed = TrimSurfaceByCurves(innerPatch, innerCuttingCurves, true);
+                    List<Brep> innerTrimmed = new List<Brep>();
+                    foreach (Curve innerCurve in innerCuttingCurves)
+                        innerTrimmed.AddRange(TrimSurfaceByCurves(innerPatch, new List<Curve> { innerCurve }, true));
 
                     resultSurfaces.AddRange(innerTrimmed);
 

@@ -213,6 +213,8 @@ namespace Welrolor
       var newOffset = controlLine / _currentVariableOffset.Offset.CurrentValue;
 
       _currentVariableOffset.AddOffsetFactorsDomain(_originalRibline.ParentRiblineGroup.ParentPath, newOffset, _mouseDownIndexAtBasePlyline, out int? additionalActiveIndex);
+      // Only the first call of a drag adds the extra anchor; later calls hand back null.
+      _additionalActiveIndex = _additionalActiveIndex ?? additionalActiveIndex;
 
       Runtime.ComputeTerrain.CreateBaseAndCuttingBoundaryPoints();
     }

@@ -78,7 +78,7 @@ namespace Welrolor
                 var doc = await GetJsonAsync(BuildUrl(uri), ct).ConfigureAwait(false);
                 return (doc, world);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception sx)
             {
                 RhinoApp.WriteLine("[G3DTiles] subtree skipped (" + sx.Message + ").");
@@ -240,7 +240,7 @@ namespace Welrolor
 
                 byte[] gltf;
                 try { gltf = GetBytes(BuildUrl(uri), ct); }
-                catch (OperationCanceledException) { throw; }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception dx) { RhinoApp.WriteLine("Tile download skipped (" + dx.Message + ")."); continue; }
                 CollectCopyright(gltf);
 

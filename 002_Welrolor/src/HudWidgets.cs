@@ -65,7 +65,7 @@ namespace Welrolor
             // still 0 here, so elapsed is the whole tick count and the else branch settles _pos on
             // the target.
             if (!_inited) { _pos = _get() ? 1f : 0f; _target = _get(); _inited = true; }
-            double elapsed = Environment.TickCount - _t0;
+            double elapsed = unchecked((uint)(Environment.TickCount - _t0));
             float tgt = _target ? 1f : 0f;
             if (elapsed < DurMs)
             {

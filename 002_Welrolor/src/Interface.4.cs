@@ -389,7 +389,7 @@ namespace Welrolor
                 PropertiesPanel.UpdateViewportDockedPopUpPosition();
             }
 
-            if (Legend?.Visible == true)
+            if (Legend?.Visible == true && PropertiesPanel != null)
             {
                 Legend.Offset = new Eto.Drawing.Point(PropertiesPanel.Offset.X, PropertiesPanel.Height + PropertiesPanel.Offset.Y);
                 Legend.UpdateViewportDockedPopUpPosition();

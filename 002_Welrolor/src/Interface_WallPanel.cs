@@ -200,9 +200,8 @@ namespace Welrolor
                              if (bakeWall == null) return;
                              // Mode reads from the dropdown popup toggles
                              if (Runtime.Presets.BakeIncludeCurve.Active) bakeWall.BakeCurves();
-                             // Objects are always baked, whatever the Sizables toggle says; only
-                             // curve baking is gated here.
-                             bakeWall.BakeWallObjects();
+                             // Objects are baked only when the Sizables toggle is on.
+                             if (Runtime.Presets.BakeIncludeSizable.Active) bakeWall.BakeWallObjects();
                          }).Build();
                 var bakeSettingsButton = new CustomButtonBuilder(
                         new ImageView()

@@ -165,7 +165,7 @@ namespace Welrolor
             // the value never goes past it.
             UI.Units.ConvertUnit(offsetAmount, ShapeUIHelpers.GetDocumentUnit(), boundary.ParentFeatureBase.Offset.Offset.Unit, out var convertedUnit);
             UI.Units.ConvertUnit(boundary.ParentFeatureBase.Offset.Offset.MaxValue, boundary.ParentFeatureBase.Offset.Offset.Unit, ShapeUIHelpers.GetDocumentUnit(), out var convertedMaxVal);
-            if (convertedMaxVal < convertedUnit)
+            if (convertedMaxVal < offsetAmount)
             {
                 boundary.ParentFeatureBase.Offset.Offset.MaxValue = convertedUnit;
             }
@@ -193,7 +193,7 @@ namespace Welrolor
 
             UI.Units.ConvertUnit(_overallOffset, ShapeUIHelpers.GetDocumentUnit(), boundary.ParentFeatureBase.Offset.Offset.Unit, out var convertedUnit);
             UI.Units.ConvertUnit(boundary.ParentFeatureBase.Offset.Offset.MaxValue, boundary.ParentFeatureBase.Offset.Offset.Unit, ShapeUIHelpers.GetDocumentUnit(), out var convertedMaxVal);
-            if (convertedMaxVal < convertedUnit)
+            if (convertedMaxVal < _overallOffset)
             {
                 boundary.ParentFeatureBase.Offset.Offset.MaxValue = convertedUnit;
             }

@@ -209,11 +209,11 @@ namespace OpenGL
             // with more planes do not persist.
             for (uint i = 0; i < MaxPlanes; i++)
             {
-                if (i < (uint)_count) OpenGL.glEnable(GL_CLIP_DISTANCE0 + i);
+                if (countLocation >= 0 && i < (uint)_count) OpenGL.glEnable(GL_CLIP_DISTANCE0 + i);
                 else OpenGL.glDisable(GL_CLIP_DISTANCE0 + i);
             }
 
-            _statesEnabled = _count > 0;
+            _statesEnabled = countLocation >= 0 && _count > 0;
         }
 
         /// <summary>

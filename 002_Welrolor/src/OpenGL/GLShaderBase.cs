@@ -316,7 +316,7 @@ namespace OpenGL
             if (_contextMeshes == null)
                 _contextMeshes = new List<MeshData>();
             _contextMeshes.Clear();
-            _contextMeshes.Add(new MeshData(mesh));
+            if (mesh != null) _contextMeshes.Add(new MeshData(mesh));
         }
 
         public static void ClearContextMeshes()
@@ -707,6 +707,7 @@ namespace OpenGL
             // CompileProgram. Null, Shaded and Elevation compile before any geometry shader is
             // assigned. Moving them after Aspect would carry its geometry shader into them.
             ShaderNames = ShaderName.Null;
+            _displayModel.GeometryShaderCode = GLClipping.InjectGeometry(null);
             _displayModel.VertexShaderCode = GLClipping.InjectVertex(Null.vertexShader, true);
             _displayModel.FragmentShaderCode = Null.fragmentShader;
             _displayModel.GetUniformsAndAttributes().AddUniform("mesh_color", new Vec4[] { Presets.Colors.DefaultMeshColorVec4 }, 1);
@@ -1347,6 +1348,7 @@ namespace OpenGL
                 if (terrain.Analysis != Welrolor.AnalysisType.CutAndFill && terrain.IsContourOn.Active
                     && GLClipping.PlaneCount == 0)
                 {
+                    ShaderNames = ShaderName.Contours;
                     SetProgram(_displayProgramIdContours);
                     _displayModel.DrawMode = GL_TRIANGLES;
                     UpdateUniformValue("drawMajorOnly", 0f, terrain);
@@ -1387,7 +1389,8 @@ namespace OpenGL
                 // They hold raw sums here, and ComputeSunlightAnalysis divides them by the sun
                 // total after the loop.
                 while (_additionalExposureRatios.Count <= mi)
-                    _additionalExposureRatios.Add(new float[mesh.Vertices.Count]);
+                    _additionalExposureRatios.Add(mesh == null ? new float[0] : new float[mesh.Vertices.Count]);
+                if (mesh == null) continue;
 
                 for (int vi = 0; vi < mesh.Vertices.Count; vi++)
                 {
@@ -1888,7 +1891,8 @@ namespace OpenGL
             if (_additionalMeshes != null)
             {
                 foreach (var addMesh in _additionalMeshes)
-                    sceneBBox.Union(addMesh.GetBoundingBox(false));
+                    if (addMesh != null)
+                        sceneBBox.Union(addMesh.GetBoundingBox(false));
             }
 
             // Local-space pipeline: all matrix math runs in mesh-local coordinates

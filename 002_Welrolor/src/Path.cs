@@ -128,6 +128,7 @@ namespace Welrolor
                     CurveMatrices = new CurveMatrices(this);
                     Runtime.Busy = true;
                     ResetTextBox();
+                    Runtime.Busy = false;
                 }
             }
         }

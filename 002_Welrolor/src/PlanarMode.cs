@@ -401,13 +401,13 @@ namespace Welrolor
             // which cancels the extension.
             if (_curveNearSnappedNow == curveHovered && _curveNearSnappedNow != null)
             {
-                _extend = true;
-
                 _extendLine = curveHovered.TangentAt(t);
                 _extend_from = curveHovered.PointAt(t);
                 _extendLine.Unitize();
 
-                _Rhino::RhinoDoc.ActiveDoc.Views.ActiveView.Redraw();
+                _extend = true;
+
+                _Rhino::RhinoApp.InvokeOnUiThread(new Action(() => _Rhino::RhinoDoc.ActiveDoc.Views.ActiveView.Redraw()));
             }
         }//TriggerExtend
 
@@ -1012,9 +1012,9 @@ namespace Welrolor
             // With no previous segment, stores the end of the next segment for ElevatorMode's
             // first-segment slope.
             if (_slopesegmentPrevious < 0 && _slopesegmentNext >= 0 &&
-                _temporaryCurveMatricesOriginal.SlopeSegments[_slopesegmentNext].Segment != null)
+                _featureBase.CurveMatrices.SlopeSegments[_slopesegmentNext].Segment != null)
             {
-                _firstSegmentNextPoint = new Point3d(_temporaryCurveMatricesOriginal.SlopeSegments[_slopesegmentNext].Segment.PointAtEnd);
+                _firstSegmentNextPoint = new Point3d(_featureBase.CurveMatrices.SlopeSegments[_slopesegmentNext].Segment.PointAtEnd);
             }
 
             _featureBase.CurveMatrices.ReloadDisplay();

@@ -237,9 +237,8 @@ namespace Welrolor
 
 			Units.ConvertUnit(ParentRailingPreset.SweepCurveLengthInViewportControl, UI.Unit.Millimeter, DocumentUnit.Unit, out var lengthConverted);
 
-			// The vector is (L, L, 0), so the line is L·√2 long, not L; for L = 3 it is about
-			// 4.24.
-			Vector3d direction = new Point3d(lengthConverted, lengthConverted, 0.0) - Point3d.Origin;
+			// The line runs on the plan diagonal and is L long.
+			Vector3d direction = new Point3d(lengthConverted / Math.Sqrt(2.0), lengthConverted / Math.Sqrt(2.0), 0.0) - Point3d.Origin;
 
 			LineCurve curve = new LineCurve(new Line(Point3d.Origin, direction));
 
@@ -265,7 +264,7 @@ namespace Welrolor
 
 			// Guards against a zero or too-short curve, where DivideByLength would return no
 			// points to place.
-			if (length < spacingConverted || length == 0) return new List<Brep>();
+			if (length < spacingConverted || length == 0 || spacingConverted <= 0) return new List<Brep>();
 
 			var bbxUnion = Geometry.GetBoundingBoxUnion(ArrayBreps);
 
@@ -287,7 +286,7 @@ namespace Welrolor
 
 				// Normalising the domain resets the caller's curve parameters in place.
 				curve.Domain = new Interval(0, 1);
-				List<double> t_values = curve.DivideByLength(spacingConverted, false).ToList();
+				List<double> t_values = curve.DivideByLength(spacingConverted, true).ToList();
 
 				// Drops the posts at the start and end points. This needs at least two division
 				// points, or RemoveAt throws.

@@ -15,6 +15,7 @@ namespace Welrolor
     internal class RailingEditSession
     {
         private RhinoDoc _doc;
+        private RhinoView _view;
         private ViewportInfo _savedVp;
         private DisplayModeDescription _savedDisplayMode;
         private RailingEditConduit _conduit;
@@ -58,6 +59,7 @@ namespace Welrolor
             if (view == null) return;
             var vp = view.ActiveViewport;
             _doc = doc;
+            _view = view;
             _onCommit = onCommit;
             _onCancel = onCancel;
 
@@ -185,7 +187,7 @@ namespace Welrolor
             _active = false;
 
             var doc = _doc ?? RhinoDoc.ActiveDoc;
-            var view = doc?.Views.ActiveView;
+            var view = _view ?? doc?.Views.ActiveView;
             var vp = view?.ActiveViewport;
 
             if (_conduit != null)
@@ -249,6 +251,7 @@ namespace Welrolor
             _savedVp = null;
             _savedDisplayMode = null;
             _doc = null;
+            _view = null;
             _onCommit = null;
             _onCancel = null;
         }

@@ -48,7 +48,7 @@ public class RailingSweep : ObjectBase
         OffsetY = new NumericalBinding(parent.OffsetY);
         Width = new NumericalBinding(parent.Width);
         Height = new NumericalBinding(parent.Height);
-        RenderedBrepsInViewportControl = parent.RenderedBrepsInViewportControl.Select(brep => (Brep)brep.Duplicate()).ToList();
+        RenderedBrepsInViewportControl = parent.RenderedBrepsInViewportControl?.Select(brep => (Brep)brep?.Duplicate()).ToList();
 
         InitiateEventsAndBoundaries();
     }

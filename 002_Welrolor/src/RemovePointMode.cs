@@ -97,7 +97,7 @@ namespace Welrolor
         // restored matrices.
         _featureBase.CurveMatrices = CurveMatricesOriginal;
         _featureBase.ModifiedCurve = null;
-        _featureBase.Boundary.UpdateBoundary();
+        _featureBase.Boundary?.UpdateBoundary();
         _featureBase.Reset();
         _featureBase.CurveMatrices.SlopeSegmentsModified = null;
         WelrolorCurveMouseInteractions.CurveHovered?.Binding.OnMouseLeave(Runtime.WelrolorEditMode.WelrolorMouseCallbackEventArgs);

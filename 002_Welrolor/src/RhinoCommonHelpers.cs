@@ -117,7 +117,8 @@ namespace Welrolor
 
         public static void ZoomToObjRef(System.Guid id)
         {
-            ObjRef objref = new ObjRef(RhinoDoc.ActiveDoc.Objects.FindId(id));
+            RhinoObject found = RhinoDoc.ActiveDoc.Objects.FindId(id);
+            ObjRef objref = found == null ? null : new ObjRef(found);
             if (objref == null)
             {
                 return;

@@ -322,7 +322,7 @@ namespace Welrolor
       {
         // An id that has already been deleted or is invalid is ignored, so cleanup can run more
         // than once.
-        try { doc.Objects.Delete(id, true); } catch { }
+        try { RhinoObject tempObj = doc.Objects.FindId(id); if (tempObj != null) doc.Objects.Delete(tempObj, true, true); } catch { }
       }
       _tempInstanceIds.Clear();
     }

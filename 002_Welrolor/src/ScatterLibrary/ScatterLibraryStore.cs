@@ -22,6 +22,10 @@ namespace Welrolor.ScatterLibrary
     private const string LibraryFileName = "library.json";
     private const string ThumbnailsFolderName = "thumbnails";
 
+    // Library file that could not be read, nor copied aside, on the last load; it is not
+    // overwritten by a save.
+    private static string _unreadableLibraryFile;
+
     /// <summary>
     /// Resolved Windows username, sanitized for use as a filename suffix.
     /// </summary>
@@ -205,6 +209,7 @@ namespace Welrolor.ScatterLibrary
     {
       var libFile = Path.Combine(GetLibraryRoot(), LibraryFileName);
       var result = new ObservableCollection<object>();
+      _unreadableLibraryFile = null;
 
       // No library file on disk means a first run with two default groups: Favorites, then My
       // Library.
@@ -292,6 +297,10 @@ namespace Welrolor.ScatterLibrary
       catch (Exception ex)
       {
         RhinoApp.WriteLine($"ScatterLibraryStore: failed to load library: {ex.Message}");
+        _unreadableLibraryFile = libFile;
+        // A copy kept aside lets later saves replace the file without losing its only copy.
+        try { File.Copy(libFile, libFile + ".bak", true); _unreadableLibraryFile = null; }
+        catch { }
         // On a corrupt or unreadable file only a Favorites group is returned, with no My Library,
         // and the file on disk is left untouched.
         result.Clear();
@@ -360,6 +369,11 @@ namespace Welrolor.ScatterLibrary
         }
 
         var libFile = Path.Combine(GetLibraryRoot(), LibraryFileName);
+        if (string.Equals(_unreadableLibraryFile, libFile, StringComparison.OrdinalIgnoreCase) && File.Exists(libFile))
+        {
+          RhinoApp.WriteLine($"ScatterLibraryStore: not saving library; '{libFile}' could not be loaded and is kept unchanged.");
+          return;
+        }
         var json = JsonConvert.SerializeObject(dto, Formatting.Indented);
         // The file is overwritten in place, so a failure while writing can leave a partial
         // library.json.
@@ -411,6 +425,7 @@ namespace Welrolor.ScatterLibrary
       catch (Exception ex)
       {
         RhinoApp.WriteLine($"ScatterLibraryStore: failed to write settings: {ex.Message}");
+        throw;
       }
     }
 

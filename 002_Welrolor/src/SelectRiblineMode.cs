@@ -147,7 +147,8 @@ namespace Welrolor
 
     private void Subdivide()
     {
-      // Each group assigns _polygons afresh, so only the split of the last group is kept.
+      // Each group adds its split polygons to _polygons.
+      _polygons = new List<Polyline>();
       foreach (CuttingBoundaryGroup group in _cuttingBoundaryGroup)
       {
         Polyline outer = group.OuterCuttingBoundary;
@@ -156,7 +157,7 @@ namespace Welrolor
         _innerPolygons.AddRange(group.InnerCuttingBoundaries);
 
         List<Polyline> lines = _selectedRiblines.Select(x => ExtendPolyline(x.RibPolyline, 0.05)).ToList();
-        _polygons = ClipperHelpers.SplitPolygonWithCuttingLines(outer, _innerPolygons, lines, 0.001, 0.0001);
+        _polygons.AddRange(ClipperHelpers.SplitPolygonWithCuttingLines(outer, _innerPolygons, lines, 0.001, 0.0001));
       }
     }
 

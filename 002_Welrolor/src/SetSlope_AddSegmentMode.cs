@@ -55,7 +55,7 @@ namespace Welrolor
 
       e.Viewport.GetFrustumLine(e.WindowPoint.X, e.WindowPoint.Y, out Line cursorLine);
       Point2d currentPoint2d = new Point2d(e.WindowPoint.X, e.WindowPoint.Y);
-      UI.Units.ConvertUnit(0.03, Runtime.DocumentUnit.Unit, UI.Unit.Feet, out double proximityThreshold);
+      UI.Units.ConvertUnit(0.03, UI.Unit.Feet, Runtime.DocumentUnit.Unit, out double proximityThreshold);
       // Candidate params are read on a 0..1 domain, so the curve is renormalized before any
       // intersection or ClosestPoint call.
       _originalCurve.Domain = new Interval(0, 1);

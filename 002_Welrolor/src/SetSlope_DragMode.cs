@@ -72,7 +72,7 @@ namespace Welrolor
             double newParameter = -1;
 
             e.Viewport.GetFrustumLine(e.WindowPoint.X, e.WindowPoint.Y, out Line ray);
-            UI.Units.ConvertUnit(.02, Runtime.DocumentUnit.Unit, UI.Unit.Meter, out double intersectRadius);
+            UI.Units.ConvertUnit(.02, UI.Unit.Meter, Runtime.DocumentUnit.Unit, out double intersectRadius);
             Curve modifiedCurve = _featureBase.ModifiedCurve ?? _currentCurve;
             modifiedCurve.Domain = new Interval(0, 1);
 

@@ -236,6 +236,11 @@ namespace Welrolor
             // mode.
             if (!e.Merge)
             {
+                foreach (FeatureBase fb in Runtime.ShapeData.GetAllFeatureBases())
+                {
+                    fb.UnhookEvents();
+                }
+
                 // New shape layer for new model
                 Runtime.ShapeData = new ShapeData();
                 InitiateShapeData();

@@ -487,7 +487,7 @@ namespace Welrolor
             // curve.
             Units.ConvertUnit(ParentSizablePreset.SweepCurveLengthInViewportControl, UI.Unit.Millimeter, Runtime.DocumentUnit.Unit, out double length);
 
-            var guideDir = new Point3d(length, length, 0) - Point3d.Origin;
+            var guideDir = new Point3d(length / Math.Sqrt(2.0), length / Math.Sqrt(2.0), 0) - Point3d.Origin;
             var guideCurve = new LineCurve(new Line(Point3d.Origin, guideDir));
 
             RenderedBrepsInViewportControl = ExecuteArray(guideCurve);
@@ -560,7 +560,7 @@ namespace Welrolor
             double scaleX = bw > docTol ? size / bw : 1.0;
             double scaleZ = bh > docTol ? height / bh : 1.0;
 
-            Transform extrudetr = Rhino.Geometry.Transform.Scale(arrayFrame, scaleX, scaleX, scaleZ);
+            Transform extrudetr = Rhino.Geometry.Transform.Scale(anchorPlane, scaleX, scaleX, scaleZ);
 
             // One reparameterized guide used for all spawn points.
             var sharedCurve = curve.DuplicateCurve();

@@ -61,6 +61,19 @@ public static class SizableSerialization
                   ?? (string.Equals(an.Name, "mscorlib", StringComparison.OrdinalIgnoreCase) ? typeof(object).Assembly : null),
             null,
             false);
-        return type != null;
+        return type != null && IsAllowedType(type);
+    }
+
+    static bool IsAllowedType(Type type)
+    {
+        if (type.IsArray)
+            return IsAllowedType(type.GetElementType());
+        if (type.IsGenericType && !type.IsGenericTypeDefinition)
+            return IsAllowedType(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsAllowedType);
+        if (type.Assembly != typeof(object).Assembly)
+            return true;
+        return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal)
+            || type == typeof(DateTime) || type == typeof(Guid) || type == typeof(TimeSpan)
+            || type == typeof(Nullable<>) || type.Namespace == "System.Collections.Generic";
     }
 }

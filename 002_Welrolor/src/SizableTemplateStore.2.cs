@@ -19,6 +19,7 @@ namespace Welrolor
 
         readonly List<SizableTemplate> _templates = new List<SizableTemplate>();
         readonly List<string> _sessionCommittedIds = new List<string>(); // committed in this Rhino session
+        bool _indexNotBackedUp; // set when a failed load could not copy the existing index aside
 
         public IReadOnlyList<SizableTemplate> Templates => _templates;
         public string Root { get; }
@@ -110,6 +111,7 @@ namespace Welrolor
         public void Load()
         {
             _templates.Clear();
+            _indexNotBackedUp = false;
             if (!File.Exists(IndexPath)) return;
             try
             {
@@ -130,7 +132,13 @@ namespace Welrolor
                     _templates.Add(t);
                 }
             }
-            catch (Exception ex) { Rhino.RhinoApp.WriteLine("SizableTemplateStore.Load failed: " + ex.Message); }
+            catch (Exception ex)
+            {
+                Rhino.RhinoApp.WriteLine("SizableTemplateStore.Load failed: " + ex.Message);
+                // Keep a copy of the existing index so a later Save cannot lose its contents.
+                try { File.Copy(IndexPath, IndexPath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak", false); }
+                catch { _indexNotBackedUp = true; }
+            }
         }
 
 
@@ -138,6 +146,7 @@ namespace Welrolor
         {
             try
             {
+                if (_indexNotBackedUp) { Rhino.RhinoApp.WriteLine("SizableTemplateStore.Save skipped: existing index could not be loaded or copied."); return; }
                 Directory.CreateDirectory(Root);
                 File.WriteAllText(IndexPath, JsonConvert.SerializeObject(_templates, Formatting.Indented));
             }

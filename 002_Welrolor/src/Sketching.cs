@@ -726,7 +726,8 @@ namespace Welrolor
 			m_curve.Domain = new Interval(0, 1);
 			var slope_segments = cm.SlopeSegmentsModified ?? cm.SlopeSegments;
 
-			FindMatrixNextAddress(cm.GrevilleMatrixOriginalDisplay, address, out var next_address);
+			if (!FindMatrixNextAddress(cm.GrevilleMatrixOriginalDisplay, address, out var next_address))
+				return new List<double>();
 			cm.MasterCurve.ClosestPoint(cm.GrevilleMatrixOriginal[address[0]][address[1]], out var ta_, .0001);
 			cm.MasterCurve.ClosestPoint(cm.GrevilleMatrixOriginal[next_address[0]][next_address[1]], out var tb_, .0001);
 			var tts_ = new Interval(ta_, tb_);
@@ -936,7 +937,8 @@ namespace Welrolor
 
 		public static Curve CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase stag, Interval[] intervals, double[] slopes)
 		{
-			CreateCurveBasedOnSlopeSegments(displayCrv, stag, intervals, slopes, new Interval(0, 1), out var segments, out var _);
+			if (!CreateCurveBasedOnSlopeSegments(displayCrv, stag, intervals, slopes, new Interval(0, 1), out var segments, out var _))
+				return null;
 			return Curve.JoinCurves(segments)[0];
 		}
 

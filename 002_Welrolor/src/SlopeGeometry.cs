@@ -103,6 +103,20 @@ namespace Welrolor
       // This also returns 0 for a NaN distance.
       if (!(distance > 0.0)) return 0;
 
+      // When the nearest point is a vertex shared by two segments, both segments decide the side.
+      int vertex = t >= 1.0 ? segment + 1 : t <= 0.0 ? segment : -1;
+      if (vertex > 0 && vertex < ridge.Points.Count - 1)
+      {
+        var p = ridge.Points[vertex - 1];
+        var v = ridge.Points[vertex];
+        var n = ridge.Points[vertex + 1];
+        double c1 = (v.X - p.X) * (y - v.Y) - (v.Y - p.Y) * (x - v.X);
+        double c2 = (n.X - v.X) * (y - v.Y) - (n.Y - v.Y) * (x - v.X);
+        double turn = (v.X - p.X) * (n.Y - v.Y) - (v.Y - p.Y) * (n.X - v.X);
+        bool left = turn > 0.0 ? (c1 >= 0.0 && c2 >= 0.0) : (c1 >= 0.0 || c2 >= 0.0);
+        return left ? 1 : -1;
+      }
+
       var a = ridge.Points[segment];
       // The segment index is at most Count-2 for an open ridge, so segment+1 is always a real
       // vertex.

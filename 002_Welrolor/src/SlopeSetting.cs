@@ -61,7 +61,8 @@ namespace Welrolor
         public static Curve CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase stag, Interval[] intervals, double[] slopes)
         {
             CreateCurveBasedOnSlopeSegments(displayCrv, stag, intervals, slopes, new Interval(0, 1), out Curve[] outSegments, out double zDelta);
-            return Curve.JoinCurves(outSegments)[0];
+            Curve[] joined = Curve.JoinCurves(outSegments);
+            return joined.Length > 0 ? joined[0] : displayCrv;
         }
 
         /// <summary>

@@ -192,6 +192,7 @@ namespace Welrolor
             HookGeometry(LandingLength);
             HookGeometry(MaxRisersPerFlight);
             HookGeometry(Thickness);
+            HookGeometry(RiseOverride);
             if (Width is object)
             {
                 Width.PropertyChanged -= Width_PropertyChanged;

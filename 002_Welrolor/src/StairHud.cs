@@ -66,6 +66,10 @@ namespace Welrolor
         private UI.NumericalBinding _landingAt;
         private UI.NumericalBinding _landingLength;
 
+        // The length last loaded into _landingLength, so an unmoved slider
+        // leaves a landing that follows the default as it is.
+        private double _shownLandingLength;
+
         // How many landings the HUD last knew about. A change means the
         // layout has to be rebuilt.
         private int _manualLandingCount = -1;
@@ -259,7 +263,7 @@ namespace Welrolor
             int now = Environment.TickCount;
             // Subtracting tick counts stays correct when Environment.TickCount wraps past
             // int.MaxValue, because the subtraction wraps as well.
-            if (now - _lastAliveCheck < AliveCheckMs) return;
+            if (unchecked((uint)(now - _lastAliveCheck)) < AliveCheckMs) return;
             _lastAliveCheck = now;
 
             // If the stair this HUD shows has gone, fall back to another
@@ -589,6 +593,7 @@ namespace Welrolor
             _landingLength.CurrentValue = length;
             _landingLength.SoftClampSuspended = false;
             _landingLength.ReconcileRangeToValue();
+            _shownLandingLength = _landingLength.CurrentValue;
         }
 
         private void PushLandingFields()
@@ -603,7 +608,8 @@ namespace Welrolor
             // is raised to 1.
             l.AtRiser = (int)Math.Round(_landingAt.CurrentValue);
             if (l.AtRiser < 1) l.AtRiser = 1;
-            l.Length = _landingLength.CurrentValue;
+            if (l.Length > 1e-9 || Math.Abs(_landingLength.CurrentValue - _shownLandingLength) > 1e-9)
+                l.Length = _landingLength.CurrentValue;
         }
 
         // ---------------------------------------------------------------
@@ -649,7 +655,10 @@ namespace Welrolor
 
             // Checked after the build above, which can add landings.
             if ((_stair.Landings != null ? _stair.Landings.Count : 0) != _manualLandingCount)
+            {
                 BuildLayout();
+                PullLandingFields();
+            }
 
             RequestRedraw();
         }

@@ -39,7 +39,7 @@ namespace Welrolor
             OffsetY = new NumericalBinding(parent.OffsetY);
             Width = new NumericalBinding(parent.Width);
             Height = new NumericalBinding(parent.Height);
-            RenderedBrepsInViewportControl = parent.RenderedBrepsInViewportControl.Select(brep => (Brep)brep.Duplicate()).ToList(); ;
+            RenderedBrepsInViewportControl = parent.RenderedBrepsInViewportControl?.Select(brep => (Brep)brep?.Duplicate()).ToList(); ;
             // Subscriptions are not copied with the bindings, so they are attached afresh for this
             // instance.
             InitiateEventsAndBoundaries();
@@ -282,7 +282,7 @@ namespace Welrolor
             Plane adjustedPlane = basePlane.Clone();
             adjustedPlane.Origin = BasePoint;
 
-            // OffsetY lifts the rail vertically in world Z; OffsetX is not applied here.
+            // OffsetY lifts the rail vertically in world Z; OffsetX is applied to the profile below.
             Transform transformOffset = Transform.Translation(
                 0,
                 0.0,
@@ -291,9 +291,9 @@ namespace Welrolor
 
             Vector3d pastTangent = Vector3d.Unset;
 
-            // A sweep is produced only when OffsetX is exactly zero; any other value returns an
-            // empty list.
-            if (ofX == 0)
+            // OffsetX moves the profile along the base plane X axis, which orientation maps
+            // across the rail.
+            pcNurbs.Transform(Transform.Translation(ofX, 0.0, 0.0));
             {
                 // Both ends share pastTangent, so the end section can flip to match the start or
                 // be dropped.

@@ -596,6 +596,7 @@ public class TemplateGrid : Drawable
                 // tile in or out.
                 if (!_selected.Remove(hit)) _selected.Add(hit);
                 _anchor = hit;
+                _pressIndex = -1;
             }
             else if (shift && _anchor >= 0)
             {
@@ -604,6 +605,7 @@ public class TemplateGrid : Drawable
                 _selected.Clear();
                 int start = System.Math.Min(_anchor, hit), end = System.Math.Max(_anchor, hit);
                 for (int i = start; i <= end; i++) _selected.Add(i);
+                _pressIndex = -1;
             }
             else
             {

@@ -946,7 +946,7 @@ namespace Welrolor
                         // north before the offset is applied. Subtracting north and wrapping into
                         // 0..2π puts aspects in 0..360 degrees.
                         float raw = (float)(Math.Atan2(normal.X, normal.Y) - northRad);
-                        if (raw < 0) raw += (float)(2 * Math.PI);
+                        while (raw < 0) raw += (float)(2 * Math.PI);
                         float t = raw / (float)(2 * Math.PI);
                         t = Math.Max(0f, Math.Min(1f, t));
                         int idx = Math.Max(0, Math.Min(maxIndex, (int)(t * maxIndex)));
@@ -1956,7 +1956,7 @@ namespace Welrolor
                         Vector3f normal = mesh.FaceNormals[i];
 
                         float raw = (float)(Math.Atan2(normal.X, normal.Y) - northRad);
-                        if (raw < 0) raw += (float)(2 * Math.PI);
+                        while (raw < 0) raw += (float)(2 * Math.PI);
 
                         // Aspect legend values are always in degrees, whatever unit is passed.
                         values[i] = (float)(raw * 180.0 / Math.PI);

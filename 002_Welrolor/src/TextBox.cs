@@ -46,6 +46,7 @@ namespace Welrolor
 
         private int _lastDrawnTick = 0;
         private bool _registered = false;
+        private static int _lastAnyDrawnTick = 0;
 
         private const int HoverStaleMilliseconds = 750;
 
@@ -577,6 +578,7 @@ namespace Welrolor
             // Stamped on every draw; UpdateHoverStates treats this as proof the box is still on
             // screen.
             _lastDrawnTick = Environment.TickCount;
+            _lastAnyDrawnTick = _lastDrawnTick;
 
             // Checked once without the lock to skip locking on every frame, then again inside it
             // so two callers cannot add the same box twice.
@@ -654,14 +656,14 @@ namespace Welrolor
         }
 
         /// <summary>
-        /// MouseMove handler body: updates the moused-over textbox. Entries that have not been
-        /// re-drawn for HoverStaleMilliseconds are discarded first; then each live candidate is
-        /// tested against the frustum line. Returns true if any IsHovered value changed.
+        /// MouseMove handler body: updates the moused-over textbox. Entries last drawn more than
+        /// HoverStaleMilliseconds before the latest drawn textbox are discarded first; then each
+        /// live candidate is tested against the frustum line. Returns true if any IsHovered value
+        /// changed.
         /// </summary>
         public static bool UpdateHoverStates(Line frustumLine)
         {
             bool changed = false;
-            int now = Environment.TickCount;
 
             lock (_hoverLock)
             {
@@ -669,11 +671,12 @@ namespace Welrolor
                 for (int i = _hoverCandidates.Count - 1; i >= 0; i--)
                 {
                     TextBox candidate = _hoverCandidates[i];
-                    // A candidate not drawn within HoverStaleMilliseconds is dropped, so labels
-                    // that stopped being drawn lose hover without an explicit release.
+                    // A candidate not drawn within HoverStaleMilliseconds of the latest drawn
+                    // textbox is dropped, so labels that stopped being drawn lose hover without
+                    // an explicit release, while an idle scene keeps its candidates.
                     // Environment.TickCount wraps, but the subtraction stays correct across the
                     // wrap for gaps under about 24 days.
-                    if (candidate == null || now - candidate._lastDrawnTick > HoverStaleMilliseconds)
+                    if (candidate == null || _lastAnyDrawnTick - candidate._lastDrawnTick > HoverStaleMilliseconds)
                     {
                         if (candidate != null && candidate.IsHovered)
                         {
@@ -765,7 +768,7 @@ namespace Welrolor
             }
         }
 
-        private static void HandleMouseMove(RhinoView view, Point viewportPoint)
+        private static void HandleMouseMove(RhinoView view, System.Drawing.Point viewportPoint)
         {
             if (view == null)
             {

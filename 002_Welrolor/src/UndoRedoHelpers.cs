@@ -97,7 +97,7 @@ namespace Welrolor
                         Runtime.ShapeData.LayersCollection.Add(layer);
 
                     if (Runtime.ShapeData.LayersCollection.Count > 0 &&
-                        Runtime.ShapeData.LayersCollection[0] is TerrainLayer restoredLayer)
+                        Runtime.ShapeData.LayersCollection[Runtime.ShapeData.LayersCollection.Count - 1] is TerrainLayer restoredLayer)
                     {
                         // The base layer's feature list is refilled from the snapshot taken during
                         // the close, because the closing step cleared it in place on the same

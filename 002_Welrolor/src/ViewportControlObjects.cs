@@ -165,7 +165,7 @@ namespace Welrolor
         /// </summary>
         public void ResetCamera()
         {
-            BoundingBox bb = new BoundingBox();
+            BoundingBox bb = BoundingBox.Empty;
             foreach (var ghostObject in _ghostObjects)
             {
                 var ghostBb = ghostObject.BrepGeometry.GetBoundingBox(false);

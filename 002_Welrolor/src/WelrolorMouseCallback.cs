@@ -71,6 +71,7 @@ namespace Welrolor
       {
         focused.Focus();
         e.Cancel = true;
+        return;
       }
       else if (TryEditFloorSlopeLabel(e))
       {

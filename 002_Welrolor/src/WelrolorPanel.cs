@@ -241,7 +241,8 @@ namespace Welrolor
                 .SetClickAction(button =>
                 {
 
-                    RhinoCommonHelpers.ZoomToObjRef(terrain.CustomTerrain.Id);
+                    if (terrain.CustomTerrain != null)
+                        RhinoCommonHelpers.ZoomToObjRef(terrain.CustomTerrain.Id);
 
                 })
                 .Build();

@@ -611,7 +611,7 @@ namespace Welrolor
             var welrolorPath = new WelrolorPath(Runtime.ShapeData.GetActiveLayer(out _))
             {
                 Name = new UI.StringBinding() { Text = $"{ShapeStrings.Path} {ShapeUIHelpers.GetNextUniqueIndex([.. Runtime.ShapeData.GetAllFeatureBases()])}" },
-                Offset = new VariableOffset(2)
+                Offset = new VariableOffset(offset)
             };
             welrolorPath.Offset.Offset.MaxValue = 20;
             welrolorPath.Offset.Offset.MinValue = 0.01;
@@ -755,6 +755,7 @@ namespace Welrolor
                 Offset.PropertyChanged += Offset_PropertyChanged;
                 SlopeOverrideEnabled.Active = path.SlopeOverrideEnabled.Active;
                 CuttingOffset.ReadDeepCopy(path.CuttingOffset);
+                FillingOffset.ReadDeepCopy(path.FillingOffset);
 
                 EndType = path.EndType;
                 JoinType = path.JoinType;

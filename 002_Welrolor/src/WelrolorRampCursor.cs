@@ -115,6 +115,7 @@ internal static class WelrolorRampCursor
         var seam = direction.Y < 0.0;
 
         var horizontal = new Vector3d(direction.X, direction.Y, 0.0);
+        horizontal.Unitize();
 
         var cosine = horizontal * Vector3d.XAxis;
         // Rounding can push the dot product just past ±1, which would make Acos return NaN.

@@ -229,6 +229,7 @@ namespace Welrolor
                 {
                     try
                     {
+                        doc.Objects.Show(id, true);
                         doc.Objects.Delete(id, true);
                     }
                     catch
@@ -246,6 +247,7 @@ namespace Welrolor
             {
                 foreach (var id in importedIds)
                 {
+                    doc.Objects.Show(id, true);
                     var newId = doc.Objects.Transform(id, xform, true);
                     // Transform can return a new id. An empty Guid means no new id was returned,
                     // so the old id is shown again.

@@ -217,13 +217,17 @@ namespace Welrolor
                             if (gn.Get() == GetResult.Number)
                             {
                                 cellSize = gn.Number() * mToDoc;
-                                // The recomputed result replaces the earlier one; unlike the first
-                                // computation, it is not checked for null or validity.
-                                result = CutAndFill.Compute(originalTop, resultTop, cellSize, flatTol);
-                                conduit.CutMesh = result.CutMesh;
-                                conduit.FillMesh = result.FillMesh;
-                                conduit.RebuildBBox();
-                                doc.Views.Redraw();
+                                // A non-null recomputed result replaces the earlier one; unlike the
+                                // first computation, it is not checked for validity.
+                                var newResult = CutAndFill.Compute(originalTop, resultTop, cellSize, flatTol);
+                                if (newResult != null)
+                                {
+                                    result = newResult;
+                                    conduit.CutMesh = result.CutMesh;
+                                    conduit.FillMesh = result.FillMesh;
+                                    conduit.RebuildBBox();
+                                    doc.Views.Redraw();
+                                }
                             }
                         }
 

@@ -1530,7 +1530,8 @@ namespace Welrolor
                         int layer = GetOrCreateLayer(doc, lp);
                         var attr = new ObjectAttributes { LayerIndex = layer };
 
-                        if (export3D && way.Tags != null && way.Tags.ContainsKey("building"))
+                        if (export3D && way.Tags != null && way.Tags.ContainsKey("building")
+                            && lp.StartsWith("Buildings::", StringComparison.Ordinal))
                         {
                             double height = GetBuildingHeight(way.Tags) * unitScale;
                             // Clipping can return an open ring. It is closed here when at least
@@ -1612,7 +1613,8 @@ namespace Welrolor
                             int layer = GetOrCreateLayer(doc, lp + "::" + role);
                             var attr = new ObjectAttributes { LayerIndex = layer };
 
-                        if (export3D && rel.Tags != null && rel.Tags.ContainsKey("building"))
+                        if (export3D && rel.Tags != null && rel.Tags.ContainsKey("building")
+                            && lp.StartsWith("Buildings::", StringComparison.Ordinal))
                         {
                             double height = GetBuildingHeight(rel.Tags) * unitScale;
                             if (!pl.IsClosed && pl.Count >= 3) pl.Add(pl.First);
@@ -1988,7 +1990,7 @@ namespace Welrolor
                             terrainTiles[(tx, ty)] = resp.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
                         }
                     }
-                    catch (OperationCanceledException) { throw; }
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                     catch (Exception) { }
                 }
             }

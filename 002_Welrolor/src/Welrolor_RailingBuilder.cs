@@ -109,10 +109,12 @@ namespace Welrolor
 			else if (FeatureBase.ActiveFeature is Railing r)
 			{
 				RailingPreset.ActiveRailingPreset = r.SelectedPreset;
+				UpdateBuilderLayout();
 			}
 			else if (Runtime.ShapeData.RailingPresetsCollection.Count > 0)
 			{
 				((RailingPreset)Runtime.ShapeData.RailingPresetsCollection[0]).Select(false);
+				UpdateBuilderLayout();
 			}
 			else
 			{

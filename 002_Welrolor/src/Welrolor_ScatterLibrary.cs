@@ -59,6 +59,11 @@ namespace Welrolor
         {
             try
             {
+                // A popup still open from an earlier run is closed before the library is
+                // reloaded and wired, so its Closing handler only detaches the old handlers.
+                Popup?.Close();
+                Popup = null;
+
                 _commitRequested = false;
                 _activeBlocksSet = null;
 

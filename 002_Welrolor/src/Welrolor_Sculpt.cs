@@ -72,7 +72,7 @@ namespace Welrolor
                 if (objRef.Object().ObjectType == ObjectType.Mesh)
                 {
                     var m = objRef.Mesh();
-                    if (m == null) return Result.Failure;
+                    if (m == null) { RhinoDoc.ActiveDoc.Objects.Show(objRef, true); return Result.Failure; }
                     mesh = m.DuplicateMesh();
                     // Double-precision vertices keep sculpted positions exact far from the origin,
                     // where single precision loses detail.
@@ -82,7 +82,7 @@ namespace Welrolor
                 else
                 {
                     var brep = objRef.Brep();
-                    if (brep == null) return Result.Failure;
+                    if (brep == null) { RhinoDoc.ActiveDoc.Objects.Show(objRef, true); return Result.Failure; }
                     wasSurface = true;
                     wasClosed = brep.IsSolid;
                     originalBrep = brep.DuplicateBrep();
@@ -113,7 +113,10 @@ namespace Welrolor
                     }
                     Mesh[] pieces = Mesh.CreateFromBrep(mapBrep, mp);
                     if (pieces == null || pieces.Length == 0)
+                    {
+                        RhinoDoc.ActiveDoc.Objects.Show(objRef, true);
                         return Result.Failure;
+                    }
 
                     var combined = new Mesh();
                     foreach (var piece in pieces) combined.Append(piece);

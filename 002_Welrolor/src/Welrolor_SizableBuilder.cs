@@ -107,6 +107,20 @@ namespace Welrolor
             if (!_templateImported) SizableTemplateStore.Instance.LoadShippedTemplates();
 
             Interface.FreezeAllDraggableLayoutSelection();
+            if (_builderOpen)
+            {
+                // The open session keeps its own state. The pending requests are cleared so a
+                // refused launch leaves none of them waiting for the next run.
+                Welrolor_SizableBuilderBridge.PendingFeature = null;
+                Welrolor_SizableBuilderBridge.PendingGuideCurve = null;
+                Welrolor_SizableBuilderBridge.PendingEditAsset = null;
+                Welrolor_SizableBuilderBridge.PendingArrayCurves = null;
+                Welrolor_SizableBuilderBridge.PendingArrayCurveIds = null;
+                Welrolor_SizableBuilderBridge.PendingTemplateSave = false;
+                Welrolor_SizableBuilderBridge.SuppressLibraryReturn = false;
+                Welrolor_SizableBuilderBridge.PendingArrayEdit = false;
+                return Result.Cancel;   // already open
+            }
             _editFeature = Welrolor_SizableBuilderBridge.PendingFeature;
             var claimedGuide = Welrolor_SizableBuilderBridge.PendingGuideCurve;
             Welrolor_SizableBuilderBridge.PendingFeature = null;
@@ -1551,7 +1565,7 @@ namespace Welrolor
                                     {
                                         // The box starts empty and takes in each brep's bounds, so
                                         // the zoom covers all of the breps.
-                                        BoundingBox arrayBrepsBBox = new BoundingBox();
+                                        BoundingBox arrayBrepsBBox = BoundingBox.Empty;
                                         foreach (var arrayBrep in array.ArrayBreps)
                                         {
                                             arrayBrepsBBox.Union(arrayBrep.GetBoundingBox(false));

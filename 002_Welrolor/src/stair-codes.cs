@@ -75,7 +75,8 @@ namespace Welrolor
       }
       // An unknown, null or empty key falls back to the landscape default, and to the first entry
       // if that key were ever removed, so this never returns null while the table has entries.
-      return Get(DefaultKey) ?? _all[0];
+      if (string.Equals(key, DefaultKey, StringComparison.OrdinalIgnoreCase)) return _all[0];
+      return Get(DefaultKey);
     }
 
     public static int IndexOf(string key)

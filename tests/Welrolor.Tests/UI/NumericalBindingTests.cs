@@ -115,5 +115,36 @@ namespace Welrolor.Tests.UI
             Assert.Equal(80, copy.CurrentValue);
             Assert.Equal(Unit.Meter, copy.Unit);
         }
+
+        /// <summary>
+        /// The copied range replaces the old one even when it lies wholly below the old minimum,
+        /// as when an undo brings back an earlier range.
+        /// </summary>
+        [Fact]
+        public void ReadAllValuesFromBinding_copies_a_range_below_the_current_minimum()
+        {
+            var source = Binding(0, 10, 5);
+            var copy = Binding(50, 100, 80);
+
+            copy.ReadAllValuesFromBinding(source);
+
+            Assert.Equal(0, copy.MinValue);
+            Assert.Equal(10, copy.MaxValue);
+            Assert.Equal(5, copy.CurrentValue);
+        }
+
+        [Fact]
+        public void RestoreDefaultValues_brings_back_the_saved_range()
+        {
+            var binding = Binding(0, 100, 50);
+            binding.SaveDefaultValues();
+            binding.MaxValue = 1000;
+            binding.MinValue = 500;
+
+            binding.RestoreDefaultValues();
+
+            Assert.Equal(0, binding.MinValue);
+            Assert.Equal(100, binding.MaxValue);
+        }
     }
 }

@@ -80,6 +80,29 @@ namespace Welrolor.Tests.EditMode
         }
 
         [Fact]
+        public void With_ctrl_pressed_during_a_drag_of_the_start_point_only_that_point_is_lifted()
+        {
+            // Data/ramp.obj: (0,0,0)-(10,0,1)-(20,0,2)-(30,5,2), one slope segment up to (20,0,2)
+            // and a flat one after. Seen from the front, Ctrl pressed while dragging the start
+            // point lifts it by 2 (up to a pixel); the points after it keep their heights.
+            string ramp = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Data()), "Data", "ramp.obj");
+            string script = "-_Import \"" + ramp + "\" Welrolor_AddPath #0 Enter Welrolor_OpenWelrolorPanel " +
+                "-_SetView _World _Front @move 0,0,0 @down 0,0,0 @key Ctrl @move 0,0,2 @up 0,0,2 @key Ctrl";
+            try
+            {
+                if (StairHost.Run(script) == null) return;
+
+                Point3d[] points = Points();
+                Assert.InRange(points[0].Z, 1.9, 2.1);
+                AssertPoints(new[] { new Point3d(0, 0, points[0].Z), new Point3d(10, 0, 1), new Point3d(20, 0, 2), new Point3d(30, 5, 2) });
+            }
+            finally
+            {
+                StairHost.Run(null, "-_SetView _World _Top");
+            }
+        }
+
+        [Fact]
         public void With_ctrl_held_the_whole_feature_moves()
         {
             if (StairHost.Run(Path() + "@key Ctrl" + Press + "@move 8,3,0 @up 8,3,0 @key Ctrl") == null) return;

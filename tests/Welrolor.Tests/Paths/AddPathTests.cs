@@ -62,6 +62,21 @@ namespace Welrolor.Tests.Paths
         }
 
         [Fact]
+        public void Undoing_the_first_drawn_point_before_the_mouse_moves_ends_the_drawing_cleanly()
+        {
+            // With nothing picked, Enter draws a new path: Undo right after the first point takes
+            // it back and ends the drawing; the next drawing makes its path.
+            string output = Run("Welrolor_AddPath Enter @move 0,0,0 0,0,0 Undo " +
+                "Welrolor_AddPath Enter @move 0,0,0 0,0,0 @move 10,0,0 10,0,0 Enter");
+            if (output == null) return;
+
+            Assert.DoesNotContain("failed", output);
+            Polyline drawn = Assert.Single(AllPaths()).CustomCurve.CurvePolyline;
+            Assert.Equal(new Point3d(0, 0, 0), drawn.First());
+            Assert.Equal(10, drawn.Last().X, 6);
+        }
+
+        [Fact]
         public void On_a_terrain_the_paths_cut_into_it()
         {
             string output = Run(Import("curves.obj") + Import("terrain.obj") + OnTerrain + "Welrolor_AddPath #0,#2 Enter");

@@ -44,6 +44,41 @@ namespace Welrolor.Tests.Terrains
         });
 
         [Fact]
+        public void Surface_plus_patches_each_path_of_the_layer() => PluginHost.Job(() =>
+        {
+            // Beside the hill's line, the paths tests' curves: the open polyline (0,0)-(10,0)-(20,5)
+            // and the square 30..40 x 0..10 made two paths apart from each other.
+            HillTerrain(Import("../../Paths/Data/curves.obj") + "Welrolor_AddPath #2 Enter" + ClickAway + "Welrolor_AddPath #3 Enter");
+            Runtime.Presets.BakeWithCurves.Active = false;
+            int before = Objects().Count;
+
+            PluginHost.Run(OpenHud + "@click Bake " +
+                "@click \"Subdivide Surface, Works only in the current Layer\" @click \"Bake Terrain/Features\" Enter");
+
+            var group = RhinoDoc.ActiveDoc.Groups.FindName("Draping Meshes");
+            Assert.NotNull(group);
+            var patches = Objects().Skip(before).Where(o => o.GetGroupList()?.Contains(group.Index) == true)
+                .Select(o => o.Geometry.GetBoundingBox(true)).ToList();
+            Assert.Contains(patches, box => box.Max.X < 25);
+            Assert.Contains(patches, box => box.Min.X > 25);
+        });
+
+        [Fact]
+        public void Surface_plus_on_a_layer_without_paths_still_bakes_the_topography() => PluginHost.Job(() =>
+        {
+            HillTerrain();
+            Runtime.Presets.BakeWithOriginalTopography.Active = true;
+            Runtime.Presets.BakeWithCurves.Active = false;
+            int before = Objects().Count;
+
+            string output = PluginHost.Run(OpenHud + "@click Bake " +
+                "@click \"Subdivide Surface, Works only in the current Layer\" @click \"Bake Terrain/Features\" Enter");
+
+            Assert.DoesNotContain("failed", output);
+            Assert.Contains(Objects().Skip(before), o => o.ObjectType == ObjectType.Brep);
+        });
+
+        [Fact]
         public void Surface_bake_patches_the_topography_as_one_surface() => PluginHost.Job(() =>
         {
             var terrain = HillTerrain();

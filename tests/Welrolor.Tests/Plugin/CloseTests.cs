@@ -50,5 +50,30 @@ namespace Welrolor.Tests.Plugin
 
             PluginHost.Run("Welrolor_Close");
         });
+
+        [Fact]
+        public void CloseKeepsTheBaseLayerAndUndoGivesEachLayerItsOwnPath() => PluginHost.Job(() =>
+        {
+            var second = PluginHost.TempFile("second.obj", "v 20 20 0\nv 50 20 0\nv 80 25 0\nl 1 2 3\n");
+            var setUp = PluginHost.Run(Site.TerrainAndPathScript() +
+                $" @click Prepare @click Edit @click \"Add Layer\" -_Import \"{second}\" Welrolor_AddPath #2 Enter");
+            var layers = Runtime.ShapeData.LayersCollection.Cast<TerrainLayer>().ToList();
+            Assert.True(layers.Count == 2, setUp);
+            // The new layer is on top, the base layer last; each holds one path.
+            var topPath = Assert.Single(layers[0].FeatureCollection);
+            var basePath = Assert.Single(layers[1].FeatureCollection);
+
+            PluginHost.Run("Welrolor_Close");
+
+            Assert.Equal("Layer 0", Assert.IsType<TerrainLayer>(Assert.Single(Runtime.ShapeData.LayersCollection)).Name.Text);
+
+            PluginHost.Run("Undo");
+
+            Assert.Equal(layers, Runtime.ShapeData.LayersCollection.Cast<TerrainLayer>());
+            Assert.Same(topPath, Assert.Single(layers[0].FeatureCollection));
+            Assert.Same(basePath, Assert.Single(layers[1].FeatureCollection));
+
+            PluginHost.Run("Welrolor_Close");
+        });
     }
 }

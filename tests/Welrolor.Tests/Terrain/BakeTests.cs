@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Rhino;
 using Rhino.DocObjects;
@@ -114,6 +115,27 @@ namespace Welrolor.Tests.Terrains
             var border = Assert.Single(added, o => o.ObjectType == ObjectType.Curve);
             Assert.Equal(40, border.Geometry.GetBoundingBox(true).Max.X, 3);
             Assert.DoesNotContain(added, o => o.ObjectType == ObjectType.Brep);
+        });
+
+        [Fact]
+        public void Surface_plus_patch_bakes_back_every_island_of_a_cut() => PluginHost.Job(() =>
+        {
+            PluginHost.Run(PluginHost.FreshDocument + " " + Import("hill.obj"));
+            var hill = (Mesh)Assert.Single(Objects()).Geometry;
+            Polyline Square(double min, double max) => new Polyline(new[]
+            {
+                new Point3d(min, min, 0), new Point3d(max, min, 0), new Point3d(max, max, 0),
+                new Point3d(min, max, 0), new Point3d(min, min, 0)
+            });
+
+            // One cut with two islands inside it, as Welrolor_BakeSurfacePlus patches the
+            // original topography.
+            var patches = Geometry.CreatePatchFromMesh(Square(0, 40), hill,
+                new List<Polyline> { Square(5, 35), Square(10, 15), Square(25, 30) });
+
+            var centroids = patches.Where(b => b != null).Select(b => AreaMassProperties.Compute(b).Centroid).ToList();
+            Assert.Contains(centroids, c => c.X > 10 && c.X < 15 && c.Y > 10 && c.Y < 15);
+            Assert.Contains(centroids, c => c.X > 25 && c.X < 30 && c.Y > 25 && c.Y < 30);
         });
     }
 }

@@ -48,6 +48,18 @@ namespace Welrolor.Tests.Analysis
         }
 
         [Fact]
+        public void Aspect_is_measured_from_a_north_turned_past_half_a_turn()
+        {
+            var terrain = TerrainOf(Surfaces.Incline(20));
+            terrain.AspectNorth = new global::UI.NumericalBinding { MinValue = 0, MaxValue = 360, CurrentValue = 300 };
+
+            float[] values = terrain.GetLegendAnalysisValues(AnalysisType.Aspect, global::UI.Unit.Degree);
+
+            // West (270) seen from a north at 300 is 330 degrees round.
+            Assert.All(values, v => Assert.Equal(330, v, 2));
+        }
+
+        [Fact]
         public void Elevation_values_span_the_ground()
         {
             float[] values = TerrainOf(Surfaces.Block(2)).GetLegendAnalysisValues(AnalysisType.Elevation, global::UI.Unit.Meter);

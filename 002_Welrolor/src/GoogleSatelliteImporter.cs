@@ -92,7 +92,7 @@ namespace Welrolor
                             {
                                 bytes = GetBytes($"{Host}/v1/2dtiles/{zoom}/{tx}/{ty}?session={_session}&key={_apiKey}", ct);
                             }
-                            catch (OperationCanceledException) { throw; }
+                            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                             catch { continue; } // missing tile — leave the gap
 
                             try

@@ -56,6 +56,30 @@ namespace Welrolor.Tests.Stairs
         }
 
         [Fact]
+        public void A_landing_at_the_default_length_still_follows_the_default_after_an_edit_in_the_stair_editor()
+        {
+            Stair stair = Turning();
+            if (stair == null) return;
+
+            StairHost.OpenPanel(stair);
+            StairHost.Run(null, "@click Advanced @click +");
+            Assert.Single(stair.Landings);
+
+            // A click on the right stepper of the editor's Thickness slider.
+            object hud = typeof(StairHud).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var layout = (HudLayout)hud.GetType().GetField("_layout", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(hud);
+            HudLiveSlider thickness = layout.Widgets.OfType<HudLiveSlider>().Single(s => s.Binding == stair.Thickness);
+            thickness.OnMouseDown(thickness.Bounds.Right - 1, thickness.Bounds.Y + 1);
+            thickness.OnMouseUp(thickness.Bounds.Right - 1, thickness.Bounds.Y + 1, true);
+
+            // The stair's landing length, changed afterwards, is still the landing's.
+            stair.LandingLength.CurrentValue = 2.0;
+            stair.EnsureBuilt();
+            var landing = Assert.Single(new Schedule(stair).Elements, e => e.IsLanding);
+            Assert.Equal(2.0, landing.End - landing.Start, 6);
+        }
+
+        [Fact]
         public void The_stair_editor_opens_with_the_panel_and_its_code_window_applies_a_code()
         {
             Stair stair = Turning();

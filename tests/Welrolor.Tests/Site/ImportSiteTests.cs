@@ -95,6 +95,17 @@ namespace Welrolor.Tests.Site
         });
 
         [Fact]
+        public void A_school_also_tagged_as_an_amenity_is_extruded_once() => PluginHost.Job(() =>
+        {
+            Import("3D Context (OSM)", 45.0968, 9.1955, 300);
+
+            // building=school and amenity=school: the solid on the building's layer, the outline
+            // alone on the amenity's.
+            Assert.IsType<Extrusion>(Assert.Single(OnLayer("Buildings::school")).Geometry);
+            Assert.IsAssignableFrom<Curve>(Assert.Single(OnLayer("Amenity::education::school")).Geometry);
+        });
+
+        [Fact]
         public void Riverside_south_of_the_equator_brings_its_multipolygon_hall() => PluginHost.Job(() =>
         {
             string output = Import("3D Context (OSM)", -37.7968, 145.0085, 350);

@@ -30,6 +30,7 @@ namespace Welrolor
         private bool _propagateEdits;
         private bool _frameView;
         private bool _observeDocument;
+        private Rhino.Display.RhinoView _view;
         private ViewportInfo _savedVp;
         private SizablePreset _hookedPreset;
 
@@ -118,7 +119,8 @@ namespace Welrolor
             _active = true;
             Current = this;
 
-            var vp = doc.Views.ActiveView?.ActiveViewport;
+            _view = doc.Views.ActiveView;
+            var vp = _view?.ActiveViewport;
             if (_frameView && vp != null)
             {
                 _savedVp = new ViewportInfo(vp);
@@ -282,7 +284,7 @@ namespace Welrolor
                         doc.Objects.Delete(id, true);
                 }
 
-                var vp = doc.Views.ActiveView?.ActiveViewport;
+                var vp = (_view ?? doc.Views.ActiveView)?.ActiveViewport;
                 if (_savedVp != null && vp != null) vp.SetViewProjection(_savedVp, true);
                 doc.Views.Redraw();
             }
@@ -291,6 +293,7 @@ namespace Welrolor
             _toolsWereEnabled = false;
             _guideCurve = null;
             _savedVp = null;
+            _view = null;
             _baselineIds.Clear();
             _keptIds.Clear();
             _doc = null;

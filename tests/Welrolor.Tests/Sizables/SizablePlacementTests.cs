@@ -74,6 +74,42 @@ namespace Welrolor.Tests.Sizables
             Assert.Empty(wide.ExecuteArray(new LineCurve(Point3d.Origin, new Point3d(4, 0, 0))));
         });
 
+        [Fact]
+        public void ArrayOffsetKeepsItsLengthWhenTheSizeScalesTheInstances() => PluginHost.Job(() =>
+        {
+            // A 0.5 m offset along the guide with the ball scaled to twice its size: every
+            // instance moves on by the offset, not by the offset scaled.
+            var array = Array1m();
+            array.OffsetX.CurrentValue = 500;
+            array.Size.CurrentValue = 400;
+            var breps = array.ExecuteArray(Guide());
+
+            var xs = Xs(breps);
+            Assert.Equal(0.5, xs[0], 6);
+            for (int i = 1; i < xs.Count; i++)
+                Assert.Equal(1.0, xs[i] - xs[i - 1], 6);
+            Assert.Equal(0.4, breps[0].GetBoundingBox(false).Diagonal.X, 3);
+        });
+
+        [Fact]
+        public void RailingArrayTrimDropsThePostsAtThePathEnds() => PluginHost.Job(() =>
+        {
+            // A post every metre along the 10 m guide: trimming the ends leaves the nine inner
+            // posts.
+            var array = new RailingArray(new List<Brep> { Ball() }, Point3d.Origin);
+            array.Spacing.MaxValue = 5000;
+            array.Spacing.CurrentValue = 1000;
+            Assert.True(array.TrimEnd.Active);
+
+            var xs = Xs(array.ExecuteArray(Guide()));
+
+            Assert.Equal(9, xs.Count);
+            for (int i = 0; i < xs.Count; i++)
+                Assert.Equal(i + 1, xs[i], 6);
+            // A path between one and two spacings long is trimmed too.
+            array.ExecuteArray(new LineCurve(Point3d.Origin, new Point3d(1.5, 0, 0)));
+        });
+
         static SizablePreset PresetWithSweepAndArray()
         {
             var preset = new SizablePreset { Name = new global::UI.StringBinding("Test") };

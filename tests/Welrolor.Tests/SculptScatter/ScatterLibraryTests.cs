@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using Welrolor.Tests.Plugin;
 using Welrolor.Tests.Stairs;
 using Xunit;
 using static Welrolor.Tests.SculptScatter.SculptScatterHost;
@@ -53,6 +54,39 @@ namespace Welrolor.Tests.SculptScatter
                 Assert.NotEmpty(scattered);
                 Assert.All(scattered, o => Assert.Contains(o.InstanceDefinition.Name, BlockNames.Split(' ')));
                 Assert.All(scattered, o => Assert.True(o.Visible && o.IsSelected(false) > 0));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before);
+                try { Directory.Delete(root, true); } catch { }
+            }
+        }
+
+        [Fact]
+        public void A_library_file_cut_short_is_kept_when_the_popup_saves_over_it()
+        {
+            // The host is up before the settings folder is pointed at the test's own.
+            if (!PluginHost.Loaded())
+                return;
+            string root = Path.Combine(Path.GetTempPath(), "welrolor-scatter-library-" + Guid.NewGuid().ToString("N"));
+            string first = Path.Combine(root, "first");
+            Directory.CreateDirectory(Path.Combine(root, "config", "Welrolor"));
+            File.WriteAllText(Path.Combine(root, "config", "Welrolor", "scatter_settings.json"),
+                new JObject { ["LibraryRoot"] = first }.ToString());
+            // A library whose write stopped part way.
+            Directory.CreateDirectory(first);
+            string libFile = Path.Combine(first, "library.json");
+            const string cut = "{ \"Groups\": [ { \"Name\": \"My Library\", \"IsFavorites\": false, \"BlocksSets\": [ { \"Name\": \"Trees";
+            File.WriteAllText(libFile, cut);
+            string before = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+            try
+            {
+                StairHost.Run("Welrolor_ScatterLibrary @click \"Add Group\" @click Cancel");
+
+                // The popup saved its library, and the file it could not read is still there.
+                Assert.Contains("Group 01", File.ReadAllText(libFile));
+                Assert.Equal(cut, File.ReadAllText(libFile + ".bak"));
             }
             finally
             {

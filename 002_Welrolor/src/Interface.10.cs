@@ -182,7 +182,7 @@ namespace Welrolor
                 .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                 .Build(), true);
 
-            c.Add(new ToggleSwitch(Sculpting.ShouldBoundaryKeepAnchored, 22, PropertiesPanelChrome, 150));
+            c.Add(new ToggleSwitch(Sculpting.ShouldBoundaryKeepAnchored, 22, Settings.Instance.General.SwitchSize.Height, 150));
             c.EndHorizontal();
 
             c.EndBeginVertical(

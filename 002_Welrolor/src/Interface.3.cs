@@ -16,8 +16,8 @@ namespace Welrolor
         /// </summary>
         private static void UpdateHintLayout()
         {
-            // The hint labels' style: the HUD content font, under the name these labels use.
-            const UI.LabelFont PropertiesPanelChrome = UI.LabelFont.ContentOnHUD;
+            // The hint labels' style: the HUD content font.
+            const UI.LabelFont HintFont = UI.LabelFont.ContentOnHUD;
             DynamicLayout layout = new DynamicLayout();
             layout.Spacing = new Eto.Drawing.Size(5, 5);
             // Padding is given as left, top, right, bottom, so the right edge gets 6 and the other
@@ -34,27 +34,27 @@ namespace Welrolor
             // altArrow goes in the first row of every mode (the Left Clk row), not only beside
             // Alt. altArrow2 goes in the Alt row, so the two are never in the same layout twice.
             var altArrow = new UI.LabelBuilder("=>")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .Build();
             var altArrow2 = new UI.LabelBuilder("=>")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .Build();
             var ctrl = InterfaceHelpers.CreateModifyingKeyButtonForDisplay("Ctrl");
             var ctrlArrow = new UI.LabelBuilder("=>")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .Build();
             var shift = InterfaceHelpers.CreateModifyingKeyButtonForDisplay("Shift");
             var shiftArrow = new UI.LabelBuilder("=>")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .Build();
             // shiftArrow2 is used only in the Glue mode's Right Clk row, because shiftArrow is
             // already in that mode's Shift row.
             var shiftArrow2 = new UI.LabelBuilder("=>")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .Build();
 
@@ -81,7 +81,7 @@ namespace Welrolor
                             // names line up right next to their arrows.
                             modifyingKeyLayout.Add(null, xscale: true);
                             var xlblKeyToolName = new UI.LabelBuilder("Left Clk ")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                 .SetWidth(width)
@@ -91,7 +91,7 @@ namespace Welrolor
                             modifyingKeyLayout.Width = _labelWidth;
                             modifyingKeyLayout.Add(xlblKeyToolName, xscale: true);
                             var toolDescription = new UI.LabelBuilder("Grab a Point")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                 .SetWidth(width)
@@ -110,7 +110,7 @@ namespace Welrolor
                                 modifyingKeyLayout.Add(alt);
                                 modifyingKeyLayout.Width = _labelWidth;
                                 var xlblKeyToolName = new UI.LabelBuilder("Widget")
-                                    .AddStyle(PropertiesPanelChrome)
+                                    .AddStyle(HintFont)
                                     .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                     .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                     .SetWidth(width)
@@ -129,7 +129,7 @@ namespace Welrolor
                                     modifyingKeyLayout.Add(ctrl);
                                     modifyingKeyLayout.Width = _labelWidth;
                                     var toolDescription = new UI.LabelBuilder("Whole Curve")
-                                        .AddStyle(PropertiesPanelChrome)
+                                        .AddStyle(HintFont)
                                         .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                         .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                         .SetWidth(width)
@@ -148,7 +148,7 @@ namespace Welrolor
                                         modifyingKeyLayout.Add(shift);
                                         modifyingKeyLayout.Width = _labelWidth;
                                         var xlblKeyToolName = new UI.LabelBuilder("Elevator")
-                                            .AddStyle(PropertiesPanelChrome)
+                                            .AddStyle(HintFont)
                                             .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                             .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                             .SetWidth(width)
@@ -175,7 +175,7 @@ namespace Welrolor
                             modifyingKeyLayout.BeginHorizontal();
                             modifyingKeyLayout.Add(null, xscale: true);
                             var xlblKeyToolName = new UI.LabelBuilder("Left Clk ")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                 .SetWidth(width)
@@ -183,7 +183,7 @@ namespace Welrolor
                             modifyingKeyLayout.Width = _labelWidth;
                             modifyingKeyLayout.Add(xlblKeyToolName, xscale: true);
                             var click = new UI.LabelBuilder("Offset")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                 .SetWidth(width)
@@ -202,7 +202,7 @@ namespace Welrolor
                                 modifyingKeyLayout.Add(alt);
                                 modifyingKeyLayout.Width = _labelWidth;
                                 var widget = new UI.LabelBuilder("Widget")
-                                    .AddStyle(PropertiesPanelChrome)
+                                    .AddStyle(HintFont)
                                     .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                     .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                     .SetWidth(width)
@@ -221,7 +221,7 @@ namespace Welrolor
                                     modifyingKeyLayout.Add(ctrl);
                                     modifyingKeyLayout.Width = _labelWidth;
                                     var toolDescription = new UI.LabelBuilder("Variable Offset")
-                                        .AddStyle(PropertiesPanelChrome)
+                                        .AddStyle(HintFont)
                                         .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                         .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                         .SetWidth(width)
@@ -247,7 +247,7 @@ namespace Welrolor
                                         modifyingKeyLayout.Add(new Panel() { Width = 10 }); // For Display
                                         modifyingKeyLayout.Add(ctrlDisplay); // For Display
                                         var xlblKeyToolName = new UI.LabelBuilder("+ Right Clk ")
-                                            .AddStyle(PropertiesPanelChrome)
+                                            .AddStyle(HintFont)
                                             .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                             .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                             .SetWidth(width)
@@ -255,7 +255,7 @@ namespace Welrolor
                                         modifyingKeyLayout.Add(xlblKeyToolName, xscale: true);
                                         modifyingKeyLayout.Width = _labelWidth;
                                         var toolDescription = new UI.LabelBuilder("Delete Offset Node")
-                                            .AddStyle(PropertiesPanelChrome)
+                                            .AddStyle(HintFont)
                                             .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                             .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                             .SetWidth(width)
@@ -314,7 +314,7 @@ namespace Welrolor
                                 modifyingKeyLayout.BeginHorizontal();
                                 modifyingKeyLayout.Add(null, xscale: true);
                                 var xlblKeyToolName = new UI.LabelBuilder("Left Clk ")
-                                    .AddStyle(PropertiesPanelChrome)
+                                    .AddStyle(HintFont)
                                     .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                     .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                     .SetWidth(width)
@@ -322,7 +322,7 @@ namespace Welrolor
                                 modifyingKeyLayout.Width = _labelWidth;
                                 modifyingKeyLayout.Add(xlblKeyToolName, xscale: true);
                                 var click = new UI.LabelBuilder("Add Slope Segment")
-                                    .AddStyle(PropertiesPanelChrome)
+                                    .AddStyle(HintFont)
                                     .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                     .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                     .SetWidth(width)
@@ -345,7 +345,7 @@ namespace Welrolor
                                 modifyingKeyLayout.Add(alt);
                                 modifyingKeyLayout.Width = _labelWidth;
                                 var widget = new UI.LabelBuilder("Widget")
-                                    .AddStyle(PropertiesPanelChrome)
+                                    .AddStyle(HintFont)
                                     .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                     .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                     .SetWidth(width)
@@ -368,7 +368,7 @@ namespace Welrolor
                                     modifyingKeyLayout.Add(shift);
                                     modifyingKeyLayout.Width = _labelWidth;
                                     var toolDescription = new UI.LabelBuilder("Move Slope Segment Up")
-                                        .AddStyle(PropertiesPanelChrome)
+                                        .AddStyle(HintFont)
                                         .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                         .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                         .SetWidth(width)
@@ -393,7 +393,7 @@ namespace Welrolor
                             modifyingKeyLayout.BeginHorizontal();
                             modifyingKeyLayout.Add(null, xscale: true);
                             var xlblKeyToolName = new UI.LabelBuilder("Left Clk ")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                 .SetWidth(width)
@@ -401,7 +401,7 @@ namespace Welrolor
                             modifyingKeyLayout.Width = _labelWidth;
                             modifyingKeyLayout.Add(xlblKeyToolName, xscale: true);
                             var click = new UI.LabelBuilder("Add Point")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                 .SetWidth(width)
@@ -420,7 +420,7 @@ namespace Welrolor
                                 modifyingKeyLayout.Add(alt);
                                 modifyingKeyLayout.Width = _labelWidth;
                                 var widget = new UI.LabelBuilder("Widget")
-                                    .AddStyle(PropertiesPanelChrome)
+                                    .AddStyle(HintFont)
                                     .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                     .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                     .SetWidth(width)
@@ -439,7 +439,7 @@ namespace Welrolor
                                     modifyingKeyLayout.Add(ctrl);
                                     modifyingKeyLayout.Width = _labelWidth;
                                     var toolDescription = new UI.LabelBuilder("Remove Point")
-                                        .AddStyle(PropertiesPanelChrome)
+                                        .AddStyle(HintFont)
                                         .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                         .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                         .SetWidth(width)
@@ -458,7 +458,7 @@ namespace Welrolor
                                         modifyingKeyLayout.Add(shift);
                                         modifyingKeyLayout.Width = _labelWidth;
                                         var toolDescription = new UI.LabelBuilder("Add Kink")
-                                            .AddStyle(PropertiesPanelChrome)
+                                            .AddStyle(HintFont)
                                             .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                             .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                             .SetWidth(width)
@@ -486,7 +486,7 @@ namespace Welrolor
                             modifyingKeyLayout.BeginHorizontal();
                             modifyingKeyLayout.Add(null, xscale: true);
                             var xlblKeyToolName = new UI.LabelBuilder("Left Clk ")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                 .SetWidth(width)
@@ -494,7 +494,7 @@ namespace Welrolor
                             modifyingKeyLayout.Width = _labelWidth;
                             modifyingKeyLayout.Add(xlblKeyToolName, xscale: true);
                             var click = new UI.LabelBuilder("Adjust Cutting Edge")
-                                .AddStyle(PropertiesPanelChrome)
+                                .AddStyle(HintFont)
                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                 .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                 .SetWidth(width)
@@ -513,7 +513,7 @@ namespace Welrolor
                                 modifyingKeyLayout.Add(alt);
                                 modifyingKeyLayout.Width = _labelWidth;
                                 var widget = new UI.LabelBuilder("Widget")
-                                    .AddStyle(PropertiesPanelChrome)
+                                    .AddStyle(HintFont)
                                     .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                     .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                     .SetWidth(width)
@@ -532,7 +532,7 @@ namespace Welrolor
                                     modifyingKeyLayout.Add(ctrl);
                                     modifyingKeyLayout.Width = _labelWidth;
                                     var toolDescription = new UI.LabelBuilder("Offset Entire Edge")
-                                        .AddStyle(PropertiesPanelChrome)
+                                        .AddStyle(HintFont)
                                         .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                         .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                         .SetWidth(width)
@@ -551,7 +551,7 @@ namespace Welrolor
                                         modifyingKeyLayout.Add(shift);
                                         modifyingKeyLayout.Width = _labelWidth;
                                         var toolDescription = new UI.LabelBuilder("Elevator Mode")
-                                            .AddStyle(PropertiesPanelChrome)
+                                            .AddStyle(HintFont)
                                             .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                             .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                             .SetWidth(width)
@@ -574,7 +574,7 @@ namespace Welrolor
                                             // the _labelWidth cell.
                                             var modifyingKeyLayout = new DynamicLayout() { Spacing = new Eto.Drawing.Size(5, 2) };
                                             var xlblKeyToolName = new UI.LabelBuilder("Right Clk ")
-                                                .AddStyle(PropertiesPanelChrome)
+                                                .AddStyle(HintFont)
                                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                                 .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                                 .SetWidth(width)
@@ -582,7 +582,7 @@ namespace Welrolor
                                             modifyingKeyLayout.Add(xlblKeyToolName, xscale: true);
                                             modifyingKeyLayout.Width = _labelWidth;
                                             var toolDescription = new UI.LabelBuilder("Delete Slope Node")
-                                                .AddStyle(PropertiesPanelChrome)
+                                                .AddStyle(HintFont)
                                                 .SetTextColor(UI.Settings.Instance.Colors.TextOnHUDColor)
                                                 .SetTextAlignment(Eto.Forms.TextAlignment.Right)
                                                 .SetWidth(width)

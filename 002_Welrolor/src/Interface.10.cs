@@ -121,10 +121,8 @@ namespace Welrolor
             c.Padding = new Eto.Drawing.Padding(2, 6);
             c.Width = _panelWidth;
 
-            // The left inset reuses SettleMaxTicks, a value declared outside this file, so
-            // changing that constant also shifts the whole sculpting column sideways.
             c.BeginVertical(
-                new Eto.Drawing.Padding(SettleMaxTicks, 7, 0, 0),
+                new Eto.Drawing.Padding(14, 7, 0, 0),
                 new Eto.Drawing.Size(16, 2));
 
             // Sculpt mode header

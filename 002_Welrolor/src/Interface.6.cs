@@ -267,7 +267,7 @@ namespace Welrolor
                 var borderColor = new Eto.Drawing.Color(Settings.Instance.Colors.StrokeColor, alpha: 0.35f);
 
                 // --- PROPERTIES HEADER
-                content.BeginVertical(new Padding(SettleMaxTicks, 7, 0, 0), new Eto.Drawing.Size(16, 2));
+                content.BeginVertical(new Padding(14, 7, 0, 0), new Eto.Drawing.Size(16, 2));
                 content.BeginHorizontal();
                 content.Add(new ImageView()
                 { Image = Runtime.Presets.LocalIcons.Path, Size = UI.Settings.Instance.General.SmallIconButtonSize },

@@ -120,7 +120,7 @@ public partial class Interface
                 Width = _panelWidth
             };
 
-            dynamicLayout.BeginVertical(new Padding(SettleMaxTicks, 7, 0, 0), new Size(16, 2));
+            dynamicLayout.BeginVertical(new Padding(14, 7, 0, 0), new Size(16, 2));
             dynamicLayout.BeginHorizontal();
             dynamicLayout.Add(
                 new ImageView { Image = Runtime.Presets.LocalIcons.Path, Size = UI.Settings.Instance.General.SmallIconButtonSize },

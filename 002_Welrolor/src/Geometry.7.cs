@@ -626,8 +626,8 @@ namespace Welrolor
                 double maxDim = Math.Max(dims.X, dims.Y);
 
                 int fidelity = Math.Max(1, (int)Runtime.ShapeData.Fidelity.CurrentValue);
-                double spacingMeters = ShapeUIHelpers.ConvertMeterToDocumentUnit(Runtime.Presets._patchBaseCellSize) / fidelity;
-                int resolution = (int)Math.Ceiling(maxDim / spacingMeters);
+                double cellSize = ShapeUIHelpers.ConvertMeterToDocumentUnit(Runtime.Presets._patchBaseCellSize) / fidelity;
+                int resolution = (int)Math.Ceiling(maxDim / cellSize);
 
                 // The cap grows with fidelity between 24 and 150. Fidelity 5 gives 60.
                 int maxRes = Math.Max(24, Math.Min(150, 12 * fidelity));

@@ -511,10 +511,10 @@ namespace Welrolor
         private void AssignThickness(double halfThicknessDoc)
         {
             // A non-positive thickness falls back to the default of 0.10 m in document units.
-            double halfMm = halfThicknessDoc > 0 ? halfThicknessDoc : DefaultHalfThicknessDoc();
-            base.Offset = new(halfMm);
+            double halfThickness = halfThicknessDoc > 0 ? halfThicknessDoc : DefaultHalfThicknessDoc();
+            base.Offset = new(halfThickness);
             // The slider range grows with the value so it can hold it.
-            base.Offset.Offset.MaxValue = Math.Max(MaxHalfThicknessDoc(), halfMm);
+            base.Offset.Offset.MaxValue = Math.Max(MaxHalfThicknessDoc(), halfThickness);
             base.Offset.Offset.MinValue = 0.0;
             base.Offset.PropertyChanged -= Offset_PropertyChanged;
             base.Offset.PropertyChanged += Offset_PropertyChanged;

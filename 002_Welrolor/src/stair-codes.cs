@@ -448,18 +448,18 @@ namespace Welrolor
       }
 
       // The landing figure uses the run as the going and the flight width.
-      double landlightRequired = RequiredLanding(code, going, width);
+      double requiredLanding = RequiredLanding(code, going, width);
 
       // A landing is checked only when one exists. Without one, a failure is reported only if the
       // stair has more risers than a single flight allows; otherwise no landing item appears.
-      if (landlightRequired > 0.0 && schedule.LandingCount > 0)
+      if (requiredLanding > 0.0 && schedule.LandingCount > 0)
       {
         double have = ToMetres(schedule.MinLandingLength);
-        bool ok = have >= landlightRequired - 1e-6;
+        bool ok = have >= requiredLanding - 1e-6;
         items.Add(new StairCheckItem("Landing", ok ? StairCheckResult.Pass : StairCheckResult.Fail,
-          Mm(have) + ", min " + Mm(landlightRequired)));
+          Mm(have) + ", min " + Mm(requiredLanding)));
       }
-      else if (landlightRequired > 0.0 && maxFlight > 0 && schedule.RiserCount > maxFlight)
+      else if (requiredLanding > 0.0 && maxFlight > 0 && schedule.RiserCount > maxFlight)
       {
         items.Add(new StairCheckItem("Landing", StairCheckResult.Fail,
           "none, but the stair needs one"));

@@ -775,8 +775,8 @@ namespace Welrolor
 
             double modelTol = RhinoDoc.ActiveDoc.ModelAbsoluteTolerance;
 
-            List<PolylineCurve> influenceMesillings = new();
-            List<PolylineCurve> realMesillings = new();
+            List<PolylineCurve> flatCutLines = new();
+            List<PolylineCurve> cutLines = new();
             bool[] spliced = new bool[cuttingBoundaryPoints.Count];
             bool anyEdit = false;
 
@@ -826,8 +826,8 @@ namespace Welrolor
 
                 // The offset is recorded even when no path is hit, so boundary points lying on it
                 // are still marked wall-snapped.
-                influenceMesillings.Add(cutFlat);
-                realMesillings.Add(cutReal);
+                flatCutLines.Add(cutFlat);
+                cutLines.Add(cutReal);
 
                 if (hits.Count == 0)
                     continue;
@@ -892,10 +892,10 @@ namespace Welrolor
                 foreach (BoundaryPoint bp in poly)
                 {
                     Point3d pt = new(bp.Point.X, bp.Point.Y, 0.0);
-                    for (int m = 0; m < influenceMesillings.Count; m++)
+                    for (int m = 0; m < flatCutLines.Count; m++)
                     {
-                        _ = influenceMesillings[m].ClosestPoint(pt, out double t);
-                        if (pt.DistanceTo(influenceMesillings[m].PointAt(t)) <= mergeDocUnits)
+                        _ = flatCutLines[m].ClosestPoint(pt, out double t);
+                        if (pt.DistanceTo(flatCutLines[m].PointAt(t)) <= mergeDocUnits)
                         {
                             bp.WallSnapped = true;
                             break;

@@ -215,9 +215,9 @@ namespace Welrolor
                     if (intersections.Count == 0)
                         continue;
                     var count = 0;
-                    var animalCopy = new Point3d(GrevilleMatrixOriginal[i][j]);
+                    var flatPoint = new Point3d(GrevilleMatrixOriginal[i][j]);
                     var transform = Transform.PlanarProjection(Plane.WorldXY);
-                    animalCopy.Transform(transform);
+                    flatPoint.Transform(transform);
 
 
                     // A vertical line can hit the curve twice where the path doubles back over
@@ -228,7 +228,7 @@ namespace Welrolor
                     {
                         for(int k = skipped.Count-1;k>=0;--k)
                         {
-                            if(skipped[k].DistanceToSquared(animalCopy) < 0.00001)
+                            if(skipped[k].DistanceToSquared(flatPoint) < 0.00001)
                             {
                                 count = 1;
                                 skipped.RemoveAt(k);
@@ -258,7 +258,7 @@ namespace Welrolor
                         if (intersections.Count == 2)
                         {
                             
-                            skipped.Add(animalCopy);
+                            skipped.Add(flatPoint);
                         }
                     }
                     
@@ -515,18 +515,18 @@ namespace Welrolor
                     // Distinct point counts of the display and original matrices show whether the
                     // skipped address collapsed onto a neighbour (equal), merged (display has
                     // more), or split.
-                    var animalCopy = GrevilleMatrixOriginalDisplay.
+                    var displayPointCount = GrevilleMatrixOriginalDisplay.
                                     SelectMany(x => x).Distinct().Count();
-                    var huanCopy = GrevilleMatrixOriginal.
+                    var originalPointCount = GrevilleMatrixOriginal.
                                     SelectMany(x => x).Distinct().Count();
 
-                    if (animalCopy == huanCopy)
+                    if (displayPointCount == originalPointCount)
                     {
                         collapsed = true;
                     }
                     else
                     {
-                        merged = animalCopy > huanCopy;
+                        merged = displayPointCount > originalPointCount;
                         Sketching.FindMatrixNextAddress(GrevilleMatrixOriginalDisplay, currentAddress,out currentDisplayAddress);
                         if (!merged)
                         {

@@ -855,7 +855,7 @@ namespace Welrolor
         private void SplitSlopeSegmentWithinCPSegment()
         {
             // Flattens to world XY so the measured lengths are plan runs.
-            Transform flatMigic = Transform.PlanarProjection(Plane.WorldXY);
+            Transform toWorldXY = Transform.PlanarProjection(Plane.WorldXY);
             if (_featureBase.CurveMatrices.HoveredAddress == null)
             {
                 return;
@@ -967,7 +967,7 @@ namespace Welrolor
                 var beforeInterval = new Interval(paramin[0], segModeAtOnePoint ? parin[0] : splitTarget.T0);
                 var beforeEndPoint = _featureBase.CurveMatrices.GrevilleMatrixOriginalDisplay[prevAddres[0]][prevAddres[1]];
                 var curveBeforeSegToConnect = Sketching.SubCurve(_featureBase.CurveMatrices.MasterCurve, beforeInterval);
-                curveBeforeSegToConnect.Transform(flatMigic);
+                curveBeforeSegToConnect.Transform(toWorldXY);
                 var beforeNetDistance = curveBeforeSegToConnect.GetLength();
                 var beforeDeltaAltitude = firstTarget.Z - beforeEndPoint.Z;
 
@@ -984,7 +984,7 @@ namespace Welrolor
                 var afterInterval = new Interval(segModeAtOnePoint ? parin[0] : splitTarget.T1, paramin[0]);
                 var afterEndPoint = _featureBase.CurveMatrices.GrevilleMatrixOriginalDisplay[nextAddres[0]][nextAddres[1]];
                 var curveAfterSegToConnect = Sketching.SubCurve(_featureBase.CurveMatrices.MasterCurve, afterInterval);
-                curveAfterSegToConnect.Transform(flatMigic);
+                curveAfterSegToConnect.Transform(toWorldXY);
                 var afterNetDistance = curveAfterSegToConnect.GetLength();
                 var afterDeltaAltitude = afterEndPoint.Z - nextTarget.Z;
 

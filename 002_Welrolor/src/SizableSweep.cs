@@ -1299,11 +1299,11 @@ namespace Welrolor
 
             // Roadlike framing is used only when a non-tiny up vector is passed; every call shown
             // passes none, so those sweeps use Freeform framing.
-            bool rojd = roadlikeUp.IsValid && !roadlikeUp.IsTiny();
+            bool roadlike = roadlikeUp.IsValid && !roadlikeUp.IsTiny();
             var breps = Brep.CreateFromSweepSegmented(railCrv, sections,
                 Point3d.Unset, Point3d.Unset,
-                rojd ? SweepFrame.Roadlike : SweepFrame.Freeform,
-                rojd ? roadlikeUp : Vector3d.Unset,
+                roadlike ? SweepFrame.Roadlike : SweepFrame.Freeform,
+                roadlike ? roadlikeUp : Vector3d.Unset,
                 true, // closed
                 SweepBlend.Local,
                 SweepMiter.Untrimmed,

@@ -283,13 +283,13 @@ namespace Welrolor
                 }
             }
             Transform rot = Transform.Rotation(PI / 2.0, Point3d.Origin);
-            Transform fartScale = Transform.Scale(Point3d.Origin, scale * 1.35);
+            Transform barScale = Transform.Scale(Point3d.Origin, scale * 1.35);
             Line[] bars = new Line[Bars.Length];
             for (int i = 0; i < Bars.Length; i++)
             {
                 Line l = Bars[i];
                 l.Transform(rot);
-                l.Transform(fartScale);
+                l.Transform(barScale);
                 l.Transform(oTo);
                 bars[i] = l;
             }

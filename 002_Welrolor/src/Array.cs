@@ -334,9 +334,9 @@ namespace Welrolor
             foreach (Brep brep in ArrayBreps)
             {
                 // Brep proxy
-                var breppy = brep.Duplicate();
-                breppy.MakeDeformable();
-                breppy.Transform(trans);
+                var proxy = brep.Duplicate();
+                proxy.MakeDeformable();
+                proxy.Transform(trans);
 
                 // Reparameterizing to 0..1 means the division parameters and tangents below refer
                 // to the same domain on every pass.
@@ -369,7 +369,7 @@ namespace Welrolor
 
                 foreach (var plane2 in tilePlanes)
                 {
-                    var newBrep = breppy.Duplicate() as Brep;
+                    var newBrep = proxy.Duplicate() as Brep;
                     // Maps the scaled piece from its base plane onto each tile plane, so the base
                     // point lands on the division point.
                     Transform xformBrepTile = Transform.PlaneToPlane(plane, plane2);

@@ -81,8 +81,8 @@ namespace Welrolor
 
                 // The brep is kept even when null; the validity filter further down drops it
                 // before baking.
-                Brep breppie = Geometry.CreatePatchSurfaceFromBoundary(featB.Boundary);
-                breps.Add(breppie);
+                Brep patch = Geometry.CreatePatchSurfaceFromBoundary(featB.Boundary);
+                breps.Add(patch);
 
                 if (Runtime.Presets.BakeWithCurves.Active)
                 {

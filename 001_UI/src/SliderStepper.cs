@@ -872,10 +872,10 @@ namespace UI
 
             int strokeWeight = 1;
             // The border is inset by the stroke width so the outline stays inside the fill area.
-            Rectangle smolRect = new Rectangle(new Point(strokeWeight, position), new Size(Width - strokeWeight * 2 - 1, SliderHeight - strokeWeight * 2));
+            Rectangle borderRect = new Rectangle(new Point(strokeWeight, position), new Size(Width - strokeWeight * 2 - 1, SliderHeight - strokeWeight * 2));
 
             _background = GraphicsPath.GetRoundRect(rectangle, _borderRadius);
-            _border = GraphicsPath.GetRoundRect(smolRect, Settings.Instance.General.SliderCornerRadius);
+            _border = GraphicsPath.GetRoundRect(borderRect, Settings.Instance.General.SliderCornerRadius);
         }
     }
 }

@@ -176,7 +176,7 @@ public class CreateShapeCurve:GetPoint
         {
             var newPoint                            = new Point3d(p_xy);
             var factor                              = 0.0;
-            var travingCounter                      = 0;
+            var passes                              = 0;
             // In plan view the ray is vertical and gives no usable height, so the height is set
             // directly from horizontal distance times tan(angle) and refined by re-measuring the
             // spline span, with a tighter 0.0001 rad tolerance and up to 5000 passes.
@@ -191,8 +191,8 @@ public class CreateShapeCurve:GetPoint
                 factor                              = CalculateLastSegmentAngle(lastpoint, newPoint) - angle_in_radian;
                 while (Math.Abs(factor) > 0.0001)
                 {
-                    travingCounter++;
-                    if (travingCounter > 5000)
+                    passes++;
+                    if (passes > 5000)
                     {
                         break;
                     }
@@ -220,8 +220,8 @@ public class CreateShapeCurve:GetPoint
             // giving up after 50 steps to keep mouse moves responsive.
             while (Math.Abs(factor) > 0.01)
             {
-                travingCounter++;
-                if (travingCounter > 50)
+                passes++;
+                if (passes > 50)
                 {
                     break;
                 }

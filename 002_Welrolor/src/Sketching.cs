@@ -772,14 +772,14 @@ namespace Welrolor
 		private static bool AppendTsOfSlopeSegments(CurveMatrices cm, int[] address, ref List<double> t0s_at_SlopeSegment, ref List<double> rise_at_SlopeSegments)
 		{
 			var slope_segments = cm.SlopeSegmentsModified ?? cm.SlopeSegments;
-			var weirdpt = cm.GrevilleMatrixOriginal[address[0]][address[1]];
-			cm.MasterCurve.ClosestPoint(weirdpt, out var ta, .0001);
+			var grevillePoint = cm.GrevilleMatrixOriginal[address[0]][address[1]];
+			cm.MasterCurve.ClosestPoint(grevillePoint, out var ta, .0001);
 
 			if (!FindMatrixNextAddress(cm.GrevilleMatrixOriginal, address, out var next_address))
 				return false;
 			cm.MasterCurve.ClosestPoint(cm.GrevilleMatrixOriginal[next_address[0]][next_address[1]], out var tb, .0001);
-			var tts = new Interval(ta, tb);
-			var mcrv = SubCurve(cm.MasterCurve, tts);
+			var span = new Interval(ta, tb);
+			var mcrv = SubCurve(cm.MasterCurve, span);
 			mcrv.Domain = new Interval(0, 1);
 			var mcrvl = mcrv.GetLength();
 			// Starts after the segments already collected so each is recorded once; stops at the
@@ -793,8 +793,8 @@ namespace Welrolor
 				if (mcrv.ClosestPoint(mpt[0], out var tp, .01))
 				{
 					var newT = mcrv.GetLength(new Interval(0, tp)) / mcrvl;
-					var someWeirdT = Math.Round(newT, 8);
-					t0s_at_SlopeSegment.Add(someWeirdT);
+					var roundedT = Math.Round(newT, 8);
+					t0s_at_SlopeSegment.Add(roundedT);
 					rise_at_SlopeSegments.Add(slope_segments[i].Segment.PointAtEnd.Z - slope_segments[i].Segment.PointAtStart.Z);
 				}
 				else

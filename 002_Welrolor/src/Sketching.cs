@@ -807,20 +807,20 @@ namespace Welrolor
 		/// Gathers parameters of slope segment starts and of display interval starts, removing from
 		/// the second any that match the first at 4 decimals.
 		/// </summary>
-		public static void FindParamsForCPAndEP(FeatureBase stag, out List<double> g_params_cps, out List<double> g_params_eps)
+		public static void FindParamsForCPAndEP(FeatureBase feature, out List<double> g_params_cps, out List<double> g_params_eps)
 		{
 			g_params_cps = new List<double>();
 			g_params_eps = new List<double>();
 
-			var crv = stag.ModifiedCurve ?? stag.CustomCurve.CurveGeometry;
-			var segments = stag.CurveMatrices.SlopeSegmentsModified ?? stag.CurveMatrices.SlopeSegments;
+			var crv = feature.ModifiedCurve ?? feature.CustomCurve.CurveGeometry;
+			var segments = feature.CurveMatrices.SlopeSegmentsModified ?? feature.CurveMatrices.SlopeSegments;
 
 
 			var segment_crvs = segments.Select(i => i.Segment).ToArray();
 			if (segment_crvs.Contains(null)) return;
 			var cps = segments.Select(i => i.Segment.PointAtStart).ToArray();
 
-			g_params_cps = stag.CurveMatrices.DisplaySegmentIntervals.Select(x => x.T0).ToHashSet().ToList();
+			g_params_cps = feature.CurveMatrices.DisplaySegmentIntervals.Select(x => x.T0).ToHashSet().ToList();
 			g_params_eps = cps.Select(i => {
 				crv.ClosestPoint(i, out double t, 0.01);
 				// On a closed curve the end parameter 1 is folded to 0, the same point.
@@ -935,9 +935,9 @@ namespace Welrolor
 			return newIntervalOnDisplayCurve;
 		}
 
-		public static Curve CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase stag, Interval[] intervals, double[] slopes)
+		public static Curve CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase feature, Interval[] intervals, double[] slopes)
 		{
-			if (!CreateCurveBasedOnSlopeSegments(displayCrv, stag, intervals, slopes, new Interval(0, 1), out var segments, out var _))
+			if (!CreateCurveBasedOnSlopeSegments(displayCrv, feature, intervals, slopes, new Interval(0, 1), out var segments, out var _))
 				return null;
 			return Curve.JoinCurves(segments)[0];
 		}
@@ -947,7 +947,7 @@ namespace Welrolor
 		/// accumulated height shift zDelta through each piece and finally lifting the following
 		/// piece by it so the curve stays joined.
 		/// </summary>
-		public static bool CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase stag, Interval[] intervals, double[] slopes, Interval affected_interval, out Curve[] out_segments, out double zDelta)
+		public static bool CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase feature, Interval[] intervals, double[] slopes, Interval affected_interval, out Curve[] out_segments, out double zDelta)
 		{
 			out_segments = new Curve[0];
 			zDelta = 0;
@@ -966,7 +966,7 @@ namespace Welrolor
 				return false;
 
 			displayCrv.Domain = new Interval(0, 1);
-			Interval newIntervalOnDisplayCurve = FindIntervalOnDisplayCurve(displayCrv, stag.CurveMatrices.MasterCurve, affected_interval);
+			Interval newIntervalOnDisplayCurve = FindIntervalOnDisplayCurve(displayCrv, feature.CurveMatrices.MasterCurve, affected_interval);
 
 
 			Curve displayCrvSeg_previous;
@@ -980,7 +980,7 @@ namespace Welrolor
 			{
 				if (paramsOnMasterCurve2[i] == 1 || paramsOnMasterCurve2[i] == 0)
 					continue;
-				var planeCurvePT = stag.CurveMatrices.MasterCurve.PointAt(paramsOnMasterCurve2[i]);
+				var planeCurvePT = feature.CurveMatrices.MasterCurve.PointAt(paramsOnMasterCurve2[i]);
 				var line = new Line(planeCurvePT, new Vector3d(0, 0, 1));
 				var events = Intersection.CurveLine(displayCrvSeg, line, .01, .01);
 				if (events.Count > 0)
@@ -1001,11 +1001,11 @@ namespace Welrolor
 				return false;
 
 			var newPlaneCurvePts = new List<Point3d>();
-			for (int i = 0; i < stag.CurveMatrices.GrevilleParameters.Count; i++)
+			for (int i = 0; i < feature.CurveMatrices.GrevilleParameters.Count; i++)
 			{
-				if (affected_interval.IncludesParameter(stag.CurveMatrices.GrevilleParameters[i]))
+				if (affected_interval.IncludesParameter(feature.CurveMatrices.GrevilleParameters[i]))
 				{
-					newPlaneCurvePts.Add(stag.CurveMatrices.MasterCurve.PointAt(stag.CurveMatrices.GrevilleParameters[i]));
+					newPlaneCurvePts.Add(feature.CurveMatrices.MasterCurve.PointAt(feature.CurveMatrices.GrevilleParameters[i]));
 				}
 			}
 			for (int i = 0; i < out_segments.Length; i++)

@@ -58,9 +58,9 @@ namespace Welrolor
             return intervalOnDisplayCurve;
         }
 
-        public static Curve CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase stag, Interval[] intervals, double[] slopes)
+        public static Curve CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase feature, Interval[] intervals, double[] slopes)
         {
-            CreateCurveBasedOnSlopeSegments(displayCrv, stag, intervals, slopes, new Interval(0, 1), out Curve[] outSegments, out double zDelta);
+            CreateCurveBasedOnSlopeSegments(displayCrv, feature, intervals, slopes, new Interval(0, 1), out Curve[] outSegments, out double zDelta);
             Curve[] joined = Curve.JoinCurves(outSegments);
             return joined.Length > 0 ? joined[0] : displayCrv;
         }
@@ -72,7 +72,7 @@ namespace Welrolor
         /// when no range lies fully inside affected_interval, when a split point cannot be found,
         /// or when the split count does not match the slope count.
         /// </summary>
-        public static bool CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase stag, Interval[] intervals, double[] slopes, 
+        public static bool CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase feature, Interval[] intervals, double[] slopes, 
             Interval affected_interval, out Curve[] out_segments, out double zDelta)
         {
             out_segments = new Curve[] { };
@@ -94,7 +94,7 @@ namespace Welrolor
                 return false;
             }
             displayCrv.Domain = new Interval(0, 1);
-            Interval curveInterval = FindIntervalOnDisplayCurve(displayCrv, stag.CurveMatrices.MasterCurve, affected_interval);
+            Interval curveInterval = FindIntervalOnDisplayCurve(displayCrv, feature.CurveMatrices.MasterCurve, affected_interval);
             Curve subCurve = Sketching.SubCurve(displayCrv, curveInterval, out Curve dp1, out Curve dp2);
             // The ranges are assumed to be ordered and contiguous, so their start parameters plus
             // the last end give every split point on the master curve. The HashSet removes
@@ -110,7 +110,7 @@ namespace Welrolor
                 // split.
                 if (masterCurveParams[i] != 1 && masterCurveParams[i] != 0)
                 {
-                    Point3d pointOnMasterCrv = stag.CurveMatrices.MasterCurve.PointAt(masterCurveParams[i]);
+                    Point3d pointOnMasterCrv = feature.CurveMatrices.MasterCurve.PointAt(masterCurveParams[i]);
                     Line line = new Line(pointOnMasterCrv, new Vector3d(0, 0, 1));
                     CurveIntersections intercections = Intersection.CurveLine(subCurve, line, 0.01, 0.01);
                     if (intercections.Count > 0)
@@ -144,11 +144,11 @@ namespace Welrolor
             }
 
             List<Point3d> domain_points = new List<Point3d>();
-            for (int i = 0; i < stag.CurveMatrices.GrevilleParameters.Count; i++)
+            for (int i = 0; i < feature.CurveMatrices.GrevilleParameters.Count; i++)
             {
-                if (affected_interval.IncludesParameter(stag.CurveMatrices.GrevilleParameters[i]))
+                if (affected_interval.IncludesParameter(feature.CurveMatrices.GrevilleParameters[i]))
                 {
-                    domain_points.Add(stag.CurveMatrices.MasterCurve.PointAt(stag.CurveMatrices.GrevilleParameters[i]));
+                    domain_points.Add(feature.CurveMatrices.MasterCurve.PointAt(feature.CurveMatrices.GrevilleParameters[i]));
                 }
             }
             for (int i = 0; i < out_segments.Length; i++)

@@ -430,7 +430,6 @@ namespace Welrolor
         /// </summary>
         private EventHandler<CustomUndoEventArgs> CacheBindingData()
         {
-            CustomCurve bol = this;
             TransformOperation undoOperation = TransformOperation;
             CustomCurveBindableBase customCurveBindableBaseCopy = Binding.CreateDeepCopy();
             TerrainLayer parentLayer = (Binding as WelrolorPath)?.ParentLayer;
@@ -441,7 +440,7 @@ namespace Welrolor
             EventHandler<CustomUndoEventArgs> undoHandler = null;
             undoHandler = (sender, e) =>
             {
-                CustomCurveBindableBase customCurveBindableBaseCopyAfterUndo = bol.Binding.CreateDeepCopy();
+                CustomCurveBindableBase customCurveBindableBaseCopyAfterUndo = Binding.CreateDeepCopy();
 
                 EventHandler<CustomUndoEventArgs> redoHandler = (sender1, ev) =>
                 {
@@ -449,26 +448,26 @@ namespace Welrolor
                     {
                         case TransformOperation.ReplacingCurveObjectWithCustomCurve:
                             e.Document.AddCustomUndoEvent(UIStrings.Modifying ?? "", undoHandler);
-                            bol.Binding.OnAddingToDocument();
+                            Binding.OnAddingToDocument();
                             break;
                         case TransformOperation.ReplacingCustomCurveWithCurveObject:
                             e.Document.AddCustomUndoEvent(UIStrings.Modifying ?? "", undoHandler);
-                            if (!bol.Disposed)
-                                RhinoDoc.ActiveDoc.Objects.Delete(bol);
+                            if (!Disposed)
+                                RhinoDoc.ActiveDoc.Objects.Delete(this);
                             break;
                         case TransformOperation.None:
                             e.Document.AddCustomUndoEvent(UIStrings.Modifying ?? "", undoHandler);
-                            bol.Binding.OnAddingToDocument();
+                            Binding.OnAddingToDocument();
                             break;
                         case TransformOperation.ModifyingCustomCurveBinding:
-                            bol.Binding.ReadFromDeepCopy(customCurveBindableBaseCopyAfterUndo);
+                            Binding.ReadFromDeepCopy(customCurveBindableBaseCopyAfterUndo);
                             e.Document.AddCustomUndoEvent(UIStrings.Modifying ?? "", undoHandler);
                             Runtime.ComputeTerrain.DelayToUpdateMesh(-1);
                             break;
                         default:
-                            bol.Binding.ReadFromDeepCopy(customCurveBindableBaseCopyAfterUndo);
+                            Binding.ReadFromDeepCopy(customCurveBindableBaseCopyAfterUndo);
                             ev.Document.AddCustomUndoEvent(UIStrings.Modifying ?? "", undoHandler);
-                            if (bol.Binding is FeatureBase ftn)
+                            if (Binding is FeatureBase ftn)
                             {
                                 ftn.Boundary?.UpdateBoundary();
                             }
@@ -477,7 +476,7 @@ namespace Welrolor
 
                     // The property panel is rebuilt on idle, after the undo step has finished
                     // changing objects.
-                    RhinoApp.Idle += bol.ClosePropertyPanelWhenIdle;
+                    RhinoApp.Idle += ClosePropertyPanelWhenIdle;
                     Runtime.ComputeTerrain.DelayToUpdateMesh(layerPosition);
                 };
 
@@ -485,29 +484,29 @@ namespace Welrolor
                 {
                     case TransformOperation.ReplacingCustomCurveWithCurveObject:
                         e.Document.AddCustomUndoEvent(UIStrings.Modifying ?? "", redoHandler);
-                        bol.Binding.OnAddingToDocument();
+                        Binding.OnAddingToDocument();
                         break;
                     case TransformOperation.None:
                     case TransformOperation.ReplacingCurveObjectWithCustomCurve:
                         e.Document.AddCustomUndoEvent(UIStrings.Modifying ?? "", redoHandler);
-                        if (!bol.Disposed)
+                        if (!Disposed)
                         {
                             // Reset to None so that OnDeleteFromDocument calls
                             // OnDeletingFromDocument on the binding.
-                            bol.TransformOperation = TransformOperation.None;
-                            RhinoDoc.ActiveDoc.Objects.Delete(bol);
+                            TransformOperation = TransformOperation.None;
+                            RhinoDoc.ActiveDoc.Objects.Delete(this);
                         }
                         break;
                     case TransformOperation.ModifyingCustomCurveBinding:
-                        bol.Binding.ReadFromDeepCopy(customCurveBindableBaseCopy);
+                        Binding.ReadFromDeepCopy(customCurveBindableBaseCopy);
                         e.Document.AddCustomUndoEvent(UIStrings.Modifying ?? "", redoHandler);
                         Runtime.ComputeTerrain.DelayToUpdateMesh(-1);
                         break;
                     default:
-                        bol.Binding.ReadFromDeepCopy(customCurveBindableBaseCopy);
-                        bol.CalculatePolylineCurve(bol.CurveGeometry);
+                        Binding.ReadFromDeepCopy(customCurveBindableBaseCopy);
+                        CalculatePolylineCurve(CurveGeometry);
                         e.Document.AddCustomUndoEvent(UIStrings.Modifying ?? "", redoHandler);
-                        if (bol.Binding is FeatureBase ftn1)
+                        if (Binding is FeatureBase ftn1)
                         {
                             ftn1.Boundary?.UpdateBoundary();
                         }
@@ -516,7 +515,7 @@ namespace Welrolor
 
                 Runtime.ComputeTerrain.DelayToUpdateMesh(layerPosition);
 
-                RhinoApp.Idle += bol.ClosePropertyPanelWhenIdle;
+                RhinoApp.Idle += ClosePropertyPanelWhenIdle;
             };
 
             return undoHandler;

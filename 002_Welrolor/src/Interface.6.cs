@@ -23,27 +23,24 @@ namespace Welrolor
         /// </summary>
         static void BuildWelrolorPathPropertyPanel(WelrolorPath welrolorPath)
         {
-            // Private variables
-            WelrolorPath _welrolorPath = welrolorPath;
-
             // The finally block releases the semaphore even when an exception escapes. If it were
             // removed, a failed build would leave the semaphore held and block every later panel
             // build.
             try
             {
                 // Control Current SelectedObjectBase
-                if (CurrentSelectedObjectBase != null && CurrentSelectedObjectBase != _welrolorPath)
+                if (CurrentSelectedObjectBase != null && CurrentSelectedObjectBase != welrolorPath)
                     if (CurrentSelectedObjectBase.Selected != null)
                         CurrentSelectedObjectBase.Selected.Active = false;
 
                 // The previous selection is deactivated before this path becomes current. The
                 // "Apply Override" click handler reads CurrentSelectedObjectBase rather than the
                 // captured path, so this assignment decides which object it acts on.
-                CurrentSelectedObjectBase = _welrolorPath;
+                CurrentSelectedObjectBase = welrolorPath;
 
 
                 // Offset Slider
-                var sliderOffset = new UI.SliderStepperBuilder(_welrolorPath.Offset.Offset)
+                var sliderOffset = new UI.SliderStepperBuilder(welrolorPath.Offset.Offset)
                     .SetDisplayUnit(Runtime.DocumentUnit, false)
                     .SetHeight(_sliderHeight)
                     .Build();
@@ -69,13 +66,13 @@ namespace Welrolor
 
                 // ---- Override 
                 // Slider 
-                var sliderCutSlope = new UI.SliderStepperBuilder(_welrolorPath.CuttingOffset.Slope)
+                var sliderCutSlope = new UI.SliderStepperBuilder(welrolorPath.CuttingOffset.Slope)
                     .SetDisplayUnit(new UnitBinding() { Unit = UI.Unit.Percentage }, false)
                     .SetHeight(_sliderHeight)
                     .Build();
 
                 // Fill
-                var sliderFillSlope = new UI.SliderStepperBuilder(_welrolorPath.FillingOffset.Slope)
+                var sliderFillSlope = new UI.SliderStepperBuilder(welrolorPath.FillingOffset.Slope)
                     .SetDisplayUnit(new UnitBinding() { Unit = UI.Unit.Percentage }, false)
                     .SetHeight(_sliderHeight)
                     .Build();
@@ -175,7 +172,7 @@ namespace Welrolor
                 // The expander's initial state comes from SlopeOverrideEnabled, and the toggle
                 // switch is added next to its header.
                 UI.Expander expander = new ExpanderBuilder("Override Slope"
-                    , baseContentLayout, _welrolorPath.SlopeOverrideEnabled)
+                    , baseContentLayout, welrolorPath.SlopeOverrideEnabled)
                     .AddToggleSwitch()
                     .Build();
 
@@ -272,7 +269,7 @@ namespace Welrolor
                 content.Add(new ImageView()
                 { Image = Runtime.Presets.LocalIcons.Path, Size = UI.Settings.Instance.General.SmallIconButtonSize },
                                         false);
-                content.Add(new LabelBuilder(_welrolorPath.Name)
+                content.Add(new LabelBuilder(welrolorPath.Name)
                             .AddStyle(LabelFont.Medium)
                             .SetTextAlignment(TextAlignment.Left)
                             .SetTextColor(UI.Settings.Instance.Colors.WhiteColorOpaque)
@@ -360,19 +357,19 @@ namespace Welrolor
                     .SetStyle(VisualStyle.Primary)
                     .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
                     .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
-                    .SetClickAction((b) => ResetOffsets(_welrolorPath))
+                    .SetClickAction((b) => ResetOffsets(welrolorPath))
                     .Build()
                     , true);
 
                 content.EndHorizontal();
 
                 // --- TERRAIN SLOPES
-                bool isFlora = SurfaceSlopeTools.CanHaveSlope(_welrolorPath);
+                bool isFlora = SurfaceSlopeTools.CanHaveSlope(welrolorPath);
                 // The floor slope rows are shown only for paths that CanHaveSlope accepts. Other
                 // paths skip straight to the bottom section.
                 if (isFlora)
                 {
-                    var sslope = _welrolorPath.SurfaceSlope;
+                    var sslope = welrolorPath.SurfaceSlope;
                     // The status text is worked out once, when the panel is built. Example: 2
                     // arrows and 1 ridge give "2 arrow(s), 1 ridge(s) - heights locked". A null or
                     // inactive slope shows "Flat / free heights".
@@ -400,7 +397,7 @@ namespace Welrolor
                     content.Add(new Panel() { Width = _labelWidth });
                     content.Add(SlopeButton("Edit Slope", () =>
                     {
-                        Welrolor_FloorSlope.OpenForFeature(_welrolorPath);
+                        Welrolor_FloorSlope.OpenForFeature(welrolorPath);
                     }), true);
                     // The remove button is only offered when a slope exists and is active. Its
                     // state is fixed at build time, like the status text.
@@ -410,7 +407,7 @@ namespace Welrolor
                         {
                             // The slope is cleared (undoably), the view is redrawn and the panel
                             // is rebuilt, which updates the status label above.
-                            Welrolor_FloorSlope.RemoveSlope(_welrolorPath);
+                            Welrolor_FloorSlope.RemoveSlope(welrolorPath);
                         }), true);
                     }
                     content.EndHorizontal();
@@ -435,7 +432,7 @@ namespace Welrolor
                     .SetStyle(VisualStyle.Primary)
                     .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
                     .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
-                    .SetClickAction((b) => ResetSlopes(_welrolorPath))
+                    .SetClickAction((b) => ResetSlopes(welrolorPath))
                     .Build(), true);
                 content.EndHorizontal(); 
 
@@ -452,7 +449,7 @@ namespace Welrolor
                     .SetStyle(VisualStyle.Primary)
                     .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
                     .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
-                    .SetClickAction((b) => _welrolorPath.BakeCurves())
+                    .SetClickAction((b) => welrolorPath.BakeCurves())
                     .Build());
                 content.EndHorizontal();
 
@@ -468,7 +465,7 @@ namespace Welrolor
 
                 // The panel is mounted while the semaphore is still held, before the finally block
                 // releases it.
-                MountPropertiesPanel(content, _welrolorPath);
+                MountPropertiesPanel(content, welrolorPath);
             }
             finally
             {

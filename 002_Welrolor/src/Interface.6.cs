@@ -230,7 +230,6 @@ namespace Welrolor
                 var spaceBottomConfig = new Panel() { Width = _labelWidth };
 
                 // --- PROFILES HEADER
-                var TP = welrolorPath;
                 // Base button width. The two-icon rows add 3 and 4 so that their widths differ
                 // slightly from the text-only profile row.
                 int width = 35;
@@ -240,14 +239,14 @@ namespace Welrolor
                 // The string list excludes the "Polygon" enum member, so the end-type row shows
                 // only the Butt and Round buttons.
                 var buttonLayoutEndType = CreateCustomToggleIconLayoutFromEnum
-                    ("EndType", TP, new CustomButton[] { butt, round }, new List<string>() { "Polygon" }, 1);
+                    ("EndType", welrolorPath, new CustomButton[] { butt, round }, new List<string>() { "Polygon" }, 1);
                 var miter = CreateGenericButtonOnHUD("Miter", Runtime.Presets.LocalIcons.JoinTypeMiter, width + 3);
                 var miterRound = CreateGenericButtonOnHUD("Round", Runtime.Presets.LocalIcons.EndTypeRound, width + 4);
 
                 // Passing null excludes nothing, so every enum value maps to the buttons given, in
                 // order.
                 var buttonLayoutJoinType = CreateCustomToggleIconLayoutFromEnum
-                    ("JoinType", TP, new CustomButton[] { miter, miterRound }, null, 1);
+                    ("JoinType", welrolorPath, new CustomButton[] { miter, miterRound }, null, 1);
 
                 var line = CreateGenericButtonOnHUD("Straight", null, width);
                 var filled = CreateGenericButtonOnHUD("Concave", null, width);
@@ -257,7 +256,7 @@ namespace Welrolor
                 // The buttons must follow the order of the Profile enum values, because the helper
                 // maps them by position.
                 var buttonLayoutProfileType = CreateCustomToggleIconLayoutFromEnum
-                    ("Profile", TP, new CustomButton[] { line, filled, proj, bezier }, null, 1);
+                    ("Profile", welrolorPath, new CustomButton[] { line, filled, proj, bezier }, null, 1);
 
                 // One translucent stroke colour, at 35% alpha, is shared by all the separator
                 // lines in the panel.

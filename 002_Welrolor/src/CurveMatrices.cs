@@ -735,14 +735,14 @@ namespace Welrolor
                 if (ss[i].Segment != null)
                     newSE.Add(ss[i]);
             }
-            var newss = newSE.ToArray();
+            var newSegments = newSE.ToArray();
             if (SlopeSegmentsModified != null)
             {
-                SlopeSegmentsModified = newss;
+                SlopeSegmentsModified = newSegments;
             }
             else
             {
-                SlopeSegments = newss;
+                SlopeSegments = newSegments;
             }
 
         }

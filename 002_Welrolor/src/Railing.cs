@@ -212,10 +212,10 @@ namespace Welrolor
                         bakeSection.EndVertical();
 
 
-                        var bbc = Popup.CreateDropDown(b, new ObservableCollection<Control>() { bakeSection }, 1, null, null, new Padding(0), Settings.Instance.Colors.PopupBackgroundColor);
-                        bbc.HeaderHeight = 40;
-                        bbc.Width = 350;
-                        bbc.Show();
+                        var bakeDropDown = Popup.CreateDropDown(b, new ObservableCollection<Control>() { bakeSection }, 1, null, null, new Padding(0), Settings.Instance.Colors.PopupBackgroundColor);
+                        bakeDropDown.HeaderHeight = 40;
+                        bakeDropDown.Width = 350;
+                        bakeDropDown.Show();
                     }, 100), false);
                 }
             }

@@ -66,7 +66,7 @@ public class BrushWidget : Drawable
         // The gradient brush is built but never drawn.
         var brush = new RadialGradientBrush(Settings.Instance.Colors.ButtonColorDark, Colors.SetOpacity(Settings.Instance.Colors.ButtonColorDark, 0.0), _widgetCenter, _widgetCenter, new SizeF(Width, Height));
 
-        e.Graphics.DrawEllipse(new Pen(Settings.Instance.Colors.CursorColor, (float)_outerRingThickness), _outerCircle);
+        e.Graphics.DrawEllipse(new Pen(Settings.Instance.Colors.CursorColor, _outerRingThickness), _outerCircle);
 
 
         /// Brush strength components.
@@ -83,7 +83,7 @@ public class BrushWidget : Drawable
         falloffRect.Inflate((float)falloffSize * -1, (float)falloffSize * -1);  // Here we ensure that the falloff radius is less than the _outerCircle then, get the difference in that.
 
         var falloffColor = Colors.SetOpacity(Settings.Instance.Colors.CursorColor, 0.3);
-        e.Graphics.DrawEllipse(new Pen(Settings.Instance.Colors.CursorColor, (float)_outerRingThickness / 2), falloffRect);
+        e.Graphics.DrawEllipse(new Pen(Settings.Instance.Colors.CursorColor, _outerRingThickness / 2), falloffRect);
         e.Graphics.FillEllipse(falloffColor, falloffRect);
         e.Graphics.FillEllipse(Settings.Instance.Colors.CursorColor, Painting.CreateRectangleFromCenter(_widgetCenter, 4, 4));
 
@@ -501,7 +501,7 @@ public class BrushWidget : Drawable
         float ringThickness = Math.Min(3.5f, Math.Max(1f, (float)unitScale));
         // The size value is treated as a diameter, so the half-size goes to the square builder.
         _outerCircle = Painting.CreateSquareFromCenter(_widgetCenter, (float)(pixelDiameter / 2));
-        _outerRingThickness = (float)ringThickness;
+        _outerRingThickness = ringThickness;
     }
 
     private void UpdateValues(object? sender, PropertyChangedEventArgs e)
@@ -518,8 +518,8 @@ public class BrushWidget : Drawable
         // MinValue.
         double value = (BrushStrength.CurrentValue - BrushStrength.MinValue) / (BrushStrength.MaxValue - BrushStrength.MinValue);
 
-        var pen = new Pen(Settings.Instance.Colors.CursorColor, (float)_outerRingThickness) { DashStyle = DashStyles.Dash };
-        var innerPen = new Pen(Settings.Instance.Colors.CursorColor, (float)_outerRingThickness) { LineCap = PenLineCap.Round };
+        var pen = new Pen(Settings.Instance.Colors.CursorColor, _outerRingThickness) { DashStyle = DashStyles.Dash };
+        var innerPen = new Pen(Settings.Instance.Colors.CursorColor, _outerRingThickness) { LineCap = PenLineCap.Round };
 
         // Arrow.
         var arrowPath = new GraphicsPath();

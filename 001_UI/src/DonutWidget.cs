@@ -603,7 +603,7 @@ namespace UI
 
             // The arc is centred on -90 (the top): it is drawn from outer start to end, then back
             // along the inner arc, closing the wedge.
-            _sectorHighlight.AddArc(outerContentRect, angle - 90, (float)worldAngle);
+            _sectorHighlight.AddArc(outerContentRect, angle - 90, worldAngle);
 
             // clockwise inwards
             int innerOffsetHighlighter = _innerOffset + _donutStrokeThickness;

@@ -1301,7 +1301,7 @@ namespace Welrolor
                 return;
             }
 
-            int ct = (int)segments.Length;
+            int ct = segments.Length;
             // Index ct means the end point after the last segment; anything larger is clamped to
             // it.
             if (currentIndex > ct)

@@ -195,13 +195,12 @@ namespace Welrolor
             // If the new object is also a custom curve
             if (e.NewRhinoObject is CustomCurve newCrv)
             {
-                CustomCurve newCc = newCrv;
                 CustomCurveBindableBase newBinding = newCrv.Binding;
                 CustomCurveBindableBase oldBinding = Binding;
-                newCc.Initiate();
+                newCrv.Initiate();
                 if (newCrv.CurveGeometry != null)
                 {
-                    newCc.CalculatePolylineCurve(newCrv.CurveGeometry);
+                    newCrv.CalculatePolylineCurve(newCrv.CurveGeometry);
                 }
 
                 Binding?.OnReplacing(oldBinding, newBinding);
@@ -209,7 +208,7 @@ namespace Welrolor
                 // When the new curve carries the same binding, the binding is pointed at the new
                 // curve so the link stays correct after the swap.
                 if (newBinding == oldBinding)
-                    oldBinding.BindCustomCurve(newCc);
+                    oldBinding.BindCustomCurve(newCrv);
 
                 Runtime.WelrolorEditMode.SetActiveBinding(newBinding);
             }

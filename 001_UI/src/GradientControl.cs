@@ -1319,9 +1319,8 @@ namespace UI
       else
       {
         e.Graphics.DrawText(Settings.Instance.Fonts.UIFont_14f, triangleColor, new Eto.Drawing.PointF(2, -7), "⤴");
-        var lightCircle = new Eto.Drawing.Pen(Eto.Drawing.Colors.White, 1.5f);
-        lightCircle.DashStyle = new Eto.Drawing.DashStyle(0, new float[] { 1, 2 });
-        var pen = lightCircle;
+        var pen = new Eto.Drawing.Pen(Eto.Drawing.Colors.White, 1.5f);
+        pen.DashStyle = new Eto.Drawing.DashStyle(0, new float[] { 1, 2 });
         var height = Math.Min(Height, _expandedGradientHeight) / 2;
         e.Graphics.DrawLine(pen, new Eto.Drawing.PointF(0, height), new Eto.Drawing.PointF(Width, height));
         for (var i = 0; i < GradientBinding.Stops.Count; i++)

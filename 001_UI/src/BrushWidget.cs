@@ -353,8 +353,7 @@ public class BrushWidget : Drawable
         double diffInRadian = currentRadian - radianToBeSetAsZero;
         // Adding 4π before the modulo keeps the result in [0, 2π) for any difference down to -4π.
         // For example, a difference of -π/2 maps to 3π/2.
-        double mappedRadian = (diffInRadian + 4 * Math.PI) % (2 * Math.PI);
-        return mappedRadian;
+        return (diffInRadian + 4 * Math.PI) % (2 * Math.PI);
     }
 
     /// <summary>

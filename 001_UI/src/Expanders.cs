@@ -150,8 +150,7 @@ namespace UI
 
         private Icon GetExpandCollapseIcon()
         {
-            var icon = DataBinding.Active ? Settings.Instance.Icons.Expand : Settings.Instance.Icons.Collapse;
-            return icon;
+            return DataBinding.Active ? Settings.Instance.Icons.Expand : Settings.Instance.Icons.Collapse;
         }
 
         private CustomButton CreateHeaderButton()

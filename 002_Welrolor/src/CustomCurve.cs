@@ -398,8 +398,7 @@ namespace Welrolor
             {
                 if (base.OnPick(context) != null)
                 {
-                    IEnumerable<ObjRef> overridenObjects = Binding.OnOverridePick(context);
-                    return overridenObjects;
+                    return Binding.OnOverridePick(context);
                 }
                 return null;
             }

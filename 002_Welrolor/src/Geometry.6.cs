@@ -253,9 +253,7 @@ namespace Welrolor
             options.MaximumConvexCornerEdgeCount = 2;
             options.MaximumConvexCornerAngleRadians = RhinoMath.ToRadians(120);
 
-            SubD subD = Rhino.Geometry.SubD.CreateFromMesh(seedMesh, options);
-
-            return subD;
+            return Rhino.Geometry.SubD.CreateFromMesh(seedMesh, options);
         }
         public static Brep ConvertSubDToNurbs(SubD subD)
         {

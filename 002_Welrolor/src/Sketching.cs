@@ -176,8 +176,7 @@ namespace Welrolor
 					g_matrix[i][j + 1] = new Point3d(ptO.X, ptO.Y, next_h);
 				}
 			}
-			var new_crv = CreateShapeCurveFromGrevilleMatrix(g_matrix);
-			return new_crv;
+			return CreateShapeCurveFromGrevilleMatrix(g_matrix);
 		}
 
 		/// <summary>

@@ -89,8 +89,7 @@ namespace Welrolor
             // Position counted from the end of LayersCollection, so the last layer in the
             // collection is 0 and the first is Count - 1. With three layers, IndexOf 0 gives 2.
             // Returns -1 when the layer is not in the collection.
-            var index = Runtime.ShapeData.LayersCollection.Count - Runtime.ShapeData.LayersCollection.IndexOf(this) - 1;
-            return index;
+            return Runtime.ShapeData.LayersCollection.Count - Runtime.ShapeData.LayersCollection.IndexOf(this) - 1;
         }
 
         public override void InitiateEventsAndBoundaries()

@@ -1727,8 +1727,7 @@ namespace Welrolor
             var xForm = Transform.PlaneToPlane(Plane.WorldXY, textPlane);
             _ = tightRect.Transform(xForm);
 
-            var returnItem = new PolylineCurve(tightRect.ToPolyline());
-            return returnItem;
+            return new PolylineCurve(tightRect.ToPolyline());
         }
 
         private static string GetSlopePercentString(Curve segment)

@@ -433,9 +433,7 @@ namespace Welrolor
             bl.Add(new Panel() { Height = 1, BackgroundColor = Settings.Instance.Colors.StrokeColor });
             bl.Add(LayerDraggable);
 
-            var scrollablePanel = new ScrollablePanel(new Panel() { Content = bl, Padding = 6 }, 180);
-
-            return scrollablePanel;
+            return new ScrollablePanel(new Panel() { Content = bl, Padding = 6 }, 180);
         }
 
         /// <summary>

@@ -1212,8 +1212,7 @@ namespace Welrolor
                 {
                     using (stream)
                     {
-                        var elements = new XmlOsmStreamSource(stream).ToList();
-                        return elements;
+                        return new XmlOsmStreamSource(stream).ToList();
                     }
                 }
                 catch (OperationCanceledException) { throw; }

@@ -153,10 +153,6 @@ namespace Welrolor
             _arrayEditMode = Welrolor_SizableBuilderBridge.PendingArrayEdit;
             Welrolor_SizableBuilderBridge.PendingArrayEdit = false;
 
-            // Every pending request on the bridge has already been copied and cleared by this
-            // point, so a launch refused here leaves none of them waiting for the next run.
-            if (_builderOpen) return Result.Cancel;   // already open
-
             _builderOpen = true;
             _showLibraryColumn = false;
             // Only the plain library flow goes back to the asset library on close. Feature edits,

@@ -23,27 +23,24 @@ namespace Welrolor
         /// </summary>
         static void BuildWelrolorPathPropertyPanel(WelrolorPath welrolorPath)
         {
-            // Private variables
-            WelrolorPath _welrolorPath = welrolorPath;
-
             // The finally block releases the semaphore even when an exception escapes. If it were
             // removed, a failed build would leave the semaphore held and block every later panel
             // build.
             try
             {
                 // Control Current SelectedObjectBase
-                if (CurrentSelectedObjectBase != null && CurrentSelectedObjectBase != _welrolorPath)
+                if (CurrentSelectedObjectBase != null && CurrentSelectedObjectBase != welrolorPath)
                     if (CurrentSelectedObjectBase.Selected != null)
                         CurrentSelectedObjectBase.Selected.Active = false;
 
                 // The previous selection is deactivated before this path becomes current. The
                 // "Apply Override" click handler reads CurrentSelectedObjectBase rather than the
                 // captured path, so this assignment decides which object it acts on.
-                CurrentSelectedObjectBase = _welrolorPath;
+                CurrentSelectedObjectBase = welrolorPath;
 
 
                 // Offset Slider
-                var sliderOffset = new UI.SliderStepperBuilder(_welrolorPath.Offset.Offset)
+                var sliderOffset = new UI.SliderStepperBuilder(welrolorPath.Offset.Offset)
                     .SetDisplayUnit(Runtime.DocumentUnit, false)
                     .SetHeight(_sliderHeight)
                     .Build();
@@ -69,13 +66,13 @@ namespace Welrolor
 
                 // ---- Override 
                 // Slider 
-                var sliderCutSlope = new UI.SliderStepperBuilder(_welrolorPath.CuttingOffset.Slope)
+                var sliderCutSlope = new UI.SliderStepperBuilder(welrolorPath.CuttingOffset.Slope)
                     .SetDisplayUnit(new UnitBinding() { Unit = UI.Unit.Percentage }, false)
                     .SetHeight(_sliderHeight)
                     .Build();
 
                 // Fill
-                var sliderFillSlope = new UI.SliderStepperBuilder(_welrolorPath.FillingOffset.Slope)
+                var sliderFillSlope = new UI.SliderStepperBuilder(welrolorPath.FillingOffset.Slope)
                     .SetDisplayUnit(new UnitBinding() { Unit = UI.Unit.Percentage }, false)
                     .SetHeight(_sliderHeight)
                     .Build();
@@ -175,7 +172,7 @@ namespace Welrolor
                 // The expander's initial state comes from SlopeOverrideEnabled, and the toggle
                 // switch is added next to its header.
                 UI.Expander expander = new ExpanderBuilder("Override Slope"
-                    , baseContentLayout, _welrolorPath.SlopeOverrideEnabled)
+                    , baseContentLayout, welrolorPath.SlopeOverrideEnabled)
                     .AddToggleSwitch()
                     .Build();
 
@@ -233,7 +230,6 @@ namespace Welrolor
                 var spaceBottomConfig = new Panel() { Width = _labelWidth };
 
                 // --- PROFILES HEADER
-                var TP = welrolorPath;
                 // Base button width. The two-icon rows add 3 and 4 so that their widths differ
                 // slightly from the text-only profile row.
                 int width = 35;
@@ -243,14 +239,14 @@ namespace Welrolor
                 // The string list excludes the "Polygon" enum member, so the end-type row shows
                 // only the Butt and Round buttons.
                 var buttonLayoutEndType = CreateCustomToggleIconLayoutFromEnum
-                    ("EndType", TP, new CustomButton[] { butt, round }, new List<string>() { "Polygon" }, 1);
+                    ("EndType", welrolorPath, new CustomButton[] { butt, round }, new List<string>() { "Polygon" }, 1);
                 var miter = CreateGenericButtonOnHUD("Miter", Runtime.Presets.LocalIcons.JoinTypeMiter, width + 3);
                 var miterRound = CreateGenericButtonOnHUD("Round", Runtime.Presets.LocalIcons.EndTypeRound, width + 4);
 
                 // Passing null excludes nothing, so every enum value maps to the buttons given, in
                 // order.
                 var buttonLayoutJoinType = CreateCustomToggleIconLayoutFromEnum
-                    ("JoinType", TP, new CustomButton[] { miter, miterRound }, null, 1);
+                    ("JoinType", welrolorPath, new CustomButton[] { miter, miterRound }, null, 1);
 
                 var line = CreateGenericButtonOnHUD("Straight", null, width);
                 var filled = CreateGenericButtonOnHUD("Concave", null, width);
@@ -260,19 +256,19 @@ namespace Welrolor
                 // The buttons must follow the order of the Profile enum values, because the helper
                 // maps them by position.
                 var buttonLayoutProfileType = CreateCustomToggleIconLayoutFromEnum
-                    ("Profile", TP, new CustomButton[] { line, filled, proj, bezier }, null, 1);
+                    ("Profile", welrolorPath, new CustomButton[] { line, filled, proj, bezier }, null, 1);
 
                 // One translucent stroke colour, at 35% alpha, is shared by all the separator
                 // lines in the panel.
                 var borderColor = new Eto.Drawing.Color(Settings.Instance.Colors.StrokeColor, alpha: 0.35f);
 
                 // --- PROPERTIES HEADER
-                content.BeginVertical(new Padding(SettleMaxTicks, 7, 0, 0), new Eto.Drawing.Size(16, 2));
+                content.BeginVertical(new Padding(14, 7, 0, 0), new Eto.Drawing.Size(16, 2));
                 content.BeginHorizontal();
                 content.Add(new ImageView()
                 { Image = Runtime.Presets.LocalIcons.Path, Size = UI.Settings.Instance.General.SmallIconButtonSize },
                                         false);
-                content.Add(new LabelBuilder(_welrolorPath.Name)
+                content.Add(new LabelBuilder(welrolorPath.Name)
                             .AddStyle(LabelFont.Medium)
                             .SetTextAlignment(TextAlignment.Left)
                             .SetTextColor(UI.Settings.Instance.Colors.WhiteColorOpaque)
@@ -360,19 +356,19 @@ namespace Welrolor
                     .SetStyle(VisualStyle.Primary)
                     .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
                     .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
-                    .SetClickAction((b) => ResetOffsets(_welrolorPath))
+                    .SetClickAction((b) => ResetOffsets(welrolorPath))
                     .Build()
                     , true);
 
                 content.EndHorizontal();
 
                 // --- TERRAIN SLOPES
-                bool isFlora = SurfaceSlopeTools.CanHaveSlope(_welrolorPath);
+                bool isFlora = SurfaceSlopeTools.CanHaveSlope(welrolorPath);
                 // The floor slope rows are shown only for paths that CanHaveSlope accepts. Other
                 // paths skip straight to the bottom section.
                 if (isFlora)
                 {
-                    var sslope = _welrolorPath.SurfaceSlope;
+                    var sslope = welrolorPath.SurfaceSlope;
                     // The status text is worked out once, when the panel is built. Example: 2
                     // arrows and 1 ridge give "2 arrow(s), 1 ridge(s) - heights locked". A null or
                     // inactive slope shows "Flat / free heights".
@@ -400,7 +396,7 @@ namespace Welrolor
                     content.Add(new Panel() { Width = _labelWidth });
                     content.Add(SlopeButton("Edit Slope", () =>
                     {
-                        Welrolor_FloorSlope.OpenForFeature(_welrolorPath);
+                        Welrolor_FloorSlope.OpenForFeature(welrolorPath);
                     }), true);
                     // The remove button is only offered when a slope exists and is active. Its
                     // state is fixed at build time, like the status text.
@@ -410,7 +406,7 @@ namespace Welrolor
                         {
                             // The slope is cleared (undoably), the view is redrawn and the panel
                             // is rebuilt, which updates the status label above.
-                            Welrolor_FloorSlope.RemoveSlope(_welrolorPath);
+                            Welrolor_FloorSlope.RemoveSlope(welrolorPath);
                         }), true);
                     }
                     content.EndHorizontal();
@@ -435,7 +431,7 @@ namespace Welrolor
                     .SetStyle(VisualStyle.Primary)
                     .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
                     .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
-                    .SetClickAction((b) => ResetSlopes(_welrolorPath))
+                    .SetClickAction((b) => ResetSlopes(welrolorPath))
                     .Build(), true);
                 content.EndHorizontal(); 
 
@@ -452,7 +448,7 @@ namespace Welrolor
                     .SetStyle(VisualStyle.Primary)
                     .SetBackgroundColor(UI.Settings.Instance.Colors.ButtonColorMedium)
                     .SetHighlightColor(UI.Settings.Instance.Colors.ButtonColorDarker)
-                    .SetClickAction((b) => _welrolorPath.BakeCurves())
+                    .SetClickAction((b) => welrolorPath.BakeCurves())
                     .Build());
                 content.EndHorizontal();
 
@@ -468,7 +464,7 @@ namespace Welrolor
 
                 // The panel is mounted while the semaphore is still held, before the finally block
                 // releases it.
-                MountPropertiesPanel(content, _welrolorPath);
+                MountPropertiesPanel(content, welrolorPath);
             }
             finally
             {

@@ -176,8 +176,7 @@ namespace Welrolor
 					g_matrix[i][j + 1] = new Point3d(ptO.X, ptO.Y, next_h);
 				}
 			}
-			var new_crv = CreateShapeCurveFromGrevilleMatrix(g_matrix);
-			return new_crv;
+			return CreateShapeCurveFromGrevilleMatrix(g_matrix);
 		}
 
 		/// <summary>
@@ -772,14 +771,14 @@ namespace Welrolor
 		private static bool AppendTsOfSlopeSegments(CurveMatrices cm, int[] address, ref List<double> t0s_at_SlopeSegment, ref List<double> rise_at_SlopeSegments)
 		{
 			var slope_segments = cm.SlopeSegmentsModified ?? cm.SlopeSegments;
-			var weirdpt = cm.GrevilleMatrixOriginal[address[0]][address[1]];
-			cm.MasterCurve.ClosestPoint(weirdpt, out var ta, .0001);
+			var grevillePoint = cm.GrevilleMatrixOriginal[address[0]][address[1]];
+			cm.MasterCurve.ClosestPoint(grevillePoint, out var ta, .0001);
 
 			if (!FindMatrixNextAddress(cm.GrevilleMatrixOriginal, address, out var next_address))
 				return false;
 			cm.MasterCurve.ClosestPoint(cm.GrevilleMatrixOriginal[next_address[0]][next_address[1]], out var tb, .0001);
-			var tts = new Interval(ta, tb);
-			var mcrv = SubCurve(cm.MasterCurve, tts);
+			var span = new Interval(ta, tb);
+			var mcrv = SubCurve(cm.MasterCurve, span);
 			mcrv.Domain = new Interval(0, 1);
 			var mcrvl = mcrv.GetLength();
 			// Starts after the segments already collected so each is recorded once; stops at the
@@ -793,8 +792,8 @@ namespace Welrolor
 				if (mcrv.ClosestPoint(mpt[0], out var tp, .01))
 				{
 					var newT = mcrv.GetLength(new Interval(0, tp)) / mcrvl;
-					var someWeirdT = Math.Round(newT, 8);
-					t0s_at_SlopeSegment.Add(someWeirdT);
+					var roundedT = Math.Round(newT, 8);
+					t0s_at_SlopeSegment.Add(roundedT);
 					rise_at_SlopeSegments.Add(slope_segments[i].Segment.PointAtEnd.Z - slope_segments[i].Segment.PointAtStart.Z);
 				}
 				else
@@ -807,20 +806,20 @@ namespace Welrolor
 		/// Gathers parameters of slope segment starts and of display interval starts, removing from
 		/// the second any that match the first at 4 decimals.
 		/// </summary>
-		public static void FindParamsForCPAndEP(FeatureBase stag, out List<double> g_params_cps, out List<double> g_params_eps)
+		public static void FindParamsForCPAndEP(FeatureBase feature, out List<double> g_params_cps, out List<double> g_params_eps)
 		{
 			g_params_cps = new List<double>();
 			g_params_eps = new List<double>();
 
-			var crv = stag.ModifiedCurve ?? stag.CustomCurve.CurveGeometry;
-			var segments = stag.CurveMatrices.SlopeSegmentsModified ?? stag.CurveMatrices.SlopeSegments;
+			var crv = feature.ModifiedCurve ?? feature.CustomCurve.CurveGeometry;
+			var segments = feature.CurveMatrices.SlopeSegmentsModified ?? feature.CurveMatrices.SlopeSegments;
 
 
 			var segment_crvs = segments.Select(i => i.Segment).ToArray();
 			if (segment_crvs.Contains(null)) return;
 			var cps = segments.Select(i => i.Segment.PointAtStart).ToArray();
 
-			g_params_cps = stag.CurveMatrices.DisplaySegmentIntervals.Select(x => x.T0).ToHashSet().ToList();
+			g_params_cps = feature.CurveMatrices.DisplaySegmentIntervals.Select(x => x.T0).ToHashSet().ToList();
 			g_params_eps = cps.Select(i => {
 				crv.ClosestPoint(i, out double t, 0.01);
 				// On a closed curve the end parameter 1 is folded to 0, the same point.
@@ -935,9 +934,9 @@ namespace Welrolor
 			return newIntervalOnDisplayCurve;
 		}
 
-		public static Curve CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase stag, Interval[] intervals, double[] slopes)
+		public static Curve CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase feature, Interval[] intervals, double[] slopes)
 		{
-			if (!CreateCurveBasedOnSlopeSegments(displayCrv, stag, intervals, slopes, new Interval(0, 1), out var segments, out var _))
+			if (!CreateCurveBasedOnSlopeSegments(displayCrv, feature, intervals, slopes, new Interval(0, 1), out var segments, out var _))
 				return null;
 			return Curve.JoinCurves(segments)[0];
 		}
@@ -947,7 +946,7 @@ namespace Welrolor
 		/// accumulated height shift zDelta through each piece and finally lifting the following
 		/// piece by it so the curve stays joined.
 		/// </summary>
-		public static bool CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase stag, Interval[] intervals, double[] slopes, Interval affected_interval, out Curve[] out_segments, out double zDelta)
+		public static bool CreateCurveBasedOnSlopeSegments(Curve displayCrv, FeatureBase feature, Interval[] intervals, double[] slopes, Interval affected_interval, out Curve[] out_segments, out double zDelta)
 		{
 			out_segments = new Curve[0];
 			zDelta = 0;
@@ -966,7 +965,7 @@ namespace Welrolor
 				return false;
 
 			displayCrv.Domain = new Interval(0, 1);
-			Interval newIntervalOnDisplayCurve = FindIntervalOnDisplayCurve(displayCrv, stag.CurveMatrices.MasterCurve, affected_interval);
+			Interval newIntervalOnDisplayCurve = FindIntervalOnDisplayCurve(displayCrv, feature.CurveMatrices.MasterCurve, affected_interval);
 
 
 			Curve displayCrvSeg_previous;
@@ -980,7 +979,7 @@ namespace Welrolor
 			{
 				if (paramsOnMasterCurve2[i] == 1 || paramsOnMasterCurve2[i] == 0)
 					continue;
-				var planeCurvePT = stag.CurveMatrices.MasterCurve.PointAt(paramsOnMasterCurve2[i]);
+				var planeCurvePT = feature.CurveMatrices.MasterCurve.PointAt(paramsOnMasterCurve2[i]);
 				var line = new Line(planeCurvePT, new Vector3d(0, 0, 1));
 				var events = Intersection.CurveLine(displayCrvSeg, line, .01, .01);
 				if (events.Count > 0)
@@ -1001,11 +1000,11 @@ namespace Welrolor
 				return false;
 
 			var newPlaneCurvePts = new List<Point3d>();
-			for (int i = 0; i < stag.CurveMatrices.GrevilleParameters.Count; i++)
+			for (int i = 0; i < feature.CurveMatrices.GrevilleParameters.Count; i++)
 			{
-				if (affected_interval.IncludesParameter(stag.CurveMatrices.GrevilleParameters[i]))
+				if (affected_interval.IncludesParameter(feature.CurveMatrices.GrevilleParameters[i]))
 				{
-					newPlaneCurvePts.Add(stag.CurveMatrices.MasterCurve.PointAt(stag.CurveMatrices.GrevilleParameters[i]));
+					newPlaneCurvePts.Add(feature.CurveMatrices.MasterCurve.PointAt(feature.CurveMatrices.GrevilleParameters[i]));
 				}
 			}
 			for (int i = 0; i < out_segments.Length; i++)

@@ -1301,7 +1301,7 @@ namespace Welrolor
                 return;
             }
 
-            int ct = (int)segments.Length;
+            int ct = segments.Length;
             // Index ct means the end point after the last segment; anything larger is clamped to
             // it.
             if (currentIndex > ct)
@@ -1727,8 +1727,7 @@ namespace Welrolor
             var xForm = Transform.PlaneToPlane(Plane.WorldXY, textPlane);
             _ = tightRect.Transform(xForm);
 
-            var returnItem = new PolylineCurve(tightRect.ToPolyline());
-            return returnItem;
+            return new PolylineCurve(tightRect.ToPolyline());
         }
 
         private static string GetSlopePercentString(Curve segment)

@@ -445,7 +445,7 @@ namespace Welrolor
 
             // About 0.75s is enough for the common nested-panel settle
             // without making popup corrections feel sluggish.
-            if (_settleStable >= 3 || _settleTicks >= SettleMaxTicks)
+            if (_settleStable >= SettleStableTicks || _settleTicks >= SettleMaxTicks)
             {
                 _settleTimer.Stop();
                 _settleRunning = false;

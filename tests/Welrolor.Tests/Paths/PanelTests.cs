@@ -10,7 +10,7 @@ using static Welrolor.Tests.Paths.PathsData;
 namespace Welrolor.Tests.Paths
 {
     /// <summary>
-    /// The path panel (Interface.6.cs) and the wall panel (Interface_WallPanel.cs): their buttons
+    /// The path panel (Interface_PathPanel.cs) and the wall panel (Interface_WallPanel.cs): their buttons
     /// pressed as a click presses them, the commands they start driven by the script words after
     /// them.
     /// </summary>

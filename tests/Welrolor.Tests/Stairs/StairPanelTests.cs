@@ -7,7 +7,7 @@ using Xunit;
 namespace Welrolor.Tests.Stairs
 {
     /// <summary>
-    /// The stair's property panel (Interface.7.cs), the viewport editor that opens with it
+    /// The stair's property panel (Interface_StairPanel.cs), the viewport editor that opens with it
     /// (StairHud) and the building-code window (StairCodeWindow), on a stair added from the
     /// command line.
     /// </summary>

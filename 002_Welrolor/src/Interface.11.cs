@@ -1,5 +1,0 @@
-namespace Welrolor;
-
-public partial class Interface
-{
-}

@@ -224,12 +224,9 @@ namespace Welrolor
         }
         public void AddTrailing(HudWidget label, HudWidget field, float fieldW, float height, float gap)
         { // Fixed label and field, centered by weighted filler cells on either side.
-            // This local constant duplicates HudTheme.LabelColW, so changing one does not change
-            // the other.
-            const float LabelW = 78f;
             var r = new Row { Height = height };
             r.Cells.Add(new Cell { Widget = null, Fixed = -1f });
-            r.Cells.Add(new Cell { Widget = label, Fixed = LabelW });
+            r.Cells.Add(new Cell { Widget = label, Fixed = HudTheme.LabelColW });
             r.Cells.Add(new Cell { Widget = null, Fixed = gap });
             r.Cells.Add(new Cell { Widget = field, Fixed = fieldW });
             r.Cells.Add(new Cell { Widget = null, Fixed = -1f });

@@ -246,8 +246,8 @@ internal sealed class SizableHudManager {
   // point; a release inside that box is treated as a click and opens the number box instead of
   // editing.
   if (!_dragMoved) {
-   if (Math.Abs(screenPt.X - _dragStartScreen.X) <= 8 &&
-     Math.Abs(screenPt.Y - _dragStartScreen.Y) <= 8) return;
+   if (Math.Abs(screenPt.X - _dragStartScreen.X) <= DragDeadzonePx &&
+     Math.Abs(screenPt.Y - _dragStartScreen.Y) <= DragDeadzonePx) return;
 
    _dragMoved = true;
 

@@ -106,7 +106,7 @@ namespace Welrolor
                 g.FillRoundRect(b.Bounds.X, b.Bounds.Y, b.Bounds.Width, b.Bounds.Height, 5, fill);
                 // The dark text is for contrast on the active tool's fill.
                 g.DrawText(b.Text(), active ? System.Drawing.Color.FromArgb(40, 40, 40) : HudTheme.ButtonText,
-                    b.Bounds.X, b.Bounds.Y, b.Bounds.Width, b.Bounds.Height, HudAlign.Center, 12, 5);
+                    b.Bounds.X, b.Bounds.Y, b.Bounds.Width, b.Bounds.Height, HudAlign.Center, HudTheme.FontPx, 5);
             }
 
             string hint;

@@ -12,7 +12,7 @@ namespace Welrolor
         private readonly HudAlign _align;
         private readonly Color _color;
         private readonly int _font;
-        public HudLabel(string text, HudAlign align, Color color, int fontPx = 12)
+        public HudLabel(string text, HudAlign align, Color color, int fontPx = HudTheme.FontPx)
         { _text=text; _align=align; _color=color; _font=fontPx; }
         public override void Draw(HudGraphics g) => g.DrawText(_text,_color,Bounds.X,Bounds.Y,Bounds.Width,Bounds.Height, _align,_font);
     }
@@ -28,7 +28,7 @@ namespace Welrolor
             // during a press shows the plain colour.
             Color c = _pressed && _hover ? HudTheme.ButtonPress : _hover ? HudTheme.ButtonHover : HudTheme.Button;
             g.FillRoundRect(Bounds.X,Bounds.Y,Bounds.Width,Bounds.Height,5f,c);
-            g.DrawText(_text, HudTheme.ButtonText,Bounds.X,Bounds.Y,Bounds.Width,Bounds.Height, HudAlign.Center,12);
+            g.DrawText(_text, HudTheme.ButtonText,Bounds.X,Bounds.Y,Bounds.Width,Bounds.Height, HudAlign.Center,HudTheme.FontPx);
         }
         public override bool OnMouseDown(float x,float y){ _pressed=true; _hover=true; RequestRedraw?.Invoke(); return true; }
         public override void OnMouseMove(float x,float y,bool dragging){ bool h=Contains(x,y); if(h!=_hover){ _hover=h; RequestRedraw?.Invoke(); } }
@@ -273,7 +273,7 @@ namespace Welrolor
                 Color bg = _hoverZone!=-2 ? HudTheme.ButtonHover : HudTheme.Button;
                 // The "None" block also covers the "-" zone.
                 g.FillRoundRect(Bounds.X,y,SlotsW+StepZoneW,h,5f,bg);
-                g.DrawText("None", HudTheme.ButtonText, Bounds.X,y,SlotsW+StepZoneW,h, HudAlign.Center,12,5f);
+                g.DrawText("None", HudTheme.ButtonText, Bounds.X,y,SlotsW+StepZoneW,h, HudAlign.Center,HudTheme.FontPx,5f);
             }
             else
             {
@@ -284,7 +284,7 @@ namespace Welrolor
                     Color c = p[i] ? (hot?HudTheme.SliderFillHover:HudTheme.SliderFill)
                                    : (hot?HudTheme.SliderTrackHover:HudTheme.SliderTrack);
                     g.FillRoundRect(sx+1,y+3,sw-2,h-6,5f, c);
-                    g.DrawText(p[i]?"T":"F", p[i]?HudTheme.ButtonPress:HudTheme.ButtonText, sx,y,sw,h, HudAlign.Center,12,0f);
+                    g.DrawText(p[i]?"T":"F", p[i]?HudTheme.ButtonPress:HudTheme.ButtonText, sx,y,sw,h, HudAlign.Center,HudTheme.FontPx,0f);
                 }
             }
 
@@ -292,8 +292,8 @@ namespace Welrolor
             Color pC = _hoverZone==ZonePlus  ? HudTheme.ButtonHover : HudTheme.Button;
             g.FillRoundRect(SlotsRight,y+3,14,h-6,5f, mC);
             g.FillRoundRect(Bounds.Right-StepZoneW,y+3,14,h-6,5f, pC);
-            g.DrawText("-", HudTheme.Stepper, SlotsRight,y,StepZoneW,h, HudAlign.Center,12,0f);
-            g.DrawText("+", HudTheme.Stepper, Bounds.Right-StepZoneW,y,StepZoneW,h, HudAlign.Center,12,0f);
+            g.DrawText("-", HudTheme.Stepper, SlotsRight,y,StepZoneW,h, HudAlign.Center,HudTheme.FontPx,0f);
+            g.DrawText("+", HudTheme.Stepper, Bounds.Right-StepZoneW,y,StepZoneW,h, HudAlign.Center,HudTheme.FontPx,0f);
         }
 
         public override bool OnMouseDown(float x,float y)

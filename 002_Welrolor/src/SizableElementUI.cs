@@ -73,7 +73,7 @@ namespace Welrolor
                     v => array.TrimEnd.Active = v);
 
                 layout.AddTrailing(
-                    new HudLabel("Trim End", HudAlign.Right, HudTheme.Label, 12),
+                    new HudLabel("Trim End", HudAlign.Right, HudTheme.Label, HudTheme.FontPx),
                     trimEnd, 40f, 12f, 8f);
             }
 
@@ -161,7 +161,7 @@ namespace Welrolor
             slider.RequestTextEdit = s => OpenNumericEditor(s, _dblClickView);
 
             layout.AddLabeled(
-                new HudLabel(label, HudAlign.Right, HudTheme.Label, 12),
+                new HudLabel(label, HudAlign.Right, HudTheme.Label, HudTheme.FontPx),
                 slider, 11f, 78f, 8f);
         }
 
@@ -181,7 +181,7 @@ namespace Welrolor
                 });
 
             layout.AddLabeled(
-                new HudLabel(label, HudAlign.Right, HudTheme.Label, 12),
+                new HudLabel(label, HudAlign.Right, HudTheme.Label, HudTheme.FontPx),
                 pattern, 25f, 78f, 8f);
         }
 

@@ -197,7 +197,7 @@ namespace Welrolor
                 string tip = ic.Tooltip;
                 if (!string.IsNullOrEmpty(tip))
                 {
-                    float tw = g.MeasureText(tip,12) + 14f, th = 21f;
+                    float tw = g.MeasureText(tip,HudTheme.FontPx) + 14f, th = 21f;
                     float tx = ic.Bounds.X + ic.Bounds.Width/2f - tw/2f;
                     // The tooltip sits above the icon and may extend past the panel's top edge.
                     // Only its horizontal position is clamped to the panel.
@@ -205,7 +205,7 @@ namespace Welrolor
                     float minX = _origin.X + 2f, maxX = _origin.X + 234f - tw - 2f;
                     if (tx < minX) tx = minX; if (tx > maxX) tx = maxX;
                     g.FillRect(tx, ty, tw, th, HudTheme.TooltipBg);
-                    g.DrawText(tip, HudTheme.TooltipText, tx, ty, tw, th, HudAlign.Center, 12);
+                    g.DrawText(tip, HudTheme.TooltipText, tx, ty, tw, th, HudAlign.Center, HudTheme.FontPx);
                 }
             }
         }

@@ -472,7 +472,7 @@ namespace Welrolor
             // Keyed by this slider instance; a rebuild clears the map, so entries for widgets that
             // are no longer shown go with it.
             _sliderLabels[slider] = label;
-            layout.AddLabeled(new HudLabel(label, HudAlign.Left, HudTheme.Label, 12),
+            layout.AddLabeled(new HudLabel(label, HudAlign.Left, HudTheme.Label, HudTheme.FontPx),
                               slider, 11f, 78f, 8f);
         }
 
@@ -486,14 +486,14 @@ namespace Welrolor
                 PreviewChanged  = OnSliderPreview,
             };
             _sliderLabels[slider] = label;
-            layout.AddLabeled(new HudLabel(label, HudAlign.Left, HudTheme.Label, 12),
+            layout.AddLabeled(new HudLabel(label, HudAlign.Left, HudTheme.Label, HudTheme.FontPx),
                               slider, 11f, 78f, 8f);
         }
 
         private void AddToggle(HudLayout layout, string label, Func<bool> get, Action<bool> set)
         {
             HudToggle toggle = new HudToggle(get, set);
-            layout.AddTrailing(new HudLabel(label, HudAlign.Right, HudTheme.Label, 12), toggle,
+            layout.AddTrailing(new HudLabel(label, HudAlign.Right, HudTheme.Label, HudTheme.FontPx), toggle,
                                40f, 12f, 8f);
         }
 

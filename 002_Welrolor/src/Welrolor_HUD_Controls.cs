@@ -24,7 +24,7 @@ namespace Welrolor
         private readonly HudAlign _align;
         private readonly int _font;
 
-        public HudDynamicLabel(Func<string> text, HudAlign align, Func<Color> color, int fontPx = 12)
+        public HudDynamicLabel(Func<string> text, HudAlign align, Func<Color> color, int fontPx = HudTheme.FontPx)
         {
             _text = text;
             _align = align;
@@ -66,7 +66,7 @@ namespace Welrolor
             g.FillRoundRect(Bounds.X, Bounds.Y, Bounds.Width, Bounds.Height, 5f, fill);
             string s = null;
             try { if (_text != null) s = _text(); } catch { s = null; }
-            g.DrawText(s ?? string.Empty, HudTheme.ButtonText, Bounds.X, Bounds.Y, Bounds.Width, Bounds.Height, HudAlign.Center, 12, 5f);
+            g.DrawText(s ?? string.Empty, HudTheme.ButtonText, Bounds.X, Bounds.Y, Bounds.Width, Bounds.Height, HudAlign.Center, HudTheme.FontPx, 5f);
         }
 
         /// <summary>
@@ -154,14 +154,14 @@ namespace Welrolor
             if (mw < 1f) return;
             string caption = null;
             try { if (_caption != null) caption = _caption(); } catch { caption = null; }
-            g.DrawText(caption ?? string.Empty, HudTheme.ButtonText, mx, cy, mw, ch, HudAlign.Center, 12, 0f);
+            g.DrawText(caption ?? string.Empty, HudTheme.ButtonText, mx, cy, mw, ch, HudAlign.Center, HudTheme.FontPx, 0f);
         }
 
         private void DrawZone(HudGraphics g, float x, float y, float height, string glyph, int zone)
         {
             Color fill = _hoverZone == zone ? HudTheme.ButtonHover : HudTheme.Button;
             g.FillRoundRect(x + 1f, y + 3f, ZoneWidth - 2f, height - 6f, 5f, fill);
-            g.DrawText(glyph, HudTheme.Stepper, x, y, ZoneWidth, height, HudAlign.Center, 12, 0f);
+            g.DrawText(glyph, HudTheme.Stepper, x, y, ZoneWidth, height, HudAlign.Center, HudTheme.FontPx, 0f);
         }
 
         public override bool OnMouseDown(float x, float y) { _hoverZone = ZoneAt(x); RequestRedraw?.Invoke(); return true; }

@@ -95,7 +95,7 @@ namespace Welrolor
             g.FillRoundRect(_panel.X, _panel.Y, _panel.Width, _panel.Height, 7, HudTheme.PanelBorder);
             g.FillRoundRect(_panel.X + 1, _panel.Y + 1, _panel.Width - 2, _panel.Height - 2, 6, HudTheme.PanelBg);
             // The title box is 22 high, matching the space the layout leaves above the first row.
-            g.DrawText("Floor Slope", HudTheme.Title, _panel.X + 12, _panel.Y + 12 - 4, _panel.Width - 24, 22, HudAlign.Left, 13, 0);
+            g.DrawText("Floor Slope", HudTheme.Title, _panel.X + 12, _panel.Y + 12 - 4, _panel.Width - 24, 22, HudAlign.Left, HudTheme.TitleFontPx, 0);
 
             foreach (var b in _buttons)
             {

@@ -43,7 +43,7 @@ namespace Welrolor
 
             var layout = new HudLayout(234f, 12f, 2f);
 
-            var title = new HudLabel(DisplayName(obj), HudAlign.Center, HudTheme.Title, 13);
+            var title = new HudLabel(DisplayName(obj), HudAlign.Center, HudTheme.Title, HudTheme.TitleFontPx);
             layout.AddFull(title, 22f);
 
             if (obj is SizableSweep sweep)

@@ -343,7 +343,7 @@ namespace Welrolor
             // --- Header -------------------------------------------------
             layout.AddFull(new HudDynamicLabel(
                 () => stair.Name != null ? stair.Name.Text : "Stair",
-                HudAlign.Center, () => HudTheme.Title, 13), TitleHeight);
+                HudAlign.Center, () => HudTheme.Title, HudTheme.TitleFontPx), TitleHeight);
 
             // --- The plan ------------------------------------------------
             AddLengthSlider(layout, "Riser",     stair.Riser);

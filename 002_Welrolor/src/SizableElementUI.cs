@@ -41,10 +41,10 @@ namespace Welrolor
             // A failure to sync the sweep profile is swallowed so the menu still opens.
             try { ArrayLibrary.SyncActiveSweepProfile(); } catch { }
 
-            var layout = new HudLayout(234f, 12f, 2f);
+            var layout = new HudLayout(HudTheme.PanelWidth, HudTheme.PanelPad, HudTheme.RowSpacing);
 
             var title = new HudLabel(DisplayName(obj), HudAlign.Center, HudTheme.Title, HudTheme.TitleFontPx);
-            layout.AddFull(title, 22f);
+            layout.AddFull(title, HudTheme.TitleH);
 
             if (obj is SizableSweep sweep)
             {

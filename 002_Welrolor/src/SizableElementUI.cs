@@ -52,8 +52,8 @@ namespace Welrolor
                 AddSlider(layout, "Height", sweep.Height);
                 AddSlider(layout, "Offset X", sweep.OffsetX);
                 AddSlider(layout, "Offset Y", sweep.OffsetY);
-                layout.AddFull(new HudButton("Replace Profile", ReplaceSweepProfile), 25f);
-                layout.AddSplit(25f, 6f,
+                layout.AddFull(new HudButton("Replace Profile", ReplaceSweepProfile), HudTheme.ButtonH);
+                layout.AddSplit(HudTheme.ButtonH, 6f,
                     new HudButton("Rotate X", () => RotateSweep(Vector3d.XAxis)),
                     new HudButton("Rotate Y", () => RotateSweep(Vector3d.YAxis)),
                     new HudButton("Rotate Z", () => RotateSweep(Vector3d.ZAxis)));
@@ -74,7 +74,7 @@ namespace Welrolor
 
                 layout.AddTrailing(
                     new HudLabel("Trim End", HudAlign.Right, HudTheme.Label, HudTheme.FontPx),
-                    trimEnd, 40f, 12f, 8f);
+                    trimEnd, 40f, HudTheme.ToggleRowH, HudTheme.ColGap);
             }
 
             
@@ -82,10 +82,10 @@ namespace Welrolor
             // no Remove button and no rename on the title.
             if (obj != null)
             {
-                layout.AddFull(new HudButton($"Remove {DisplayName(obj)}", () => RemoveActive(obj)), 25f);
+                layout.AddFull(new HudButton($"Remove {DisplayName(obj)}", () => RemoveActive(obj)), HudTheme.ButtonH);
             }
 
-            layout.AddSplit(25f, 6f,
+            layout.AddSplit(HudTheme.ButtonH, 6f,
                 new HudButton("Cancel", CancelSession),
                 new HudButton("Commit", CommitSession));
 
@@ -162,7 +162,7 @@ namespace Welrolor
 
             layout.AddLabeled(
                 new HudLabel(label, HudAlign.Right, HudTheme.Label, HudTheme.FontPx),
-                slider, 11f, 78f, 8f);
+                slider, HudTheme.SliderRowH, HudTheme.LabelColW, HudTheme.ColGap);
         }
 
         private static void AddPatternRow(HudLayout layout, string label, SizableArray a)
@@ -182,7 +182,7 @@ namespace Welrolor
 
             layout.AddLabeled(
                 new HudLabel(label, HudAlign.Right, HudTheme.Label, HudTheme.FontPx),
-                pattern, 25f, 78f, 8f);
+                pattern, HudTheme.ButtonH, HudTheme.LabelColW, HudTheme.ColGap);
         }
 
         /// <summary>

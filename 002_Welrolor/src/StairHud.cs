@@ -473,7 +473,7 @@ namespace Welrolor
             // are no longer shown go with it.
             _sliderLabels[slider] = label;
             layout.AddLabeled(new HudLabel(label, HudAlign.Left, HudTheme.Label, HudTheme.FontPx),
-                              slider, 11f, 78f, 8f);
+                              slider, HudTheme.SliderRowH, HudTheme.LabelColW, HudTheme.ColGap);
         }
 
         private void AddCountSlider(HudLayout layout, string label,
@@ -487,14 +487,14 @@ namespace Welrolor
             };
             _sliderLabels[slider] = label;
             layout.AddLabeled(new HudLabel(label, HudAlign.Left, HudTheme.Label, HudTheme.FontPx),
-                              slider, 11f, 78f, 8f);
+                              slider, HudTheme.SliderRowH, HudTheme.LabelColW, HudTheme.ColGap);
         }
 
         private void AddToggle(HudLayout layout, string label, Func<bool> get, Action<bool> set)
         {
             HudToggle toggle = new HudToggle(get, set);
             layout.AddTrailing(new HudLabel(label, HudAlign.Right, HudTheme.Label, HudTheme.FontPx), toggle,
-                               40f, 12f, 8f);
+                               40f, HudTheme.ToggleRowH, HudTheme.ColGap);
         }
 
         private static string FormatMetres(double metres)

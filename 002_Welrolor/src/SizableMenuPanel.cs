@@ -66,7 +66,7 @@ namespace Welrolor
         //==============================================================================================
         #region PANEL HELPER METHODS
         #region Public
-        private RectangleF PanelBounds => new RectangleF(_origin.X, _origin.Y, 234f, _height);
+        private RectangleF PanelBounds => new RectangleF(_origin.X, _origin.Y, HudTheme.PanelWidth, _height);
     /// <summary>Replaces the top icon row with the given icons and re-lays the panel out
     /// below the icon row.</summary>
     public void SetIconRow(IEnumerable<HudIconButton> icons)
@@ -163,7 +163,7 @@ namespace Welrolor
             if (!Visible) return;
 
             // Panel background: 1px darker border + fill.
-            g.FillRoundRect(_origin.X, _origin.Y, 234f, _height, 7f, HudTheme.PanelBorder);
+            g.FillRoundRect(_origin.X, _origin.Y, HudTheme.PanelWidth, _height, HudTheme.PanelRadius, HudTheme.PanelBorder);
             // The fill is inset 1 px inside the border fill, leaving a 1 px outline of
             // PanelBorder.
             g.FillRoundRect(_origin.X+1, _origin.Y+1, 232f, _height-2f, 6f, HudTheme.PanelBg);
@@ -202,7 +202,7 @@ namespace Welrolor
                     // The tooltip sits above the icon and may extend past the panel's top edge.
                     // Only its horizontal position is clamped to the panel.
                     float ty = ic.Bounds.Y - th - 4f;
-                    float minX = _origin.X + 2f, maxX = _origin.X + 234f - tw - 2f;
+                    float minX = _origin.X + 2f, maxX = _origin.X + HudTheme.PanelWidth - tw - 2f;
                     if (tx < minX) tx = minX; if (tx > maxX) tx = maxX;
                     g.FillRect(tx, ty, tw, th, HudTheme.TooltipBg);
                     g.DrawText(tip, HudTheme.TooltipText, tx, ty, tw, th, HudAlign.Center, HudTheme.FontPx);

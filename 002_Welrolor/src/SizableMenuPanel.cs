@@ -98,12 +98,12 @@ namespace Welrolor
         private void ArrangeIcons()
         {
             if (_icons.Count == 0) return;
-            const float size = 26f, pad = 10f;
-            float total = _icons.Count*size + (_icons.Count-1)*pad;
+            const float size = HudTheme.IconButtonD, gap = HudTheme.IconGap;
+            float total = _icons.Count*size + (_icons.Count-1)*gap;
             // The icon row is centred on the panel width. For example, 3 icons take 3*26 + 2*10 =
             // 98 px, which starts 68 px in from the left.
-            float x = _origin.X + (234f-total)/2f, y = _origin.Y + 8f;
-            foreach (var ic in _icons) { ic.Bounds = new RectangleF(x, y, size, size); x += size + pad; }
+            float x = _origin.X + (HudTheme.PanelWidth-total)/2f, y = _origin.Y + HudTheme.IconTopPad;
+            foreach (var ic in _icons) { ic.Bounds = new RectangleF(x, y, size, size); x += size + gap; }
         }
         private int IconAt(float x, float y)
         { for (int i=0;i<_icons.Count;i++) if (_icons[i].Bounds.Contains(x,y)) return i; return -1; }

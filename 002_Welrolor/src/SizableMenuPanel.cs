@@ -74,7 +74,7 @@ namespace Welrolor
         _icons.Clear();
         if (icons != null) _icons.AddRange(icons.Where(i => i != null));
         // A 20 px inset is reserved only when at least one icon survives the null filter.
-        _topInset = _icons.Count > 0 ? 20f : 0f;
+        _topInset = _icons.Count > 0 ? HudTheme.IconRowH : 0f;
         Relayout();
     }
 
@@ -186,7 +186,7 @@ namespace Welrolor
                 var ic = _icons[i]; var r = ic.Bounds;
                 float cx = r.X + r.Width/2f, cy = r.Y + r.Height/2f, rad = r.Width/2f;
                 // The halo is drawn before the plate, so only a 2 px ring shows.
-                if (i == _hoverIcon) g.FillCircle(cx, cy, rad + 2f, HudTheme.IconHover);   // hover halo
+                if (i == _hoverIcon) g.FillCircle(cx, cy, rad + HudTheme.IconHoverPad, HudTheme.IconHover);   // hover halo
                 g.FillCircle(cx, cy, rad, HudTheme.Button);                                 // plate
                 g.DrawIcon(ic.Icon, cx, cy, r.Width - 8f);                                  // glyph
             }

@@ -34,11 +34,11 @@ namespace Welrolor
 
         private void Layout(float x0, float y0)
         {
-            float width = 234;
-            float pad = 12, gap = 6, h = 25;
+            float width = HudTheme.PanelWidth;
+            float pad = HudTheme.PanelPad, gap = 6, h = HudTheme.ButtonH;
             float inner = width - 2 * pad;
             // The first row starts 22 below the padding to leave room for the title.
-            float y = y0 + pad + 22;
+            float y = y0 + pad + HudTheme.TitleH;
 
             void Row(params (FloorSlopeHudAction, Func<string>)[] items)
             {
@@ -92,10 +92,10 @@ namespace Welrolor
 
         public void Draw(HudGraphics g)
         {
-            g.FillRoundRect(_panel.X, _panel.Y, _panel.Width, _panel.Height, 7, HudTheme.PanelBorder);
+            g.FillRoundRect(_panel.X, _panel.Y, _panel.Width, _panel.Height, HudTheme.PanelRadius, HudTheme.PanelBorder);
             g.FillRoundRect(_panel.X + 1, _panel.Y + 1, _panel.Width - 2, _panel.Height - 2, 6, HudTheme.PanelBg);
             // The title box is 22 high, matching the space the layout leaves above the first row.
-            g.DrawText("Floor Slope", HudTheme.Title, _panel.X + 12, _panel.Y + 12 - 4, _panel.Width - 24, 22, HudAlign.Left, HudTheme.TitleFontPx, 0);
+            g.DrawText("Floor Slope", HudTheme.Title, _panel.X + 12, _panel.Y + 12 - 4, _panel.Width - 24, HudTheme.TitleH, HudAlign.Left, HudTheme.TitleFontPx, 0);
 
             foreach (var b in _buttons)
             {
@@ -103,7 +103,7 @@ namespace Welrolor
                 // hover.
                 bool active = IsActiveTool(b.Action);
                 var fill = active ? HudTheme.ToggleOn : (Hovered == b.Action ? HudTheme.ButtonHover : HudTheme.Button);
-                g.FillRoundRect(b.Bounds.X, b.Bounds.Y, b.Bounds.Width, b.Bounds.Height, 5, fill);
+                g.FillRoundRect(b.Bounds.X, b.Bounds.Y, b.Bounds.Width, b.Bounds.Height, HudTheme.ButtonRadius, fill);
                 // The dark text is for contrast on the active tool's fill.
                 g.DrawText(b.Text(), active ? System.Drawing.Color.FromArgb(40, 40, 40) : HudTheme.ButtonText,
                     b.Bounds.X, b.Bounds.Y, b.Bounds.Width, b.Bounds.Height, HudAlign.Center, HudTheme.FontPx, 5);

@@ -121,8 +121,8 @@ namespace Welrolor
         { _b=binding; _format=format ?? (v=>v.ToString("0.##")); }
 
         // Track geometry, with stepper zones (15 px each) at the ends.
-        private float TrackLeft => Bounds.X+15f;
-        private float TrackRight => Bounds.Right-15f;
+        private float TrackLeft => Bounds.X+HudTheme.StepperW;
+        private float TrackRight => Bounds.Right-HudTheme.StepperW;
         private float TrackW => Math.Max(1f, TrackRight-TrackLeft);
         /// <summary>
         /// A zero or inverted min/max span is treated as 1, so the divisions in the fill and
@@ -154,8 +154,8 @@ namespace Welrolor
             g.DrawText(_format(shown), HudTheme.SliderValue, Bounds.X,y,Bounds.Width,track, HudAlign.Center,11);
         }
 
-        private bool InLeftStepper (float x)=>x>=Bounds.X && x< Bounds.X+15f;
-        private bool InRightStepper(float x)=>x<=Bounds.Right && x> Bounds.Right-15f;
+        private bool InLeftStepper (float x)=>x>=Bounds.X && x< Bounds.X+HudTheme.StepperW;
+        private bool InRightStepper(float x)=>x<=Bounds.Right && x> Bounds.Right-HudTheme.StepperW;
 
         private double ValueFromX(float x)
         {
@@ -226,7 +226,6 @@ namespace Welrolor
     internal sealed class HudPatternButton : HudWidget
     {
         private const int MaxSlots = 12;
-        private const float StepZoneW = 15f;
         private readonly Func<List<bool>> _get;
         private readonly Action<List<bool>> _set;
         private bool _pressed;
@@ -242,14 +241,14 @@ namespace Welrolor
         /// A null list from the getter is treated as an empty pattern.
         /// </summary>
         private List<bool> Current => _get() ?? new List<bool>();
-        private float SlotsRight => Bounds.Right - StepZoneW*2;        // minus starts here
+        private float SlotsRight => Bounds.Right - HudTheme.StepperW*2;        // minus starts here
         private float SlotsW => Math.Max(1f, SlotsRight - Bounds.X);
 
         private int ZoneAt(float x)
         {
             // The rightmost 15 px is "+" and the 15 px before it is "-". The slots share
             // everything to the left of those.
-            if (x > Bounds.Right-StepZoneW) return ZonePlus;
+            if (x > Bounds.Right-HudTheme.StepperW) return ZonePlus;
             if (x > SlotsRight) return ZoneMinus;
             // With no slots, the whole slot area counts as "+", so clicking "None" seeds the
             // pattern.
@@ -272,8 +271,8 @@ namespace Welrolor
                 // Empty: show "None" but still offer "+" on the right zone.
                 Color bg = _hoverZone!=-2 ? HudTheme.ButtonHover : HudTheme.Button;
                 // The "None" block also covers the "-" zone.
-                g.FillRoundRect(Bounds.X,y,SlotsW+StepZoneW,h,5f,bg);
-                g.DrawText("None", HudTheme.ButtonText, Bounds.X,y,SlotsW+StepZoneW,h, HudAlign.Center,HudTheme.FontPx,5f);
+                g.FillRoundRect(Bounds.X,y,SlotsW+HudTheme.StepperW,h,5f,bg);
+                g.DrawText("None", HudTheme.ButtonText, Bounds.X,y,SlotsW+HudTheme.StepperW,h, HudAlign.Center,HudTheme.FontPx,5f);
             }
             else
             {
@@ -291,9 +290,9 @@ namespace Welrolor
             Color mC = _hoverZone==ZoneMinus ? HudTheme.ButtonHover : HudTheme.Button;
             Color pC = _hoverZone==ZonePlus  ? HudTheme.ButtonHover : HudTheme.Button;
             g.FillRoundRect(SlotsRight,y+3,14,h-6,5f, mC);
-            g.FillRoundRect(Bounds.Right-StepZoneW,y+3,14,h-6,5f, pC);
-            g.DrawText("-", HudTheme.Stepper, SlotsRight,y,StepZoneW,h, HudAlign.Center,HudTheme.FontPx,0f);
-            g.DrawText("+", HudTheme.Stepper, Bounds.Right-StepZoneW,y,StepZoneW,h, HudAlign.Center,HudTheme.FontPx,0f);
+            g.FillRoundRect(Bounds.Right-HudTheme.StepperW,y+3,14,h-6,5f, pC);
+            g.DrawText("-", HudTheme.Stepper, SlotsRight,y,HudTheme.StepperW,h, HudAlign.Center,HudTheme.FontPx,0f);
+            g.DrawText("+", HudTheme.Stepper, Bounds.Right-HudTheme.StepperW,y,HudTheme.StepperW,h, HudAlign.Center,HudTheme.FontPx,0f);
         }
 
         public override bool OnMouseDown(float x,float y)

@@ -238,8 +238,8 @@ namespace Welrolor
 
         public override HudCursor Cursor { get { return _hover ? HudCursor.ResizeWE : HudCursor.Default; } }
 
-        private float TrackLeft { get { return Bounds.X + 15f; } }
-        private float TrackRight { get { return Bounds.Right - 15f; } }
+        private float TrackLeft { get { return Bounds.X + HudTheme.StepperW; } }
+        private float TrackRight { get { return Bounds.Right - HudTheme.StepperW; } }
         private float TrackW { get { return Math.Max(1f, TrackRight - TrackLeft); } }
 
         /// <summary>
@@ -281,8 +281,8 @@ namespace Welrolor
         }
 
         // The leftmost and rightmost 15 pixels nudge the value one increment down or up.
-        private bool InLeftStepper(float x) { return x >= Bounds.X && x < Bounds.X + 15f; }
-        private bool InRightStepper(float x) { return x <= Bounds.Right && x > Bounds.Right - 15f; }
+        private bool InLeftStepper(float x) { return x >= Bounds.X && x < Bounds.X + HudTheme.StepperW; }
+        private bool InRightStepper(float x) { return x <= Bounds.Right && x > Bounds.Right - HudTheme.StepperW; }
 
         private double ValueFromX(float x)
         {

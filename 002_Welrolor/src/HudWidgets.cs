@@ -27,7 +27,7 @@ namespace Welrolor
             // The pressed colour shows only while the cursor is still over the button. Sliding off
             // during a press shows the plain colour.
             Color c = _pressed && _hover ? HudTheme.ButtonPress : _hover ? HudTheme.ButtonHover : HudTheme.Button;
-            g.FillRoundRect(Bounds.X,Bounds.Y,Bounds.Width,Bounds.Height,5f,c);
+            g.FillRoundRect(Bounds.X,Bounds.Y,Bounds.Width,Bounds.Height,HudTheme.ButtonRadius,c);
             g.DrawText(_text, HudTheme.ButtonText,Bounds.X,Bounds.Y,Bounds.Width,Bounds.Height, HudAlign.Center,HudTheme.FontPx);
         }
         public override bool OnMouseDown(float x,float y){ _pressed=true; _hover=true; RequestRedraw?.Invoke(); return true; }
@@ -262,16 +262,16 @@ namespace Welrolor
         public override void Draw(HudGraphics g)
         {
             var p = Current;
-            float h=Math.Min(Bounds.Height,25f), y=Bounds.Y+(Bounds.Height-h)*0.5f;
+            float h=Math.Min(Bounds.Height,HudTheme.ButtonH), y=Bounds.Y+(Bounds.Height-h)*0.5f;
 
-            g.FillRoundRect(Bounds.X,y,Bounds.Width,h,5f, HudTheme.Button);
+            g.FillRoundRect(Bounds.X,y,Bounds.Width,h,HudTheme.ButtonRadius, HudTheme.Button);
 
             if (p.Count == 0)
             {
                 // Empty: show "None" but still offer "+" on the right zone.
                 Color bg = _hoverZone!=-2 ? HudTheme.ButtonHover : HudTheme.Button;
                 // The "None" block also covers the "-" zone.
-                g.FillRoundRect(Bounds.X,y,SlotsW+HudTheme.StepperW,h,5f,bg);
+                g.FillRoundRect(Bounds.X,y,SlotsW+HudTheme.StepperW,h,HudTheme.ButtonRadius,bg);
                 g.DrawText("None", HudTheme.ButtonText, Bounds.X,y,SlotsW+HudTheme.StepperW,h, HudAlign.Center,HudTheme.FontPx,5f);
             }
             else

@@ -76,13 +76,13 @@ namespace Welrolor
 			var vp = e.Viewport.Size;
 			float wp = vp.Width / dpi, hp = vp.Height / dpi;
 
-			float w = hud.MeasureText(PopulateCaption, HudTheme.FontPx) + 24f, h = 25f;
+			float w = hud.MeasureText(PopulateCaption, HudTheme.FontPx) + 24f, h = HudTheme.ButtonH;
 			float x = (wp - w) * 0.5f, y = hp - h - 10f;
 			// Layout is in logical units but ButtonRect is stored in pixels, so hit tests against
 			// mouse positions need no scaling.
 			ButtonRect = new RectangleF(x * dpi, y * dpi, w * dpi, h * dpi);
 			Color fill = ButtonPressed ? HudTheme.ButtonPress : (ButtonHover ? HudTheme.ButtonHover : HudTheme.Button);
-			FillPill(e.Display, x, y, w, h, 5f, dpi, fill);
+			FillPill(e.Display, x, y, w, h, HudTheme.ButtonRadius, dpi, fill);
 			hud.DrawText(PopulateCaption, HudTheme.ButtonText, x, y, w, h, HudAlign.Center, HudTheme.FontPx, 5f);
 
 			DisplayPipeline dp = e.Display;

@@ -63,7 +63,7 @@ namespace Welrolor
             // The pressed colour shows only while the cursor is still over the button. Dragging
             // off reverts to the normal look.
             Color fill = (_pressed && _hover) ? HudTheme.ButtonPress : (_hover ? HudTheme.ButtonHover : HudTheme.Button);
-            g.FillRoundRect(Bounds.X, Bounds.Y, Bounds.Width, Bounds.Height, 5f, fill);
+            g.FillRoundRect(Bounds.X, Bounds.Y, Bounds.Width, Bounds.Height, HudTheme.ButtonRadius, fill);
             string s = null;
             try { if (_text != null) s = _text(); } catch { s = null; }
             g.DrawText(s ?? string.Empty, HudTheme.ButtonText, Bounds.X, Bounds.Y, Bounds.Width, Bounds.Height, HudAlign.Center, HudTheme.FontPx, 5f);

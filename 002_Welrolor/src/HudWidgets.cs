@@ -139,7 +139,7 @@ namespace Welrolor
 
         public override void Draw(HudGraphics g)
         {
-            float track = 11f;
+            float track = HudTheme.SliderH;
             float y = Bounds.Y+(Bounds.Height-track)*0.5f-1f;           // -1: visual centering of the track
             Color trackC = _hover ? HudTheme.SliderTrackHover : HudTheme.SliderTrack;
             Color fillC  = _hover ? HudTheme.SliderFillHover  : HudTheme.SliderFill;

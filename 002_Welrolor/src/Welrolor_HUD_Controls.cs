@@ -254,7 +254,7 @@ namespace Welrolor
 
         public override void Draw(HudGraphics g)
         {
-            float track = 11f;
+            float track = HudTheme.SliderH;
             float ty = Bounds.Y + (Bounds.Height - track) * 0.5f - 1f;
             bool active = _hover || _dragging;
             Color trackColor = active ? HudTheme.SliderTrackHover : HudTheme.SliderTrack;

@@ -732,7 +732,7 @@ namespace Welrolor
                             8f, HudTheme.PanelBorder);
 
             g.FillRoundRect(_origin.X, _origin.Y, WidgetWidth, panelHeight,
-                            7f, HudTheme.PanelBg);
+                            HudTheme.PanelRadius, HudTheme.PanelBg);
 
             // While drawing, a redraw request is queued rather than run, so drawing never starts
             // inside itself.

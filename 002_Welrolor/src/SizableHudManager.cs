@@ -52,22 +52,22 @@ internal sealed class SizableHudManager {
  private Point _dragStartScreen;
  private bool _dragMoved;
  private int _hoverIndex = -1;
- // #### ARRAY DIMENSION INTERACTION — step 3 hit cache ####
+ // #### ARRAY DIMENSION INTERACTION — hit cache ####
  // mesh hit-test for sizable objects; invalidated when the sizable build changes
  private int _hitSig;
  private object _hitScopeKey;
  private ObjectBase _hoverObject;
  private SizableHandle _drag;   // actively-dragged handle
- // #### END STEP 3 hit cache ####
+ // #### END hit cache ####
 
- // #### ARRAY DIMENSION INTERACTION — step 5 inline value edit ####
+ // #### ARRAY DIMENSION INTERACTION — inline value edit ####
  // a small number box at the handle; commit a typed value
  private bool _editing;
  private SizableHandle _editHandle;
  private NumericalBinding _editBinding;
  private Eto.Forms.TextBox _editBox;
  private Form _editForm;
- // #### END STEP 5 ####
+ // #### END inline value edit ####
 
  public static SizableHudManager Instance => _instance ?? (_instance = new SizableHudManager());
 
@@ -113,7 +113,7 @@ internal sealed class SizableHudManager {
 
  /// <summary>First source that currently has an active gizmo (the active sizable object).</summary>
  private bool Resolve(out SizablePreset preset, out Curve curve) {
-  // #### ARRAY DIMENSION INTERACTION — step 2c handle ownership ####
+  // #### ARRAY DIMENSION INTERACTION — handle ownership ####
   // during a drag, keep resolving the source that owns the dragged binding — never
   // switch mid-drag (which re-anchors every handle to the wrong source)
   if (_dragBinding != null) {
@@ -121,7 +121,7 @@ internal sealed class SizableHudManager {
    // in the list, so the handles cannot jump to another object halfway through a drag.
    if (_dragSource != null && _dragSource.TryGet(out preset, out curve)) return true;
   }
-  // #### END STEP 2c handle ownership ####
+  // #### END handle ownership ####
 
   foreach (var source in _sources) {
    if (!source.TryGet(out preset, out curve)) continue;
@@ -326,7 +326,7 @@ internal sealed class SizableHudManager {
   var startMin = _dragStartMin;
 
   if (binding != null) {
-   // #### ARRAY DIMENSION INTERACTION — step 2d drag-released ####
+   // #### ARRAY DIMENSION INTERACTION — drag-released ####
    binding.SoftClampSuspended = false;
    // The range is reconciled only once, on release, so max and min do not chase the value during
    // the drag.
@@ -372,9 +372,9 @@ internal sealed class SizableHudManager {
    return;
   }
  }
- // #### END step 2d ####
+ // #### END drag-released ####
 
- // #### ARRAY DIMENSION INTERACTION — step 5 inline value edit ####
+ // #### ARRAY DIMENSION INTERACTION — inline value edit ####
 
  /// <summary>Edit a binding's value in place at a given viewport point.</summary>
  public void BeginValueEditAt(NumericalBinding binding, Point viewportPt, RhinoView view) {
@@ -507,9 +507,9 @@ internal sealed class SizableHudManager {
   _conduit.EditPoint = null;
   RhinoDoc.ActiveDoc?.Views.Redraw();
  }
- // #### END step 5 ####
+ // #### END inline value edit ####
 
- // #### ARRAY DIMENSION INTERACTION — step 6 marker hover ####
+ // #### ARRAY DIMENSION INTERACTION — marker hover ####
 
  /// <summary>MouseHover update: highlight the nearest handle under the cursor, otherwise the sizable
  /// build under it.</summary>
@@ -536,7 +536,7 @@ internal sealed class SizableHudManager {
    return;
   }
 
-  // #### ARRAY DIMENSION INTERACTION — step 3 hover ####
+  // #### ARRAY DIMENSION INTERACTION — build hover ####
   // value handles win; otherwise highlight the hovered sizable's build
   ObjectBase newHover = null;
 
@@ -551,9 +551,9 @@ internal sealed class SizableHudManager {
   }
 
   if (changedBuild) RhinoDoc.ActiveDoc?.Views.Redraw();
-  // #### END step 3 hover ####
+  // #### END build hover ####
  }
- // #### END step 6 ####
+ // #### END marker hover ####
 
  private int HitTest(RhinoViewport vp, Point mouse) {
   if (vp == null) return -1;
@@ -649,7 +649,7 @@ internal sealed class SizableHudManager {
   }
  }
 
- // #### ARRAY DIMENSION INTERACTION — step 3 hit cache ####
+ // #### ARRAY DIMENSION INTERACTION — hit cache ####
 
  /// <summary>One Brep + its cached triangle mesh, tagged with the sizable object that built it.</summary>
  private sealed class HitEntry {
@@ -789,14 +789,14 @@ internal sealed class SizableHudManager {
   }
  }
 
- // #### END step 3 hit cache ####
+ // #### END hit cache ####
 
- // #### ARRAY DIMENSION INTERACTION — step 6 post-run activation ####
+ // #### ARRAY DIMENSION INTERACTION — post-run activation ####
 
  /// <summary>Double-click activation is disabled; always returns false.</summary>
  public bool TryActivateAtDoubleClick(RhinoViewport vp, Point screenPt) => false; // activation moved to single click
 
- // #### END step 6 ####
+ // #### END post-run activation ####
 
  /// <summary>
  /// Mouse-down on empty space (no handle): if the click lands on a sizable build, select it and,

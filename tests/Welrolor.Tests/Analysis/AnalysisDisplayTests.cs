@@ -4,7 +4,7 @@ using Xunit;
 namespace Welrolor.Tests.Analysis
 {
     /// <summary>
-    /// The analysis display (job T7) in a host without a GL context: the binding reports GL as
+    /// The analysis display in a host without a GL context: the binding reports GL as
     /// not available, so every analysis redraws without calling into the system's OpenGL, and
     /// the shader model is still built from the terrain for when a context exists.
     /// </summary>

@@ -8,7 +8,7 @@ using Welrolor.Tests.Stairs;
 namespace Welrolor.Tests.Analysis
 {
     /// <summary>
-    /// Host scripts for the analysis jobs, run in the test process through the shared in-process
+    /// Host scripts for the analysis tests, run in the test process through the shared in-process
     /// host (StairHost: the plug-in loaded once through its OnLoad, each script on a freshly
     /// opened empty document; null when the plug-in refused to load after its beta).
     /// </summary>

@@ -4,7 +4,7 @@ using Xunit;
 namespace Welrolor.Tests.Analysis
 {
     /// <summary>
-    /// The terrain panel's analysis choice (job T3) through the host's command line: each button
+    /// The terrain panel's analysis choice through the host's command line: each button
     /// clicked with @click sets the analysis and the legend shows its classes, computed from the
     /// terrain mesh (raised.obj: 20 x 20 m ground with a 10 x 10 m block raised 2 m, 100 faces,
     /// 121 vertices of which 25 are on the block).

@@ -7,7 +7,7 @@ using Xunit;
 namespace Welrolor.Tests.Analysis
 {
     /// <summary>
-    /// Welrolor_CutFill (job T6) through the host's command line: the ORIGINAL and RESULT
+    /// Welrolor_CutFill through the host's command line: the ORIGINAL and RESULT
     /// topographies picked, the cell size changed in the preview, Enter bakes the volumes.
     /// </summary>
     [Collection("Stair host")]

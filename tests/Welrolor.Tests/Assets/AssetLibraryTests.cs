@@ -10,7 +10,7 @@ namespace Welrolor.Tests.Assets
     public class AssetLibraryCollection { }
 
     /// <summary>
-    /// Jobs A1 and A2 from the host's command line, against the stand-in cloud store seeded with
+    /// The asset library from the host's command line, against the stand-in cloud store seeded with
     /// Park Bench (an OBJ mesh), Oak Tree (a block, 4 x 4 x 6 with its base centred on the
     /// origin) and Red Brick (a material). A grid tile is clicked at its centre: with one column,
     /// tile n sits at 72,72+132n; on the Custom tab the add card takes the first place.

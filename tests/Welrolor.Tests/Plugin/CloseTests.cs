@@ -7,7 +7,7 @@ using Xunit;
 namespace Welrolor.Tests.Plugin
 {
     /// <summary>
-    /// L4: Welrolor_Close closes the HUD and turns features and terrain back into plain curves
+    /// Welrolor_Close closes the HUD and turns features and terrain back into plain curves
     /// and meshes, as one undoable step whose undo reopens Welrolor.
     /// </summary>
     [Collection(PluginHost.Collection)]

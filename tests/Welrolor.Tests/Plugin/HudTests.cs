@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Welrolor.Tests.Plugin
 {
-    /// <summary>L3: Welrolor_OpenWelrolorPanel turns edit mode on and shows the HUD's top bar.</summary>
+    /// <summary>Welrolor_OpenWelrolorPanel turns edit mode on and shows the HUD's top bar.</summary>
     [Collection(PluginHost.Collection)]
     public class HudTests
     {

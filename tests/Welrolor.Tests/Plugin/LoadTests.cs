@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Welrolor.Tests.Plugin
 {
-    /// <summary>L1: the plug-in loads through OnLoad and registers every command.</summary>
+    /// <summary>The plug-in loads through OnLoad and registers every command.</summary>
     [Collection(PluginHost.Collection)]
     public class LoadTests
     {

@@ -10,7 +10,7 @@ using static Welrolor.Tests.SculptScatter.SculptScatterHost;
 namespace Welrolor.Tests.SculptScatter
 {
     /// <summary>
-    /// Job S3: the scatter library popup. Its settings file is read from the application data
+    /// The scatter library popup. Its settings file is read from the application data
     /// folder, pointed at a fresh folder for the test (XDG_CONFIG_HOME), with the library in a
     /// fresh folder of its own.
     /// </summary>

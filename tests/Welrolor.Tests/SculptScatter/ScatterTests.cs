@@ -7,7 +7,7 @@ using static Welrolor.Tests.SculptScatter.SculptScatterHost;
 
 namespace Welrolor.Tests.SculptScatter
 {
-    /// <summary>Job S2: Welrolor_Scatter brushing two block definitions onto the terrain.</summary>
+    /// <summary>Welrolor_Scatter brushing two block definitions onto the terrain.</summary>
     [Collection("Stair host")]
     public class ScatterTests
     {

@@ -10,7 +10,7 @@ using static Welrolor.Tests.SculptScatter.SculptScatterHost;
 namespace Welrolor.Tests.SculptScatter
 {
     /// <summary>
-    /// The rules the sculpt and scatter jobs rest on: the sculpt brush's falloff and its anchored
+    /// The rules the sculpt and scatter commands rest on: the sculpt brush's falloff and its anchored
     /// boundary, the spacing of a quick populate, and scattered blocks aligned to the surface.
     /// </summary>
     [Collection("Stair host")]

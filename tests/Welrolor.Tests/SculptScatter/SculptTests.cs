@@ -7,7 +7,7 @@ using static Welrolor.Tests.SculptScatter.SculptScatterHost;
 
 namespace Welrolor.Tests.SculptScatter
 {
-    /// <summary>Job S1: Welrolor_Sculpt on a terrain, driven by the host's mouse and key words.</summary>
+    /// <summary>Welrolor_Sculpt on a terrain, driven by the host's mouse and key words.</summary>
     [Collection("Stair host")]
     public class SculptTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 namespace Welrolor.Tests.Sizables
 {
     /// <summary>
-    /// Jobs A3-A5 through the host's command line: the sizable builder, the array with its
+    /// The sizable commands through the host's command line: the sizable builder, the array with its
     /// library and bake, the railing builder.
     /// </summary>
     [Collection(PluginHost.Collection)]
@@ -30,7 +30,7 @@ namespace Welrolor.Tests.Sizables
         static global::UI.Popup NewPopup(System.Collections.Generic.List<Eto.Forms.Window> before) =>
             HeadlessWindows.Shown.Except(before).OfType<global::UI.Popup>().SingleOrDefault();
 
-        // A3: the builder opens its editor on its own guide with a new preset (a default sweep and
+        // The builder opens its editor on its own guide with a new preset (a default sweep and
         // array, spaced along the guide); the profile and the array objects are picked through its
         // buttons, a second (default, NURBS-profiled) sweep is added, Commit saves the sizable to
         // the custom asset library, and the library's Build bakes the saved sizable along both
@@ -101,7 +101,7 @@ namespace Welrolor.Tests.Sizables
             }
         });
 
-        // A4: a curve and a sweep profile picked in the viewport (the mesh offered as array object
+        // A curve and a sweep profile picked in the viewport (the mesh offered as array object
         // has no brep and is passed over); Enter commits the array along the curve through
         // SizableBake.
         [Fact]
@@ -140,7 +140,7 @@ namespace Welrolor.Tests.Sizables
             }
         });
 
-        // A5: the railing builder opens its edit session (the document hidden, a guide shown);
+        // The railing builder opens its edit session (the document hidden, a guide shown);
         // Cancel restores the document.
         [Fact]
         public void RailingBuilderOpensItsSessionAndCancelRestoresTheDocument() => PluginHost.Job(() =>
@@ -162,7 +162,7 @@ namespace Welrolor.Tests.Sizables
             Assert.All(RhinoDoc.ActiveDoc.Objects, o => Assert.False(o.IsHidden));
         });
 
-        // A5: Commit builds the railing on the builder's guide and saves it, under the name the
+        // Commit builds the railing on the builder's guide and saves it, under the name the
         // user gives, to the custom asset library; the document is left as it was.
         [Fact]
         public void RailingBuilderCommitSavesTheRailingToTheLibrary() => PluginHost.Job(() =>

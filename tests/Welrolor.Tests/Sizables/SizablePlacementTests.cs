@@ -9,7 +9,7 @@ using Xunit;
 namespace Welrolor.Tests.Sizables
 {
     /// <summary>
-    /// The placement rules the sizable jobs rest on: where an array puts its instances along a
+    /// The placement rules the sizable commands rest on: where an array puts its instances along a
     /// guide, what the bake commits and on which layers, and what an edit session leaves behind.
     /// </summary>
     [Collection(PluginHost.Collection)]

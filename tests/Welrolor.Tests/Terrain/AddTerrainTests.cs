@@ -8,8 +8,8 @@ using static Welrolor.Tests.Terrains.TerrainData;
 namespace Welrolor.Tests.Terrains
 {
     /// <summary>
-    /// T1 Welrolor_AddTerrain from the host's command line and from the outliner's button, and
-    /// the terrain's property panel (T3) it opens.
+    /// Welrolor_AddTerrain from the host's command line and from the outliner's button, and
+    /// the terrain's property panel it opens.
     /// </summary>
     [Collection(PluginHost.Collection)]
     public class AddTerrainTests

@@ -10,7 +10,7 @@ using static Welrolor.Tests.Terrains.TerrainData;
 namespace Welrolor.Tests.Terrains
 {
     /// <summary>
-    /// T4 The Bake panel and Welrolor_BakeSurfacePlus, and the rule per bake type Terrain.Bake
+    /// The Bake panel and Welrolor_BakeSurfacePlus, and the rule per bake type Terrain.Bake
     /// follows (Surface patches, Mesh the trimmed topography).
     /// </summary>
     [Collection(PluginHost.Collection)]

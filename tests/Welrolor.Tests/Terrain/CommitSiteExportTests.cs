@@ -7,7 +7,7 @@ using static Welrolor.Tests.Terrains.TerrainData;
 namespace Welrolor.Tests.Terrains
 {
     /// <summary>
-    /// T5 Welrolor_CommitActiveLayer and Welrolor_ClearSiteExtent, X1 Welrolor_ExportDWG.
+    /// Welrolor_CommitActiveLayer and Welrolor_ClearSiteExtent, and Welrolor_ExportDWG.
     /// </summary>
     [Collection(PluginHost.Collection)]
     public class CommitSiteExportTests

@@ -7,7 +7,7 @@ using static Welrolor.Tests.Terrains.TerrainData;
 namespace Welrolor.Tests.Terrains
 {
     /// <summary>
-    /// T2 The outliner (the main panel of the HUD's Edit tab), clicked with @click: the terrain
+    /// The outliner (the main panel of the HUD's Edit tab), clicked with @click: the terrain
     /// set from its header, layers added, the terrain hidden, a path added from a layer's button,
     /// the terrain deleted back to its mesh and the header offering to set one again.
     /// </summary>

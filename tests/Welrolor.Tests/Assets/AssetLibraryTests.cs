@@ -30,7 +30,7 @@ namespace Welrolor.Tests.Assets
         private const string InsertOak = "@type Search oak @clickat AssetGrid 72,72 @click Insert 10,0,0 ";
 
         [Fact]
-        public void A1_a_block_asset_made_from_the_selection_is_shared_to_the_cloud_and_listed_there()
+        public void A_block_asset_made_from_the_selection_is_shared_to_the_cloud_and_listed_there()
         {
             string output = AssetHost.Run("Welrolor_AssetLibrary " + InsertOak +
                 // A new custom asset from the selected block, renamed, shared to the cloud.
@@ -54,7 +54,7 @@ namespace Welrolor.Tests.Assets
         }
 
         [Fact]
-        public void A1_a_model_material_is_picked_into_the_library_and_tagged()
+        public void A_model_material_is_picked_into_the_library_and_tagged()
         {
             string wall = Path.Combine(_home, "wall.obj");
             File.WriteAllText(wall, "v 0 0 0\nv 4 0 0\nv 4 0 3\nv 0 0 3\nf 1 2 3 4\n");
@@ -80,7 +80,7 @@ namespace Welrolor.Tests.Assets
         }
 
         [Fact]
-        public void A1_a_material_dragged_from_the_library_onto_a_mesh_in_the_viewport_is_applied_to_it()
+        public void A_material_dragged_from_the_library_onto_a_mesh_in_the_viewport_is_applied_to_it()
         {
             string ground = Path.Combine(_home, "ground.obj");
             File.WriteAllText(ground, "v 0 0 0\nv 4 0 0\nv 4 4 0\nv 0 4 0\nf 1 2 3 4\n");
@@ -95,7 +95,7 @@ namespace Welrolor.Tests.Assets
         }
 
         [Fact]
-        public void A1_a_code_asset_is_made_from_pasted_python_and_run()
+        public void A_code_asset_is_made_from_pasted_python_and_run()
         {
             string output = AssetHost.Run("Welrolor_AssetLibrary @click \"Custom Assets\" @clickat AssetGrid 72,72 CreateFromPythonCode " +
                 "@type \"Asset name (required)\" \"Hello Code\" @type \"\" \"print('hello')\" @click Create Esc Esc " +
@@ -114,7 +114,7 @@ namespace Welrolor.Tests.Assets
         }
 
         [Fact]
-        public void A1_a_preview_shows_the_cloud_block_and_takes_it_away_when_closed()
+        public void A_preview_shows_the_cloud_block_and_takes_it_away_when_closed()
         {
             // Open: the preview holds the block, fetched from the cloud on use.
             string open = AssetHost.Run("Welrolor_AssetLibrary @type Search oak @dclickat AssetGrid 72,72", _cloud, _home);
@@ -131,7 +131,7 @@ namespace Welrolor.Tests.Assets
         }
 
         [Fact]
-        public void A1_the_filter_dropdown_choosing_materials_shows_the_materials_alone()
+        public void The_filter_dropdown_choosing_materials_shows_the_materials_alone()
         {
             // Unfiltered, Park Bench is the second tile; with Materials chosen, Red Brick is alone.
             string output = AssetHost.Run("Welrolor_AssetLibrary @click Filter @click Materials " +
@@ -149,7 +149,7 @@ namespace Welrolor.Tests.Assets
             "@type \"\" \"print('" + name + "')\" @click Create Esc Esc ";
 
         [Fact]
-        public void A1_the_context_menu_favours_sets_the_category_and_deletes_within_the_favourites()
+        public void The_context_menu_favours_sets_the_category_and_deletes_within_the_favourites()
         {
             // Two custom assets, the newer first: Second in the first tile after the add card, First next.
             string made = AssetHost.Run("Welrolor_AssetLibrary @click \"Custom Assets\" " + NewCodeAsset("First") + NewCodeAsset("Second") +
@@ -171,7 +171,7 @@ namespace Welrolor.Tests.Assets
         }
 
         [Fact]
-        public void A2_two_assets_are_inserted_at_two_points_and_a_material_is_applied()
+        public void Two_assets_are_inserted_at_two_points_and_a_material_is_applied()
         {
             string output = AssetHost.Run("Welrolor_AssetLibrary " + InsertOak +
                 "@type Search bench @clickat AssetGrid 72,72 @click Insert -10,5,0 " +

@@ -18,7 +18,7 @@ namespace Welrolor.Tests.SculptScatter
     public class ScatterLibraryTests
     {
         [Fact]
-        public void S3_a_group_of_two_blocks_is_kept_as_a_favourite_moved_to_a_new_folder_and_committed_to_a_scatter()
+        public void A_group_of_two_blocks_is_kept_as_a_favourite_moved_to_a_new_folder_and_committed_to_a_scatter()
         {
             string root = Path.Combine(Path.GetTempPath(), "welrolor-scatter-library-" + Guid.NewGuid().ToString("N"));
             string first = Path.Combine(root, "first"), moved = Path.Combine(root, "moved");

@@ -12,7 +12,7 @@ namespace Welrolor.Tests.SculptScatter
     public class ScatterTests
     {
         [Fact]
-        public void S2_a_brush_stroke_scatters_the_two_blocks_upright_on_the_terrain_and_they_end_selected()
+        public void A_brush_stroke_scatters_the_two_blocks_upright_on_the_terrain_and_they_end_selected()
         {
             ScatterBrush();
             string output = StairHost.Run(Ground("flat.obj") + Blocks() +

@@ -12,7 +12,7 @@ namespace Welrolor.Tests.SculptScatter
     public class SculptTests
     {
         [Fact]
-        public void S1_two_strokes_and_an_undo_leave_the_raised_stroke_and_a_stroke_under_the_Alt_widget_does_nothing()
+        public void Two_strokes_and_an_undo_leave_the_raised_stroke_and_a_stroke_under_the_Alt_widget_does_nothing()
         {
             SculptBrush();
             string output = StairHost.Run(Ground("flat.obj") + "Welrolor_Sculpt #0 " +
@@ -36,7 +36,7 @@ namespace Welrolor.Tests.SculptScatter
 
         /// <summary>A surface is sculpted on a mesh of it and refitted: a surface again, in its place.</summary>
         [Fact]
-        public void S1_a_sculpted_surface_is_refitted_as_a_surface_in_its_place()
+        public void A_sculpted_surface_is_refitted_as_a_surface_in_its_place()
         {
             SculptBrush();
             if (StairHost.Run("") == null) return;

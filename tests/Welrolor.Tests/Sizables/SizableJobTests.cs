@@ -14,7 +14,7 @@ namespace Welrolor.Tests.Sizables
     /// library and bake, the railing builder.
     /// </summary>
     [Collection(PluginHost.Collection)]
-    public class SizableJobTests
+    public class SizableCommandTests
     {
         static string Data(string name, [CallerFilePath] string source = "") =>
             "\"" + Path.Combine(Path.GetDirectoryName(source), "Data", name) + "\"";

@@ -41,10 +41,10 @@ namespace Welrolor
             // A failure to sync the sweep profile is swallowed so the menu still opens.
             try { ArrayLibrary.SyncActiveSweepProfile(); } catch { }
 
-            var layout = new HudLayout(234f, 12f, 2f);
+            var layout = new HudLayout(HudTheme.PanelWidth, HudTheme.PanelPad, HudTheme.RowSpacing);
 
-            var title = new HudLabel(DisplayName(obj), HudAlign.Center, HudTheme.Title, 13);
-            layout.AddFull(title, 22f);
+            var title = new HudLabel(DisplayName(obj), HudAlign.Center, HudTheme.Title, HudTheme.TitleFontPx);
+            layout.AddFull(title, HudTheme.TitleH);
 
             if (obj is SizableSweep sweep)
             {
@@ -52,8 +52,8 @@ namespace Welrolor
                 AddSlider(layout, "Height", sweep.Height);
                 AddSlider(layout, "Offset X", sweep.OffsetX);
                 AddSlider(layout, "Offset Y", sweep.OffsetY);
-                layout.AddFull(new HudButton("Replace Profile", ReplaceSweepProfile), 25f);
-                layout.AddSplit(25f, 6f,
+                layout.AddFull(new HudButton("Replace Profile", ReplaceSweepProfile), HudTheme.ButtonH);
+                layout.AddSplit(HudTheme.ButtonH, 6f,
                     new HudButton("Rotate X", () => RotateSweep(Vector3d.XAxis)),
                     new HudButton("Rotate Y", () => RotateSweep(Vector3d.YAxis)),
                     new HudButton("Rotate Z", () => RotateSweep(Vector3d.ZAxis)));
@@ -73,8 +73,8 @@ namespace Welrolor
                     v => array.TrimEnd.Active = v);
 
                 layout.AddTrailing(
-                    new HudLabel("Trim End", HudAlign.Right, HudTheme.Label, 12),
-                    trimEnd, 40f, 12f, 8f);
+                    new HudLabel("Trim End", HudAlign.Right, HudTheme.Label, HudTheme.FontPx),
+                    trimEnd, 40f, HudTheme.ToggleRowH, HudTheme.ColGap);
             }
 
             
@@ -82,10 +82,10 @@ namespace Welrolor
             // no Remove button and no rename on the title.
             if (obj != null)
             {
-                layout.AddFull(new HudButton($"Remove {DisplayName(obj)}", () => RemoveActive(obj)), 25f);
+                layout.AddFull(new HudButton($"Remove {DisplayName(obj)}", () => RemoveActive(obj)), HudTheme.ButtonH);
             }
 
-            layout.AddSplit(25f, 6f,
+            layout.AddSplit(HudTheme.ButtonH, 6f,
                 new HudButton("Cancel", CancelSession),
                 new HudButton("Commit", CommitSession));
 
@@ -161,8 +161,8 @@ namespace Welrolor
             slider.RequestTextEdit = s => OpenNumericEditor(s, _dblClickView);
 
             layout.AddLabeled(
-                new HudLabel(label, HudAlign.Right, HudTheme.Label, 12),
-                slider, 11f, 78f, 8f);
+                new HudLabel(label, HudAlign.Right, HudTheme.Label, HudTheme.FontPx),
+                slider, HudTheme.SliderRowH, HudTheme.LabelColW, HudTheme.ColGap);
         }
 
         private static void AddPatternRow(HudLayout layout, string label, SizableArray a)
@@ -181,8 +181,8 @@ namespace Welrolor
                 });
 
             layout.AddLabeled(
-                new HudLabel(label, HudAlign.Right, HudTheme.Label, 12),
-                pattern, 25f, 78f, 8f);
+                new HudLabel(label, HudAlign.Right, HudTheme.Label, HudTheme.FontPx),
+                pattern, HudTheme.ButtonH, HudTheme.LabelColW, HudTheme.ColGap);
         }
 
         /// <summary>

@@ -66,7 +66,7 @@ namespace Welrolor
         //==============================================================================================
         #region PANEL HELPER METHODS
         #region Public
-        private RectangleF PanelBounds => new RectangleF(_origin.X, _origin.Y, 234f, _height);
+        private RectangleF PanelBounds => new RectangleF(_origin.X, _origin.Y, HudTheme.PanelWidth, _height);
     /// <summary>Replaces the top icon row with the given icons and re-lays the panel out
     /// below the icon row.</summary>
     public void SetIconRow(IEnumerable<HudIconButton> icons)
@@ -74,7 +74,7 @@ namespace Welrolor
         _icons.Clear();
         if (icons != null) _icons.AddRange(icons.Where(i => i != null));
         // A 20 px inset is reserved only when at least one icon survives the null filter.
-        _topInset = _icons.Count > 0 ? 20f : 0f;
+        _topInset = _icons.Count > 0 ? HudTheme.IconRowH : 0f;
         Relayout();
     }
 
@@ -98,12 +98,12 @@ namespace Welrolor
         private void ArrangeIcons()
         {
             if (_icons.Count == 0) return;
-            const float size = 26f, pad = 10f;
-            float total = _icons.Count*size + (_icons.Count-1)*pad;
+            const float size = HudTheme.IconButtonD, gap = HudTheme.IconGap;
+            float total = _icons.Count*size + (_icons.Count-1)*gap;
             // The icon row is centred on the panel width. For example, 3 icons take 3*26 + 2*10 =
             // 98 px, which starts 68 px in from the left.
-            float x = _origin.X + (234f-total)/2f, y = _origin.Y + 8f;
-            foreach (var ic in _icons) { ic.Bounds = new RectangleF(x, y, size, size); x += size + pad; }
+            float x = _origin.X + (HudTheme.PanelWidth-total)/2f, y = _origin.Y + HudTheme.IconTopPad;
+            foreach (var ic in _icons) { ic.Bounds = new RectangleF(x, y, size, size); x += size + gap; }
         }
         private int IconAt(float x, float y)
         { for (int i=0;i<_icons.Count;i++) if (_icons[i].Bounds.Contains(x,y)) return i; return -1; }
@@ -163,7 +163,7 @@ namespace Welrolor
             if (!Visible) return;
 
             // Panel background: 1px darker border + fill.
-            g.FillRoundRect(_origin.X, _origin.Y, 234f, _height, 7f, HudTheme.PanelBorder);
+            g.FillRoundRect(_origin.X, _origin.Y, HudTheme.PanelWidth, _height, HudTheme.PanelRadius, HudTheme.PanelBorder);
             // The fill is inset 1 px inside the border fill, leaving a 1 px outline of
             // PanelBorder.
             g.FillRoundRect(_origin.X+1, _origin.Y+1, 232f, _height-2f, 6f, HudTheme.PanelBg);
@@ -186,7 +186,7 @@ namespace Welrolor
                 var ic = _icons[i]; var r = ic.Bounds;
                 float cx = r.X + r.Width/2f, cy = r.Y + r.Height/2f, rad = r.Width/2f;
                 // The halo is drawn before the plate, so only a 2 px ring shows.
-                if (i == _hoverIcon) g.FillCircle(cx, cy, rad + 2f, HudTheme.IconHover);   // hover halo
+                if (i == _hoverIcon) g.FillCircle(cx, cy, rad + HudTheme.IconHoverPad, HudTheme.IconHover);   // hover halo
                 g.FillCircle(cx, cy, rad, HudTheme.Button);                                 // plate
                 g.DrawIcon(ic.Icon, cx, cy, r.Width - 8f);                                  // glyph
             }
@@ -197,15 +197,15 @@ namespace Welrolor
                 string tip = ic.Tooltip;
                 if (!string.IsNullOrEmpty(tip))
                 {
-                    float tw = g.MeasureText(tip,12) + 14f, th = 21f;
+                    float tw = g.MeasureText(tip,HudTheme.FontPx) + 14f, th = 21f;
                     float tx = ic.Bounds.X + ic.Bounds.Width/2f - tw/2f;
                     // The tooltip sits above the icon and may extend past the panel's top edge.
                     // Only its horizontal position is clamped to the panel.
                     float ty = ic.Bounds.Y - th - 4f;
-                    float minX = _origin.X + 2f, maxX = _origin.X + 234f - tw - 2f;
+                    float minX = _origin.X + 2f, maxX = _origin.X + HudTheme.PanelWidth - tw - 2f;
                     if (tx < minX) tx = minX; if (tx > maxX) tx = maxX;
                     g.FillRect(tx, ty, tw, th, HudTheme.TooltipBg);
-                    g.DrawText(tip, HudTheme.TooltipText, tx, ty, tw, th, HudAlign.Center, 12);
+                    g.DrawText(tip, HudTheme.TooltipText, tx, ty, tw, th, HudAlign.Center, HudTheme.FontPx);
                 }
             }
         }

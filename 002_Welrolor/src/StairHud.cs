@@ -343,7 +343,7 @@ namespace Welrolor
             // --- Header -------------------------------------------------
             layout.AddFull(new HudDynamicLabel(
                 () => stair.Name != null ? stair.Name.Text : "Stair",
-                HudAlign.Center, () => HudTheme.Title, 13), TitleHeight);
+                HudAlign.Center, () => HudTheme.Title, HudTheme.TitleFontPx), TitleHeight);
 
             // --- The plan ------------------------------------------------
             AddLengthSlider(layout, "Riser",     stair.Riser);
@@ -472,8 +472,8 @@ namespace Welrolor
             // Keyed by this slider instance; a rebuild clears the map, so entries for widgets that
             // are no longer shown go with it.
             _sliderLabels[slider] = label;
-            layout.AddLabeled(new HudLabel(label, HudAlign.Left, HudTheme.Label, 12),
-                              slider, 11f, 78f, 8f);
+            layout.AddLabeled(new HudLabel(label, HudAlign.Left, HudTheme.Label, HudTheme.FontPx),
+                              slider, HudTheme.SliderRowH, HudTheme.LabelColW, HudTheme.ColGap);
         }
 
         private void AddCountSlider(HudLayout layout, string label,
@@ -486,15 +486,15 @@ namespace Welrolor
                 PreviewChanged  = OnSliderPreview,
             };
             _sliderLabels[slider] = label;
-            layout.AddLabeled(new HudLabel(label, HudAlign.Left, HudTheme.Label, 12),
-                              slider, 11f, 78f, 8f);
+            layout.AddLabeled(new HudLabel(label, HudAlign.Left, HudTheme.Label, HudTheme.FontPx),
+                              slider, HudTheme.SliderRowH, HudTheme.LabelColW, HudTheme.ColGap);
         }
 
         private void AddToggle(HudLayout layout, string label, Func<bool> get, Action<bool> set)
         {
             HudToggle toggle = new HudToggle(get, set);
-            layout.AddTrailing(new HudLabel(label, HudAlign.Right, HudTheme.Label, 12), toggle,
-                               40f, 12f, 8f);
+            layout.AddTrailing(new HudLabel(label, HudAlign.Right, HudTheme.Label, HudTheme.FontPx), toggle,
+                               40f, HudTheme.ToggleRowH, HudTheme.ColGap);
         }
 
         private static string FormatMetres(double metres)
@@ -732,7 +732,7 @@ namespace Welrolor
                             8f, HudTheme.PanelBorder);
 
             g.FillRoundRect(_origin.X, _origin.Y, WidgetWidth, panelHeight,
-                            7f, HudTheme.PanelBg);
+                            HudTheme.PanelRadius, HudTheme.PanelBg);
 
             // While drawing, a redraw request is queued rather than run, so drawing never starts
             // inside itself.

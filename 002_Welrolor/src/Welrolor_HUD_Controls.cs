@@ -24,7 +24,7 @@ namespace Welrolor
         private readonly HudAlign _align;
         private readonly int _font;
 
-        public HudDynamicLabel(Func<string> text, HudAlign align, Func<Color> color, int fontPx = 12)
+        public HudDynamicLabel(Func<string> text, HudAlign align, Func<Color> color, int fontPx = HudTheme.FontPx)
         {
             _text = text;
             _align = align;
@@ -63,10 +63,10 @@ namespace Welrolor
             // The pressed colour shows only while the cursor is still over the button. Dragging
             // off reverts to the normal look.
             Color fill = (_pressed && _hover) ? HudTheme.ButtonPress : (_hover ? HudTheme.ButtonHover : HudTheme.Button);
-            g.FillRoundRect(Bounds.X, Bounds.Y, Bounds.Width, Bounds.Height, 5f, fill);
+            g.FillRoundRect(Bounds.X, Bounds.Y, Bounds.Width, Bounds.Height, HudTheme.ButtonRadius, fill);
             string s = null;
             try { if (_text != null) s = _text(); } catch { s = null; }
-            g.DrawText(s ?? string.Empty, HudTheme.ButtonText, Bounds.X, Bounds.Y, Bounds.Width, Bounds.Height, HudAlign.Center, 12, 5f);
+            g.DrawText(s ?? string.Empty, HudTheme.ButtonText, Bounds.X, Bounds.Y, Bounds.Width, Bounds.Height, HudAlign.Center, HudTheme.FontPx, 5f);
         }
 
         /// <summary>
@@ -154,14 +154,14 @@ namespace Welrolor
             if (mw < 1f) return;
             string caption = null;
             try { if (_caption != null) caption = _caption(); } catch { caption = null; }
-            g.DrawText(caption ?? string.Empty, HudTheme.ButtonText, mx, cy, mw, ch, HudAlign.Center, 12, 0f);
+            g.DrawText(caption ?? string.Empty, HudTheme.ButtonText, mx, cy, mw, ch, HudAlign.Center, HudTheme.FontPx, 0f);
         }
 
         private void DrawZone(HudGraphics g, float x, float y, float height, string glyph, int zone)
         {
             Color fill = _hoverZone == zone ? HudTheme.ButtonHover : HudTheme.Button;
             g.FillRoundRect(x + 1f, y + 3f, ZoneWidth - 2f, height - 6f, 5f, fill);
-            g.DrawText(glyph, HudTheme.Stepper, x, y, ZoneWidth, height, HudAlign.Center, 12, 0f);
+            g.DrawText(glyph, HudTheme.Stepper, x, y, ZoneWidth, height, HudAlign.Center, HudTheme.FontPx, 0f);
         }
 
         public override bool OnMouseDown(float x, float y) { _hoverZone = ZoneAt(x); RequestRedraw?.Invoke(); return true; }
@@ -238,8 +238,8 @@ namespace Welrolor
 
         public override HudCursor Cursor { get { return _hover ? HudCursor.ResizeWE : HudCursor.Default; } }
 
-        private float TrackLeft { get { return Bounds.X + 15f; } }
-        private float TrackRight { get { return Bounds.Right - 15f; } }
+        private float TrackLeft { get { return Bounds.X + HudTheme.StepperW; } }
+        private float TrackRight { get { return Bounds.Right - HudTheme.StepperW; } }
         private float TrackW { get { return Math.Max(1f, TrackRight - TrackLeft); } }
 
         /// <summary>
@@ -254,7 +254,7 @@ namespace Welrolor
 
         public override void Draw(HudGraphics g)
         {
-            float track = 11f;
+            float track = HudTheme.SliderH;
             float ty = Bounds.Y + (Bounds.Height - track) * 0.5f - 1f;
             bool active = _hover || _dragging;
             Color trackColor = active ? HudTheme.SliderTrackHover : HudTheme.SliderTrack;
@@ -281,8 +281,8 @@ namespace Welrolor
         }
 
         // The leftmost and rightmost 15 pixels nudge the value one increment down or up.
-        private bool InLeftStepper(float x) { return x >= Bounds.X && x < Bounds.X + 15f; }
-        private bool InRightStepper(float x) { return x <= Bounds.Right && x > Bounds.Right - 15f; }
+        private bool InLeftStepper(float x) { return x >= Bounds.X && x < Bounds.X + HudTheme.StepperW; }
+        private bool InRightStepper(float x) { return x <= Bounds.Right && x > Bounds.Right - HudTheme.StepperW; }
 
         private double ValueFromX(float x)
         {

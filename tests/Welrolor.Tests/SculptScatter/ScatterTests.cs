@@ -7,12 +7,12 @@ using static Welrolor.Tests.SculptScatter.SculptScatterHost;
 
 namespace Welrolor.Tests.SculptScatter
 {
-    /// <summary>Job S2: Welrolor_Scatter brushing two block definitions onto the terrain.</summary>
+    /// <summary>Welrolor_Scatter brushing two block definitions onto the terrain.</summary>
     [Collection("Stair host")]
     public class ScatterTests
     {
         [Fact]
-        public void S2_a_brush_stroke_scatters_the_two_blocks_upright_on_the_terrain_and_they_end_selected()
+        public void A_brush_stroke_scatters_the_two_blocks_upright_on_the_terrain_and_they_end_selected()
         {
             ScatterBrush();
             string output = StairHost.Run(Ground("flat.obj") + Blocks() +

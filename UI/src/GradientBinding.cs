@@ -105,10 +105,11 @@ public class GradientBinding : BindableBase
                     {
                         // Each color becomes a band that starts at i / n. For example, 3 colors
                         // start at 0, 1/3 and 2/3, and a closing stop at 1 repeats the last color.
-                        // An empty stop list makes Last() throw.
                         _stops.Add(new GradientStop((float)i / colors.Count, colors[i]));
                     }
-                    _stops.Add(new GradientStop(1f, colors.Last()));
+                    // An empty stop list stays empty.
+                    if (colors.Count > 0)
+                        _stops.Add(new GradientStop(1f, colors.Last()));
                 }
                 else
                 {
@@ -311,16 +312,18 @@ public class GradientBinding : BindableBase
 
         Stops.CollectionChanged -= Stops_CollectionChanged;
         _stepped = gradientBinding.Stepped;
-        // The source stop objects are shared, not copied, so editing a position here also changes
-        // the source gradient.
+        // Copies of the stops are made so that editing a position here leaves the source gradient
+        // as it was.
         Stops.Clear();
         foreach (var stop in gradientBinding.Stops)
-            Stops.Add(stop);
+            Stops.Add(new GradientStop(stop.Position, stop.Color));
         Name = gradientBinding.Name;
         MinValue.CurrentValue = gradientBinding.MinValue.CurrentValue;
         MaxValue.CurrentValue = gradientBinding.MaxValue.CurrentValue;
-        // Only the unit of MinValue is updated, and _unit is left as it was.
+        // The field is set directly so that only the "Reset" notification below is raised.
         MinValue.Unit = gradientBinding.Unit;
+        MaxValue.Unit = gradientBinding.Unit;
+        _unit = gradientBinding.Unit;
         Stops.CollectionChanged += Stops_CollectionChanged;
         _suppressPropertyChanged = false;
         InvokePropertyChange("Reset");
@@ -522,9 +525,13 @@ public class GradientBinding : BindableBase
                 }
             }
 
-            // Two stops at the same position make the denominator 0, which gives t NaN or
-            // infinity.
-            float t = (posNormalized - leftStop.Position) / (rightStop.Position - leftStop.Position);
+            // A position before the first stop or past the last one takes that stop's color.
+            if (leftStop == null)
+                leftStop = rightStop = posNormalized < normalizedStops[0].Position ? normalizedStops[0] : normalizedStops.Last();
+
+            // Two stops at the same position, or a single stop, take the left color.
+            float span = rightStop.Position - leftStop.Position;
+            float t = span > 0 ? (posNormalized - leftStop.Position) / span : 0f;
 
             newStops.Add(new GradientStop(posNormalized, InterpolateEtoColor(leftStop.Color, rightStop.Color, t)));
         }

@@ -451,6 +451,10 @@ namespace UI
                 // Text without a unit is read in the displayed unit, for example "5" shown in the
                 // display unit is converted to the binding's unit.
                 var sourceUnit = getUnit == Unit.None ? DisplayUnit.Unit : getUnit;
+                // A typed percent or permille is parsed as a fraction, so it converts as a ratio:
+                // "50%" is 0.5.
+                if (getUnit == Unit.Percent || getUnit == Unit.Permille)
+                    sourceUnit = Unit.Ratio;
                 converted = Units.ConvertUnit(value, sourceUnit, NumericalBinding.Unit, out newValue);
 
                 // If the units cannot be converted the parsed number is stored as typed.

@@ -296,10 +296,11 @@ namespace UI
 			inputString = inputString.Trim();
 
 			// first explicitly check for ratio strings (xxx:xxx)
-			string rg_string_ratio = @"([-+]?[0-9]*[.,]?[0-9]+)\s*(:|/|in|over|to)\s*([-+]?[0-9]*[.,]?[0-9]+)";
+			string rg_string_ratio = @"([-+]?[0-9]*[.,]?[0-9]+)\s*(:|/|in(?=\s)|over|to)\s*([-+]?[0-9]*[.,]?[0-9]+)";
 			// Ratios are tested before the unit table. In "1 in 12" the end-anchored unit pattern
 			// would otherwise match only "12" and return 12. This pattern is not anchored, so it
-			// finds a ratio anywhere in the text.
+			// finds a ratio anywhere in the text. "in" is a ratio only when a space follows it, so
+			// "5 in2" is read as square inches.
 			var match_ratio = Regex.Match(inputString, rg_string_ratio, RegexOptions.IgnoreCase);
 			if (match_ratio.Success)
 			{

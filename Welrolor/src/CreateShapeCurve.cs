@@ -91,7 +91,7 @@ public class CreateShapeCurve:GetPoint
         {
             return 0;
         }
-        Units.ConvertUnit(Runtime.ShapeData.DefaultSlope.CurrentValue, Runtime.ShapeData.DefaultSlope.Unit, Unit.Ratio, out var slopeRatio);
+        Units.ConvertUnit(SlopeValue.CurrentValue, Runtime.Presets.SlopeUnit.Unit, Unit.Ratio, out var slopeRatio);
         return slopeRatio;
     }
 
@@ -130,12 +130,12 @@ public class CreateShapeCurve:GetPoint
         var snap                                        = e.Source.OsnapEventType != 0;
         e.Viewport.GetFrustumLine(e.WindowPoint.X, e.WindowPoint.Y,out frustumLine);
         // The first point, and any snapped point, is taken as the raw pick; later free points are
-        // forced onto the slope from the previous point. Slope is read as percent, so 8.33333
-        // becomes atan(0.0833).
+        // forced onto the slope from the previous point. Slope is read in the slope unit, so
+        // 5 degrees becomes atan(0.0875).
         _lastpoint                                      = snap || _points.Count == 0 
                                                           ? e.Point
                                                           :
-                                                          CalculatePtOnSlope(_points.Last(), Math.Atan(SlopeValue.CurrentValue / 100));
+                                                          CalculatePtOnSlope(_points.Last(), Math.Atan(GetSlopeRatio()));
         BuildCurve(_lastpoint);
         // When snapped, the cursor point is kept exactly and the placed points are not
         // re-levelled, so a snap target height is never overwritten.
@@ -329,8 +329,8 @@ public class CreateShapeCurve:GetPoint
             }
             var pln                             = Transform.PlanarProjection(Plane.WorldXY);
             segments[i].Transform(pln);
-            // GetSlopeRatio reads the shared default slope as a ratio, for example 0.0833 rise per
-            // unit run, so a 12 unit flat run rises by 1 unit.
+            // GetSlopeRatio reads the Slope option as a ratio, for example 0.0833 rise per unit
+            // run, so a 12 unit flat run rises by 1 unit.
             var rel_height                      = segments[i].GetLength() * GetSlopeRatio();
             var new_pt                          = grevPoints[i + 1];
             new_pt.Z                            = rel_height + z;
@@ -340,7 +340,7 @@ public class CreateShapeCurve:GetPoint
         _points                               = new List<Point3d>(grevPoints);
         // The cursor point is recomputed against the updated last point so the preview stays on
         // slope after heights change.
-        _lastpoint                            = CalculatePtOnSlope(_points.Last(), Math.Atan(SlopeValue.CurrentValue / 100));
+        _lastpoint                            = CalculatePtOnSlope(_points.Last(), Math.Atan(GetSlopeRatio()));
         grevPoints.Add(_lastpoint);
         BuildCurve(_lastpoint);
         //Calculate offset

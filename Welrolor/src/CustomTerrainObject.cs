@@ -311,21 +311,16 @@ public class CustomTerrainObject : Rhino.DocObjects.Custom.CustomMeshObject
 
             // A snapshot taken during a plain add is undone by deleting the object.
             if (undoOperation == TransformOperation.None) // delete
-            {
                 RhinoDoc.ActiveDoc.Objects.Delete(this);
-                return;
-            }
-
-            Terrain.ReadFromDeepCopy(customTerrainBaseCopy);
+            else
+                Terrain.ReadFromDeepCopy(customTerrainBaseCopy);
 
             e.Document.AddCustomUndoEvent($"{UI.UIStrings.Modifying}", (sender, ev) =>
             {
                 if (undoOperation == TransformOperation.None) // in the case we deleted
-                {
                     Terrain.OnAddingToDocument();
-                    return;
-                }
-                Terrain.ReadFromDeepCopy(customCurveBindableBaseCopyAfterUndo);
+                else
+                    Terrain.ReadFromDeepCopy(customCurveBindableBaseCopyAfterUndo);
                 ev.Document.AddCustomUndoEvent($"{UI.UIStrings.Modifying}", undoAction);
             });
         };

@@ -29,8 +29,8 @@ namespace Welrolor
         public override string EnglishName => "Welrolor_GetMultipleBrepsWithBasePoint";
 
         /// <summary>
-        /// The point prompt's result is not checked, so a cancelled point still returns Success and
-        /// leaves PointCached with whatever Point() gives back.
+        /// A cancelled base point caches Point3d.Unset and ends the command with the prompt's
+        /// result.
         /// </summary>
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
@@ -74,6 +74,7 @@ namespace Welrolor
             getPoint.SetCommandPrompt("Select Brep Base Point");
             getPoint.Get();
             SelectionCache.PointCached = getPoint.Point();
+            if (getPoint.CommandResult() != Result.Success) return getPoint.CommandResult();
 
             return Result.Success;
         }

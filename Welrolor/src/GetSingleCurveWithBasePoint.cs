@@ -58,10 +58,10 @@ namespace Welrolor
 
             var getPoint = new GetPoint();
             getPoint.SetCommandPrompt("Select Profile Curve Base Point");
-            // The point result is not checked, so the command reports Success even if this prompt
-            // is cancelled.
             getPoint.Get();
+            // A cancelled prompt caches Point3d.Unset, which the callers take as no pick.
             SelectionCache.PointCached = getPoint.Point();
+            if (getPoint.CommandResult() != Result.Success) return getPoint.CommandResult();
 
             RhinoApp.WriteLine("Profile Curve added");
 

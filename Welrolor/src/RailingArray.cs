@@ -101,7 +101,7 @@ namespace Welrolor
 
 			if (Spacing == null)
 			{
-				this.Spacing = new NumericalBinding() { Name = ShapeStrings.Spacing, MinValue = 0.0, MinAllowedValue = 0.0, MaxValue = 1.0, Unit = UI.Unit.Millimeter, CurrentValue = 0.1 };
+				this.Spacing = new NumericalBinding() { Name = ShapeStrings.Spacing, MinValue = 0.0, MinAllowedValue = 0.0, MaxValue = 1000.0, Unit = UI.Unit.Millimeter, CurrentValue = 100.0 };
 			}
 			if (OffsetX == null)
 			{

@@ -549,7 +549,7 @@ namespace Welrolor
             
             }
 
-            if (SelectionCache.BrepsCached == null || SelectionCache.BrepsCached.Count == 0)
+            if (SelectionCache.BrepsCached == null || SelectionCache.BrepsCached.Count == 0 || SelectionCache.PointCached == Point3d.Unset)
                 return;
 
             var guideCrv = CurrentGuideCurve();

@@ -30,13 +30,10 @@ namespace Welrolor
             if (Runtime.WelrolorEditMode.Dragging)
                 return;
 
-            // If a modifier had switched the arrow away from plain offset, the arrow is restored
-            // and edit mode is disabled, instead of re-hovering.
+            // If a modifier had switched the arrow away from plain offset, the arrow is restored.
             if (Runtime.WelrolorEditMode.CursorArrow != CursorArrows.Offset)
             {
                 Runtime.WelrolorEditMode.CursorArrow = CursorArrows.Offset;
-                Runtime.WelrolorEditMode.Disable();
-                return;
             }
 
             // Re-runs hover on the current curve so its highlight matches the plain offset arrow.
@@ -99,11 +96,11 @@ namespace Welrolor
         protected override void OnMouseMove(MouseCallbackEventArgs e)
         {
             base.OnMouseMove(e);
-            if (e.MouseButton == MouseButton.Left)
+            if (e.MouseButton == MouseButton.Left && !Runtime.WelrolorEditMode.Dragging)
             {
 
-                // While the left button is held, the arrow follows Ctrl on every move, so pressing
-                // or releasing Ctrl mid-gesture switches between variable and uniform offset.
+                // Until a drag starts, the arrow follows Ctrl while the left button is held; once
+                // dragging, the offset type stays as it was.
                 Runtime.WelrolorEditMode.CursorArrow = e.CtrlKeyDown ? CursorArrows.Offset_Variable : CursorArrows.Offset;
             }
         }

@@ -167,6 +167,39 @@ namespace Welrolor.Tests.EditMode
         }
 
         [Fact]
+        public void Offset_mode_with_ctrl_pressed_during_the_drag_stays_a_uniform_offset()
+        {
+            // The plain arrow picked before the press holds for the whole drag.
+            string script = Path() + Mode("Grab", "Offset") + "@key Shift @key Shift" + Press + "@key Ctrl @move 5,3,0 @up 5,3,0 @key Ctrl";
+            try
+            {
+                if (StairHost.Run(script) == null) return;
+                Assert.Equal(3, ThePath().Offset.Offset.CurrentValue, 6);
+                Assert.All(ThePath().Offset.OffsetFactors, f => Assert.Equal(1, f, 6));
+            }
+            finally
+            {
+                StairHost.Run(null, Mode("Offset", "Grab"));
+            }
+        }
+
+        [Fact]
+        public void Offset_mode_letting_go_of_ctrl_keeps_the_edit_mode_on()
+        {
+            string script = Path() + Mode("Grab", "Offset") + "@key Shift @key Shift @move 5,0.2,0 @key Ctrl @key Ctrl";
+            try
+            {
+                if (StairHost.Run(script) == null) return;
+                Assert.True(Runtime.WelrolorEditMode.Enabled);
+                Assert.Equal(CursorArrows.Offset, Runtime.WelrolorEditMode.CursorArrow);
+            }
+            finally
+            {
+                StairHost.Run(null, Mode("Offset", "Grab"));
+            }
+        }
+
+        [Fact]
         public void Point_edit_adds_a_point_where_the_segment_is_pressed_and_drags_it()
         {
             string script = Path() + Mode("Grab", "Point Edit") + "@key Shift @key Shift" + Press + "@move 5,2,0 @up 5,2,0";

@@ -77,6 +77,20 @@ namespace Welrolor.Tests.Paths
         }
 
         [Fact]
+        public void A_drawn_path_rises_at_the_slope_typed_for_it()
+        {
+            // Slope is in the slope unit (degrees): the second free point, 10 along, is lifted by
+            // 10 * tan(10 deg), not by the default 5 deg.
+            string output = Run("Welrolor_AddPath Enter Slope=10 @move 0,0,0 0,0,0 @move 10,0,0 10,0,0 Enter");
+            if (output == null) return;
+
+            Polyline drawn = Assert.Single(AllPaths()).CustomCurve.CurvePolyline;
+            Point3d start = drawn.First(), end = drawn.Last();
+            double run = new Vector3d(end.X - start.X, end.Y - start.Y, 0).Length;
+            Assert.Equal(run * System.Math.Tan(10 * System.Math.PI / 180), end.Z - start.Z, 6);
+        }
+
+        [Fact]
         public void On_a_terrain_the_paths_cut_into_it()
         {
             string output = Run(Import("curves.obj") + Import("terrain.obj") + OnTerrain + "Welrolor_AddPath #0,#2 Enter");

@@ -58,6 +58,7 @@ namespace Welrolor.Tests.UI
         [InlineData("25%", Unit.Percent, 0.25)]
         [InlineData("25 permille", Unit.Permille, 0.025)]
         [InlineData("1 in 12", Unit.Ratio, 1.0 / 12.0)]
+        [InlineData("5 in2", Unit.InchSq, 5.0)]
         [InlineData("width 40", Unit.None, 40.0)]
         public void GetValueFromTextString_reads_value_and_unit(string text, Unit expectedUnit, double expectedValue)
         {

@@ -1028,10 +1028,11 @@ namespace Welrolor
 						.Build())
 							.SetClickAction(b =>
 							{
-								// A pick leaves BrepsCached non-null. It is reset afterwards so a
-								// later cancelled pick can't reuse these breps.
+								// A pick leaves BrepsCached non-null, and a cancelled base point
+								// leaves PointCached Unset. The breps are reset afterwards so a
+								// later cancelled pick can't reuse them.
 								RhinoApp.RunScript(GetMultipleBrepsWithBasePoint.Instance.EnglishName, false);
-								if (SelectionCache.BrepsCached != null)
+								if (SelectionCache.BrepsCached != null && SelectionCache.PointCached != Point3d.Unset)
 								{
 									var updateArray = ActiveRailingPreset?.ActiveObjectBase as RailingArray;
 									if (updateArray != null)

@@ -1581,9 +1581,9 @@ namespace Welrolor
                                 .SetWidth(_rightLayoutWidth - _rightLayoutSpacingWidth - 12).SetTextColor(UI.Settings.Instance.Colors.TextOnPopupMenuColor).Build()).SetClickAction(_ =>
                                 {
                                     RhinoApp.RunScript(GetMultipleBrepsWithBasePoint.Instance.EnglishName, false);
-                                    // Only a non-null brep result replaces the array objects. The
-                                    // base point comes from the same cache.
-                                    if (SelectionCache.BrepsCached != null)
+                                    // Only a pick with breps and a base point replaces the array
+                                    // objects; a cancelled base point leaves it Unset.
+                                    if (SelectionCache.BrepsCached != null && SelectionCache.PointCached != Point3d.Unset)
                                     {
                                         if (ActiveSizablePreset?.ActiveObjectBase is SizableArray array)
                                         {

@@ -110,6 +110,19 @@ namespace Welrolor.Tests.Sizables
             array.ExecuteArray(new LineCurve(Point3d.Origin, new Point3d(1.5, 0, 0)));
         });
 
+        [Fact]
+        public void NewRailingArrayPlacesAPostEveryTenCentimetres() => PluginHost.Job(() =>
+        {
+            // The document's units (metres) are the ones the spacing is converted to.
+            PluginHost.Run(PluginHost.FreshDocument);
+            var array = new RailingArray(new List<Brep> { Ball() }, Point3d.Origin);
+
+            var posts = array.ExecuteArray(new LineCurve(Point3d.Origin, new Point3d(2, 0, 0)));
+
+            // The default spacing on a 2 m path: 21 division points, the two ends trimmed.
+            Assert.Equal(19, posts.Count);
+        });
+
         static SizablePreset PresetWithSweepAndArray()
         {
             var preset = new SizablePreset { Name = new global::UI.StringBinding("Test") };

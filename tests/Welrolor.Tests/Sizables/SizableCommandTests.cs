@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Rhino;
+using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.UI;
 using Welrolor.Tests.Plugin;
@@ -133,6 +134,41 @@ namespace Welrolor.Tests.Sizables
                 Assert.True(box.Max.Z - box.Min.Z > 0.4, "sweep box " + box.Min + ".." + box.Max);
                 // The picked objects stay.
                 Assert.Equal(5, RhinoDoc.ActiveDoc.Objects.Count());
+            }
+            finally
+            {
+                Runtime.ActiveSizablePreset = before;
+            }
+        });
+
+        // In the array's placement panel (drawn in the view), Add Array picks the array object,
+        // then its base point is cancelled: no array is added, as there is no base point to stand
+        // it on.
+        [Fact]
+        public void ArrayPanelAddsNoArrayWhenItsBasePointIsCancelled() => PluginHost.Job(() =>
+        {
+            PluginHost.Run(PluginHost.FreshDocument + " " + Import("guides.obj", "profile.obj"));
+            var square = new Rectangle3d(new Plane(new Point3d(-8, 0, 0), Vector3d.ZAxis), new Interval(-0.1, 0.1), new Interval(-0.1, 0.1));
+            RhinoDoc.ActiveDoc.Objects.AddBrep(Extrusion.Create(square.ToNurbsCurve(), 1, true).ToBrep());
+            var before = Runtime.ActiveSizablePreset;
+            Runtime.ActiveSizablePreset = null;
+            try
+            {
+                PluginHost.Run("Welrolor_Array #0 #2 -5,0,0 Enter");
+                var preset = Runtime.ActiveSizablePreset;
+                int arrays = preset.Arrays.Count;
+                // The panel's icon row at its default place: Add Array is the second of two 26 px
+                // icons centred on the 234 px panel at 12,12.
+                var viewport = RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport;
+                float dpi = Eto.Forms.Screen.PrimaryScreen.LogicalPixelSize;
+                var icon = viewport.GetTransform(CoordinateSystem.Screen, CoordinateSystem.World) * new Point3d(147 * dpi, 33 * dpi, 0);
+                string at = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1},0", icon.X, icon.Y);
+
+                var output = PluginHost.Run("@move " + at + " @down " + at + " @up " + at + " #3 Esc");
+
+                Assert.Contains("1 no. of Breps added", output);
+                Assert.Equal(arrays, preset.Arrays.Count);
+                PluginHost.Run("@key Escape");
             }
             finally
             {

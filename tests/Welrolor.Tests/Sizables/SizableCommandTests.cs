@@ -176,6 +176,39 @@ namespace Welrolor.Tests.Sizables
             }
         });
 
+        // In the sizable and the railing builder, Edit Array Objects picks the array object, then
+        // its base point is cancelled: the array keeps its objects where they stood.
+        [Theory]
+        [InlineData("Welrolor_SizableBuilder")]
+        [InlineData("Welrolor_RailingBuilder")]
+        public void BuilderKeepsTheArrayWhenTheBasePointOfItsNewObjectsIsCancelled(string builder) => PluginHost.Job(() =>
+        {
+            PluginHost.Run(PluginHost.FreshDocument + " " + Import("guides.obj", "profile.obj"));
+            Runtime.ActiveSizablePreset = null;
+            foreach (var window in HeadlessWindows.Shown.ToList())
+                window.Close();
+            PluginHost.Run(builder);
+            // The post is drawn while the builder is open, as the builder hides what was there.
+            var square = new Rectangle3d(new Plane(new Point3d(-8, 0, 0), Vector3d.ZAxis), new Interval(-0.1, 0.1), new Interval(-0.1, 0.1));
+            RhinoDoc.ActiveDoc.Objects.AddBrep(Extrusion.Create(square.ToNurbsCurve(), 1, true).ToBrep());
+            string post = "#" + (RhinoDoc.ActiveDoc.Objects.Count() - 1);
+            System.Func<Point3d> arrayBase = builder == "Welrolor_SizableBuilder"
+                ? () => Runtime.ActiveSizablePreset.Arrays.OfType<SizableArray>().Single().BasePoint
+                : () => RailingPreset.ActiveRailingPreset.Arrays.OfType<RailingArray>().Single().BasePoint;
+            Point3d basePoint = arrayBase();
+            try
+            {
+                var output = PluginHost.Run("@click \"Array 1\" @click \"Edit Array Objects\" " + post + " Esc");
+
+                Assert.Contains("1 no. of Breps added", output);
+                Assert.Equal(basePoint, arrayBase());
+            }
+            finally
+            {
+                PluginHost.Run("@click Cancel");
+            }
+        });
+
         // The railing builder opens its edit session (the document hidden, a guide shown);
         // Cancel restores the document.
         [Fact]

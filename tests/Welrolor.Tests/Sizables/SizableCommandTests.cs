@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Rhino;
+using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.UI;
 using Welrolor.Tests.Plugin;
@@ -137,6 +138,74 @@ namespace Welrolor.Tests.Sizables
             finally
             {
                 Runtime.ActiveSizablePreset = before;
+            }
+        });
+
+        // In the array's placement panel (drawn in the view), Add Array picks the array object,
+        // then its base point is cancelled: no array is added, as there is no base point to stand
+        // it on.
+        [Fact]
+        public void ArrayPanelAddsNoArrayWhenItsBasePointIsCancelled() => PluginHost.Job(() =>
+        {
+            PluginHost.Run(PluginHost.FreshDocument + " " + Import("guides.obj", "profile.obj"));
+            var square = new Rectangle3d(new Plane(new Point3d(-8, 0, 0), Vector3d.ZAxis), new Interval(-0.1, 0.1), new Interval(-0.1, 0.1));
+            RhinoDoc.ActiveDoc.Objects.AddBrep(Extrusion.Create(square.ToNurbsCurve(), 1, true).ToBrep());
+            var before = Runtime.ActiveSizablePreset;
+            Runtime.ActiveSizablePreset = null;
+            try
+            {
+                PluginHost.Run("Welrolor_Array #0 #2 -5,0,0 Enter");
+                var preset = Runtime.ActiveSizablePreset;
+                int arrays = preset.Arrays.Count;
+                // The panel's icon row at its default place: Add Array is the second of two 26 px
+                // icons centred on the 234 px panel at 12,12.
+                var viewport = RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport;
+                float dpi = Eto.Forms.Screen.PrimaryScreen.LogicalPixelSize;
+                var icon = viewport.GetTransform(CoordinateSystem.Screen, CoordinateSystem.World) * new Point3d(147 * dpi, 33 * dpi, 0);
+                string at = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1},0", icon.X, icon.Y);
+
+                var output = PluginHost.Run("@move " + at + " @down " + at + " @up " + at + " #3 Esc");
+
+                Assert.Contains("1 no. of Breps added", output);
+                Assert.Equal(arrays, preset.Arrays.Count);
+                PluginHost.Run("@key Escape");
+            }
+            finally
+            {
+                Runtime.ActiveSizablePreset = before;
+            }
+        });
+
+        // In the sizable and the railing builder, Edit Array Objects picks the array object, then
+        // its base point is cancelled: the array keeps its objects where they stood.
+        [Theory]
+        [InlineData("Welrolor_SizableBuilder")]
+        [InlineData("Welrolor_RailingBuilder")]
+        public void BuilderKeepsTheArrayWhenTheBasePointOfItsNewObjectsIsCancelled(string builder) => PluginHost.Job(() =>
+        {
+            PluginHost.Run(PluginHost.FreshDocument + " " + Import("guides.obj", "profile.obj"));
+            Runtime.ActiveSizablePreset = null;
+            foreach (var window in HeadlessWindows.Shown.ToList())
+                window.Close();
+            PluginHost.Run(builder);
+            // The post is drawn while the builder is open, as the builder hides what was there.
+            var square = new Rectangle3d(new Plane(new Point3d(-8, 0, 0), Vector3d.ZAxis), new Interval(-0.1, 0.1), new Interval(-0.1, 0.1));
+            RhinoDoc.ActiveDoc.Objects.AddBrep(Extrusion.Create(square.ToNurbsCurve(), 1, true).ToBrep());
+            string post = "#" + (RhinoDoc.ActiveDoc.Objects.Count() - 1);
+            System.Func<Point3d> arrayBase = builder == "Welrolor_SizableBuilder"
+                ? () => Runtime.ActiveSizablePreset.Arrays.OfType<SizableArray>().Single().BasePoint
+                : () => RailingPreset.ActiveRailingPreset.Arrays.OfType<RailingArray>().Single().BasePoint;
+            Point3d basePoint = arrayBase();
+            try
+            {
+                var output = PluginHost.Run("@click \"Array 1\" @click \"Edit Array Objects\" " + post + " Esc");
+
+                Assert.Contains("1 no. of Breps added", output);
+                Assert.Equal(basePoint, arrayBase());
+            }
+            finally
+            {
+                PluginHost.Run("@click Cancel");
             }
         });
 

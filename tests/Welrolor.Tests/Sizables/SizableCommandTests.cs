@@ -31,6 +31,13 @@ namespace Welrolor.Tests.Sizables
         static global::UI.Popup NewPopup(System.Collections.Generic.List<Eto.Forms.Window> before) =>
             HeadlessWindows.Shown.Except(before).OfType<global::UI.Popup>().SingleOrDefault();
 
+        // The array object: a 0.2 x 0.2 x 1 post at -8,0,0.
+        static void AddPost()
+        {
+            var square = new Rectangle3d(new Plane(new Point3d(-8, 0, 0), Vector3d.ZAxis), new Interval(-0.1, 0.1), new Interval(-0.1, 0.1));
+            RhinoDoc.ActiveDoc.Objects.AddBrep(Extrusion.Create(square.ToNurbsCurve(), 1, true).ToBrep());
+        }
+
         // The builder opens its editor on its own guide with a new preset (a default sweep and
         // array, spaced along the guide); the profile and the array objects are picked through its
         // buttons, a second (default, NURBS-profiled) sweep is added, Commit saves the sizable to
@@ -40,9 +47,8 @@ namespace Welrolor.Tests.Sizables
         public void SizableBuilderSavesASizableThatTheLibraryBakesAlongTwoCurves() => PluginHost.Job(() =>
         {
             PluginHost.Run(PluginHost.FreshDocument + " " + Import("guides.obj", "profile.obj"));
-            // The import gives meshes only, so the array object is added in code: a 0.2 x 0.2 x 1 post.
-            var square = new Rectangle3d(new Plane(new Point3d(-8, 0, 0), Vector3d.ZAxis), new Interval(-0.1, 0.1), new Interval(-0.1, 0.1));
-            RhinoDoc.ActiveDoc.Objects.AddBrep(Extrusion.Create(square.ToNurbsCurve(), 1, true).ToBrep());
+            // The import gives meshes only, so the array object is added in code.
+            AddPost();
             // No sizable active yet and no window open (another test may have left the asset
             // library open), as in a new Rhino session: the builder starts a new one.
             Runtime.ActiveSizablePreset = null;
@@ -148,8 +154,7 @@ namespace Welrolor.Tests.Sizables
         public void ArrayPanelAddsNoArrayWhenItsBasePointIsCancelled() => PluginHost.Job(() =>
         {
             PluginHost.Run(PluginHost.FreshDocument + " " + Import("guides.obj", "profile.obj"));
-            var square = new Rectangle3d(new Plane(new Point3d(-8, 0, 0), Vector3d.ZAxis), new Interval(-0.1, 0.1), new Interval(-0.1, 0.1));
-            RhinoDoc.ActiveDoc.Objects.AddBrep(Extrusion.Create(square.ToNurbsCurve(), 1, true).ToBrep());
+            AddPost();
             var before = Runtime.ActiveSizablePreset;
             Runtime.ActiveSizablePreset = null;
             try
@@ -189,8 +194,7 @@ namespace Welrolor.Tests.Sizables
                 window.Close();
             PluginHost.Run(builder);
             // The post is drawn while the builder is open, as the builder hides what was there.
-            var square = new Rectangle3d(new Plane(new Point3d(-8, 0, 0), Vector3d.ZAxis), new Interval(-0.1, 0.1), new Interval(-0.1, 0.1));
-            RhinoDoc.ActiveDoc.Objects.AddBrep(Extrusion.Create(square.ToNurbsCurve(), 1, true).ToBrep());
+            AddPost();
             string post = "#" + (RhinoDoc.ActiveDoc.Objects.Count() - 1);
             System.Func<Point3d> arrayBase = builder == "Welrolor_SizableBuilder"
                 ? () => Runtime.ActiveSizablePreset.Arrays.OfType<SizableArray>().Single().BasePoint
